@@ -1,0 +1,638 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+
+namespace NASBar
+{
+    public partial class NasMonitor
+    {
+        public Task AddLink(string url)
+        {
+            // distinguishes links from torrent files handles dropped on the widget
+            return RemoteFile(lib.TaskList(url, s => s.ToLowerInvariant().EndsWith(".torrent") ? s : null).ToArray());
+        }
+
+        static string ShortName(string url)
+        {
+            int i = url.IndexOf("dn=", StringComparison.OrdinalIgnoreCase);
+            if (url.StartsWith("magnet:", StringComparison.OrdinalIgnoreCase) && i >= 0)
+            {
+                // Takes the dn value up to the next '&'. "dn=My+File&tr=…" gives "My File". A
+                // malformed escape falls back to the raw text.
+                string n = url.Substring(i + 3);
+                int amp = n.IndexOf('&');
+                if (amp >= 0) n = n.Substring(0, amp);
+                try { return Uri.UnescapeDataString(n.Replace('+', ' ')); } catch { return n; }
+            }
+            // Long URLs are cut to 57 characters plus "…", so a 100-character URL shows as 58.
+            return url.Length > 60 ? url.Substring(0, 57) + "…" : url;
+        }
+
+        // show what the NAS actually answered
+        void Reported(List<string> added, List<string> failed)
+        {
+            if (added.Count > 0)
+            {
+                State.Notice = (added.Count == 1 ? Loc.L("Torrent dodan na NAS ✓ ") : added.Count + Loc.L(" torrentov dodanih na NAS ✓ ")) + string.Join(", ", added);
+                if (Settings.NotifyDownloads) Send(Loc.L("Torrent dodan na NAS"), string.Join(", ", added), "downloads");
+            }
+            if (failed.Count > 0)
+            {
+                State.Error = Loc.L("Torrenta ni bilo mogoče dodati: ") + string.Join("; ", failed);
+                // Failures are always notified; successes only when NotifyDownloads is on.
+                Send(Loc.L("Torrenta ni bilo mogoče dodati"), string.Join("\n", failed), "downloads");
+            }
+            // The refresh isn't awaited; Fire updates the widget right away.
+            Task _ = Refresh(); Fire();
+        }
+
+        async Task HomeExtras(bool force)
+        {
+            // Devices are scanned only on the local connection, and only once a snapshot exists.
+            if (State.Connection != AppState.Conn.Local || State.Snapshot == null) return;
+            // The scan runs at most every 300 s unless forced. The time is stamped before
+            // awaiting, so overlapping calls don't start a second scan.
+            if (!force && (DateTime.UtcNow - devicesAt).TotalSeconds < 300) return;
+            devicesAt = DateTime.UtcNow;
+            State.LocalDevices = await ScanLocalDevices(State.Snapshot.ServerTimeSec);
+        }
+
+        // MAC address of a device on this network
+        static string ResolveMac(string host)
+        {
+            try
+            {
+                var addr = Dns.GetHostAddresses(host).FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+                if (addr == null) return null;
+                var mac = new byte[6]; uint len = 6;
+                // SendARP takes the IPv4 address as a 32-bit value with its bytes in network order
+                // in memory; BitConverter keeps the four address bytes in that order. A nonzero
+                // result, or fewer than 6 bytes returned, means no full MAC was found.
+                if (SendARP(BitConverter.ToInt32(addr.GetAddressBytes(), 0), 0, mac, ref len) != 0 || len < 6) return null;
+                return string.Join(":", mac.Take(6).Select(b => b.ToString("X2")));
+            }
+            catch { return null; }
+        }
+
+        /// <summary>Wake the NAS from another machine – plain Wake-on-LAN magic
+        /// packet.</summary>
+        public string Wake()
+        {
+            // Accepts "AA:BB:CC:DD:EE:FF", "AA-BB-…" or bare hex. Anything that isn't 12
+            // characters after stripping is rejected before parsing.
+            string hex = (Settings.NasMac ?? "").Replace(":", "").Replace("-", "").Trim();
+            if (hex.Length != 12)
+                return Loc.L("MAC naslov NAS-a še ni znan – aplikacija ga zazna doma, ko je NAS prižgan (ali ga vpiši v Nastavitvah).");
+            try
+            {
+                // A non-hex pair makes Convert.ToByte throw, and the catch below turns that into
+                // the returned message.
+                var mac = Enumerable.Range(0, 6).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+                // 102 bytes are six 0xFF bytes followed by the 6-byte MAC repeated 16 times (6 +
+                // 16 × 6).
+                var packet = new byte[102];
+                for (int i = 0; i < 6; i++) packet[i] = 0xFF;
+                for (int i = 0; i < 16; i++) Array.Copy(mac, 0, packet, 6 + i * 6, 6);
+                using (var udp = new System.Net.Sockets.UdpClient { EnableBroadcast = true })
+                {
+                    // The packet goes to the limited broadcast address on ports 9 and 7, so it
+                    // stays on the local segment and reaches listeners on either port.
+                    udp.Send(packet, packet.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, 9));
+                    udp.Send(packet, packet.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, 7));
+                }
+                State.WakeMessage = Loc.L("Signal za prebujanje poslan – NAS se zažene v 1–3 minutah.");
+                Log.Write(Loc.L("Wake-on-LAN poslan na ") + Settings.NasMac);
+                Fire();
+                // A null return means the packet was sent. Any other return is the message to
+                // show.
+                return null;
+            }
+            catch (Exception e) { return Loc.L("Wake-on-LAN ni uspel: ") + e.Message; }
+        }
+
+        public async Task Power(string action)
+        {
+            string r = await SystemControl.Perform(Settings, action);
+            Task _ = Refresh(); Fire();
+            lib.Popup(r, Colors.Orange, null, 15);
+        }
+
+        /// <summary>
+        /// The delegate is copied first so a handler removed between the check and the call can't
+        /// cause a null call.
+        /// </summary>
+        void Fire() { Action h = Updated; if (h != null) h(); }
+
+        public async Task Shutdown()
+        {
+            string r = await lib.Post("SYNO.Core.System", "1", "shutdown", "");
+            Task _ = Refresh();
+            // An empty or null reply is shown as "request sent".
+            lib.Popup(string.IsNullOrEmpty(r) ? Loc.L("zahtevek je poslan") : r, Colors.Orange, null, 15);
+        }
+
+        // --- NAS details ---
+        async Task NasExtras(bool force)
+        {
+            // Only models exposing either hardware API are queried.
+            if (!(State.Api.ContainsKey("SYNO.Core.Hardware.PowerInfo") || State.Api.ContainsKey("SYNO.Core.Hardware.PowerConf"))) return;
+            var now = DateTime.UtcNow;
+            // The timestamp is set before the requests, so failed or slow calls still wait 5
+            // minutes unless forced.
+            if (!force && (now - hardwareAt).TotalMinutes < 5) return;   // fans, power, serial, led
+            hardwareAt = now;
+            string json;
+            lib.LogMode m = force ? lib.LogMode.Normal : lib.LogMode.Quiet;   // doesn't exist on all models
+            try { json = await lib.Post("SYNO.Core.Hardware.PowerInfo", "1", "get", "", m); }
+            catch { json = null; }
+            if (json != null) State.Hardware = lib.JsonToTable(json);
+            string device;
+            // PowerConf is only read when a beep, LED or kiosk schedule exists.
+            if (Settings.BeepSchedule != null || Settings.LedSchedule != null || Settings.KioskPlan != null) { try { device = await lib.Post("SYNO.Core.Hardware.PowerConf", "1", "get", "", m); } catch { device = null; } }
+            else device = null;
+            var cfg = device != null ? lib.Decode(device) : null;
+            if (cfg != null)
+            {
+                object shown;
+                // Zero or missing hibernation leaves the previous State.Sleep as it was.
+                if (cfg.TryGetValue("hdd_hibernation", out shown) && Convert.ToInt32(shown) > 0) State.Sleep = Convert.ToInt32(shown);
+
+                // change on the schedule rather than watching the button: DSM shows the switch separately from the schedule
+                int sched = Lcd.Blank(Settings.KioskPlan); if (sched < 0) sched = Lcd.Blank(Settings.BeepSchedule);
+                if (sched == 0 || sched == 1) { if (cfg.ContainsKey("beep_control_enabled")) ForceBeep(sched == 0); }
+                foreach (string key in new[] { "led_brightness_mode", "led_brightness" })
+                {
+                    if (sched == 0 || sched == 1) { if (cfg.ContainsKey(key)) ForceLed(key, sched == 0); }   // forces either on or off per the plan
+                    object v;
+                    // The current LED values are recorded whether or not a schedule forced them.
+                    if (cfg.TryGetValue(key, out v)) SeenDevice(key, lib.Num(v));
+                }
+            }
+        }
+
+        /// <summary>Web services recognised from the running containers and the installed packages.</summary>
+        public List<ServiceItem> DetectServices()
+        {
+            var found = new List<ServiceItem>();
+            foreach (ContainerInfo c in State.Containers ?? new List<ContainerInfo>())
+            {
+                string key = ((c.Name ?? "") + " " + (c.Image ?? "")).ToLowerInvariant();
+                // The first KnownApps entry with a keyword in the name or image is used, so list
+                // order decides ties.
+                var app = KnownApps.FirstOrDefault(a => a.Item1.Any(k => key.Contains(k)));
+                if (app == null) continue;
+                int port = app.Item3;
+                // If the container publishes ports but not the app's default, its first published
+                // port is used instead.
+                if (c.Ports.Count > 0 && !c.Ports.Contains(app.Item3)) port = c.Ports[0];
+                // The first match wins. A later container with the same port or app name is
+                // dropped.
+                if (found.Any(r => r.Port == port) || found.Any(r => r.Name == app.Item2)) continue;
+                found.Add(new ServiceItem { Name = app.Item2, Port = port, Path = app.Item4, Kind = "web" });
+            }
+            foreach (Tuple<string, string, bool> pkg in State.Packages ?? new List<Tuple<string, string, bool>>())
+            {
+                // Spaces are removed from the package text and hyphens from the keywords, so
+                // "home-assistant" matches a package named "Home Assistant".
+                string key = (pkg.Item1 + " " + pkg.Item2).ToLowerInvariant().Replace(" ", "");
+                var app = KnownApps.FirstOrDefault(a => a.Item1.Any(k => key.Contains(k.Replace("-", ""))));
+                // Packages always use the app's default port and are skipped when a container
+                // already supplied that name or port.
+                if (app == null || found.Any(r => r.Port == app.Item3 || r.Name == app.Item2)) continue;
+                found.Add(new ServiceItem { Name = app.Item2, Port = app.Item3, Path = app.Item4, Kind = "web" });
+            }
+            return found;
+        }
+
+        // adds each newly detected service once; ones the user removed don't come back
+        void LearnServices()
+        {
+            bool changed = false;
+            foreach (ServiceItem it in DetectServices())
+            {
+                // The key is "Name|Port". It is recorded even when the service isn't added because
+                // a same-named or same-port entry exists, so it is never retried.
+                string seen = it.Name + "|" + it.Port;
+                if (Settings.ServicesLearned.Contains(seen)) continue;
+                Settings.ServicesLearned.Add(seen);
+                if (!Settings.Services.Any(x => x.Port == it.Port || x.Name.Equals(it.Name, StringComparison.OrdinalIgnoreCase)))
+                {
+                    Settings.Services.Add(it);
+                    Log.Write(Loc.L("Samodejna storitev: ") + it);
+                }
+                changed = true;
+            }
+            // Settings are saved only when a new key was learned. Save failures are ignored and
+            // the keys stay in memory.
+            if (changed) { try { Settings.Save(); } catch { } }
+        }
+
+        /// <summary>Fan speed: quiet / cool.</summary>
+        public async Task SetFan(string mode)
+        {
+            string m = mode.ToLowerInvariant();
+            var p = new Dictionary<string, object> { { "dual_fan_speed", m } };
+            // when there are two fans, two separate settings exist.
+            if ((State.FanColumns ?? new List<string> { "fan_status" }).Count >= 2) { p["fan_speed_mode_system"] = m; p["fan_speed_mode_CPU"] = m; }
+            string r = await lib.Post("SYNO.Core.Hardware.FanSpeed", "1", "set", "&data=" + lib.JsonEncode(p));
+            Task _ = Refresh(); Fire();
+            // Here a null reply is reported as success. The popup shows the mode as given, not
+            // lowercased.
+            lib.Popup(r == null ? Loc.L("Ventilator nastavljen: ") + mode : r, r == null ? Colors.Green : Colors.Red, null, 8);
+        }
+
+        public async Task SetLed(int b)
+        {
+            // A negative brightness sends only the mode and keeps the current brightness.
+            var p = new Dictionary<string,object>{{"led_brightness_mode","smart"}}; if (b >= 0) p["led_brightness"] = b;
+            string r = await lib.Post("SYNO.Core.Hardware.PowerConf","1","set","&data="+lib.JsonEncode(p));
+            await Refresh(); Fire();
+            lib.Popup(r == null ? Loc.L("Sijaj LED lučk nastavljen: ") + (b==0?Loc.L("izključene vedno"):b==1?Loc.L("samodejno (svetle le ob dejavnosti)"):b==2?Loc.L("normalno – vedno"):Loc.L("polno – vedno")) : r, r==null?Colors.Green:Colors.Red, null, 10);
+        }
+
+        public async Task SetBeep(bool on)
+        {
+            var p = new Dictionary<string,object>{{"beep_control_enabled", on}};
+            string r = await lib.Post("SYNO.Core.Hardware.PowerConf","1","set","&data="+lib.JsonEncode(p));
+            await Refresh(); Fire();
+            // Model-dependent: some DSMs restart the buzzer after a moment – the message warns that it should be checked.
+            lib.Popup(r == null ? (on ? Loc.L("Piskač nastavljen: vklopljen – če po čez čas opozori, izključi piskače v DSM.") : Loc.L("Piskač nastavljen: izključen – trajno (tudi če DSM po kakšni minuti sam spet vklopi piskač).")) : r, r==null?Colors.Green:Colors.Red, null, 12);
+        }
+
+        public async Task MuteBeep()
+        {
+            // Mutes the single alarm beep and turns beep control off in one request.
+            var p = new Dictionary<string,object>{{"alarm_0_single_beep_mute", true}, {"beep_control_enabled", false}};
+            string r = await lib.Post("SYNO.Core.Hardware.PowerConf","1","set","&data="+lib.JsonEncode(p));
+            await Refresh(); Fire();
+            lib.Popup(r == null ? Loc.L("Piskanje utišano") : r, r==null?Colors.Green:Colors.Red, null, 8);
+        }
+
+        // --- package management ---
+        public async Task UpdatePackage(PackageUpdate p)
+        {
+            State.Working["update" + p.Id] = true; Fire();
+            string r = await lib.Post("SYNO.Core.Package.Installation", "1", "update", Next("&", new Dictionary<string, object> { { "name", p.Id } }));
+            // The busy flag is cleared once the request returns, before installation progress
+            // finishes.
+            State.Working["update" + p.Id] = false;
+            var progress = new InstallationProgress(State.Api, State.Session) { Log = se };
+            // Progress is followed only when the NAS reports an async task or a task id. The r !=
+            // null check keeps r.value from running on a null reply.
+            var task = r != null && (Convert.ToBoolean(r.value("async_task")) || !String.IsNullOrEmpty(r.value("task_id")))
+                ? progress.Follow(r.value("task_id"), r.value("progress"))
+                : Task.FromResult(new InstallationProgress.Result(false, p.Display + Loc.L(" je posodobljen"), Loc.L("zahtevek je poslan")));
+            if (r == null) lib.LogNasError("SYNO.Core.Package.Installation", r);
+            await Refresh(); Fire();
+            // The list refreshes before the install result is awaited, so the UI isn't held until
+            // the update completes.
+            var o = await task;
+            lib.Popup(o.Ok ? o.Title : Loc.L("Posodobitev ni uspela"), o.Ok ? Colors.Green : Colors.Red, o.Ok ? o.Message : Loc.L("NAS ni sprejel zahteve za posodobitev"), 15);
+        }
+
+        // Securely log out of other logins (one or all the other IPs) -> the next request asks for a login again and a code.
+        public async Task KillSession(SessionInfo s)
+        {
+            var p = new Dictionary<string, object> { { "method", s.Method }, { "session", s.Kind } };
+            // For "all", uid and ip are left out so the logout covers every other session.
+            if (s.Who != "all") { p["uid"] = s.Who; p["ip"] = s.Ip; }
+            string r = await lib.Post("SYNO.Core.Security.DSM.LoginNotify.Connection", "1", "force_logout", "&data=" + lib.JsonEncode(p));
+            lib.Popup(r == null ? Loc.L("Odjava opravljena") : Loc.L("Odjava ni uspela"), r == null ? Colors.Green : Colors.Red, r, 7);
+        }
+
+        // --- actions (uploads, backup, services, torrents) ---
+
+        /// <summary>Upload files to a NAS folder (via the File Station API). With share=true it creates one public sharing link per file and copies the links to the clipboard.</summary>
+        public async Task UploadFiles(string[] paths, bool share)
+        {
+            if (paths == null || paths.Length == 0 || paths[0] == null) return;
+            if (!State.Api.ContainsKey("SYNO.FileStation.Upload"))
+            {
+                lib.Popup(Loc.L("Pošiljanje datotek na NAS ni na voljo"), Colors.Red, Loc.L("File Station ni dosegljiv (vpisi drugačen naslov/vrata v Nastavitvah)."), 10);
+                return;
+            }
+            State.WorkingAdd("upload");
+            string folder = Settings.UploadFolder ?? "/Uploads";
+            var uploaded = new List<string>();
+            try
+            {
+                // Null entries are skipped. Only the first element is checked before the loop.
+                foreach (object o in paths)
+                {
+                    string path = o as string;
+                    if (path == null) continue;
+                    string name = Path.GetFileName(path);
+                    string result = lib.DoUpload(path, name);
+                    if (result == null) continue;
+                    // A reply that isn't JSON is still counted as uploaded.
+                    var body = result.StartsWith("{") ? lib.Decode(result) : null;
+                    if (body != null && !(bool)body["success"]) { lib.LogNasError("SYNO.FileStation.Upload",result); continue; }
+                    // The remote path joins the folder, trailing slash trimmed, with the file
+                    // name: "/Uploads/" and "a.txt" give "/Uploads/a.txt".
+                    uploaded.Add(folder.TrimEnd('/') + "/" + name);
+                }
+                if (uploaded.Count == 0) { lib.Popup(Loc.L("Pošiljanje ni uspelo"), Colors.Red, string.IsNullOrEmpty(lib.uploadError) ? folder : lib.uploadError, 8); return; }
+                Log.Write(Loc.L("Pošlji datoteke: ") + uploaded.Count);
+
+                if (share)
+                {
+                    var links = new List<string>(); var made = new List<string>();
+                    foreach (string path in uploaded)
+                    {
+                        string link = await ShareLink(path);
+                        if (link != null) { links.Add(link); made.Add(audit.basename(path)); }
+                    }
+                    if (links.Count > 0)
+                    {
+                        // A clipboard failure is swallowed so the notification and popup still
+                        // show.
+                        try { System.Windows.Forms.Clipboard.SetText(string.Join("\n", links)); } catch (Exception e) { Swallow("clipboard", e); }
+                        Send(Loc.L("Povezava je ustvarjena"), links.Count == 1 ? links[0] : "" + links.Count + Loc.L(" povezav – kopirano v odložišče"));
+                        lib.Popup(Loc.L("Ustvarjena ") + links.Count + " " + (links.Count == 1 ? Loc.L("javna povezava do datoteke") : Loc.L("javnih povezav datotek")), Colors.Green, Loc.L("kopirano v odložišče"));
+                    }
+                    else lib.Popup(Loc.L("Datoteke so na NAS-u, javne povezave pa niso uspele"), Colors.Red, Loc.L("sharing.link ni priprav na to datoteko"), 8);
+                }
+                else lib.Popup(Loc.L("Poslano na NAS: ") + uploaded.Count + "x", Colors.Green, string.Join(", ", uploaded.Select(audit.basename).ToArray()));
+            }
+            catch (Exception error) { lib.LogError(Loc.L("Pošlji datoteke"), error); lib.Popup(Loc.L("Pošiljanje ni uspelo"), Colors.Red, error.Message, 8); }
+            finally { State.WorkingDone("upload"); }
+            Fire();
+        }
+
+        public async Task RunBackup(BackupJob j)
+        {
+            State.WorkingAdd("backup" + j.Task); Fire();
+            // The task id is JSON-encoded, so a string id is sent quoted.
+            string r = await lib.Post("SYNO.Backup.Task", "1", "backup", "&task_id=" + lib.JsonEncode(j.Task));
+            State.WorkingDone("backup" + j.Task); Fire();
+            if (r == null) lib.LogNasError("SYNO.Backup.Task backup", null);
+            var body = r != null && r.StartsWith("{") ? lib.Decode(r) : null;
+            bool ok = body != null && lib.Bool(body["success"]);
+            string detail = r == null ? Loc.L("zahtevek je poslan") : ok ? Loc.L("zahtevek je poslan") : audit.shortText(lib.NasError(r));
+            if (r != null && !ok)
+            {
+                int codeAt = r.IndexOf("32:");
+                // Appends up to six characters after the first "32:" (only when found past
+                // position 0), trimmed of spaces, commas, braces, newlines and dots. Math.Min
+                // keeps it within the reply.
+                if (codeAt > 0) detail += Loc.L(" (koda NAS ") + r.Substring(codeAt + 3, Math.Min(6, r.Length - codeAt - 3)).Trim(' ', ',', '}', '\r', '\n', '.') + ")";
+            }
+            Send(ok ? Loc.L("Varnostna kopija: ") + j.Task : Loc.L("Varnostne kopije ni bilo mogoče začeti"), j.Task + (ok ? "" : Loc.L(" – ") + detail));
+            lib.Popup(ok ? Loc.L("Varnostna kopija se je začela: ") + j.Task : Loc.L("Varnostne kopije ni bilo mogoče začeti: ") + detail, ok ? Colors.Green : Colors.Red, null, 9);
+        }
+
+        public async Task ContainerAction(string action, ContainerInfo c)
+        {
+            if (!State.Api.ContainsKey("SYNO.Docker.Container")) { lib.Popup(Loc.L("Docker API ni dosegljiv"), Colors.Red, Loc.L("Docker ali pravice ne vrnejo odgovora"), 8); return; }
+            State.WorkingAdd("docker" + action); Fire();
+            var body = await Act("SYNO.Docker.Container", "&name=" + Enc(c.Name));
+            State.WorkingDone("docker" + action); Fire();
+            // The action must be non-empty. The first letter is capitalised for the popup: "stop"
+            // becomes "Stop".
+            string prefix = char.ToUpperInvariant(action[0]) + action.Substring(1);
+            if (!lib.Bool(body["success"])) { lib.LogNasError("SYNO.Docker.Container." + action, lib.JsonEncode(body)); lib.Popup(prefix + Loc.L(" kontejnerja ni bilo mogoče opraviti"), Colors.Red, audit.shortText(lib.NasError(lib.JsonEncode(body))), 8); }
+            else { Log.Write(Loc.L("Docker: ") + (action == "start" ? "start" : action == "stop" ? "stop" : "restart") + " " + c.Name); lib.Popup(prefix + " " + c.Name, Colors.Green, Loc.L("NAS je to sprejel – čez hip preveri stanje")); }
+            Task _ = Refresh(); Fire();
+        }
+
+        // how fast is the NAS running
+        public async Task RunNasSpeed()
+        {
+            State.SpeedNasBusy = true; Fire();
+            var t = new AsusSpeedTest(); t.BaseUrl = lib.BaseUrl;
+            double dl = t.Download(), up = t.Upload();
+            SpeedTestResult test = null;
+            // The NAS-side test runs only when the API exists. A failure leaves its two figures
+            // null.
+            if (State.Api.ContainsKey("SYNO.Core.SpeedTest")) try { test = await new SpeedTestClient().Run(lib); } catch { }
+            State.SpeedNas = new NasSpeedResult(dl, up, test == null ? (double?)null : test.DownloadMbps, test == null ? (double?)null : test.UploadMbps, DateTime.UtcNow);
+            State.SpeedNasBusy = false; Fire();
+        }
+
+        /// <summary>Network speed measured independently of the NAS.</summary>
+        public async Task RunNetSpeed()
+        {
+            State.SpeedNetBusy = true; Fire();
+            var r = await new TrafficBeamClient().Run();
+            // With no result, the speeds stay null and the message explains why.
+            State.SpeedNet = r == null ? new NetSpeedResult(null, null, null, "TrafficBeam didn't deliver a result on the first run (they are throttling an automated IP) – try again later.", DateTime.UtcNow) : new NetSpeedResult(r.DownloadMbps, r.UploadMbps, r.Ping, null, r.At);
+            State.SpeedNetBusy = false; Fire();
+        }
+
+        public string HostOf(NetDevice d)
+        {
+            string h = (d.Host ?? "").Trim();
+            if (h.Length == 0 || h.Equals("auto", StringComparison.OrdinalIgnoreCase))
+            {
+                // A NAS with an empty or "auto" host uses the configured local host, or null if
+                // that is blank.
+                if (d.Kind == "nas") return Settings.LocalHost.Trim().Length > 0 ? Settings.LocalHost.Trim() : null;
+            }
+            // Router and modem fall back to the gateway. Any other kind with no host is null and
+            // isn't pinged.
+            if (h.Length == 0 || h.Equals("auto", StringComparison.OrdinalIgnoreCase)) return d.Kind == "router" || d.Kind == "modem" ? State.Gateway : null;
+            return h;
+        }
+
+        async Task NetworkExtras(bool force)
+        {
+            // Hosts are trimmed and deduplicated, so devices sharing one address are pinged once.
+            var targets = Settings.Network.Select(HostOf).Where(h => !string.IsNullOrEmpty(h)).Select(h => h.Trim()).Distinct().ToList();
+            if (targets.Count == 0) return;
+            var ping = new Ping(); var res = new Dictionary<string, double?>();
+            // parallel: worst case as the slowest single one, not the sum of the timeouts
+            var rounds = await Task.WhenAll(targets.Select(t => ping.Round(t, 2)));
+            for (int i = 0; i < targets.Count; i++)
+            {
+                var r = rounds[i];
+                string host = targets[i];
+                // A host counts as answering if at least one probe is non-negative. No probes, or
+                // all negative, records null (down).
+                if (r.Count == 0) res[host] = null; else if (r.Exists(w => w >= 0)) res[host] = Math.Round(r.Average()); else res[host] = null;
+                var rd = State.NetSamples.Find(s => s.Host == host);
+                // A history entry is created the first time a host is seen and kept across rounds.
+                if (rd == null) { rd = new NetReading(host); State.NetSamples.Add(rd); }
+                rd.Add(r);
+            }
+            State.NetStatus = res;
+            if (State.NetStatus.Count == 0) return;
+            // The router read isn't awaited, so pinging isn't delayed by it.
+            if ((DateTime.UtcNow - lastRouter).TotalSeconds >= RouterInterval) { var _r = RefreshRouter(); }
+        }
+
+        double RouterInterval
+        {
+            get
+            {
+                // Seconds between router reads: ASUS 600 with the window open, 21600 (6 h) closed;
+                // after an error 120 if a router was chosen, else 1800; otherwise 10 open, 60
+                // closed.
+                if (Settings.RouterKind == "asus") return PopupVisible ? 600 : 21600;
+                if (State.RouterError != null) return Settings.RouterChosen ? 120 : 1800;
+                return PopupVisible ? 10 : 60;
+            }
+        }
+
+        /// <summary>Reads the router now; the callers keep to its own schedule (60s normally, 10s with the window open).</summary>
+        public async Task RefreshRouter()
+        {
+            // The timestamp is set before the read, so the RouterIfStale call at the end normally
+            // finds the data fresh. Only a read slower than the interval starts another one.
+            lastRouter = DateTime.UtcNow;
+            State.Router = new RouterMonitor().Read(Settings, State.Gateway);
+            RestSample(State.Router);
+            Log.Check(Loc.L("Router: ") + (State.Router.Ok ? State.Router.Vendor : RouterMonitor.kind(State.Router.Error)));
+            // RouterError is only kept while no router has been chosen. RestStatus always carries
+            // the result.
+            State.RouterError = !Settings.RouterChosen ? RouterMonitor.kind(State.Router.Error) : null;
+            State.RestStatus = RouterMonitor.kind(State.Router.Error);
+            if (State.Router.Ok)
+            {
+                if (!Settings.RouterChosen) SuggestRouter();
+                RouterNotices();
+                // the gateway is right behind the modem: expose it on the network list too
+                if (Settings.AutoDevices && Settings.RouterChosen && !Settings.Network.Any(d => d.Kind == "router") && State.Network.Any(d => d.Kind == "modem")) { var _a = AddFound(Settings.RouterKind == "tenda" ? "Mercusys" : Settings.RouterKind == "fritz" ? "FRITZ!Box" : (Settings.RouterKind == "tplink" ? "TP-Link" : "znamka") + Loc.L(" router"), "router", State.Router.Address); }
+            }
+            if (State.Connection == AppState.Conn.Remote && Settings.RouterActive) { var __r = RefreshHa(); }
+            RouterIfStale();
+        }
+
+        // at longer ping intervals the router data would be minutes old – refresh it right away if so
+        // don't force the router to be reached when it's the only path to the NAS
+        public void RouterIfStale() { if (Settings.Demo) return; if (!Settings.RouterActive || State.Connection == AppState.Conn.Remote && Settings.RouterKind != "ha") return; if ((DateTime.UtcNow - lastRouter).TotalSeconds >= Math.Min(RouterInterval, 600)) { var _ = RefreshRouter(); } }
+
+        /// <summary>
+        /// A device naming itself as parent is ignored, so it can't mask itself.
+        /// </summary>
+        public NetDevice ParentOf(NetDevice d) { return Settings.Network.FirstOrDefault(x => x.Name == d.Parent && !ReferenceEquals(x, d)); }
+        /// <summary>
+        /// Only a known null status counts as down. A device with no status entry or no host is
+        /// never down.
+        /// </summary>
+        bool IsDown(NetDevice d) { double? v; return State.NetStatus.TryGetValue(d.Name, out v) && v == null && HostOf(d) != null; }
+        public List<NetDevice> RootCauses()
+        {
+            // A device is a root cause when it is down and its direct parent is not. Only one
+            // level up is checked.
+            return Settings.Network.Where(d => IsDown(d) && !(ParentOf(d) != null && IsDown(ParentOf(d)))).ToList();
+        }
+
+        /// <summary>What is wrong – the highest point in the chain that doesn't answer.</summary>
+        public Tuple<int, string> NetworkVerdict
+        {
+            get
+            {
+                // Severity levels: 3 still checking, 0 all up, 2 internet or modem/router down, 1
+                // other devices down.
+                if (State.NetStatus.Count == 0) return Tuple.Create(3, Loc.L("Preverjam omrežje …"));
+                var roots = RootCauses();
+                if (roots.Count == 0) return Tuple.Create(0, Loc.L("Vse naprave delujejo (") + State.NetStatus.Count(kv => kv.Value != null) + ")");
+                // An unreachable internet entry outranks a modem or router root. The message then
+                // says whether a measured modem or router still answers.
+                var inet = roots.FirstOrDefault(d => d.Kind == "internet");
+                if (inet != null)
+                {
+                    bool modemUp = Settings.Network.Any(d => (d.Kind == "modem" || d.Kind == "router") && !IsDown(d) && State.NetStatus.ContainsKey(d.Name));
+                    return Tuple.Create(2, modemUp ? inet.Name + Loc.L(" ne deluje – modem odgovarja, težava je verjetno pri ponudniku.") : inet.Name + Loc.L(" ne deluje."));
+                }
+                var modem = roots.FirstOrDefault(d => d.Kind == "modem" || d.Kind == "router");
+                if (modem != null) return Tuple.Create(2, modem.Name + Loc.L(" ne odgovarja – preveri napajanje in kable."));
+                return Tuple.Create(1, Loc.L("Ne odgovarja: ") + string.Join(", ", roots.Select(d => d.Name).ToArray()));
+            }
+        }
+
+        // ---- how devices are attached: cable, Wi-Fi, fiber, mesh backhaul ----
+
+        /// <summary>How a device is attached – from data already there (declared link, wireless AP backhaul), else from what we know about it.</summary>
+        public string LinkOf(NetDevice d)
+        {
+            // A declared link always wins over anything detected.
+            if (d.Link == "wired") return Loc.L("kabel"); if (d.Link == "wifi") return "Wi-Fi"; if (d.Link == "fiber") return Loc.L("optika");
+            var a = State.Asus;
+            // For mesh units, the AiMesh backhaul reported for the unit's IP is used: "wired"
+            // shows as cable, any other value as given.
+            if (a != null && d.Kind == "mesh") { string host = HostOf(d); var node = a.Nodes.FirstOrDefault(n => n.Ip == host); if (node != null && node.Backhaul != null) return node.Backhaul == "wired" ? Loc.L("kabel") : node.Backhaul; }
+            if (d.Kind == "nas" || d.Kind == "router" || d.Kind == "modem" || d.Kind == "switch") return Loc.L("kabel");
+            // Null means the link is unknown.
+            return null;
+        }
+
+        // where this computer is now: on the Wi-Fi of which unit, or wired into which port – the router answers with client list and backhaul, AiMesh with client list alone
+        // cable trumps Wi-Fi – the router keeps a ghost Wi-Fi records for the port that's empty now
+        public Tuple<string, string> PcAttachment()
+        {
+            var pc = State.Pc; var chosen = Settings.Network.Where(d => d.Kind == "router" || d.Kind == "mesh" || d.Kind == "modem").ToList();
+            // Default attachment: the first router, else the first router, mesh or modem entry,
+            // else the first device of any kind. With an empty list it is null.
+            string attach = chosen.Where(d => d.Kind == "router").Select(d => d.Name).FirstOrDefault() ?? chosen.Select(d => d.Name).FirstOrDefault() ?? Settings.Network.Select(d => d.Name).FirstOrDefault();
+            var a = State.Asus;
+            if (a != null && pc != null)
+            {
+                AsusNode node = null; string band = null;
+                // BSSID matching comes first. The client-list lookup by local IP is only the
+                // fallback, and only that path yields a band.
+                if (pc.Wifi && pc.Bssid != null) node = a.Nodes.FirstOrDefault(n => n.ApMacs.Contains(pc.Bssid));
+                if (node == null && State.LocalIP != null) { var me = State.Asus.Clients.Values.FirstOrDefault(x => x.Ip == State.LocalIP); if (me != null) { node = a.Nodes.FirstOrDefault(n => n.Mac == me.NodeMac); band = AsusClient.BandLabel(me.Band); } }
+                if (node != null)
+                {
+                    var entry = chosen.FirstOrDefault(d => HostOf(d) == node.Ip); if (entry != null) attach = entry.Name;
+                }
+                // The band is compared with the localized cable label, so BandLabel must return
+                // exactly the same Loc.L("kabel") string for this to match.
+                if (band == Loc.L("kabel")) return Tuple.Create(attach, Loc.L("kabel"));
+            }
+            return Tuple.Create(attach, pc != null && pc.Wifi ? "Wi-Fi" : Loc.L("kabel"));
+        }
+
+        async Task HomeAssistantExtras(bool force)
+        {
+            var now = DateTime.UtcNow;
+            // Home Assistant is read at most every 20 s unless forced.
+            if (!force && (now - haAt).TotalSeconds < 20) return;
+            haAt = now;
+            await RefreshHa();
+        }
+
+        public async Task RefreshHa()
+        {
+            var ha = new HomeAssistantClient(Settings);
+            // When Home Assistant isn't configured, the previous states are kept, not cleared.
+            if (ha.Configured) State.HaStates = (await ha.Read()).ToList();
+            State.HaLog.Clear();
+            State.Ha = State.HaStates.Count > 0 ? HomeAssistantClient.Turned(State.HaStates) : HAState.Empty();
+            if (State.HaStates.Count == 0) State.Ha.Error = ha.ConfigurationError ?? HADemo.linkError(ha.Base);
+            RestSample(State.Ha);
+            Log.Check(Loc.L("Domača avtomizacija: ") + (State.HaStates.Count > 0 ? State.HaStates.Count + Loc.L(" stanj") : State.Ha.Error));
+            State.HaConnected = State.HaStates.Count > 0 || ha.Configured; State.HaConfigured = ha.Configured;
+            // report only devices that were up before so a fresh install doesn't make a noise
+            var down = State.HaStates.Where(x => Settings.Notify("devices") && Settings.HaAlert(x.Id) && x.Off).ToList();
+            if (down.Count > 0 && notifiedHa.Count > 0)
+            {
+                // Only entities not already down in the previous round are reported.
+                var gone = down.Where(x => !notifiedHa.Contains(x.Id)).ToList();
+                var names = gone.Select(x => audit.shortName(x)).ToArray();
+                if (gone.Count > 0 && Settings.NotifyDevices && !Settings.Quiet) Send(Loc.L("Domača avtomizacija"), string.Join(", ", names) + Loc.L(" se je izklopil / ne odgovarja"), "devices");
+            }
+            // The set is replaced each round, so an entity that recovers and goes down again is
+            // reported again.
+            notifiedHa = new HashSet<string>(down.Select(x => x.Id));
+
+            // The array is a snapshot, so OpenBook can't disturb the enumeration.
+            foreach (var e in HaChosen.Where(e => Settings.Watched.Contains(e.Id) && e.On).ToArray()) OpenBook(e);
+            Fire();
+        }
+
+        /// <summary>The chosen entities, in their order – empty when nothing has been chosen.</summary>
+        public List<HAEntity> HaChosen
+        {
+            // In demo mode with nothing chosen, every state is shown.
+            get { if (Settings.Demo && Settings.HaEntities.Count == 0) return State.HaStates.ToList();
+                // Chosen ids with no matching state are dropped. The order follows the settings.
+                return Settings.HaEntities.Select(id => State.HaStates.FirstOrDefault(e => e.Id == id)).Where(e => e != null).ToList();
+            }
+        }
+    }
+}
