@@ -279,6 +279,13 @@ namespace NASBar
                 if (!apis.ContainsKey(n)) missing.Add(n);
             }
 
+            // SYNO.Backup.Task may not be listed on its own. The entry for SYNO.Backup.Target or
+            // SYNO.Backup is borrowed instead. The returned copy is not stored under this name.
+            if (name == "SYNO.Backup.Task" && !apis.ContainsKey(name))
+                foreach (string one in new[] { "SYNO.Backup.Target", "SYNO.Backup" })
+                    if (apis.TryGetValue(one, out entry))
+                        return new ApiEntry { Path = entry.Path, MinVersion = entry.MinVersion, MaxVersion = entry.MaxVersion };
+
             if (!apis.TryGetValue(name, out entry)) throw NotAvailable(name);
             return entry;
         }

@@ -851,11 +851,6 @@ namespace NASBar
             await Call("SYNO.Core.System", action, 1, null, true, true);
         }
 
-        public async System.Threading.Tasks.Task DeleteTask(string taskId)
-        {
-            await Call("SYNO.DownloadStation2.Task", "delete", 2,
-                new Dictionary<string, string> { {"id","[\"" + taskId + "\"]"}, {"force_complete","false"} }, true, true);
-        }
 
         // --------------------------------------------------------- discovery
 
@@ -866,95 +861,8 @@ namespace NASBar
             public int MaxVersion;
         }
 
-        async System.Threading.Tasks.Task<ApiEntry> Entry(string name)
-        {
-            if (apis.ContainsKey(name)) return apis[name];
-            if (!missing.Contains(name))
-            {
-                try
-                {
-                    var q = new Dictionary<string, string> { {"api","SYNO.API.Info"}, {"method","query"},
-                        {"version","1"}, {"query", name} };
-                    using (var req = MakeRequest(HttpMethod.Get, baseUrl + "/webapi/query.cgi?" + Form(q)))
-                    using (var resp = await http.SendAsync(req))
-                    {
-                        var d = Json.Map(Json.Parse(await resp.Content.ReadAsStringAsync()));
-                        var data = Json.Map(Json.Get(d, "data"));
-                        if (Json.Bool(Json.Get(d, "success")) && data != null && data.ContainsKey(name))
-                        {
-                            var a = Json.Map(Json.Get(data, name));
-                            ApiEntry one = new ApiEntry();
-                            one.Path = Json.Str(Json.Get(a, "path"));
-                            one.MinVersion = Json.Int(Json.Get(a, "minVersion"));
-                            one.MaxVersion = Json.Int(Json.Get(a, "maxVersion"));
-                            apis[name] = one;
-                            return one;
-                        }
-                    }
-                }
-                catch
-                {
-                    Log.W("API query daljava " + name);
-                }
-            }
-            // SYNO.Backup.Task may not be listed on its own. The entry for SYNO.Backup.Target or
-            // SYNO.Backup is borrowed instead. The returned copy is not stored under this name.
-            if (name == "SYNO.Backup.Task" && !missing.Contains(name)) {
-                foreach (string one in new[]{ "SYNO.Backup.Target", "SYNO.Backup" }) {
-                    var e = await Entry(one);
-                    if (e != null) return new ApiEntry { Path = e.Path, MinVersion = e.MinVersion, MaxVersion = e.MaxVersion };
-                }
-            }
-            // A negative result is cached as an entry with a null Path, and the name goes into
-            // missing. Later Calls for it throw NotAvailable without any network request.
-            missing.Add(name);
-            var blocked = new ApiEntry { Path = null, MinVersion = 0, MaxVersion = 0 };
-            apis[name] = blocked;
-            return blocked;
-        }
 
-        async System.Threading.Tasks.Task<Dictionary<string, object>> Call(string api, string method, int version,
-            Dictionary<string, string> prms, bool auth, bool retry)
-        {
-            if (missing.Contains(api)) throw NotAvailable(api);
-            // A name that was looked up and found absent is already in missing. It never reaches
-            // here, so a failed lookup is not repeated on every call.
-            var e = apis.ContainsKey(api) ? apis[api] : await Entry(api);
-            if (e == null || string.IsNullOrEmpty(e.Path)) throw NotAvailable(api);
-            int v = PickVersion(api, version, e.MaxVersion);
-            var p = new Dictionary<string, string> { {"api", api}, {"version", v.ToString()}, {"method", method} };
-            // Caller parameters overwrite api, version and method if they share a key.
-            if (prms != null) foreach (var kv in prms) p[kv.Key] = kv.Value;
-            if (auth) { if (sid == null) await Login(null); p["_sid"] = sid; }
-            var url = baseUrl + "/webapi/" + e.Path;
-            for (int attempt = 0; attempt < 2; attempt++)
-            {
-                var data = await Post(url, p);
-                var o = Json.Map(data);
-                if (o == null) throw new DsmError(-1, Loc.L("Neveljaven odgovor DSM"));
-                if (Json.Bool(Json.Get(o, "success"))) return Json.Map(Json.Get(o, "data"));
-                var err = Json.Map(Json.Get(o, "error"));
-                int code = Json.Int(Json.Get(err, "code"));
-                // Only session codes 106, 107 and 119 are retried, and only when both auth and
-                // retry are set. The second attempt uses a fresh login. A second session failure
-                // ends the loop and reaches the throw below.
-                if (auth && retry && (code == 106 || code == 107 || code == 119)) { sid = null; await Login(null); p["_sid"] = sid; continue; }
-                // Codes 102 to 104 set the error's third argument.
-                throw new DsmError(code, Describe(code, api), code == 102 || code == 103 || code == 104);
-            }
-            throw new DsmError(-1, Loc.L("Seja ni vzpostavljena"));
-        }
 
-        async System.Threading.Tasks.Task<Dictionary<string, object>> Post(string url, Dictionary<string, string> p)
-        {
-            var req = MakeRequest(HttpMethod.Post, url);
-            req.Content = new StringContent(Form(p), Encoding.UTF8, "application/x-www-form-urlencoded");
-            using (var resp = await http.SendAsync(req))
-            {
-                string text = await resp.Content.ReadAsStringAsync();
-                return Json.Map(Json.Parse(text));
-            }
-        }
 
         static string Form(Dictionary<string, string> p)
         {

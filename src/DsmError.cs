@@ -15,6 +15,7 @@ namespace NASBar
         public readonly int Code;
         public readonly bool IsAuth;
         public DsmError(int code, string message, bool isAuth) : base(message) { Code = code; IsAuth = isAuth; }
+        public DsmError(int code, string message) : this(code, message, false) { }
         /// <summary>
         /// Only auth errors with code 403 or 404 are taken as asking for a one-time code; any other
         /// code, or a non-auth error, returns false.

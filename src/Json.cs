@@ -44,6 +44,10 @@ namespace NASBar
 
         public static string Serialize(object o) => S.Serialize(o);
 
+        public static string Q(string s) => Serialize(s);
+
+        public static string Encode(object o) => Serialize(o);
+
         public static Dictionary<string, object> Obj(object o) => o as Dictionary<string, object>;
 
         public static object[] Arr(object o) => o as object[];
@@ -88,7 +92,7 @@ namespace NASBar
             return null;
         }
 
-        public static double GetNum(Dictionary<string, object> d, string key, double fallback)
+        public static double GetNum(Dictionary<string, object> d, string key, double fallback = 0)
         {
             double? n = Num(Get(d, key));
             return n.HasValue ? n.Value : fallback;

@@ -228,6 +228,14 @@ namespace NASBar
         public List<DiskInfo> Disks = new List<DiskInfo>();
     }
 
+    // Osnovni podatki o NAS-u: model, različica sistema, ime, čas delovanja (s) in temperatura (°C)
+    public class NasInfo
+    {
+        public string Model, Version, Hostname;
+        public int? Uptime;
+        public int? Temperature;
+    }
+
     // Celotno stanje
     public class AppState
     {

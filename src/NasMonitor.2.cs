@@ -113,12 +113,6 @@ namespace NASBar
             catch (Exception e) { return Loc.L("Wake-on-LAN ni uspel: ") + e.Message; }
         }
 
-        public async Task Power(string action)
-        {
-            string r = await SystemControl.Perform(Settings, action);
-            Task _ = Refresh(); Fire();
-            lib.Popup(r, Colors.Orange, null, 15);
-        }
 
         /// <summary>
         /// The delegate is copied first so a handler removed between the check and the call can't
@@ -126,13 +120,6 @@ namespace NASBar
         /// </summary>
         void Fire() { Action h = Updated; if (h != null) h(); }
 
-        public async Task Shutdown()
-        {
-            string r = await lib.Post("SYNO.Core.System", "1", "shutdown", "");
-            Task _ = Refresh();
-            // An empty or null reply is shown as "request sent".
-            lib.Popup(string.IsNullOrEmpty(r) ? Loc.L("zahtevek je poslan") : r, Colors.Orange, null, 15);
-        }
 
         // --- NAS details ---
         async Task NasExtras(bool force)
@@ -230,78 +217,11 @@ namespace NASBar
             if (changed) { try { Settings.Save(); } catch { } }
         }
 
-        /// <summary>Fan speed: quiet / cool.</summary>
-        public async Task SetFan(string mode)
-        {
-            string m = mode.ToLowerInvariant();
-            var p = new Dictionary<string, object> { { "dual_fan_speed", m } };
-            // when there are two fans, two separate settings exist.
-            if ((State.FanColumns ?? new List<string> { "fan_status" }).Count >= 2) { p["fan_speed_mode_system"] = m; p["fan_speed_mode_CPU"] = m; }
-            string r = await lib.Post("SYNO.Core.Hardware.FanSpeed", "1", "set", "&data=" + lib.JsonEncode(p));
-            Task _ = Refresh(); Fire();
-            // Here a null reply is reported as success. The popup shows the mode as given, not
-            // lowercased.
-            lib.Popup(r == null ? Loc.L("Ventilator nastavljen: ") + mode : r, r == null ? Colors.Green : Colors.Red, null, 8);
-        }
 
-        public async Task SetLed(int b)
-        {
-            // A negative brightness sends only the mode and keeps the current brightness.
-            var p = new Dictionary<string,object>{{"led_brightness_mode","smart"}}; if (b >= 0) p["led_brightness"] = b;
-            string r = await lib.Post("SYNO.Core.Hardware.PowerConf","1","set","&data="+lib.JsonEncode(p));
-            await Refresh(); Fire();
-            lib.Popup(r == null ? Loc.L("Sijaj LED lučk nastavljen: ") + (b==0?Loc.L("izključene vedno"):b==1?Loc.L("samodejno (svetle le ob dejavnosti)"):b==2?Loc.L("normalno – vedno"):Loc.L("polno – vedno")) : r, r==null?Colors.Green:Colors.Red, null, 10);
-        }
 
-        public async Task SetBeep(bool on)
-        {
-            var p = new Dictionary<string,object>{{"beep_control_enabled", on}};
-            string r = await lib.Post("SYNO.Core.Hardware.PowerConf","1","set","&data="+lib.JsonEncode(p));
-            await Refresh(); Fire();
-            // Model-dependent: some DSMs restart the buzzer after a moment – the message warns that it should be checked.
-            lib.Popup(r == null ? (on ? Loc.L("Piskač nastavljen: vklopljen – če po čez čas opozori, izključi piskače v DSM.") : Loc.L("Piskač nastavljen: izključen – trajno (tudi če DSM po kakšni minuti sam spet vklopi piskač).")) : r, r==null?Colors.Green:Colors.Red, null, 12);
-        }
 
-        public async Task MuteBeep()
-        {
-            // Mutes the single alarm beep and turns beep control off in one request.
-            var p = new Dictionary<string,object>{{"alarm_0_single_beep_mute", true}, {"beep_control_enabled", false}};
-            string r = await lib.Post("SYNO.Core.Hardware.PowerConf","1","set","&data="+lib.JsonEncode(p));
-            await Refresh(); Fire();
-            lib.Popup(r == null ? Loc.L("Piskanje utišano") : r, r==null?Colors.Green:Colors.Red, null, 8);
-        }
 
-        // --- package management ---
-        public async Task UpdatePackage(PackageUpdate p)
-        {
-            State.Working["update" + p.Id] = true; Fire();
-            string r = await lib.Post("SYNO.Core.Package.Installation", "1", "update", Next("&", new Dictionary<string, object> { { "name", p.Id } }));
-            // The busy flag is cleared once the request returns, before installation progress
-            // finishes.
-            State.Working["update" + p.Id] = false;
-            var progress = new InstallationProgress(State.Api, State.Session) { Log = se };
-            // Progress is followed only when the NAS reports an async task or a task id. The r !=
-            // null check keeps r.value from running on a null reply.
-            var task = r != null && (Convert.ToBoolean(r.value("async_task")) || !String.IsNullOrEmpty(r.value("task_id")))
-                ? progress.Follow(r.value("task_id"), r.value("progress"))
-                : Task.FromResult(new InstallationProgress.Result(false, p.Display + Loc.L(" je posodobljen"), Loc.L("zahtevek je poslan")));
-            if (r == null) lib.LogNasError("SYNO.Core.Package.Installation", r);
-            await Refresh(); Fire();
-            // The list refreshes before the install result is awaited, so the UI isn't held until
-            // the update completes.
-            var o = await task;
-            lib.Popup(o.Ok ? o.Title : Loc.L("Posodobitev ni uspela"), o.Ok ? Colors.Green : Colors.Red, o.Ok ? o.Message : Loc.L("NAS ni sprejel zahteve za posodobitev"), 15);
-        }
 
-        // Securely log out of other logins (one or all the other IPs) -> the next request asks for a login again and a code.
-        public async Task KillSession(SessionInfo s)
-        {
-            var p = new Dictionary<string, object> { { "method", s.Method }, { "session", s.Kind } };
-            // For "all", uid and ip are left out so the logout covers every other session.
-            if (s.Who != "all") { p["uid"] = s.Who; p["ip"] = s.Ip; }
-            string r = await lib.Post("SYNO.Core.Security.DSM.LoginNotify.Connection", "1", "force_logout", "&data=" + lib.JsonEncode(p));
-            lib.Popup(r == null ? Loc.L("Odjava opravljena") : Loc.L("Odjava ni uspela"), r == null ? Colors.Green : Colors.Red, r, 7);
-        }
 
         // --- actions (uploads, backup, services, torrents) ---
 
@@ -362,41 +282,7 @@ namespace NASBar
             Fire();
         }
 
-        public async Task RunBackup(BackupJob j)
-        {
-            State.WorkingAdd("backup" + j.Task); Fire();
-            // The task id is JSON-encoded, so a string id is sent quoted.
-            string r = await lib.Post("SYNO.Backup.Task", "1", "backup", "&task_id=" + lib.JsonEncode(j.Task));
-            State.WorkingDone("backup" + j.Task); Fire();
-            if (r == null) lib.LogNasError("SYNO.Backup.Task backup", null);
-            var body = r != null && r.StartsWith("{") ? lib.Decode(r) : null;
-            bool ok = body != null && lib.Bool(body["success"]);
-            string detail = r == null ? Loc.L("zahtevek je poslan") : ok ? Loc.L("zahtevek je poslan") : audit.shortText(lib.NasError(r));
-            if (r != null && !ok)
-            {
-                int codeAt = r.IndexOf("32:");
-                // Appends up to six characters after the first "32:" (only when found past
-                // position 0), trimmed of spaces, commas, braces, newlines and dots. Math.Min
-                // keeps it within the reply.
-                if (codeAt > 0) detail += Loc.L(" (koda NAS ") + r.Substring(codeAt + 3, Math.Min(6, r.Length - codeAt - 3)).Trim(' ', ',', '}', '\r', '\n', '.') + ")";
-            }
-            Send(ok ? Loc.L("Varnostna kopija: ") + j.Task : Loc.L("Varnostne kopije ni bilo mogoče začeti"), j.Task + (ok ? "" : Loc.L(" – ") + detail));
-            lib.Popup(ok ? Loc.L("Varnostna kopija se je začela: ") + j.Task : Loc.L("Varnostne kopije ni bilo mogoče začeti: ") + detail, ok ? Colors.Green : Colors.Red, null, 9);
-        }
 
-        public async Task ContainerAction(string action, ContainerInfo c)
-        {
-            if (!State.Api.ContainsKey("SYNO.Docker.Container")) { lib.Popup(Loc.L("Docker API ni dosegljiv"), Colors.Red, Loc.L("Docker ali pravice ne vrnejo odgovora"), 8); return; }
-            State.WorkingAdd("docker" + action); Fire();
-            var body = await Act("SYNO.Docker.Container", "&name=" + Enc(c.Name));
-            State.WorkingDone("docker" + action); Fire();
-            // The action must be non-empty. The first letter is capitalised for the popup: "stop"
-            // becomes "Stop".
-            string prefix = char.ToUpperInvariant(action[0]) + action.Substring(1);
-            if (!lib.Bool(body["success"])) { lib.LogNasError("SYNO.Docker.Container." + action, lib.JsonEncode(body)); lib.Popup(prefix + Loc.L(" kontejnerja ni bilo mogoče opraviti"), Colors.Red, audit.shortText(lib.NasError(lib.JsonEncode(body))), 8); }
-            else { Log.Write(Loc.L("Docker: ") + (action == "start" ? "start" : action == "stop" ? "stop" : "restart") + " " + c.Name); lib.Popup(prefix + " " + c.Name, Colors.Green, Loc.L("NAS je to sprejel – čez hip preveri stanje")); }
-            Task _ = Refresh(); Fire();
-        }
 
         // how fast is the NAS running
         public async Task RunNasSpeed()
@@ -596,34 +482,6 @@ namespace NASBar
             await RefreshHa();
         }
 
-        public async Task RefreshHa()
-        {
-            var ha = new HomeAssistantClient(Settings);
-            // When Home Assistant isn't configured, the previous states are kept, not cleared.
-            if (ha.Configured) State.HaStates = (await ha.Read()).ToList();
-            State.HaLog.Clear();
-            State.Ha = State.HaStates.Count > 0 ? HomeAssistantClient.Turned(State.HaStates) : HAState.Empty();
-            if (State.HaStates.Count == 0) State.Ha.Error = ha.ConfigurationError ?? HADemo.linkError(ha.Base);
-            RestSample(State.Ha);
-            Log.Check(Loc.L("Domača avtomizacija: ") + (State.HaStates.Count > 0 ? State.HaStates.Count + Loc.L(" stanj") : State.Ha.Error));
-            State.HaConnected = State.HaStates.Count > 0 || ha.Configured; State.HaConfigured = ha.Configured;
-            // report only devices that were up before so a fresh install doesn't make a noise
-            var down = State.HaStates.Where(x => Settings.Notify("devices") && Settings.HaAlert(x.Id) && x.Off).ToList();
-            if (down.Count > 0 && notifiedHa.Count > 0)
-            {
-                // Only entities not already down in the previous round are reported.
-                var gone = down.Where(x => !notifiedHa.Contains(x.Id)).ToList();
-                var names = gone.Select(x => audit.shortName(x)).ToArray();
-                if (gone.Count > 0 && Settings.NotifyDevices && !Settings.Quiet) Send(Loc.L("Domača avtomizacija"), string.Join(", ", names) + Loc.L(" se je izklopil / ne odgovarja"), "devices");
-            }
-            // The set is replaced each round, so an entity that recovers and goes down again is
-            // reported again.
-            notifiedHa = new HashSet<string>(down.Select(x => x.Id));
-
-            // The array is a snapshot, so OpenBook can't disturb the enumeration.
-            foreach (var e in HaChosen.Where(e => Settings.Watched.Contains(e.Id) && e.On).ToArray()) OpenBook(e);
-            Fire();
-        }
 
         /// <summary>The chosen entities, in their order – empty when nothing has been chosen.</summary>
         public List<HAEntity> HaChosen

@@ -120,15 +120,6 @@ namespace NASBar
             remote = true;
             return (r.Contains("://") ? r : "https://" + r).TrimEnd('/');
         }
-        async Task<string> ReachableBase(int timeoutMs)
-        {
-            bool remote; var url = OtherBase(out remote);
-            if (remote && Settings.LocalHost.Length > 0)
-            {
-                if (await IsReachable(Settings.LocalHost, Settings.LocalPortValue, timeoutMs)) return Settings.LocalBase;
-            }
-            return url;
-        }
         /// Rezervna vrata za generični NAS, če vrata niso podana ali so DSM-ova: 445.
         int GenericProbePort() { return Settings.Port > 0 && Settings.Port != 5001 && Settings.Port != 5000 ? Settings.Port : 445; }
 
@@ -253,12 +244,6 @@ namespace NASBar
             State.File.IsLoading = false; Fire();
         }
 
-        /// Pravo osveževanje prenosov: Download Station ali odjemalec qBittorrent / Transmission.
-        async Task TorrentRefresh()
-        {
-            try { await Torrents.Refresh(); }
-            catch (Exception e) { Log.Write(Loc.L("Osveževanje: ") + e.Message); }
-        }
 
         /// Omrežje in varnost za vsako platformo
         /// + spremljanje odjemalca prenosov na ne-Synology.

@@ -27,35 +27,6 @@ namespace NASBar
     // List is sorted by IP.
     // 8080/443/80 verify content, NOT "port => Synology".
 
-    public class FoundNas
-    {
-        public string Ip = "";
-        public int Port = 0;
-        public bool Https = false;
-        public string Kind = null; // synology | ugreen | qnap | truenas | unraid
-        public bool Wifi = false;
-    }
-
-    // The PC's Wi-Fi link via netsh - SSID, link speed, access point MAC, channel/band and signal %.
-    public class PcLink
-    {
-        public bool Wifi = false;
-        public double? RateMbps = null;
-        public string Ssid = null;
-        public string Adapter = null;
-        public string Bssid = null;
-        public int? Channel = null;
-        public string Band = null;
-        public int? SignalPercent = null;
-    }
-
-    // One run of the internet test - down/up in Mbit/s; 0 when unmeasured.
-    public class SpeedResult
-    {
-        public double DownMbps = 0;
-        public double UpMbps = 0;
-    }
-
     public static class NetTools
     {
         public static async Task<List<FoundNas>> FindSynology(Action<int> progress = null) { return await FindNas(progress); }

@@ -110,6 +110,8 @@ namespace NASBar
         public string LicenseKey = string.Empty;
         public string FirstRun = string.Empty;
         public string LicenseBlob = string.Empty;
+        public string Email = string.Empty;
+        public string LicenseTier = string.Empty;
         public string TabStyle = "icons";
 
         // Dashboard layout: card order, which cards are collapsed and which are hidden.
@@ -344,6 +346,8 @@ namespace NASBar
                         s.LicenseKey = Json.GetStr(d, "LicenseKey") ?? string.Empty;
                         s.LicenseBlob = Json.GetStr(d, "LicenseBlob") ?? string.Empty;
                         s.FirstRun = Json.GetStr(d, "FirstRun") ?? string.Empty;
+                        s.Email = Json.GetStr(d, "Email") ?? string.Empty;
+                        s.LicenseTier = Json.GetStr(d, "LicenseTier") ?? string.Empty;
                         s.AutoUpdate = Json.Get(d, "AutoUpdate") != null ? Json.GetBool(d, "AutoUpdate") : true;
                         s.LastWeekly = Json.GetStr(d, "LastWeekly") ?? string.Empty;
                         s.NotifyWeekly = Json.Get(d, "NotifyWeekly") != null ? Json.GetBool(d, "NotifyWeekly") : true;
@@ -487,6 +491,8 @@ namespace NASBar
                 m["LicenseKey"] = LicenseKey;
                 m["LicenseBlob"] = LicenseBlob;
                 m["FirstRun"] = FirstRun;
+                m["Email"] = Email;
+                m["LicenseTier"] = LicenseTier;
                 m["AutoUpdate"] = AutoUpdate;
                 m["LastWeekly"] = LastWeekly;
                 m["NotifyWeekly"] = NotifyWeekly;
