@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using NASBar.Hc;
 
 namespace NASBar {
     public partial class PopupForm : Form {
