@@ -1,3 +1,8 @@
+using Xunit;
+
+// The tests share one process (settings folder, language): run them one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 using System;
 using System.Diagnostics;
 using System.IO;
