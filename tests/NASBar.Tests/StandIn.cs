@@ -1,8 +1,3 @@
-using Xunit;
-
-// The tests share one process (settings folder, language): run them one after another.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -10,6 +5,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Xunit;
+
+// The tests share one process (settings folder, language): run them one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Starts one stand-in of stubs/StandIns (a separate .NET process) on 127.0.0.1 and stops it on Dispose.
 public sealed class StandIn : IDisposable
