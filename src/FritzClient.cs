@@ -10,21 +10,28 @@ namespace NASBar {
     // FRITZ!Box TR-064 client, runs on THIS PC over HTTP :49000 with SOAP Digest auth.
     // Connection state and traffic counters are read through the IGD module's code.
     public static class FritzClient {
-        public static async Task<RouterSnapshot> Snapshot(string host, string user, string password) {
-            var root = "http://" + host + ":49000";
+        public static async Task<RouterSnapshot> Snapshot(string host, int port, string user, string password) {
+            var root = "http://" + host + ":" + port;
             var http = IgdClient.NewHttp();
             Upnp.Device d = null;
-            try { d = await Upnp.Parse(http, root + "/tr64desc.xml"); } catch {}
-            if (d == null) throw new Exception("TR-064 ni dosegljiv (je omogočen v UI → Domov omrežje?)");
-            var auth = new Upnp.Digest(host + ":49000", user, password);
+            try { d = await Upnp.Describe(http, root + "/tr64desc.xml"); } catch {}
+            if (d == null) throw new Exception(Loc.L("FRITZ!Box ni najden na ") + host + ":" + port + " (TR-064)");
+            var auth = new Upnp.Digest(host + ":" + port, user, password);
             var snap = new RouterSnapshot { Kind = "fritz", Title = IgdClient.Vendor(d.Manufacturer) ?? "FRITZ!Box" };
+            // podatki o napravi zahtevajo prijavo: zavrnjena prijava je napaka te vrste, ne »ni podatkov«
+            try {
+                var info = await Upnp.Call(http, auth, d.Find("DeviceInfo:1"), "GetInfo");
+                snap.Model = Upnp.V(info, "NewModelName"); snap.Firmware = Upnp.V(info, "NewSoftwareVersion");
+            } catch (Upnp.SoapError e) when (e.Http == 401) {
+                throw new Exception(Loc.L("FRITZ!Box je zavrnil prijavo – preveri uporabnika in geslo."));
+            } catch {}
             await IgdClient.Fill(http, d, snap, meter, auth);
             // Devices the box currently lists as active, from its XML host list.
             try {
                 var hosts = new Upnp.Service {
-                    Url = root + "/upnp/control/hosts",
+                    Control = root + "/upnp/control/hosts",
                     Type = "urn:dslforum-org:service:Hosts:1" };
-                var hl = await hosts.Call(http, "X_AVM-DE_GetHostListPath", auth);
+                var hl = await Upnp.TryCall(http, hosts, "X_AVM-DE_GetHostListPath", auth);
                 string path;
                 if (hl != null && hl.TryGetValue("NewX_AVM-DE_HostListPath", out path)) {
                     var doc = XDocument.Parse(await http.GetStringAsync(root + path));

@@ -35,7 +35,7 @@ namespace NASBar {
                 try { return new Uri(l).Host == gateway ? 0 : 1; } catch { return 2; }
             }).ToArray()) {
                 try {
-                    var d = await Upnp.Parse(http, l);
+                    var d = await Upnp.Describe(http, l);
                     if (d == null) continue;
                     cached = d; cachedFor = gateway; cachedAt = DateTime.UtcNow;
                     return d;
@@ -44,11 +44,35 @@ namespace NASBar {
             return null;
         }
 
+        // opis naprave prehoda same: M-SEARCH neposredno na host:ssdpPort, nato privzeti opis na httpPort; null, če ga ni
+        public static async Task<Upnp.Device> FetchDevice(string host, int ssdpPort, int httpPort) {
+            var locs = new List<string>();
+            try {
+                using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)) {
+                    s.Bind(new IPEndPoint(IPAddress.Any, 0));
+                    byte[] b = System.Text.Encoding.ASCII.GetBytes("M-SEARCH * HTTP/1.1\r\nHOST: " + host + ":" + ssdpPort +
+                        "\r\nMAN: \"ssdp:discover\"\r\nMX: 1\r\nST: urn:schemas-upnp-org:device:InternetGatewayDevice:1\r\n\r\n");
+                    s.SendTo(b, new IPEndPoint(IPAddress.Parse(host), ssdpPort));
+                    var buf = new byte[4096];
+                    if (s.Poll(1500 * 1000, SelectMode.SelectRead)) {
+                        var m = System.Text.RegularExpressions.Regex.Match(System.Text.Encoding.ASCII.GetString(buf, 0, s.Receive(buf)), @"(?im)^location:\s*(\S+)");
+                        if (m.Success) locs.Add(m.Groups[1].Value);
+                    }
+                }
+            } catch {}
+            locs.Add("http://" + host + ":" + httpPort + "/rootDesc.xml");
+            using (var http = NewHttp(3))
+                foreach (var l in locs) {
+                    try { return await Upnp.Describe(http, l); } catch {}
+                }
+            return null;
+        }
+
         public static async Task<RouterSnapshot> Snapshot(string gateway) {
             var d = await Find(gateway, false);
             if (d == null) throw new Exception(Loc.L("Usmerjevalnika na omrežju ni (UPnP)."));
             var http = NewHttp();
-            var snap = new RouterSnapshot { Kind = "igd", Title = CleanTitle(d) };
+            var snap = new RouterSnapshot { Kind = "upnp", Title = CleanTitle(d) };
             await Fill(http, d, snap, meter);
             if (snap.Rows.Count == 0 && snap.WanUp == null && snap.ExternalIP == null)
                 throw new Exception(Loc.L("Usmerjevalnik ne da odgovora o stanju."));
@@ -88,7 +112,7 @@ namespace NASBar {
             Upnp.Service s = null; Dictionary<string, string> r = null;
             foreach (var c in d.Services) {
                 if (!c.Type.Contains("WANIPConnection") && !c.Type.Contains("WANPPPConnection")) continue;
-                var probe = await c.Call(http, "GetStatusInfo", auth);
+                var probe = await Upnp.TryCall(http, c, "GetStatusInfo", auth);
                 if (probe != null) { s = c; r = probe; break; }
             }
             if (s == null || r == null) return;  // there is a device but no usable WAN service
@@ -99,23 +123,27 @@ namespace NASBar {
                 snap.WanUp = up;
                 snap.Rows.Add(Tuple.Create(Loc.L("Povezava"), up ? Loc.L("povezan") : Loc.L(status)));
             }
+            snap.Uptime = Upnp.Lng(r, "NewUptime");
             // The external address has an action of its own.
-            var ipRes = await s.Call(http, "GetExternalIPAddress", auth);
+            var ipRes = await Upnp.TryCall(http, s, "GetExternalIPAddress", auth);
             if (ipRes != null && ipRes.TryGetValue("NewExternalIPAddress", out var ip)) {
                 if (IPAddress.TryParse(ip, out var a) && (a.AddressFamily == AddressFamily.InterNetwork || a.AddressFamily == AddressFamily.InterNetworkV6))
                     snap.ExternalIP = Upnp.Str(a);
             }
             // Link properties and the traffic counters for the throughput meter.
             var via = s;
-            var itfRes = await s.Call(http, "GetCommonLinkProperties", auth);
-            if (itfRes == null) { via = s.SameService("WANCommonInterfaceConfig:1"); itfRes = await via.Call(http, "GetCommonLinkProperties", auth); }
+            var itfRes = await Upnp.TryCall(http, s, "GetCommonLinkProperties", auth);
+            if (itfRes == null) { via = s.SameService("WANCommonInterfaceConfig:1"); itfRes = await Upnp.TryCall(http, via, "GetCommonLinkProperties", auth); }
             if (itfRes != null) {
                 if (itfRes.TryGetValue("NewLayer1DownstreamMaxBitRate", out var down) && itfRes.TryGetValue("NewLayer1UpstreamMaxBitRate", out var upb)) {
                     var dn = WanType(itfRes.ContainsKey("NewWANAccessType") ? itfRes["NewWANAccessType"] : null) ?? Loc.L("neznana vrsta");
                     long dv, uv;
-                    if (long.TryParse(down, out dv) && long.TryParse(upb, out uv))
+                    snap.WanType = dn;
+                    if (long.TryParse(down, out dv) && long.TryParse(upb, out uv)) {
+                        snap.LinkDown = dv; snap.LinkUp = uv;
                         snap.Rows.Add(Tuple.Create(Loc.L("Povezava"),
                             dn + ": ↓" + RouterSnapshot.RateText(dv) + " / ↑" + RouterSnapshot.RateText(uv)));
+                    }
                 }
                 if (itfRes.TryGetValue("NewPhysicalLinkStatus", out var phys) &&
                     !string.Equals(phys, "Up", StringComparison.OrdinalIgnoreCase)) snap.WanUp = false;

@@ -38,8 +38,9 @@ namespace NASBar
         {
             string gw, local; Gateway(out gw, out local);
             var found = new List<FoundNas>();
-            if (local == null) return found;
-            var subnet = local.Substring(0, local.LastIndexOf('.') + 1); // 192.168.45.
+            // podomrežje iz Product.ScanSubnet (NASBAR_SCAN_SUBNET) ali lokalno /24
+            var subnet = Product.ScanSubnet ?? (local == null ? null : local.Substring(0, local.LastIndexOf('.') + 1)); // 192.168.45.
+            if (subnet == null) return found;
             var gate = new SemaphoreSlim(96); // up to 96 IPs in a sweep at the same time
             int done = 0;
             var tasks = new List<Task>();
@@ -65,7 +66,7 @@ namespace NASBar
                         }
                     }
                     catch { }
-                    finally { gate.Release(); progress?.Invoke(Interlocked.Increment(ref done)); }
+                    finally { gate.Release(); progress?.Invoke(Interlocked.Increment(ref done) * 100 / 254); } // v odstotkih
                 }));
             }
             await Task.WhenAll(tasks);
@@ -154,6 +155,59 @@ namespace NASBar
                 }
             }
             catch { }
+            if (!string.IsNullOrEmpty(Product.GatewayOverride)) gateway = Product.GatewayOverride; // NASBAR_GATEWAY
+        }
+
+        // Odzivnost naprave v ms ali null, če ne odgovori: port 0 = ping, sicer čas povezave TCP.
+        public static async Task<double?> Probe(string host, int port)
+        {
+            if (string.IsNullOrWhiteSpace(host)) return null;
+            if (port > 0) return await NasMonitor.TcpProbe(host, port, 2000);
+            try
+            {
+                using (var p = new Ping())
+                {
+                    var r = await p.SendPingAsync(host, 2000);
+                    return r.Status == IPStatus.Success ? (double?)r.RoundtripTime : null;
+                }
+            }
+            catch { return null; }
+        }
+
+        // Test hitrosti interneta prek strežnika Product.SpeedTestUrl (privzeto Cloudflare): odzivnost, prenos, pošiljanje.
+        public static async Task<SpeedResult> InternetSpeed(Action<string> phase)
+        {
+            string url = Product.SpeedTestUrl.TrimEnd('/');
+            var r = new SpeedResult { Date = DateTime.Now };
+            using (var http = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(60) })
+            {
+                phase?.Invoke(Loc.L("Merim odzivnost …"));
+                var pings = new List<double>();
+                for (int i = 0; i < 5; i++)
+                {
+                    var sw = Stopwatch.StartNew();
+                    using (var resp = await http.GetAsync(url + "/__down?bytes=0")) resp.EnsureSuccessStatusCode();
+                    pings.Add(sw.Elapsed.TotalMilliseconds);
+                }
+                r.PingMs = Math.Round(pings.Min(), 1); // prva meritev vsebuje še vzpostavitev povezave
+
+                phase?.Invoke(Loc.L("Merim prenos …"));
+                var t = Stopwatch.StartNew();
+                long got;
+                using (var resp = await http.GetAsync(url + "/__down?bytes=25000000"))
+                {
+                    resp.EnsureSuccessStatusCode();
+                    got = (await resp.Content.ReadAsByteArrayAsync()).LongLength;
+                }
+                r.DownMbps = Math.Round(got * 8 / t.Elapsed.TotalSeconds / 1e6, 1);
+
+                phase?.Invoke(Loc.L("Merim pošiljanje …"));
+                var data = new byte[10000000];
+                t.Restart();
+                using (var resp = await http.PostAsync(url + "/__up", new ByteArrayContent(data))) resp.EnsureSuccessStatusCode();
+                r.UpMbps = Math.Round(data.LongLength * 8 / t.Elapsed.TotalSeconds / 1e6, 1);
+            }
+            return r;
         }
 
         // The PC's Wi-Fi link from "netsh wlan show interfaces"; null when not connected.

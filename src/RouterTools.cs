@@ -21,9 +21,12 @@ namespace NASBar {
             if (!string.IsNullOrEmpty(gateway)) {
                 xmlTask = Task.Run(delegate { return IgdClient.FetchDevice(gateway, 1900, 80); });
                 htmlTask = Task.Run(async delegate {
-                    using (HttpClient cl = OpenWrtClient.Client()) {
-                        return await cl.GetStringAsync("http://" + gateway).ConfigureAwait(false) ?? string.Empty;
-                    }
+                    // 401, 404 ali pretečen čas pomenijo le, da strani ni: prazno, da se zaznavanje ne ustavi
+                    try {
+                        using (HttpClient cl = IgdClient.NewHttp(3)) {
+                            return await cl.GetStringAsync("http://" + gateway).ConfigureAwait(false) ?? string.Empty;
+                        }
+                    } catch { return string.Empty; }
                 });
             }
             Upnp.Device d = await findTask;
@@ -79,7 +82,7 @@ namespace NASBar {
 
         /// Prebere usmerjevalnik glede na izbrani tip.
         public static async Task<RouterSnapshot> Read(string kind, string hostText, string user, string password,
-                                                string gateway, Func<Task<List<HAEntity>>> haStates, List<string> haChosen) {
+                                                string gateway, Func<Task<List<HAEntity>>> haStates, List<string> haChosen = null) {
             if (kind == "asus") {
                 string host;
                 int port;
@@ -110,9 +113,8 @@ namespace NASBar {
             if (kind == "fritz") {
                 string host;
                 int port;
-                // The FRITZ default port is computed but only the host is passed on.
                 SplitHost(hostText, "fritz.box", 49000, out host, out port);
-                return await FritzClient.Snapshot(host,
+                return await FritzClient.Snapshot(host, port,
                     user, password);
             }
             if (kind == "upnp") {

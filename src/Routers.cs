@@ -36,13 +36,21 @@ namespace NASBar
         public bool? WanUp;
         public long? Uptime;            // čas nepretrgane povezave, v sekundah
         public double? LinkDown, LinkUp;// sinhronizirana hitrost linije, bit/s
-        public double? RateDown, RateUp;// trenutna raba, bit/s
+        public double? RateDown, RateUp;// trenutna raba, bajtov/s (graf WanDown/WanUp jo kaže s Fmt.Speed)
         public int? Clients;
         public List<RouterNode> Nodes = new List<RouterNode>();
         // dodatne vrstice prikaza, ki so specifične za posamezen proizvajalec
         public List<Tuple<string, string>> Rows = new List<Tuple<string, string>>();
         public AsusSnapshot Asus;
         public DateTime Time = DateTime.Now;
+
+        // hitrost linije v bit/s kot besedilo: "100 Mbit/s", "1 Gbit/s"
+        public static string RateText(long bitsPerSec)
+        {
+            if (bitsPerSec >= 1000000000) return (bitsPerSec / 1e9).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " Gbit/s";
+            if (bitsPerSec >= 1000000) return (bitsPerSec / 1e6).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " Mbit/s";
+            return (bitsPerSec / 1e3).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " kbit/s";
+        }
     }
 
     public class RouterGuess
@@ -134,6 +142,17 @@ namespace NASBar
             if (down != null && down < 0) down = null;
             if (up != null && up < 0) up = null;
         }
+        // prebere števca bajtov WAN (WANCommonInterfaceConfig) in nastavi trenutni promet
+        public async Task Feed(RouterSnapshot snap, Upnp.Service svc, HttpClient http, Upnp.Digest auth, DateTimeOffset now, string v6Hint)
+        {
+            var wc = svc == null ? null : svc.SameService("WANCommonInterfaceConfig") ?? svc;
+            long? newRx = Upnp.Lng(await Upnp.TryCall(http, wc, "GetTotalBytesReceived", auth), "NewTotalBytesReceived");
+            long? newTx = Upnp.Lng(await Upnp.TryCall(http, wc, "GetTotalBytesSent", auth), "NewTotalBytesSent");
+            if (newRx == null && newTx == null) return;
+            double? down, up;
+            Update(newRx, newTx, out down, out up);
+            snap.RateDown = down; snap.RateUp = up;
+        }
         static double Delta(long a, long b)
         {
             if (b >= a) return b - a;
@@ -161,10 +180,12 @@ namespace NASBar
                     s.Bind(new IPEndPoint(IPAddress.Any, 0));
                     // A TTL of 2 keeps the discovery multicast close to the local network.
                     s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 2);
-                    var ep = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
+                    // cilj iskanja: skupina SSDP ali naslov iz Product.SsdpTarget (NASBAR_SSDP)
+                    int colon = Product.SsdpTarget.LastIndexOf(':');
+                    var ep = new IPEndPoint(IPAddress.Parse(Product.SsdpTarget.Substring(0, colon)), int.Parse(Product.SsdpTarget.Substring(colon + 1)));
                     foreach (string st in targets)
                     {
-                        string req = "M-SEARCH * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\nMAN: \"ssdp:discover\"\r\nMX: 1\r\nST: " + st + "\r\n\r\n";
+                        string req = "M-SEARCH * HTTP/1.1\r\nHOST: " + Product.SsdpTarget + "\r\nMAN: \"ssdp:discover\"\r\nMX: 1\r\nST: " + st + "\r\n\r\n";
                         byte[] b = Encoding.ASCII.GetBytes(req);
                         // Each M-SEARCH is sent twice because UDP multicast can lose a datagram
                         // and SSDP gives no acknowledgement.
@@ -200,7 +221,12 @@ namespace NASBar
             return c == null ? null : c.Value.Trim();
         }
 
-        public class Service { public string Type, Control; }
+        public class Service
+        {
+            public string Type, Control;
+            public Device Owner;        // naprava, iz katere opisa je storitev
+            public Service SameService(string typePart) { return Owner == null ? null : Owner.Find(typePart); }
+        }
         public class Device
         {
             public string Location, Base;
@@ -241,7 +267,7 @@ namespace NASBar
                 // Services whose control URL cannot be made absolute are skipped rather than
                 // failing the whole description.
                 if (!Uri.TryCreate(new Uri(d.Base), ctrl, out abs)) continue;
-                d.Services.Add(new Service { Type = type, Control = abs.ToString() });
+                d.Services.Add(new Service { Type = type, Control = abs.ToString(), Owner = d });
             }
             return d;
         }
@@ -294,6 +320,8 @@ namespace NASBar
                 }
             }
 
+            // zavrnjena prijava: status 401 ostane v napaki, da jo klicatelj loči od drugih
+            if ((int)resp.StatusCode == 401) throw new SoapError("UPnP " + action + ": HTTP 401", 401);
             var doc = XDocument.Parse(x);
             var fault = Named(doc, "Fault").FirstOrDefault();
             if (fault != null)
@@ -318,6 +346,8 @@ namespace NASBar
         public class Digest
         {
             public string User, Password;
+            // prazen uporabnik: privzeti uporabnik TR-064
+            public Digest(string hostPort, string user, string password) { User = string.IsNullOrEmpty(user) ? "dslf-config" : user; Password = password; }
             string realm, nonce, qop, opaque, algorithm; int nc;
 
             public bool HasChallenge { get { return nonce != null; } }
@@ -377,6 +407,14 @@ namespace NASBar
         /// <summary>
         /// An empty value counts as missing, so an empty string and an absent key both become null.
         /// </summary>
+        // IPv4 v IPv6 zapisu kot IPv4, brez obsega (%…) IPv6
+        public static string Str(IPAddress a)
+        {
+            if (a.IsIPv4MappedToIPv6) a = a.MapToIPv4();
+            if (a.AddressFamily == AddressFamily.InterNetworkV6) a = new IPAddress(a.GetAddressBytes());
+            return a.ToString();
+        }
+
         public static string V(Dictionary<string, string> d, string k) { string v; return d != null && d.TryGetValue(k, out v) && v.Length > 0 ? v : null; }
         public static long? Lng(Dictionary<string, string> d, string k) { long v; return long.TryParse(V(d, k), out v) ? (long?)v : null; }
     }
