@@ -40,7 +40,7 @@ namespace NASBar
 
         public static async Task<AsusSnapshot> Snapshot(string host, int port, string user, string password)
         {
-            bool isHttps = port == 443;
+            bool isHttps = port == 443 || port == 8443; // 8443: vrata HTTPS iz namiga RouterKinds.HostHint
             string baseUrl = (isHttps ? "https" : "http") + "://" + host + ":" + port;
             var handler = new HttpClientHandler();
             if (isHttps) handler.ServerCertificateCustomValidationCallback = CertPins.Validate; // usmerjevalnik ima samopodpisano potrdilo
@@ -312,14 +312,21 @@ namespace NASBar
             return http;
         }
 
+        // zavrnjen žeton ali druga napaka HTTP je napaka za klicatelja (RefreshHa, čarovnik), ne prazen seznam
+        static void Check(HttpResponseMessage resp)
+        {
+            if ((int)resp.StatusCode == 401) throw new Exception(Loc.L("Home Assistant je zavrnil žeton (401) – ustvari nov dolgotrajni žeton v profilu HA"));
+            if (!resp.IsSuccessStatusCode) throw new Exception(Loc.L("Home Assistant je vrnil HTTP ") + (int)resp.StatusCode);
+        }
+
         public static async Task<List<HAEntity>> States(string baseUrl, string token)
         {
             var result = new List<HAEntity>();
-            try
             {
                 using (var http = Make(token))
                 using (var resp = await http.GetAsync(baseUrl + "/api/states"))
                 {
+                    Check(resp);
                     object[] items = Json.Parse(await Json.ReadText(resp)) as object[] ?? new object[0];
                     foreach (var item in items)
                     {
@@ -341,25 +348,22 @@ namespace NASBar
                         e.Name = Json.GetStr(o, "name");
                         if (e.Name == null) { string fn; e.Attr.TryGetValue("friendly_name", out fn); e.Name = fn; }
                         if (e.Name == null) e.Name = e.Id;
-                        e.Unit = Json.GetStr(o, "unit");
+                        e.Unit = Json.GetStr(o, "unit") ?? e.A("unit_of_measurement");
                         result.Add(e);
                     }
                 }
             }
-            catch { }
             return result;
         }
 
         public static async Task Call(string baseUrl, string token, string domain, string service, Dictionary<string, object> data)
         {
-            try
             {
                 using (var http = Make(token))
                 using (var content = new System.Net.Http.StringContent(Json.Serialize(data ?? new Dictionary<string, object>())
                     .Replace(@"\u000d", "\r").Replace(@"\u000a", "\n"), System.Text.Encoding.UTF8, "application/json"))
-                using (var resp = await http.PostAsync(baseUrl + "/api/services/" + domain + "/" + service, content)) { }
+                using (var resp = await http.PostAsync(baseUrl + "/api/services/" + domain + "/" + service, content)) Check(resp);
             }
-            catch { }
         }
     }
 }
