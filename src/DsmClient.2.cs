@@ -16,7 +16,7 @@ namespace NASBar
 {
     public partial class DsmClient
     {
-        public async Task<Downloads> DownloadsAsync()
+        public async Task<Downloads> GetDownloads()
         {
             Downloads res = new Downloads();
             // Only the first 200 tasks are requested in a single page; any tasks beyond that are
@@ -62,13 +62,13 @@ namespace NASBar
             return res;
         }
 
-        public async Task PauseTaskAsync(string taskId, bool paused)
+        public async Task SetPaused(bool paused, string taskId)
         {
             await Call("SYNO.DownloadStation.Task", paused ? "pause" : "resume",
                         1, new Dictionary<string, string> { { "id", taskId } }, true);
         }
 
-        public async Task<List<RssSite>> RssSitesAsync()
+        public async Task<List<RssSite>> RssSites()
         {
             Dictionary<string, object> j = await Call("SYNO.DownloadStation.RSS.Site", "list",
                 1, new Dictionary<string, string> { { "offset", "0" }, { "limit", "50" } }, true);
@@ -88,7 +88,7 @@ namespace NASBar
             return list;
         }
 
-        public async Task<List<RssItem>> RssFeedAsync(string siteId, int limit)
+        public async Task<List<RssItem>> RssItems(string siteId, int limit)
         {
             Dictionary<string, object> j = await Call("SYNO.DownloadStation.RSS.Feed", "list",
                 1, new Dictionary<string, string> { { "id", siteId }, { "offset", "0" }, { "limit", limit.ToString() } }, true);
@@ -105,25 +105,19 @@ namespace NASBar
             return list;
         }
 
-        public async Task RefreshRssSiteAsync(string siteId)
+        public async Task RssRefresh(string siteId)
         {
             await Call("SYNO.DownloadStation.RSS.Site", "refresh", 1, new Dictionary<string, string> { { "id", siteId } }, true);
         }
 
         // Prenos URL-ja (magnet ali http .torrent)
-        public async Task CreateTaskAsync(string url, string destination)
+        public async Task AddUrl(string url, string destination)
         {
             Dictionary<string, string> p = new Dictionary<string, string> { { "uri", url } };
             // Without a destination, no destination parameter is sent and the server decides where
             // the download goes.
             if (!string.IsNullOrEmpty(destination)) p["destination"] = destination;
             await Call("SYNO.DownloadStation.Task", "create", 1, p, true);
-        }
-
-        public async Task<SpeedLimits> SpeedLimitsAsync()
-        {
-            Dictionary<string, object> st = await Call("SYNO.DownloadStation.Statistic", "getinfo", 1, null, true);
-            return new SpeedLimits { Down = Json.GetNum(st, "speed_limit_download"), Up = Json.GetNum(st, "speed_limit_upload") };
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ namespace NASBar
 {
     public partial class DsmClient
     {
-        public async Task<SpeedLimits> GetSpeedLimitsAsync()
+        public async Task<SpeedLimits> GetSpeedLimits()
         {
             var cfg = await Call("SYNO.DownloadStation.Info", "getconfig", 2);
             return new SpeedLimits
@@ -19,7 +19,7 @@ namespace NASBar
             };
         }
 
-        public async Task SetSpeedLimitsAsync(int downKB, int upKB)
+        public async Task SetSpeedLimits(int downKB, int upKB)
         {
             await Call("SYNO.DownloadStation.Info", "setserverconfig", 2, new Dictionary<string, string>
             {
@@ -29,7 +29,7 @@ namespace NASBar
         }
 
         /// <summary>Opravila Hyper Backup.</summary>
-        public async Task<List<BackupJob>> GetHyperBackupJobsAsync()
+        public async Task<List<BackupJob>> HyperBackupJobs()
         {
             // Hyper Backup: task_list vsebuje kratek povzetek. Podrobnosti prinese
             // status za posamezno opravilo.
@@ -97,7 +97,7 @@ namespace NASBar
         }
 
         /// <summary>Opravila Active Backup for Business.</summary>
-        public async Task<List<BackupJob>> GetActiveBackupJobsAsync()
+        public async Task<List<BackupJob>> ActiveBackupJobs()
         {
             // Active Backup for Business: vsa opravila z eno zahtevo
             var ab = await Call("SYNO.ActiveBackup.Task", "list", 1, new Dictionary<string, string>
@@ -153,7 +153,7 @@ namespace NASBar
         }
 
         /// <summary>DSM nadgradnja: null, če nova različica ni na voljo.</summary>
-        public async Task<string?> GetDsmUpgradeCandidateAsync()
+        public async Task<string?> DsmUpdate()
         {
             var resp = await Call("SYNO.Core.Upgrade.Server", "check", 99);
             var upd = Json.GetObj(resp, "update") ?? resp;
@@ -163,11 +163,12 @@ namespace NASBar
             if (!(avail is bool ? (bool)avail : Json.GetNum(upd, "available") > 0)) return null;
             string? ver = Json.GetStr(upd, "version");
             if (ver == null) ver = Json.GetStr(upd, "version_string");
+            if (ver == null) ver = Json.GetStr(Json.GetObj(upd, "version_info"), "version");
             return string.IsNullOrWhiteSpace(ver) ? Loc.L("nova verzija DSM") : ver;
         }
 
         /// <summary>Seznam paketov (id, ime, ali deluje).</summary>
-        public async Task<List<Tuple<string, string, bool>>> GetPackagesAsync()
+        public async Task<List<Tuple<string, string, bool>>> Packages()
         {
             var resp = await Call("SYNO.Core.Package", "list", 99, new Dictionary<string, string>
             {
@@ -190,7 +191,7 @@ namespace NASBar
         }
 
         /// <summary>Seznam zabojnikov (Synology Container Manager).</summary>
-        public async Task<List<ContainerInfo>> GetContainersAsync()
+        public async Task<List<ContainerInfo>> Containers()
         {
             var resp = await Call("SYNO.Docker.Container", "list", 99, new Dictionary<string, string>
             {
@@ -260,7 +261,7 @@ namespace NASBar
         }
 
         /// <summary>start / stop / restart zabojnika (ali Mount Profile pri tipu mount).</summary>
-        public async Task DockerActionAsync(string action, string name)
+        public async Task ContainerAction(string action, string name)
         {
             // The "mount" action goes to the mount profile API; every other action is sent to the
             // container API under the same name.
@@ -269,7 +270,7 @@ namespace NASBar
         }
 
         /// <summary>Ročni zagon obstoječega Hyper Backup ali Active Backup opravila.</summary>
-        public async Task RunBackupJobAsync(BackupJob j)
+        public async Task RunBackup(BackupJob j)
         {
             if (j.Kind == "hyper")
                 await Call("SYNO.Backup.Task", "backup", 0, new Dictionary<string, string> {

@@ -15,7 +15,7 @@ namespace NASBar
             await Call("SYNO.Docker.Container", action, 99, new Dictionary<string, string> { { "name", name } }, true, true);
         }
 
-        public async Task<SecurityInfo> GetSecurity()
+        public async Task<SecurityInfo> Security()
         {
             var info = new SecurityInfo();
             bool logBlock = false, blkBlock = false;
@@ -79,7 +79,7 @@ namespace NASBar
         }
 
         // Rough on-LAN speed test: upload & download a test file via FileStation.
-        public async Task<SpeedResult> SpeedTest(string folder, int sizeMB)
+        public async Task<SpeedResult> TransferSpeedTest(string folder, int sizeMB)
         {
             if (sid == null) await Login(null);
             var up = await Entry("SYNO.FileStation.Upload");
@@ -174,7 +174,7 @@ namespace NASBar
         public async Task RestartContainer(string name) => await ActJob("restart", name);
 
         // DSM-wide system action (e.g. reboot) — drops all connections. Use sparingly.
-        public async Task SystemPower(string action)
+        public async Task Power(string action)
         {
             // "force" false leaves the device free to refuse when it judges the action unsafe.
             await Call("SYNO.Core.System", action, 99, new Dictionary<string, string> { { "force", "false" }, { "local", "true" } }, true, true);
@@ -203,84 +203,89 @@ namespace NASBar
         {
             ApiEntry entry;
             if (apis.TryGetValue(name, out entry)) return entry;
-            // A name recorded as missing by an earlier query throws at once instead of asking the
-            // device again.
-            if (missing.Contains(name)) throw NotAvailable(name);
-            if (string.IsNullOrEmpty(baseUrl))
-                throw new DsmError(-1, Loc.L("Naslov NAS ni nastavljen"), false);
-
-            // All known APIs are resolved in one query so later calls find them cached; the
-            // requested name is appended and Distinct removes it if it is already listed.
-            string[] names = new string[]
+            // A name recorded as missing by an earlier query is not asked for again; it throws
+            // below unless SYNO.Backup.Task can borrow an entry.
+            if (!missing.Contains(name))
             {
-                "SYNO.API.Auth",
-                "SYNO.DSM.Info",
-                "SYNO.Core.System.Utilization",
-                "SYNO.Storage.CGI.Storage",
-                "SYNO.DownloadStation.Task",
-                "SYNO.DownloadStation.Statistic",
-                "SYNO.Core.System",
-                "SYNO.DownloadStation.Info",
-                "SYNO.DownloadStation2.Task",
-                "SYNO.DownloadStation2.Task.List",
-                "SYNO.DownloadStation2.Task.List.Polling",
-                "SYNO.Backup.Task",
-                "SYNO.ActiveBackup.Task",
-                "SYNO.Docker.Container",
-                "SYNO.Docker.Container.Resource",
-                "SYNO.Core.SyslogClient.Log",
-                "SYNO.Core.Security.AutoBlock.Rules",
-                "SYNO.Core.Upgrade.Server",
-                "SYNO.FileStation.Upload",
-                "SYNO.FileStation.Download",
-                "SYNO.FileStation.Delete",
-                "SYNO.FileStation.Sharing",
-                "SYNO.Core.ExternalDevice.UPS",
-                "SYNO.Core.Hardware.FanSpeed",
-                "SYNO.Core.Hardware.Led.Brightness",
-                "SYNO.Core.Hardware.BeepControl",
-                "SYNO.Core.Package",
-                "SYNO.Core.Package.Server",
-                "SYNO.Core.Package.Installation",
-                "SYNO.Core.CurrentConnection",
-                "SYNO.Core.Share",
-                "SYNO.Core.Share.Snapshot",
-                "SYNO.DownloadStation.RSS.Site",
-                "SYNO.DownloadStation.RSS.Feed",
-                "SYNO.FileStation.List",
-                name
-            }.Distinct().OrderBy(x => x).ToArray();
+                if (string.IsNullOrEmpty(baseUrl))
+                    throw new DsmError(-1, Loc.L("Naslov NAS ni nastavljen"), false);
 
-            var resp = await Post(baseUrl + "/webapi/query.cgi", new Dictionary<string, string>
-            {
-                { "api", "SYNO.API.Info" },
-                { "version", "1" },
-                { "method", "query" },
-                { "query", string.Join(",", names) }
-            });
-            var data = Json.GetObj(resp, "data");
-            if (!Json.GetBool(resp, "success") || data == null)
-                throw new DsmError(-2, Loc.L("Naprava ne odgovarja kot Synology DSM"), false);
-
-            foreach (var kv in data)
-            {
-                var d = Json.Obj(kv.Value);
-                string apiPath = Json.GetStr(d, "path");
-                if (apiPath == null) continue;
-                apis[kv.Key] = new ApiEntry
+                // All known APIs are resolved in one query so later calls find them cached; the
+                // requested name is appended and Distinct removes it if it is already listed.
+                string[] names = new string[]
                 {
-                    Path = apiPath,
-                    MinVersion = (int)Json.GetNum(d, "minVersion", 1.0),
-                    MaxVersion = (int)Json.GetNum(d, "maxVersion", 1.0)
-                };
-            }
-            foreach (var n in names)
-            {
-                if (!apis.ContainsKey(n)) missing.Add(n);
+                    "SYNO.API.Auth",
+                    "SYNO.DSM.Info",
+                    "SYNO.Core.System.Utilization",
+                    "SYNO.Storage.CGI.Storage",
+                    "SYNO.DownloadStation.Task",
+                    "SYNO.DownloadStation.Statistic",
+                    "SYNO.Core.System",
+                    "SYNO.DownloadStation.Info",
+                    "SYNO.DownloadStation2.Task",
+                    "SYNO.DownloadStation2.Task.List",
+                    "SYNO.DownloadStation2.Task.List.Polling",
+                    "SYNO.Backup.Task",
+                    "SYNO.Backup.Target",
+                    "SYNO.Backup",
+                    "SYNO.ActiveBackup.Task",
+                    "SYNO.Docker.Container",
+                    "SYNO.Docker.Container.Resource",
+                    "SYNO.Core.SyslogClient.Log",
+                    "SYNO.Core.Security.AutoBlock.Rules",
+                    "SYNO.Core.Upgrade.Server",
+                    "SYNO.FileStation.Upload",
+                    "SYNO.FileStation.Download",
+                    "SYNO.FileStation.Delete",
+                    "SYNO.FileStation.Sharing",
+                    "SYNO.Core.ExternalDevice.UPS",
+                    "SYNO.Core.Hardware.FanSpeed",
+                    "SYNO.Core.Hardware.Led.Brightness",
+                    "SYNO.Core.Hardware.BeepControl",
+                    "SYNO.Core.Package",
+                    "SYNO.Core.Package.Server",
+                    "SYNO.Core.Package.Installation",
+                    "SYNO.Core.CurrentConnection",
+                    "SYNO.Core.Share",
+                    "SYNO.Core.Share.Snapshot",
+                    "SYNO.DownloadStation.RSS.Site",
+                    "SYNO.DownloadStation.RSS.Feed",
+                    "SYNO.FileStation.List",
+                    name
+                }.Distinct().OrderBy(x => x).ToArray();
+
+                var resp = await Post(baseUrl + "/webapi/query.cgi", new Dictionary<string, string>
+                {
+                    { "api", "SYNO.API.Info" },
+                    { "version", "1" },
+                    { "method", "query" },
+                    { "query", string.Join(",", names) }
+                });
+                var data = Json.GetObj(resp, "data");
+                if (!Json.GetBool(resp, "success") || data == null)
+                    throw new DsmError(-2, Loc.L("Naprava ne odgovarja kot Synology DSM"), false);
+
+                foreach (var kv in data)
+                {
+                    var d = Json.Obj(kv.Value);
+                    string apiPath = Json.GetStr(d, "path");
+                    if (apiPath == null) continue;
+                    apis[kv.Key] = new ApiEntry
+                    {
+                        Path = apiPath,
+                        MinVersion = (int)Json.GetNum(d, "minVersion", 1.0),
+                        MaxVersion = (int)Json.GetNum(d, "maxVersion", 1.0)
+                    };
+                }
+                foreach (var n in names)
+                {
+                    if (!apis.ContainsKey(n)) missing.Add(n);
+                }
             }
 
             // SYNO.Backup.Task may not be listed on its own. The entry for SYNO.Backup.Target or
-            // SYNO.Backup is borrowed instead. The returned copy is not stored under this name.
+            // SYNO.Backup is borrowed instead, also on later calls, since the returned copy is
+            // not stored under this name.
             if (name == "SYNO.Backup.Task" && !apis.ContainsKey(name))
                 foreach (string one in new[] { "SYNO.Backup.Target", "SYNO.Backup" })
                     if (apis.TryGetValue(one, out entry))

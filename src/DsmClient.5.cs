@@ -94,13 +94,13 @@ namespace NASBar
             return obj;
         }
 
-        public async Task<string> ServerName()
+        public async Task<string> Hostname()
         {
             var info = await Call("SYNO.Core.System", "info", version: 1);
             return Json.GetStr(info, "hostname");
         }
 
-        public async Task<UpsInfo> GetUps()
+        public async Task<UpsInfo> Ups()
         {
             var data = await Call("SYNO.Core.ExternalDevice.UPS", "get", 1);
             var ups = new UpsInfo();
@@ -135,7 +135,7 @@ namespace NASBar
 
         /// <summary>Reads fan mode, LED brightness and beep settings; any part the NAS
         /// doesn't support is simply left empty.</summary>
-        public async Task<HardwareInfo> GetHardware()
+        public async Task<HardwareInfo> Hardware()
         {
             var hw = new HardwareInfo();
 
@@ -180,7 +180,14 @@ namespace NASBar
             return hw;
         }
 
-        public async Task SetFanMode(string mode)
+        // DSM-jeva vrednost ventilatorja v segment okna: full, cool ali quiet.
+        static string NormalizeFan(string dsmValue)
+        {
+            string v = (dsmValue ?? "").ToLowerInvariant();
+            return v.StartsWith("full") ? "full" : v.StartsWith("cool") ? "cool" : "quiet";
+        }
+
+        public async Task SetFan(string mode)
         {
             // Any mode other than "full" or "cool", including null, is sent as quiet mode.
             string value = mode == "full" ? "fullspeed" : mode == "cool" ? "coolmode" : "quietmode";
@@ -191,7 +198,7 @@ namespace NASBar
             });
         }
 
-        public async Task SetLedBrightness(int brightness)
+        public async Task SetLed(int brightness)
         {
             // Brightness is clamped to 0..3, so 7 sends 3 and -1 sends 0.
             await Call("SYNO.Core.Hardware.Led.Brightness", "set", 1, new Dictionary<string, string>

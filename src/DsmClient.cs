@@ -64,7 +64,7 @@ namespace NASBar
 
         // ----------------------------------------------------------------- auth
 
-        public async System.Threading.Tasks.Task Login(string otp)
+        public async System.Threading.Tasks.Task Login(string otp = null)
         {
             if (baseUrl == null || baseUrl.Length == 0) throw new DsmError(-1, Loc.L("Naslov NAS ni nastavljen"), true);
             var p = new Dictionary<string, string>{
@@ -98,14 +98,16 @@ namespace NASBar
         {
             var d = await Call("SYNO.Core.System", "info", 3, null, true, true);
             var i = new NasInfo();
-            i.Model = Json.Str(Json.Get(d, "model"));
-            i.Firmware = Json.Str(Json.Get(d, "firmware_ver"));
-            i.Uptime = Json.Int(Json.Get(d, "uptime"));
-            i.TempWarn = Json.Bool(Json.Get(d, "temperature_warn"));
-            double t = Json.Double(Json.Get(d, "sys_temp"));
+            i.Model = Json.GetStr(d, "model");
+            string fw = Json.GetStr(d, "firmware_ver") ?? "";
+            i.Version = fw.StartsWith("DSM") ? fw : "DSM " + fw;
+            double? up = Json.Num(Json.Get(d, "uptime"));
+            i.Uptime = up.HasValue ? (int?)up.Value : null;
+            double? t = Json.Num(Json.Get(d, "sys_temp"));
             // Values at or below -900 are treated as absent, and the older "temperature" field is
             // read instead.
-            i.Temperature = t > -900 ? t : Json.Double(Json.Get(d, "temperature"));
+            if (!t.HasValue || t.Value <= -900) t = Json.Num(Json.Get(d, "temperature"));
+            i.Temperature = t.HasValue ? (int?)Math.Round(t.Value) : null;
             return i;
         }
 
@@ -113,39 +115,22 @@ namespace NASBar
         {
             var d = await Call("SYNO.Core.System.Utilization", "get", 1, null, true, true);
             var u = new Utilization();
-            var cpu = Json.Map(Json.Get(d, "cpu"));
+            var cpu = Json.GetObj(d, "cpu");
             // CPU load is user plus system, e.g. 12 + 5 gives 17.
-            u.Cpu = Json.Double(Json.Get(cpu, "user_load")) + Json.Double(Json.Get(cpu, "system_load"));
-            var mem = Json.Map(Json.Get(d, "memory"));
-            u.MemoryPct = Json.Double(Json.Get(mem, "real_usage"));
+            u.Cpu = Json.GetNum(cpu, "user_load") + Json.GetNum(cpu, "system_load");
+            var mem = Json.GetObj(d, "memory");
+            u.Memory = Json.GetNum(mem, "real_usage");
             // Memory fields are in KiB and are multiplied to bytes, e.g. memory_size 4194304 gives
             // 4294967296.
-            u.MemTotal = Json.Int(Json.Get(mem, "memory_size")) * 1024;
+            double memTotal = Json.GetNum(mem, "memory_size") * 1024;
             // Buffers and cache count as available, so "used" excludes them. E.g. 4 GiB total with
             // 3 GiB available leaves 1 GiB used.
-            long avail = (Json.Int(Json.Get(mem, "avail_real")) + Json.Int(Json.Get(mem, "buffer")) + Json.Int(Json.Get(mem, "cached"))) * 1024;
+            double avail = (Json.GetNum(mem, "avail_real") + Json.GetNum(mem, "buffer") + Json.GetNum(mem, "cached")) * 1024;
             // Used memory is clamped at zero in case available exceeds the total.
-            long used = Math.Max(0, u.MemTotal - avail);
-            u.MemUsed = used;
+            double used = Math.Max(0, memTotal - avail);
             // The box's own real_usage wins. This fallback applies only when it is zero or
             // missing, e.g. 1 GiB of 4 GiB gives 25.0.
-            if (u.MemoryPct <= 0 && u.MemTotal > 0) u.MemoryPct = Math.Round(used * 100.0 / u.MemTotal, 1);
-
-            u.Network = new List<NetIface>();
-            var nets = Json.List(Json.Get(d, "network"));
-            if (nets != null) foreach (var n in nets)
-            {
-                var m = Json.Map(n);
-                var dev = Json.Str(Json.Get(m, "device"));
-                // The aggregate "total" row is skipped so only real interfaces are listed.
-                if (dev.Equals("total", StringComparison.OrdinalIgnoreCase) || dev == "total") continue;
-                var f = new NetIface();
-                f.Name = dev;
-                f.Rx = Json.Double(Json.Get(m, "rx")); f.Tx = Json.Double(Json.Get(m, "tx"));
-                f.RxPeak = Json.Double(Json.Get(m, "rx_peak")); f.TxPeak = Json.Double(Json.Get(m, "tx_peak"));
-                f.Unit = Json.Str(Json.Get(m, "unit"));
-                u.Network.Add(f);
-            }
+            if (u.Memory <= 0 && memTotal > 0) u.Memory = Math.Round(used * 100.0 / memTotal, 1);
             return u;
         }
 
@@ -154,30 +139,28 @@ namespace NASBar
             var d = await Call("SYNO.Core.Share", "list", 1,
                 new Dictionary<string, string> { {"additional","[\"vol_bytes_total\",\"vol_bytes_used\"]"} }, true, true);
             var st = new StorageInfo();
-            st.Shares = new List<ShareSpace>();
-            var shares = Json.List(Json.Get(d, "shares"));
-            long total = 0, used = 0;
+            var shares = Json.GetArr(d, "shares");
             if (shares != null) foreach (var s in shares)
             {
-                var m = Json.Map(s);
-                var name = Json.Str(Json.Get(m, "name"));
-                var add = Json.Map(Json.Get(m, "additional"));
-                string vol = Json.Str(Json.Get(m, "vol_path"));
+                var m = Json.Obj(s);
+                var name = Json.GetStr(m, "name") ?? "";
+                var add = Json.GetObj(m, "additional");
+                string vol = Json.GetStr(m, "vol_path") ?? "";
                 if (vol.Length == 0 && add != null)
                 {
-                    var vps = Json.Map(Json.Get(add, "volume_status"));
-                    if (vps != null) vol = Json.Str(Json.Get(vps, "volume_path"));
+                    var vps = Json.GetObj(add, "volume_status");
+                    if (vps != null) vol = Json.GetStr(vps, "volume_path") ?? "";
                 }
                 // Volume sizes come from volume_additional, or else from additional.volume_status.
-                var voladd = Json.Map(Json.Get(m, "volume_additional")) ?? (add != null ? Json.Map(Json.Get(add, "volume_status")) : null);
+                var voladd = Json.GetObj(m, "volume_additional") ?? (add != null ? Json.GetObj(add, "volume_status") : null);
                 double vt = 0, vu = 0;
                 if (voladd != null)
                 {
-                    vt = Json.Double(Json.Get(voladd, "totalsize_bytes"));
-                    vu = Json.Double(Json.Get(voladd, "usedsize_bytes"));
+                    vt = Json.GetNum(voladd, "totalsize_bytes");
+                    vu = Json.GetNum(voladd, "usedsize_bytes");
                 }
-                if (vt <= 0 && add != null) vt = Json.Double(Json.Get(add, "vol_bytes_total"));
-                if (vu <= 0 && add != null) vu = Json.Double(Json.Get(add, "vol_bytes_used"));
+                if (vt <= 0 && add != null) vt = Json.GetNum(add, "vol_bytes_total");
+                if (vu <= 0 && add != null) vu = Json.GetNum(add, "vol_bytes_used");
                 // mount starts as the volume capacity. It is replaced below by a measured folder
                 // size when capacity is unknown.
                 long capacity = (long)vt, usedb = (long)vu, mount = (long)vt;
@@ -193,8 +176,8 @@ namespace NASBar
                     {
                         var sp = await Call("SYNO.FileStation.List", "get_folder_size", 2,
                             new Dictionary<string, string> { { "folder_path", where } }, true, false);
-                        bool fin = Json.Bool(Json.Get(sp, "is_fini"));
-                        long sz = Json.Int(Json.Get(sp, "total_size"));
+                        bool fin = Json.GetBool(sp, "is_fini");
+                        long sz = (long)Json.GetNum(sp, "total_size");
                         usedb = sz > 0 ? sz : usedb;
                         mount = sz > 0 ? sz : mount;
                         // There are at most two follow-up polls, 600 ms apart, until the reply
@@ -226,101 +209,48 @@ namespace NASBar
                     try { long f = new DriveInfo(vol).TotalSize; if (f > 0) mount = f; } catch { }
                 }
 
-                var sh = new ShareSpace { Name = name, Mount = mount,
-                    UsedBytes = usedb, CapacityBytes = capacity,
-                    Path = Json.Str(Json.Get(m, "path")) };
-                st.Shares.Add(sh);
-                // Only shares without a reported capacity add to the totals. Shares whose volume
-                // size is known are listed but not summed.
-                if (capacity <= 0) { total += mount; used += usedb; }
+                // Mape z znano velikostjo zvezka si ta zvezek delijo: naštejemo ga enkrat, pod
+                // njegovo potjo. Mapa brez znane velikosti šteje zase, z izmerjeno velikostjo.
+                if (capacity <= 0) st.Volumes.Add(new VolumeInfo { Name = name, Total = mount, Used = usedb });
+                else if (!st.Volumes.Any(v => v.Name == (vol.Length > 0 ? vol : where)))
+                    st.Volumes.Add(new VolumeInfo { Name = vol.Length > 0 ? vol : where, Total = capacity, Used = usedb });
             }
-            st.TotalBytes = total; st.UsedBytes = used;
             return st;
         }
 
         public async System.Threading.Tasks.Task<StorageInfo> GetStorage()
         {
-            var ss = await ShareSpace();
             var d = await Call("SYNO.Storage.CGI.Storage", "load_info", 1, null, true, true);
             var st = new StorageInfo();
-            st.Shares = ss.Shares;
-            st.TotalBytes = ss.TotalBytes;
-            st.UsedBytes = ss.UsedBytes;
-            // The volume list from load_info is used only when no shares came back. Its sizes are
-            // then added to the totals.
-            if (ss.Shares.Count == 0)
+            var vols = Json.GetArr(d, "volumes");
+            if (vols != null) foreach (var v in vols)
             {
-                st.Volumes = new List<VolumeInfo>();
-                var vols = Json.List(Json.Get(d, "volumes"));
-                if (vols != null) foreach (var v in vols)
-                {
-                    var m = Json.Map(v);
-                    var space = Json.Map(Json.Get(m, "space"));
-                    double total = Json.Double(Json.Get(space, "total_size"));
-                    double used = Json.Double(Json.Get(space, "used_size"));
-                    // The percentage is computed when a total is known, e.g. 300 used of 1200
-                    // gives 25. Otherwise the box's own used_percentage is used.
-                    double pct = total > 0 ? used / total * 100.0 : Json.Double(Json.Get(space, "used_percentage"));
-                    var vi = new VolumeInfo();
-                    vi.Id = Json.Str(Json.Get(m, "id"));
-                    vi.Description = Json.Str(Json.Get(m, "description"));
-                    vi.TotalBytes = total; vi.UsedBytes = used; vi.Percent = pct;
-                    vi.Status = Json.Str(Json.Get(m, "status"));
-                    st.Volumes.Add(vi);
-                    st.TotalBytes += total; st.UsedBytes += used;
-                }
+                var m = Json.Obj(v);
+                var space = Json.GetObj(m, "space");
+                st.Volumes.Add(new VolumeInfo {
+                    Name = NonEmpty(Json.GetStr(m, "description")) ?? Json.GetStr(m, "id"),
+                    Total = Json.GetNum(space, "total_size"), Used = Json.GetNum(space, "used_size"),
+                    Status = Json.GetStr(m, "status") });
+            }
+            // Diski: stanje in SMART ("normal"/"safe" sta zdrava), temperatura, SSD/M.2 in
+            // preostala življenjska doba SSD-ja, če jo NAS sporoči.
+            var disks = Json.GetArr(d, "disks");
+            if (disks != null) foreach (var o in disks)
+            {
+                var m = Json.Obj(o);
+                string id = Json.GetStr(m, "id") ?? "";
+                double? temp = Json.Num(Json.Get(m, "temp")), life = Json.Num(Json.Get(m, "remain_life"));
+                st.Disks.Add(new DiskInfo {
+                    Name = NonEmpty(Json.GetStr(m, "longName")) ?? NonEmpty(Json.GetStr(m, "name")) ?? id,
+                    Model = ((Json.GetStr(m, "vendor") ?? "").Trim() + " " + (Json.GetStr(m, "model") ?? "").Trim()).Trim(),
+                    Status = Json.GetStr(m, "status"),
+                    Smart = Json.GetStr(m, "smart_status"),
+                    Temp = temp.HasValue && temp.Value > 0 ? (int?)temp.Value : null,
+                    IsSsd = Json.GetBool(m, "isSsd"),
+                    M2 = id.StartsWith("nvme", StringComparison.OrdinalIgnoreCase),
+                    Life = life.HasValue && life.Value >= 0 ? (int?)life.Value : null });
             }
             return st;
-        }
-
-        public async System.Threading.Tasks.Task<Downloads> GetDownloads()
-        {
-            var t = await Call("SYNO.DownloadStation2.Task", "list", 2,
-                new Dictionary<string, string> { {"additional","[\"detail\",\"transfer\",\"speed_download\"]"} }, true, true);
-            var s = await Call("SYNO.DownloadStation2.Task.Statistic", "get", 2, null, true, true);
-            var dl = new Downloads();
-            var stats = Json.Map(s);
-            if (stats != null) foreach (var k in stats.Keys)
-            {
-                // Count sums every statistic key except success, error and UNKNOWN.
-                if (new[]{ "success","error","UNKNOWN"}.Contains(k)) continue;
-                dl.Count += Json.Int(Json.Get(stats, k));
-            }
-            dl.Speed = Json.Double(Json.Get(stats, "speed_download"));
-            dl.Tasks = new List<DownloadTask>();
-            var items = Json.List(Json.Get(t, "task"));
-            if (items != null) foreach (var o in items)
-            {
-                var task = Json.Map(o);
-                var dt = new DownloadTask();
-                dt.Id = Json.Str(Json.Get(task, "id"));
-                dt.Title = Json.Str(Json.Get(task, "title"));
-                dt.Status = Json.Str(Json.Get(task, "status"));
-                var trans = Json.Map(Json.Get(task, "transfer"));
-                var det = Json.Map(Json.Get(task, "detail"));
-                double size = Json.Double(Json.Get(det, "size"));
-                // Downloaded bytes come from the transfer block when present, else from the task
-                // itself.
-                double du = trans != null ? Json.Double(Json.Get(trans, "size_downloaded")) : Json.Double(Json.Get(task, "size_downloaded"));
-                if (size <= 0)
-                {
-                    var add = Json.Map(Json.Get(task, "additional"));
-                    if (add != null)
-                    {
-                        var xfer = Json.Map(Json.Get(add, "transfer"));
-                        size = Json.Double(Json.Get(xfer, "total_size"));
-                    }
-                }
-                // Progress is capped at 100 and is 0 while the size is unknown, e.g. 350 of 700
-                // gives 50.
-                dt.Progress = size > 0 ? Math.Min(100, du * 100.0 / size) : 0;
-                dt.Speed = trans != null ? Json.Double(Json.Get(trans, "speed_download")) : Json.Double(Json.Get(task, "speed_download"));
-                dt.Size = size;
-                dt.Created = ParseTime(det == null ? null : Json.Get(det, "create_time"));
-                dt.Completed = ParseTime(det == null ? null : Json.Get(det, "completed_time"));
-                dl.Tasks.Add(dt);
-            }
-            return dl;
         }
 
         static DateTime? ParseTime(object v)
@@ -350,25 +280,6 @@ namespace NASBar
             return null;
         }
 
-        /// <summary>
-        /// The id is sent as a JSON array holding one quoted id.
-        /// </summary>
-        public async System.Threading.Tasks.Task SetPaused(bool paused, string taskId) { await Call("SYNO.DownloadStation2.Task", paused ? "pause" : "resume", 2,
-                new Dictionary<string, string> { {"id","[\"" + taskId + "\"]"} }, true, true); }
-
-        public async System.Threading.Tasks.Task AddUrl(string url, string destination)
-        {
-            // AddUrl posts directly instead of through Call, so there is no automatic login or
-            // session retry. It relies on the current sid.
-            var p = new Dictionary<string, string> { {"api","SYNO.DownloadStation2.Task"},{"method","create"},
-                {"version","2"},{"type","\"url\""},{"url","[\"" + url + "\"]"},{"create_list","false"},{"_sid", sid ?? ""} };
-            if (!string.IsNullOrEmpty(destination)) p["destination"] = "\"" + destination + "\"";
-            var d = await Post(baseUrl + "/webapi/entry.cgi", p);
-            // Failure is judged from a top-level code field, and any non-zero value throws.
-            int code = Json.Int(Json.Get(d, "code"));
-            if (code != 0) throw new DsmError(code, Loc.L("Torrenta ni mogoče dodati na NASu"));
-        }
-
         public async System.Threading.Tasks.Task AddTorrent(byte[] data, string fileName, string destination,
             Func<string, List<TorrentFile>, System.Threading.Tasks.Task<List<int>>> choose = null)
         {
@@ -387,147 +298,23 @@ namespace NASBar
             };
             if (!string.IsNullOrEmpty(destination)) fields.Add(Kv("destination", "\"" + destination + "\""));
             var d = await PostMultipart(baseUrl + "/webapi/entry.cgi", fields, "torrent", fileName, data);
-            if (Json.Int(Json.Get(d, "code")) != 0) throw new DsmError(Json.Int(Json.Get(d, "code")), DescribeAdd(Json.Int(Json.Get(d, "code"))));
-            var dataEnv = Json.Map(Json.Get(d, "data"));
-            string listId = NonEmpty(dataEnv == null ? null : Json.Str(Json.Get(dataEnv, "list_id")));
+            if (!Json.GetBool(d, "success"))
+            {
+                int code = (int)Json.GetNum(Json.GetObj(d, "error"), "code", -1);
+                throw new DsmError(code, DescribeAdd(code));
+            }
+            var dataEnv = Json.GetObj(d, "data");
+            string listId = NonEmpty(Json.GetStr(dataEnv, "list_id"));
             // A list_id means the box wants the file selection confirmed before any task exists.
-            if (listId != null) { await ConfirmList(listId, destination, fileName, choose); return; }
-            // reported success right away, but BT tasks land in DS asynchronously — poll briefly
-            if (TaskExists(dataEnv, fileName)) return;
-            // Returned task ids are re-quoted into a JSON array for filtering the task list.
-            var tasks = dataEnv == null ? null : Json.List(Json.Get(dataEnv, "task_id"));
-            var ids = new List<string>();
-            if (tasks != null) foreach (var x in tasks) ids.Add("\"" + Json.Str(x) + "\"");
-            string idsParam = "[" + string.Join(",", ids.ToArray()) + "]";
-            // There are up to four polls, 2 s apart, so about 8 s in all before giving up with
-            // 503.
-            for (int attempt = 0; attempt < 4; attempt++)
-            {
-                await System.Threading.Tasks.Task.Delay(2000);
-                try
-                {
-                    var lp = new Dictionary<string, string> { {"api","SYNO.DownloadStation2.Task"},{"method","list"},
-                        {"version","2"},{"additional","[\"detail\",\"transfer\"]"}, {"_sid", sid ?? ""} };
-                    if (ids.Count > 0) lp["id"] = idsParam;
-                    var resp = await Post(baseUrl + "/webapi/entry.cgi", lp);
-                    var tlist = Json.List(Json.Get(resp, "task"));
-                    // Any task in the reply counts as success. Without ids the list request is
-                    // unfiltered, so any existing task satisfies this.
-                    if (tlist != null && tlist.Count > 0) return;
-                    if (TaskExists(dataEnv, fileName)) return;
-                }
-                catch { }
-            }
+            if (listId != null) { await PollTorrentAsync(listId, fileName, destination, choose); return; }
+            // Brez seznama vrnjeni id-ji pomenijo, da prenos že obstaja.
+            if ((Json.GetArr(dataEnv, "task_id") ?? new object[0]).Length > 0) return;
             throw new DsmError(503, Loc.L("Download Station ni ustvaril novega prenosa (prazen .torrent ali že obstaja prenos iz iste datoteke)"));
-        }
-
-        async System.Threading.Tasks.Task ConfirmList(string listId, string destination, string fileName,
-            Func<string, List<TorrentFile>, System.Threading.Tasks.Task<List<int>>> choose)
-        {
-            int selIdx = 0;
-            // There are up to five tries, 2 s apart. If the file list never fills, the loop ends
-            // without sending a create and without an error.
-            for (int attempt = 0; attempt < 5; attempt++)
-            {
-                await System.Threading.Tasks.Task.Delay(2000);
-                var lp = new Dictionary<string, string> { {"api","SYNO.DownloadStation2.Task"},{"method","get_file_list"},
-                    {"version","2"},{"list_id","[\"" + listId + "\"]"},{"_sid", sid ?? ""} };
-                var items = Json.List(Json.Get(await Post(baseUrl + "/webapi/entry.cgi", lp), "file"));
-                if (items == null || items.Count == 0) continue;
-                var files = new List<TorrentFile>();
-                foreach (var x in items)
-                {
-                    var f = Json.Map(x);
-                    var wanted = NonEmpty(Json.Str(Json.Get(f, "wanted")));
-                    // A missing wanted flag counts as selected.
-                    bool on = wanted == null || wanted.Equals("true", StringComparison.OrdinalIgnoreCase) || wanted == "wanted";
-                    // The display path is taken from name, then filename, then path. Entries with
-                    // none of these are skipped.
-                    var path = NonEmpty(Json.Str(Json.Get(f, "name"))) ?? NonEmpty(Json.Str(Json.Get(f, "filename"))) ?? NonEmpty(Json.Str(Json.Get(f, "path")));
-                    if (path == null) continue;
-                    files.Add(new TorrentFile { Index = Json.Int(Json.Get(f, "file_index")), Path = path, Wanted = on });
-                }
-                // The choose callback runs only when there are files and a callback was given. A
-                // null or empty answer means no explicit selection.
-                List<int> chosen = files.Count > 0 && choose != null ? await choose(fileName, files) : null;
-                List<int> selected = chosen == null || chosen.Count == 0 ? null : chosen;
-                if (selected != null)
-                    foreach (int i in selected) if (i >= selIdx) selIdx = i + 1;
-                var cp = new Dictionary<string, string> { {"api","SYNO.DownloadStation2.Task"},{"method","create"},
-                    {"version","2"},{"type","\"file\""},{"list_id","[\"" + listId + "\"]"},
-                    {"file_index", selected == null ? "[" + selIdx + "]" : "[" + string.Join(",", System.Linq.Enumerable.Select(selected, i => i.ToString()).ToArray()) + "]"},
-                    {"_sid", sid ?? ""} };
-                if (!string.IsNullOrEmpty(destination)) cp["destination"] = "\"" + destination + "\"";
-                int code = Json.Int(Json.Get(await Post(baseUrl + "/webapi/entry.cgi", cp), "code"));
-                if (code != 0) throw new DsmError(code, DescribeAdd(code));
-                // Only one create is sent. A non-empty list on any pass ends the method.
-                return;
-            }
         }
 
         static KeyValuePair<string, string> Kv(string k, string v) { return new KeyValuePair<string, string>(k, v); }
 
         string NonEmpty(string s) { return string.IsNullOrEmpty(s) ? null : s; }
-
-        bool TaskExists(Dictionary<string, object> dataEnv, string fileName)
-        {
-            var tasks = dataEnv == null ? null : Json.List(Json.Get(dataEnv, "task_id"));
-            if (tasks == null) return false;
-            foreach (var x in tasks) {
-                string s = Json.Str(x).ToLowerInvariant();
-                // A task id matches if it contains the torrent file name, compared
-                // case-insensitively.
-                if (s.Contains(fileName.ToLowerInvariant())) return true;
-                int colon = s.LastIndexOf(':');
-                // A task id also matches if its text after the last colon is 20 to 40 lowercase
-                // hex digits, checked after lowercasing.
-                if (colon >= 0 && Regex.IsMatch(s.Substring(colon + 1), "^[0-9a-f]{20,40}$")) return true;
-            }
-            return false;
-        }
-
-        // RSS feeds
-        public async System.Threading.Tasks.Task<List<RssSite>> RssSites()
-        {
-            var d = await Call("SYNO.DownloadStation.RSS.Site", "list", 1, new Dictionary<string, string> { { "additional", "[\"lastrefresh\",\"error\"]" } }, true, true);
-            var r = new List<RssSite>();
-            var sites = Json.List(Json.Get(d, "feeds"));
-            if (sites == null) sites = Json.List(Json.Get(d, "sites"));
-            if (sites != null) foreach (var o in sites)
-            {
-                var s = Json.Map(o);
-                // This local sid is the feed id and hides the session field for the rest of the
-                // loop.
-                string sid = Json.Str(Json.Get(s, "site_id"));
-                if (sid.Length == 0) sid = Json.Str(Json.Get(s, "id"));
-                r.Add(new RssSite { Id = sid, Title = Json.Str(Json.Get(s, "title")), Url = Json.Str(Json.Get(s, "url")) });
-            }
-            return r;
-        }
-
-        public async System.Threading.Tasks.Task<List<RssItem>> RssItems(string siteId, int limit)
-        {
-            var d = await Call("SYNO.DownloadStation.RSS.Site", "get_items", 1, new Dictionary<string, string> { { "limit", limit.ToString(System.Globalization.CultureInfo.InvariantCulture) }, { "site_id", siteId } }, true, true);
-            var r = new List<RssItem>();
-            var items = Json.List(Json.Get(d, "items"));
-            if (items != null) foreach (var o in items)
-            {
-                var m = Json.Map(o);
-                var it = new RssItem();
-                it.Title = Json.Str(Json.Get(m, "title"));
-                double sz = Json.Double(Json.Get(m, "size"));
-                it.Size = sz > 0 ? sz : Json.Double(Json.Get(m, "length"));
-                it.Unread = !Json.Bool(Json.Get(m, "read"));
-                it.Pub = Json.Str(Json.Get(m, "pub_date"));
-                it.Url = Json.Str(Json.Get(m, "download_uri"));
-                if (it.Url.Length == 0) it.Url = Json.Str(Json.Get(m, "torrent_url"));
-                if (it.Url.Length == 0) it.Url = Json.Str(Json.Get(m, "file_name"));
-                r.Add(it);
-            }
-            return r;
-        }
-
-        public async System.Threading.Tasks.Task RssRefresh(string siteId) { await Call("SYNO.DownloadStation.RSS.Site", "refresh", 1, new Dictionary<string, string> { { "site_id", siteId } }, true, true); }
 
         static string DescribeAdd(int code)
         {
@@ -551,8 +338,10 @@ namespace NASBar
             for (int attempt = 0; attempt < 2; attempt++)
             {
                 // Logging in on every attempt gives each multipart post a fresh sid, because this
-                // path does not go through Call.
+                // path does not go through Call. Nova seja zamenja _sid, ki ga je klicatelj dal
+                // v naslov ali v polje _sid.
                 await Login(null);
+                string sidUrl = Regex.Replace(url, "([?&]_sid=)[^&]*", m => m.Groups[1].Value + Uri.EscapeDataString(sid ?? ""));
                 // A GUID in the boundary keeps it from appearing in the torrent bytes.
                 string boundary = "----NASBarBoundary" + Guid.NewGuid().ToString("N");
                 var body = new MemoryStream();
@@ -564,7 +353,7 @@ namespace NASBar
                     string head = "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + kv.Key + "\"\r\n\r\n";
                     byte[] hb = Encoding.ASCII.GetBytes(head);
                     body.Write(hb, 0, hb.Length);
-                    byte[] vb = Encoding.UTF8.GetBytes(kv.Value ?? "");
+                    byte[] vb = Encoding.UTF8.GetBytes((kv.Key == "_sid" ? sid : kv.Value) ?? "");
                     body.Write(vb, 0, vb.Length); body.Write(nl, 0, nl.Length);
                 }
                 string fhead = "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + fileField + "\"; filename=\"" + fileName + "\"\r\nContent-Type: " + contentType + "\r\n\r\n";
@@ -574,20 +363,19 @@ namespace NASBar
                 byte[] tb = Encoding.ASCII.GetBytes(tail);
                 body.Write(tb, 0, tb.Length);
 
-                var req = MakeRequest(HttpMethod.Post, url);
+                var req = MakeRequest(HttpMethod.Post, sidUrl);
                 var content = new ByteArrayContent(body.ToArray());
                 content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse("multipart/form-data; boundary=\"" + boundary + "\"");
                 req.Content = content;
                 string text;
                 using (var resp = await (useBulk ? bulk : http).SendAsync(req))
                     text = await resp.Content.ReadAsStringAsync();
-                var t = Json.Parse(text);
-                var o = Json.Map(t);
+                var o = Json.Obj(Json.Parse(text));
                 // On success the whole envelope is returned, not its data member. Callers read
                 // "data" themselves.
-                if (o != null && Json.Bool(Json.Get(o, "success"))) return o;
+                if (o != null && Json.GetBool(o, "success")) return o;
                 // -1 marks a reply that did not parse to an object.
-                int code = o == null ? -1 : Json.Int(Json.Get(Json.Map(Json.Get(o, "error")), "code"));
+                int code = o == null ? -1 : (int)Json.GetNum(Json.GetObj(o, "error"), "code");
                 // Session errors force one more pass, which logs in again at the top. Any other
                 // failure returns the envelope unchanged so the caller can read its code.
                 if (code == 106 || code == 107 || code == 119) { sid = null; continue; }
@@ -595,260 +383,7 @@ namespace NASBar
             }
             // This is reached only after two session failures in a row.
             sid = null;
-            throw new DsmError(119, Loc.L("Seja je istekla – poskusi znova"));
-        }
-
-        // Transfer speed caps — DSM SYNO.DownloadStation2 global limits
-        public async System.Threading.Tasks.Task<SpeedLimits> GetSpeedLimits()
-        {
-            var d = await Call("SYNO.DownloadStation2.Settings.Global", "get", 2, null, true, true);
-            // Download limiting counts as enabled if any of the four protocols has it on. The
-            // displayed value is read only from the bt_ fields.
-            bool dOn = Json.Bool(Json.Get(d, "bt_download_rate_limit_enable")) || Json.Bool(Json.Get(d, "nzb_download_rate_limit_enable")) || Json.Bool(Json.Get(d, "http_download_rate_limit_enable")) || Json.Bool(Json.Get(d, "ftp_download_rate_limit_enable"));
-            bool uOn = Json.Bool(Json.Get(d, "bt_upload_rate_limit_enable")) || Json.Bool(Json.Get(d, "nzb_upload_rate_limit_enable"));
-            return new SpeedLimits {
-                DownEnabled = dOn, UpEnabled = uOn,
-                DownKB = Json.Int(Json.Get(d, "bt_download_rate_limit_kbytes")),
-                UpKB = Json.Int(Json.Get(d, "bt_upload_rate_limit_kbytes")) };
-        }
-
-        public async System.Threading.Tasks.Task SetSpeedLimits(int downKB, int upKB)
-        {
-            var p = new Dictionary<string, string>();
-            var inv = System.Globalization.CultureInfo.InvariantCulture;
-            foreach (string n in new[] { "bt_download", "nzb_download", "http_download", "ftp_download" }) {
-                // One value is written to every protocol. Zero or less turns limiting off but
-                // still sends the number.
-                p[n + "_rate_limit_enable"] = downKB > 0 ? "true" : "false";
-                p[n + "_rate_limit_kbytes"] = downKB.ToString(inv); }
-            foreach (string n in new[] { "bt_upload", "nzb_upload" }) {
-                p[n + "_rate_limit_enable"] = upKB > 0 ? "true" : "false";
-                p[n + "_rate_limit_kbytes"] = upKB.ToString(inv); }
-            await Call("SYNO.DownloadStation2.Settings.Global", "set", 2, p, true, true);
-        }
-
-        public async System.Threading.Tasks.Task<List<BackupJob>> HyperBackupJobs()
-        {
-            var d = await Call("SYNO.Backup.Task", "list", 1, null, true, true);
-            var jobs = new List<BackupJob>();
-            var list = Json.List(Json.Get(d, "task_list"));
-            if (list != null) foreach (var o in list) { var m = Json.Map(o); jobs.Add(new BackupJob {
-                Id = Json.Str(Json.Get(m, "task_id")), Name = Json.Str(Json.Get(m, "name")), Source = "hb" }); }
-            return jobs;
-        }
-
-        public async System.Threading.Tasks.Task<List<BackupJob>> ActiveBackupJobs()
-        {
-            var d = await Call("SYNO.ActiveBackup.Task", "list", 1,
-                new Dictionary<string, string> { {"offset","0"},{"limit","500"} }, true, true);
-            var jobs = new List<BackupJob>();
-            var list = Json.List(Json.Get(d, "versions"));
-            if (list != null) foreach (var o in list) { var m = Json.Map(o); jobs.Add(new BackupJob {
-                Id = Json.Str(Json.Get(m, "task_id")), Name = Json.Str(Json.Get(m, "task_name")), Source = "abb" }); }
-            return jobs;
-        }
-
-        public async System.Threading.Tasks.Task RunBackup(BackupJob j)
-        {
-            // ActiveBackupJobs sets Source to "abb". Any job whose Source is not SrcAbb is run
-            // through Hyper Backup.
-            if (j.Source == BackupJob.SrcAbb) await Call("SYNO.ActiveBackup.Task", "backup", 1, new Dictionary<string, string> { {"task_id", j.Id} }, true, true);
-            else await Call("SYNO.Backup.Task", "backup", 1, new Dictionary<string, string> { {"task_id", j.Id} }, true, true);
-        }
-
-        public async System.Threading.Tasks.Task<string> DsmUpdate()
-        {
-            var d = await Call("SYNO.Core.Upgrade.Server", "check", 1, null, true, false);
-            if (Json.Bool(Json.Get(d, "available")))
-            {
-                var g = Json.Map(Json.Get(d, "version_info"));
-                string v = g != null ? Json.Str(Json.Get(g, "version")) : null;
-                return string.IsNullOrEmpty(v) ? Loc.L("DSM posodobitev na voljo") : Loc.L("DSM posodobitev na voljo: ") + v;
-            }
-            return Loc.L("DSM je posodobljen");
-        }
-
-        // Installed apps — SYNO.Core.Package list; upgradable is a separate services call
-        public async System.Threading.Tasks.Task<List<System.Tuple<string, string, bool>>> Packages()
-        {
-            var r = new List<System.Tuple<string, string, bool>>();
-            var pk = await Call("SYNO.Core.Package", "list", 1, new Dictionary<string, string> { { "offset", "0" }, { "limit", "-1" } }, true, true);
-            var up = new List<System.Tuple<string, string>>();
-            try
-            {
-                var ch = await Call("SYNO.Core.Package.Server", "check_update", 1, new Dictionary<string, string> { { "offset", "0" }, { "limit", "-1" } }, true, true);
-                var pkgs = Json.List(Json.Get(ch, "packages"));
-                if (pkgs != null) foreach (var o in pkgs) { var m = Json.Map(o); var v = Json.Str(Json.Get(m, "version")); var p = Json.Str(Json.Get(m, "package")); if (p.Length == 0) p = Json.Str(Json.Get(m, "id")); if (p.Length == 0) p = Json.Str(Json.Get(m, "name")); up.Add(System.Tuple.Create(p, v)); }
-            }
-            catch { }
-            var vers = Json.Map(Json.Get(pk, "package_versions"));
-            if (vers != null)
-            {
-                // The package_versions map is id to version. The packages list is read only when
-                // that map is absent.
-                foreach (var k in vers.Keys) r.Add(System.Tuple.Create(k, Json.Str(Json.Get(vers, k)), false));
-            }
-            else
-            {
-                var lst = Json.List(Json.Get(pk, "packages"));
-                if (lst != null) foreach (var o in lst) { var m = Json.Map(o); r.Add(System.Tuple.Create(Json.Str(Json.Get(m, "id")), Json.Str(Json.Get(m, "version")), false)); }
-            }
-            for (int i = 0; i < r.Count; i++)
-                foreach (var u in up) if (Loc.L(u.Item1).StartsWith(Loc.L(r[i].Item1))) { r[i] = System.Tuple.Create(r[i].Item1, u.Item2, true); break; }
-            r.Sort(delegate (System.Tuple<string, string, bool> a, System.Tuple<string, string, bool> b) { return String.Compare(a.Item1, b.Item1, StringComparison.CurrentCulture); });
-            return r;
-        }
-
-        // Docker containers — SYNO.Docker.Container (Container Manager package, DSM 7+)
-        public async System.Threading.Tasks.Task<List<ContainerInfo>> Containers()
-        {
-            EnsureApi("SYNO.Docker.Container", 1, 0, 1);
-            var d = await Call("SYNO.Docker.Container", "list", 1,
-                new Dictionary<string, string> { { "offset", "0" }, { "limit", "-1" }, { "type", "\"all\"" } }, true, true);
-            var cs = new List<ContainerInfo>();
-            var list = Json.List(Json.Get(d, "containers"));
-            if (list != null) foreach (var o in list)
-            {
-                var m = Json.Map(o);
-                cs.Add(new ContainerInfo {
-                    Name = Json.Str(Json.Get(m, "name")),
-                    Image = Json.Str(Json.Get(m, "image")),
-                    Status = Json.Str(Json.Get(m, "status")),
-                    State = Json.Str(Json.Get(m, "state")) });
-            }
-            return cs;
-        }
-
-        public async System.Threading.Tasks.Task ContainerAction(string action, string name)
-        {
-            // action is used directly as the API method name. The container name is sent as a JSON
-            // string.
-            await Call("SYNO.Docker.Container", action, 1, new Dictionary<string, string> { { "name", "\"" + name + "\"" } }, true, true);
-        }
-
-        public async System.Threading.Tasks.Task<SecurityInfo> Security()
-        {
-            var d = await Call("SYNO.Core.SecurityScan.Status", "status", 1, null, true, true);
-            var t = new SecurityInfo();
-            var ts = Json.Map(Json.Get(d, "ts"));
-            // spl_time is seconds since 1970. The unspecified DateTime is converted as UTC to
-            // local time.
-            if (ts != null) t.Time = new DateTime(1970, 1, 1).AddSeconds(Json.Double(Json.Get(ts, "spl_time"))).ToLocalTime();
-            var det = Json.Map(Json.Get(d, "detected"));
-            if (det != null)
-            {
-                foreach (var k in det.Keys)
-                {
-                    var row = Json.Map(Json.Get(det, k));
-                    // A category is added once per non-zero counter, so it can appear more than
-                    // once.
-                    if (row != null) foreach (var j in row.Keys) if (Json.Int(Json.Get(row, j)) > 0) t.Risks.Add(k.Replace("_", " "));
-                }
-            }
-            // An empty status or a failed call both report "clean".
-            try { var chk = await Call("SYNO.Core.SecurityScan.Status", "has_malware", 1, null, true, true); t.Malware = Json.Str(Json.Get(chk, "status")).Length > 0 ? Json.Str(Json.Get(chk, "status")) : "clean"; }
-            catch { t.Malware = "clean"; }
-            return t;
-        }
-
-        public async System.Threading.Tasks.Task<SpeedResult> TransferSpeedTest(string folder, int sizeMB = 64)
-        {
-            var r = new SpeedResult();
-            if (string.IsNullOrEmpty(folder)) throw new DsmError(-1, Loc.L("Najprej nastavi mapo za prenose (nastavitve)"));
-            // Ticks keep the probe name unique across runs.
-            string probe = "nb_speedtest_" + DateTime.Now.Ticks + ".bin";
-            string dest = folder.TrimEnd('/') + "/" + probe;
-            // The size is in bytes, e.g. 64 MiB gives 67108864.
-            string createJson = "{\"folder_path\":\"" + folder + "\",\"name\":\"" + probe
-                + "\",\"size\":" + ((long)sizeMB * 1048576L).ToString(System.Globalization.CultureInfo.InvariantCulture)
-                + ",\"req_id\":\"" + probe + "\"}";
-            try
-            {
-                long t = Environment.TickCount;
-                await Call("SYNO.FileStation.CreateFolder", "start", 2,
-                    new Dictionary<string, string> { { "folder_path", "[\"" + folder + "\"]" }, { "name", "[\"" + probe + "\"]" } }, true, false);
-                await Call("SYNO.FileStation.Upload", "create_file", 2,
-                    new Dictionary<string, string> { { "dest_folder_path", dest }, { "create_parents", "true" },
-                        { "overwrite", "true" }, { "file", createJson } }, true, false);
-                long patchT = Environment.TickCount;
-                // This covers the CreateFolder and create_file calls, in bytes per second. E.g. 64
-                // MiB in 2000 ms gives 33554432.
-                r.PatchSpeed = sizeMB * 1048576.0 * 1000.0 / Math.Max(1L, patchT - t);
-                var content = new ByteArrayContent(new byte[sizeMB * 1048576]);
-                content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
-                // sid is filled by the Calls above, which log in when needed.
-                var url = baseUrl + "/webapi/entry.cgi?api=SYNO.FileStation.Upload&version=2&method=upload"
-                    + "&_sid=" + Uri.EscapeDataString(sid)
-                    + "&path=" + Uri.EscapeDataString(dest) + "&create_parents=true&overwrite=true";
-                using (var req = MakeRequest(HttpMethod.Post, url))
-                {
-                    req.Content = content;
-                    using (var resp = await bulk.SendAsync(req)) { }
-                }
-                long upT = Environment.TickCount;
-                r.UpSpeed = sizeMB * 1048576.0 * 1000.0 / Math.Max(1L, upT - patchT);
-                using (var req3 = MakeRequest(HttpMethod.Get,
-                    baseUrl + "/webapi/entry.cgi?api=SYNO.FileStation.Download&version=2&method=download&path=" + Uri.EscapeDataString(dest) + "&mode=\"download\"&_sid=" + Uri.EscapeDataString(sid)))
-                using (var resp3 = await bulk.SendAsync(req3,
-                    HttpCompletionOption.ResponseHeadersRead))
-                using (var s = await resp3.Content.ReadAsStreamAsync())
-                {
-                    long start = Environment.TickCount;
-                    var buf = new byte[1 << 16];
-                    long total = 0; int n;
-                    while ((n = await s.ReadAsync(buf, 0, buf.Length)) > 0) total += n;
-                    int elapsed = Math.Max(1, Environment.TickCount - (int)start);
-                    r.DownSpeed = total * 1000.0 / elapsed;
-                }
-            }
-            finally
-            {
-                // The probe file is deleted whether or not the test succeeded. Delete errors are
-                // ignored.
-                try { await Call("SYNO.FileStation.Delete", "start", 2, new Dictionary<string, string> { { "path", dest } }, true, false); } catch { }
-            }
-            return r;
-        }
-
-        public async System.Threading.Tasks.Task<byte[]> ReadFile(string path)
-        {
-            // When Download is already known to be absent, the loop runs zero times and the method
-            // goes straight to the 102 error.
-            for (int attempt = 0; attempt < (missing.Contains("SYNO.FileStation.Download") ? 0 : 2); attempt++)
-            {
-                await Login(null);
-                var url = baseUrl + "/webapi/entry.cgi?api=SYNO.FileStation.Download&version=" + PickVersion("SYNO.FileStation.Download", 2, 2)
-                    + "&method=download&path=" + Uri.EscapeDataString(path) + "&_sid=" + Uri.EscapeDataString(sid ?? "");
-                using (var req = MakeRequest(HttpMethod.Get, url))
-                using (var resp = await bulk.SendAsync(req))
-                {
-                    var ctype = resp.Content.Headers.ContentType == null ? "" : resp.Content.Headers.ContentType.MediaType;
-                    var data = await resp.Content.ReadAsByteArrayAsync();
-                    // A JSON or HTML content type means the box answered with an error envelope
-                    // instead of file bytes. If that body does not parse to an object, the raw
-                    // bytes are still returned.
-                    if (ctype.Contains("json") || ctype.Contains("text/html"))
-                    {
-                        var o = Json.Map(Json.Parse(System.Text.Encoding.UTF8.GetString(data)));
-                        if (o != null)
-                        {
-                            int code = Json.Int(Json.Get(Json.Map(Json.Get(o, "error")), "code"));
-                            if (code == 106 || code == 107 || code == 119) { sid = null; continue; }
-                            if (code == 120) throw new DsmError(120, Loc.L("Datoteka ne obstaja"));
-                            throw new DsmError(code, Loc.L("Ne morem prebrati datoteke"));
-                        }
-                    }
-                    // This clears the token that the Login above may have set.
-                    NewDeviceToken = null;
-                    return data;
-                }
-            }
-            throw new DsmError(102, Loc.L("FileStation ni na voljo"), false);
-        }
-
-        public async System.Threading.Tasks.Task Power(string action)
-        {
-            await Call("SYNO.Core.System", action, 1, null, true, true);
+            throw new DsmError(119, Loc.L("Seja je istekla – poskusi znova"), false);
         }
 
 
@@ -911,20 +446,6 @@ namespace NASBar
                 case 106: case 107: case 119: return Loc.L("Seja je potekla");
             }
             return Loc.L("DSM napaka ") + code;
-        }
-
-        public async System.Threading.Tasks.Task<string> Hostname()
-        {
-            // This returns the path the box lists for SYNO.API.Auth. The regex needs "path" to be
-            // the first key of that entry.
-            var u = baseUrl + "/webapi/SYNO.API.Info?api=SYNO.API.Info&version=1&method=query&query=SYNO.API.Auth";
-            using (var req = MakeRequest(HttpMethod.Get, u))
-            using (var resp = await http.SendAsync(req))
-            {
-                string s = await resp.Content.ReadAsStringAsync();
-                var m = Regex.Match(s, @"""SYNO\.API\.Auth""\s*:\s*\{""path"":""([^""]+)""");
-                return m.Success ? m.Groups[1].Value : Loc.L("neznan");
-            }
         }
     }
 }

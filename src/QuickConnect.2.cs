@@ -11,7 +11,8 @@ using System.Threading.Tasks;
 
 namespace NASBar {
 public static partial class QuickConnect {
-    public static string ServUrl = "https://global.quickconnect.to/Serv.php";
+    // NASBAR_QC_URL preusmeri poizvedbe (npr. na nadomestni strežnik pri testih).
+    public static string ServUrl = Environment.GetEnvironmentVariable("NASBAR_QC_URL") ?? "https://global.quickconnect.to/Serv.php";
 
     private static HttpClient http;
     private static HttpClient Http {
@@ -173,6 +174,27 @@ public static partial class QuickConnect {
             if (times[i].HasValue) return new QcRoute { Base = candidates[i].Item1, Kind = candidates[i].Item2, Ms = times[i].Value };
         }
         return null;
+    }
+
+    /// <summary>Čas odziva kandidata v ms ali null, če ne odgovori ali je to drug NAS.</summary>
+    public static async Task<double?> PingPong(string baseUrl, bool viaTunnel, string[] expectedMd5) {
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        try {
+            // Pingi imajo svojo, krajšo mejo, da nedosegljiv kandidat ne zadrži ostalih.
+            using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5)))
+            using (var req = new HttpRequestMessage(HttpMethod.Get, baseUrl.TrimEnd('/') + "/webman/pingpong.cgi?action=cors&quickconnect=true")) {
+                // Posrednik zahteva piškotek tunela; odjemalec piškotkov ne pošilja sam.
+                if (viaTunnel) req.Headers.TryAddWithoutValidation("Cookie", "type=tunnel");
+                var resp = await Http.SendAsync(req, cts.Token);
+                if (resp.StatusCode != HttpStatusCode.OK) return null;
+                var o = Json.Obj(Json.Parse(await Json.ReadText(resp)));
+                // Šteje le NAS, čigar ezid je eden od pričakovanih odtisov.
+                if (!Json.GetBool(o, "success") || !expectedMd5.Contains(Json.GetStr(o, "ezid"))) return null;
+                return sw.Elapsed.TotalMilliseconds;
+            }
+        } catch {
+            return null;
+        }
     }
 
     private static async Task<Entry[]> ServerInfo(string id, string command) {

@@ -11,7 +11,7 @@ namespace NASBar
     public partial class DsmClient
     {
         // --- Packages: verfügbare Updates, sortiert nach Name ---
-        public async System.Threading.Tasks.Task<List<PackageUpdate>> PackageUpdatesAsync()
+        public async System.Threading.Tasks.Task<List<PackageUpdate>> PackageUpdates()
         {
             var list = new List<PackageUpdate>();
             // verfügbare Updates abfragen; bei Fehler mit einfacheren Parametern erneut
@@ -78,7 +78,7 @@ namespace NASBar
             return list.OrderBy(x => x.Name).ToList();
         }
 
-        public async System.Threading.Tasks.Task InstallBetaAsync(string id)
+        public async System.Threading.Tasks.Task UpdatePackage(string id)
         {
             // The package id is wrapped in quotes as a JSON string literal, and volume_path is
             // sent as an empty JSON string.
@@ -88,7 +88,7 @@ namespace NASBar
         }
 
         // --- Aktive Sitzungen, zuletzt verbundene zuerst ---
-        public async System.Threading.Tasks.Task<List<SessionInfo>> SessionsAsync()
+        public async System.Threading.Tasks.Task<List<SessionInfo>> Sessions()
         {
             var dkm = await Call("SYNO.Core.CurrentConnection", "list", 1,
                 new Dictionary<string, string> { { "sort_by", "\"time\"" }, { "sort_direction", "\"DESC\"" } }, true);
@@ -111,7 +111,7 @@ namespace NASBar
             }
             return result;
         }
-        public async System.Threading.Tasks.Task KillAsync(SessionInfo s)
+        public async System.Threading.Tasks.Task KillSession(SessionInfo s)
         {
             try
             {
@@ -128,7 +128,7 @@ namespace NASBar
         }
 
         // --- Snapshots je Shared Folder ---
-        public async System.Threading.Tasks.Task<List<SnapshotInfo>> SnapshotsAsync()
+        public async System.Threading.Tasks.Task<List<SnapshotInfo>> Snapshots()
         {
             var result = new List<SnapshotInfo>();
             var sdata = await Call("SYNO.Core.Share", "list", 1,
@@ -173,7 +173,7 @@ namespace NASBar
         }
 
         // --- Datei ins Share laden (FileStation-Upload, multipart/form-data) ---
-        public async System.Threading.Tasks.Task<string> UploadFileAsync(string folder, string fileName, byte[] data)
+        public async System.Threading.Tasks.Task<string> UploadFile(string folder, string fileName, byte[] data, Action<int> progress = null)
         {
             // Logging in first ensures the session id is in the query string. The multipart post
             // does not go through Call.
@@ -185,7 +185,8 @@ namespace NASBar
             string url = baseUrl + "/webapi/" + up.Path + "?api=SYNO.FileStation.Upload&version=" + up.MinVersion + "&method=upload&_sid=" + Uri.EscapeDataString(sid ?? "");
             var extra = new List<KeyValuePair<string, string>> {
                 Kv("path", path), Kv("create_parents", "true"), Kv("overwrite", "true") };
-            var dkm = await PostMultipart(url, extra, "file", fileName, data, "application/octet-stream");
+            // Odjemalec bulk ima dolgo mejo, da gredo skozi tudi velike datoteke.
+            var dkm = await PostMultipart(url, extra, "file", fileName, data, "application/octet-stream", true);
             if (!Json.GetBool(dkm, "success"))
             {
                 // If the reply has no error code, -3 is used. Codes 408, 1800 and 1805 get the
@@ -193,13 +194,14 @@ namespace NASBar
                 int c = (int)Json.GetNum(Json.GetObj(dkm, "error"), "code", -3);
                 throw new DsmError(c, (c == 408 || c == 1800 || c == 1805) ? Loc.L("Mapa ") + path + Loc.L(" ne obstaja ali vanjo ni mogoče pisati") : Loc.L("Nalaganje ni uspelo (napaka ") + c + ")", false);
             }
+            progress?.Invoke(100);
             // The result is the remote path of the uploaded file. For example, folder "docs/" and
             // "a.txt" give "/docs/a.txt".
             return path.TrimEnd('/') + "/" + fileName;
         }
 
         // --- Datei-Freigabe-Link erstellen ---
-        public async System.Threading.Tasks.Task<string> CreateShareLinkAsync(string path, int validDays)
+        public async System.Threading.Tasks.Task<string> ShareLink(string path, int validDays)
         {
             var extra = new Dictionary<string, string> { { "path", "\"" + path + "\"" } };
             // The expiry is local today plus validDays, as a date only. A value of zero or less
@@ -214,6 +216,33 @@ namespace NASBar
                 if (u != null) return u;
             }
             throw new DsmError(-6, Loc.L("DSM ni vrnil povezave za deljenje"), false);
+        }
+
+        // Čas posnetka: "time" kot Unix čas ali datum, sicer ime posnetka, kot ga da DSM,
+        // npr. "GMT+02-2024.05.01-03.00.07" (pas, datum, ura). Null, če ga ni mogoče prebrati.
+        static DateTime? ParseSnapTime(string s)
+        {
+            if (string.IsNullOrEmpty(s)) return null;
+            var m = System.Text.RegularExpressions.Regex.Match(s, @"^GMT([+-]\d{1,2})-(\d{4})\.(\d{2})\.(\d{2})-(\d{2})\.(\d{2})\.(\d{2})");
+            if (!m.Success) return ParseTime(s);
+            Func<int, int> g = i => int.Parse(m.Groups[i].Value);
+            return new DateTimeOffset(g(2), g(3), g(4), g(5), g(6), g(7), TimeSpan.FromHours(g(1))).LocalDateTime;
+        }
+
+        // Primerja številske dele po vrsti, npr. "7.2.1-69057" je novejša od "7.2.0-64570".
+        static bool IsNewer(string candidate, string installed)
+        {
+            var a = System.Text.RegularExpressions.Regex.Matches(candidate ?? "", @"\d+");
+            var b = System.Text.RegularExpressions.Regex.Matches(installed ?? "", @"\d+");
+            for (int i = 0; i < Math.Max(a.Count, b.Count); i++)
+            {
+                // Vodilne ničle odpadejo, zato je daljše število večje.
+                string x = (i < a.Count ? a[i].Value : "0").TrimStart('0'), y = (i < b.Count ? b[i].Value : "0").TrimStart('0');
+                if (x.Length != y.Length) return x.Length > y.Length;
+                int c = string.CompareOrdinal(x, y);
+                if (c != 0) return c > 0;
+            }
+            return false;
         }
     }
 
@@ -241,7 +270,7 @@ namespace NASBar
         public DateTime? Last;
         public int Count;
         /// <summary>
-        /// This field is not set in SnapshotsAsync.
+        /// This field is not set in Snapshots.
         /// </summary>
         public bool Scheduled;
     }
