@@ -101,7 +101,7 @@ namespace NASBar
                 if (ws != null && ws.State == WebSocketState.Open && loggedIn) return;
                 Drop();
 
-                HttpClient httpClient = NasHttp.Make(baseUrl);
+                HttpClient httpClient = NasHttp.Create(null, 15, false);
                 // TrueNAS reports its version on a well-known HTTP endpoint.
                 using (HttpResponseMessage resp = await httpClient.GetAsync(baseUrl + "/api/versions"))
                 {
