@@ -27,11 +27,8 @@ public static class TrueNas
 
     public static Task Run(int port, string[] args)
     {
-        foreach (string a in args)
+        foreach (var (k, v, p) in Pairs(args))
         {
-            int eq = a.IndexOf('='); if (eq < 0) continue;
-            string k = a.Substring(0, eq), v = a.Substring(eq + 1);
-            string[] p = v.Split(':');
             switch (k)
             {
                 case "key": key = v; break;
@@ -63,6 +60,10 @@ public static class TrueNas
         app.Map("/api/current", ctx => Accept(ctx, false, app));
         return app.RunAsync();
     }
+
+    /// <summary>The key=value args, each value also split at ':'.</summary>
+    public static IEnumerable<(string, string, string[])> Pairs(string[] args) =>
+        args.Where(a => a.Contains('=')).Select(a => (a.Substring(0, a.IndexOf('=')), a.Substring(a.IndexOf('=') + 1), a.Substring(a.IndexOf('=') + 1).Split(':')));
 
     static JsonObject Pool(string name, double size, double used) =>
         new JsonObject { ["name"] = name, ["status"] = "ONLINE", ["healthy"] = true, ["size"] = size, ["allocated"] = used, ["free"] = size - used };

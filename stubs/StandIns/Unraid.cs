@@ -22,11 +22,8 @@ public static class Unraid
 
     public static Task Run(int port, string[] args)
     {
-        foreach (string a in args)
+        foreach (var (k, v, p) in TrueNas.Pairs(args))
         {
-            int eq = a.IndexOf('='); if (eq < 0) continue;
-            string k = a.Substring(0, eq), v = a.Substring(eq + 1);
-            string[] p = v.Split(':');
             switch (k)
             {
                 case "key": key = v; break;
