@@ -9,12 +9,6 @@ namespace NASBar
 {
     public partial class NasMonitor
     {
-        public Task AddLink(string url)
-        {
-            // distinguishes links from torrent files handles dropped on the widget
-            return RemoteFile(lib.TaskList(url, s => s.ToLowerInvariant().EndsWith(".torrent") ? s : null).ToArray());
-        }
-
         static string ShortName(string url)
         {
             int i = url.IndexOf("dn=", StringComparison.OrdinalIgnoreCase);
@@ -46,18 +40,7 @@ namespace NASBar
                 Send(Loc.L("Torrenta ni bilo mogoče dodati"), string.Join("\n", failed), "downloads");
             }
             // The refresh isn't awaited; Fire updates the widget right away.
-            Task _ = Refresh(); Fire();
-        }
-
-        async Task HomeExtras(bool force)
-        {
-            // Devices are scanned only on the local connection, and only once a snapshot exists.
-            if (State.Connection != AppState.Conn.Local || State.Snapshot == null) return;
-            // The scan runs at most every 300 s unless forced. The time is stamped before
-            // awaiting, so overlapping calls don't start a second scan.
-            if (!force && (DateTime.UtcNow - devicesAt).TotalSeconds < 300) return;
-            devicesAt = DateTime.UtcNow;
-            State.LocalDevices = await ScanLocalDevices(State.Snapshot.ServerTimeSec);
+            Task _ = Refresh(false); Fire();
         }
 
         // MAC address of a device on this network
@@ -121,45 +104,6 @@ namespace NASBar
         void Fire() { Action h = Updated; if (h != null) h(); }
 
 
-        // --- NAS details ---
-        async Task NasExtras(bool force)
-        {
-            // Only models exposing either hardware API are queried.
-            if (!(State.Api.ContainsKey("SYNO.Core.Hardware.PowerInfo") || State.Api.ContainsKey("SYNO.Core.Hardware.PowerConf"))) return;
-            var now = DateTime.UtcNow;
-            // The timestamp is set before the requests, so failed or slow calls still wait 5
-            // minutes unless forced.
-            if (!force && (now - hardwareAt).TotalMinutes < 5) return;   // fans, power, serial, led
-            hardwareAt = now;
-            string json;
-            lib.LogMode m = force ? lib.LogMode.Normal : lib.LogMode.Quiet;   // doesn't exist on all models
-            try { json = await lib.Post("SYNO.Core.Hardware.PowerInfo", "1", "get", "", m); }
-            catch { json = null; }
-            if (json != null) State.Hardware = lib.JsonToTable(json);
-            string device;
-            // PowerConf is only read when a beep, LED or kiosk schedule exists.
-            if (Settings.BeepSchedule != null || Settings.LedSchedule != null || Settings.KioskPlan != null) { try { device = await lib.Post("SYNO.Core.Hardware.PowerConf", "1", "get", "", m); } catch { device = null; } }
-            else device = null;
-            var cfg = device != null ? lib.Decode(device) : null;
-            if (cfg != null)
-            {
-                object shown;
-                // Zero or missing hibernation leaves the previous State.Sleep as it was.
-                if (cfg.TryGetValue("hdd_hibernation", out shown) && Convert.ToInt32(shown) > 0) State.Sleep = Convert.ToInt32(shown);
-
-                // change on the schedule rather than watching the button: DSM shows the switch separately from the schedule
-                int sched = Lcd.Blank(Settings.KioskPlan); if (sched < 0) sched = Lcd.Blank(Settings.BeepSchedule);
-                if (sched == 0 || sched == 1) { if (cfg.ContainsKey("beep_control_enabled")) ForceBeep(sched == 0); }
-                foreach (string key in new[] { "led_brightness_mode", "led_brightness" })
-                {
-                    if (sched == 0 || sched == 1) { if (cfg.ContainsKey(key)) ForceLed(key, sched == 0); }   // forces either on or off per the plan
-                    object v;
-                    // The current LED values are recorded whether or not a schedule forced them.
-                    if (cfg.TryGetValue(key, out v)) SeenDevice(key, lib.Num(v));
-                }
-            }
-        }
-
         /// <summary>Web services recognised from the running containers and the installed packages.</summary>
         public List<ServiceItem> DetectServices()
         {
@@ -217,97 +161,6 @@ namespace NASBar
             if (changed) { try { Settings.Save(); } catch { } }
         }
 
-
-
-
-
-
-
-        // --- actions (uploads, backup, services, torrents) ---
-
-        /// <summary>Upload files to a NAS folder (via the File Station API). With share=true it creates one public sharing link per file and copies the links to the clipboard.</summary>
-        public async Task UploadFiles(string[] paths, bool share)
-        {
-            if (paths == null || paths.Length == 0 || paths[0] == null) return;
-            if (!State.Api.ContainsKey("SYNO.FileStation.Upload"))
-            {
-                lib.Popup(Loc.L("Pošiljanje datotek na NAS ni na voljo"), Colors.Red, Loc.L("File Station ni dosegljiv (vpisi drugačen naslov/vrata v Nastavitvah)."), 10);
-                return;
-            }
-            State.WorkingAdd("upload");
-            string folder = Settings.UploadFolder ?? "/Uploads";
-            var uploaded = new List<string>();
-            try
-            {
-                // Null entries are skipped. Only the first element is checked before the loop.
-                foreach (object o in paths)
-                {
-                    string path = o as string;
-                    if (path == null) continue;
-                    string name = Path.GetFileName(path);
-                    string result = lib.DoUpload(path, name);
-                    if (result == null) continue;
-                    // A reply that isn't JSON is still counted as uploaded.
-                    var body = result.StartsWith("{") ? lib.Decode(result) : null;
-                    if (body != null && !(bool)body["success"]) { lib.LogNasError("SYNO.FileStation.Upload",result); continue; }
-                    // The remote path joins the folder, trailing slash trimmed, with the file
-                    // name: "/Uploads/" and "a.txt" give "/Uploads/a.txt".
-                    uploaded.Add(folder.TrimEnd('/') + "/" + name);
-                }
-                if (uploaded.Count == 0) { lib.Popup(Loc.L("Pošiljanje ni uspelo"), Colors.Red, string.IsNullOrEmpty(lib.uploadError) ? folder : lib.uploadError, 8); return; }
-                Log.Write(Loc.L("Pošlji datoteke: ") + uploaded.Count);
-
-                if (share)
-                {
-                    var links = new List<string>(); var made = new List<string>();
-                    foreach (string path in uploaded)
-                    {
-                        string link = await ShareLink(path);
-                        if (link != null) { links.Add(link); made.Add(audit.basename(path)); }
-                    }
-                    if (links.Count > 0)
-                    {
-                        // A clipboard failure is swallowed so the notification and popup still
-                        // show.
-                        try { System.Windows.Forms.Clipboard.SetText(string.Join("\n", links)); } catch (Exception e) { Swallow("clipboard", e); }
-                        Send(Loc.L("Povezava je ustvarjena"), links.Count == 1 ? links[0] : "" + links.Count + Loc.L(" povezav – kopirano v odložišče"));
-                        lib.Popup(Loc.L("Ustvarjena ") + links.Count + " " + (links.Count == 1 ? Loc.L("javna povezava do datoteke") : Loc.L("javnih povezav datotek")), Colors.Green, Loc.L("kopirano v odložišče"));
-                    }
-                    else lib.Popup(Loc.L("Datoteke so na NAS-u, javne povezave pa niso uspele"), Colors.Red, Loc.L("sharing.link ni priprav na to datoteko"), 8);
-                }
-                else lib.Popup(Loc.L("Poslano na NAS: ") + uploaded.Count + "x", Colors.Green, string.Join(", ", uploaded.Select(audit.basename).ToArray()));
-            }
-            catch (Exception error) { lib.LogError(Loc.L("Pošlji datoteke"), error); lib.Popup(Loc.L("Pošiljanje ni uspelo"), Colors.Red, error.Message, 8); }
-            finally { State.WorkingDone("upload"); }
-            Fire();
-        }
-
-
-
-        // how fast is the NAS running
-        public async Task RunNasSpeed()
-        {
-            State.SpeedNasBusy = true; Fire();
-            var t = new AsusSpeedTest(); t.BaseUrl = lib.BaseUrl;
-            double dl = t.Download(), up = t.Upload();
-            SpeedTestResult test = null;
-            // The NAS-side test runs only when the API exists. A failure leaves its two figures
-            // null.
-            if (State.Api.ContainsKey("SYNO.Core.SpeedTest")) try { test = await new SpeedTestClient().Run(lib); } catch { }
-            State.SpeedNas = new NasSpeedResult(dl, up, test == null ? (double?)null : test.DownloadMbps, test == null ? (double?)null : test.UploadMbps, DateTime.UtcNow);
-            State.SpeedNasBusy = false; Fire();
-        }
-
-        /// <summary>Network speed measured independently of the NAS.</summary>
-        public async Task RunNetSpeed()
-        {
-            State.SpeedNetBusy = true; Fire();
-            var r = await new TrafficBeamClient().Run();
-            // With no result, the speeds stay null and the message explains why.
-            State.SpeedNet = r == null ? new NetSpeedResult(null, null, null, "TrafficBeam didn't deliver a result on the first run (they are throttling an automated IP) – try again later.", DateTime.UtcNow) : new NetSpeedResult(r.DownloadMbps, r.UploadMbps, r.Ping, null, r.At);
-            State.SpeedNetBusy = false; Fire();
-        }
-
         public string HostOf(NetDevice d)
         {
             string h = (d.Host ?? "").Trim();
@@ -321,32 +174,6 @@ namespace NASBar
             // isn't pinged.
             if (h.Length == 0 || h.Equals("auto", StringComparison.OrdinalIgnoreCase)) return d.Kind == "router" || d.Kind == "modem" ? State.Gateway : null;
             return h;
-        }
-
-        async Task NetworkExtras(bool force)
-        {
-            // Hosts are trimmed and deduplicated, so devices sharing one address are pinged once.
-            var targets = Settings.Network.Select(HostOf).Where(h => !string.IsNullOrEmpty(h)).Select(h => h.Trim()).Distinct().ToList();
-            if (targets.Count == 0) return;
-            var ping = new Ping(); var res = new Dictionary<string, double?>();
-            // parallel: worst case as the slowest single one, not the sum of the timeouts
-            var rounds = await Task.WhenAll(targets.Select(t => ping.Round(t, 2)));
-            for (int i = 0; i < targets.Count; i++)
-            {
-                var r = rounds[i];
-                string host = targets[i];
-                // A host counts as answering if at least one probe is non-negative. No probes, or
-                // all negative, records null (down).
-                if (r.Count == 0) res[host] = null; else if (r.Exists(w => w >= 0)) res[host] = Math.Round(r.Average()); else res[host] = null;
-                var rd = State.NetSamples.Find(s => s.Host == host);
-                // A history entry is created the first time a host is seen and kept across rounds.
-                if (rd == null) { rd = new NetReading(host); State.NetSamples.Add(rd); }
-                rd.Add(r);
-            }
-            State.NetStatus = res;
-            if (State.NetStatus.Count == 0) return;
-            // The router read isn't awaited, so pinging isn't delayed by it.
-            if ((DateTime.UtcNow - lastRouter).TotalSeconds >= RouterInterval) { var _r = RefreshRouter(); }
         }
 
         double RouterInterval
@@ -368,21 +195,30 @@ namespace NASBar
             // The timestamp is set before the read, so the RouterIfStale call at the end normally
             // finds the data fresh. Only a read slower than the interval starts another one.
             lastRouter = DateTime.UtcNow;
-            State.Router = new RouterMonitor().Read(Settings, State.Gateway);
-            RestSample(State.Router);
-            Log.Check(Loc.L("Router: ") + (State.Router.Ok ? State.Router.Vendor : RouterMonitor.kind(State.Router.Error)));
-            // RouterError is only kept while no router has been chosen. RestStatus always carries
-            // the result.
-            State.RouterError = !Settings.RouterChosen ? RouterMonitor.kind(State.Router.Error) : null;
-            State.RestStatus = RouterMonitor.kind(State.Router.Error);
-            if (State.Router.Ok)
+            // Branje, ki še teče, se ne podvoji.
+            if (routerBusy) return;
+            routerBusy = true;
+            bool answered = State.Router != null;
+            try
             {
-                if (!Settings.RouterChosen) SuggestRouter();
-                RouterNotices();
-                // the gateway is right behind the modem: expose it on the network list too
-                if (Settings.AutoDevices && Settings.RouterChosen && !Settings.Network.Any(d => d.Kind == "router") && State.Network.Any(d => d.Kind == "modem")) { var _a = AddFound(Settings.RouterKind == "tenda" ? "Mercusys" : Settings.RouterKind == "fritz" ? "FRITZ!Box" : (Settings.RouterKind == "tplink" ? "TP-Link" : "znamka") + Loc.L(" router"), "router", State.Router.Address); }
+                State.Router = await RouterTools.Read(Settings.RouterKind, Settings.RouterHost, Settings.RouterUser, Settings.RouterPassword,
+                    State.Gateway, () => Task.FromResult(State.HaStates), Settings.RouterHaEntities);
+                State.RouterError = null;
             }
-            if (State.Connection == AppState.Conn.Remote && Settings.RouterActive) { var __r = RefreshHa(); }
+            catch (Exception e) { State.Router = null; State.RouterError = Root(e).Message; }
+            finally { routerBusy = false; }
+            var r = State.Router;
+            // LinkOf and PcAttachment read the AiMesh data from here.
+            State.Asus = r != null ? r.Asus : null;
+            if (r != null) { History.Add(NASBar.History.M.WanDown, r.RateDown); History.Add(NASBar.History.M.WanUp, r.RateUp); }
+            // Vsako obvestilo enkrat: ključ ostane v notifiedRouter, dokler stanje ne mine.
+            if (r != null && r.WanUp == false && notifiedRouter.Add("wan") && Settings.NotifyNetwork) Send(Loc.L("Internet ni povezan"), r.Title ?? Loc.L("Usmerjevalnik"), "network");
+            else if (r != null && r.WanUp == true && notifiedRouter.Remove("wan") && Settings.NotifyNetwork) Send(Loc.L("Internet povezan"), r.Title ?? Loc.L("Usmerjevalnik"), "network");
+            if (r != null && !string.IsNullOrEmpty(r.FirmwareAvailable) && notifiedRouter.Add("fw:" + r.FirmwareAvailable) && Settings.NotifyUpdates && Settings.FirstNotice("router:" + r.FirmwareAvailable))
+                Send(Loc.L("Na voljo je firmware ") + r.FirmwareAvailable, r.Title ?? Loc.L("Usmerjevalnik"), "network");
+            if (r != null) notifiedRouter.Remove("lost");
+            else if (answered && Settings.RouterKind == "upnp" && notifiedRouter.Add("lost") && Settings.NotifyNetwork) Send(Loc.L("Usmerjevalnik"), Loc.L("Usmerjevalnik se je prenehal odzivati na UPnP."), "network");
+            Fire();
             RouterIfStale();
         }
 
@@ -471,15 +307,6 @@ namespace NASBar
                 if (band == Loc.L("kabel")) return Tuple.Create(attach, Loc.L("kabel"));
             }
             return Tuple.Create(attach, pc != null && pc.Wifi ? "Wi-Fi" : Loc.L("kabel"));
-        }
-
-        async Task HomeAssistantExtras(bool force)
-        {
-            var now = DateTime.UtcNow;
-            // Home Assistant is read at most every 20 s unless forced.
-            if (!force && (now - haAt).TotalSeconds < 20) return;
-            haAt = now;
-            await RefreshHa();
         }
 
 

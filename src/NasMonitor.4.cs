@@ -53,6 +53,31 @@ namespace NASBar
             return route;
         }
 
+        // Po uspeli oddaljeni poti poišče NAS doma: LAN naslove, ki jih je sporočil QuickConnect.
+        private async Task LearnLocal()
+        {
+            if ((DateTime.UtcNow - lastLanLearn).TotalMinutes < 10) return;
+            lastLanLearn = DateTime.UtcNow;
+            try
+            {
+                var lan = QuickConnect.LastLan;
+                if (lan == null) return;
+                foreach (var ip in lan.Item1.Where(QuickConnect.IsPrivateIPv4))
+                {
+                    // HTTPS ima prednost; HTTP le, če ta ne odgovori.
+                    bool https = await TcpProbe(ip, lan.Item2, 800) != null;
+                    if (!https && await TcpProbe(ip, lan.Item3, 800) == null) continue;
+                    Settings.LocalHost = ip;
+                    Settings.Port = https ? lan.Item2 : lan.Item3;
+                    Settings.Https = https;
+                    Settings.Save();
+                    Log.Write(Loc.L("Najden lokalni naslov NAS-a: ") + ip + Loc.L(" – doma se odslej povezujem neposredno"));
+                    return;
+                }
+            }
+            catch (Exception e) { Log.Write(Loc.L("Iskanje lokalnega naslova: ") + Root(e).Message); }
+        }
+
         private async Task RefreshCore(bool includeSlow, int gen)
         {
             if (!Settings.IsConfigured)
@@ -138,7 +163,7 @@ namespace NASBar
                 return;
             }
             // After an auth failure or an OTP request, refreshes stop sending the stored
-            // credentials. TestConnection clears both flags before it tries again.
+            // credentials. TestLogin clears both flags before it tries again.
             if (State.AuthBlocked || State.NeedsOtp) return; // ne potiskamo računa v zaklep
 
             Client.Configure(baseUrl, Settings.User.Trim(), Settings.Password, Settings.DeviceToken, tunnel);
@@ -212,7 +237,7 @@ namespace NASBar
             }
         }
 
-        internal async Task<string> TestConnection(String otp)
+        public async Task<string> TestLogin(String otp)
         {
             // Clearing both flags lets an explicit test attempt a login even after a lockout or
             // OTP prompt had stopped refreshes.
@@ -311,7 +336,7 @@ namespace NASBar
             return jaz.Count;
         }
 
-        public async Task Remove(DlTask t)
+        public async Task DeleteTask(DlTask t)
         {
             try
             {

@@ -75,7 +75,7 @@ namespace NASBar
         }
 
         // Ročno osveževanje enega RSS vira.
-        public async Task RefreshRssSite(RssSite site)
+        public async Task RssRefresh(RssSite site)
         {
             try
             {
@@ -94,7 +94,7 @@ namespace NASBar
         }
 
         // Dodajanje povezave za prenos.
-        public async Task AddUrl(string url)
+        public async Task AddLink(string url)
         {
             url = (url ?? string.Empty).Trim();
             if (url.Length == 0) return;
@@ -116,6 +116,55 @@ namespace NASBar
                 Reported(new List<string> { ShortName(url) }, new List<string>());
             }
             catch (Exception e) { Reported(new List<string>(), new List<string> { Root(e).Message }); }
+        }
+
+        // RSS viri Download Station in njihove zadnje novice; z odprtim oknom največ na minuto, sicer na 5 minut.
+        private async Task RssExtras(bool force)
+        {
+            if (!force && (DateTime.UtcNow - lastRss).TotalSeconds < (PopupVisible ? 60 : 300)) return;
+            lastRss = DateTime.UtcNow;
+            try
+            {
+                var sites = await Client.RssSites();
+                foreach (var site in sites) site.Items = await Client.RssItems(site.Id, 15);
+                State.Rss = sites;
+            }
+            // Brez RSS (ali brez pravic) se kartica skrije.
+            catch { State.Rss = null; }
+        }
+
+        // Dodajanje datotek .torrent (spuščenih na okno ali izbranih).
+        public async Task AddTorrentFiles(string[] paths)
+        {
+            if (paths == null || paths.Length == 0) return;
+            if (!await EnsureConnected())
+            {
+                State.Error = Loc.L("NAS ni dosegljiv – torrenta ni bilo mogoče dodati.");
+                Fire();
+                return;
+            }
+            var added = new List<string>();
+            var failed = new List<string>();
+            var chooser = Settings.ChooseFiles ? ChooseFiles : null;
+            foreach (var path in paths)
+            {
+                string name = System.IO.Path.GetFileName(path);
+                try
+                {
+                    byte[] data = System.IO.File.ReadAllBytes(path);
+                    if (Torrents != null) await Torrents.AddTorrent(data, name, Destination, chooser);
+                    else
+                    {
+                        if (!Settings.IsSynology) throw new NasError(Loc.L("Za ta NAS ni nastavljen program za prenose (Nastavitve → Prenosi)."), false);
+                        await Client.AddTorrent(data, name, Destination, chooser);
+                    }
+                    added.Add(name);
+                }
+                // Preklicana izbira datotek ni napaka.
+                catch (OperationCanceledException) { State.Notice = Loc.L("Torrent preklican: ") + name; }
+                catch (Exception e) { failed.Add(name + ": " + Root(e).Message); }
+            }
+            Reported(added, failed);
         }
 
         // Preverjanje storitev na 60 s in učenje MAC naslova NAS-a.
@@ -153,7 +202,7 @@ namespace NASBar
         }
 
         // Ponovni zagon ali izklop NAS-a.
-        public async Task Power(string action)
+        public async Task NasPower(string action)
         {
             try
             {
@@ -168,6 +217,9 @@ namespace NASBar
             }
             Fire();
         }
+
+        // MAC naslov NAS-a v domačem omrežju.
+        private string ReadNasMac() { return ResolveMac(Settings.LocalHost.Trim()); }
 
         // Shrani zgodovino in se odjavi.
         public async Task Shutdown()

@@ -170,6 +170,9 @@ namespace NASBar
             }
         }
 
+        // Neuspela prijava, ki je prejšnje branje še ni videlo.
+        Func<Tuple<string, string>, bool> uc { get { return x => !seenSecurity.Contains(x.Item1 + "|" + x.Item2); } }
+
         private async Task NasHardwareExtras()
         {
             DateTime now = DateTime.UtcNow;

@@ -24,7 +24,7 @@ public partial class NasMonitor
         Fire();
     }
 
-    public async Task Upload(string[] paths, bool share)
+    public async Task UploadFiles(string[] paths, bool share)
     {
         // ciljna mapa: mapa za nalaganje, sicer mapa za prenose, sicer privzeta mapa NASa
         var folder = (Settings.UploadFolder ?? "").Trim();
@@ -90,7 +90,7 @@ public partial class NasMonitor
             {
                 await Backend.ContainerAction(action, c);
                 lastOtherExtras = DateTime.MinValue;
-                await OtherExtras(true);
+                await RefreshOtherExtras(true);
             }
             catch (Exception e) { State.Error = c.Name + ": " + Root(e).Message; }
             Fire();
@@ -105,7 +105,7 @@ public partial class NasMonitor
         await Refresh(false);
     }
 
-    public async Task TestNasSpeed()
+    public async Task RunNasSpeed()
     {
         if (State.NasSpeedRunning) return;
         var folder = (Settings.DownloadDestination ?? "").Trim();
@@ -125,7 +125,7 @@ public partial class NasMonitor
         Fire();
     }
 
-    public async Task TestInternetSpeed()
+    public async Task RunNetSpeed()
     {
         if (State.NetSpeedRunning) return;
         State.NetSpeedRunning = true;
@@ -137,6 +137,9 @@ public partial class NasMonitor
         State.NetSpeedRunning = false;
         Fire();
     }
+
+    // Faza testa hitrosti interneta (odzivnost, prenos, pošiljanje) za prikaz v oknu.
+    private void ShowNetSpeedPhase(string phase) { NetSpeedPhase = phase; Fire(); }
 
     public async Task RefreshNetwork(bool force)
     {

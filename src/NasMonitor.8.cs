@@ -8,7 +8,7 @@ using System.Xml.Linq;
 namespace NASBar {
 public partial class NasMonitor {
     /// <summary>Pokliči storitev Home Assistanta za entiteto in počakaj na posodobljeno stanje.</summary>
-    public async Task Toggle(HAEntity e, string service = "toggle", Dictionary<string, object> extra = null) {
+    public async Task HaCall(HAEntity e, string service = "toggle", Dictionary<string, object> extra = null) {
         if (Settings.Demo) {
             if (service == "toggle") e.State = e.State == "on" ? "off" : "on";   // lažna izmenjava
             State.Notice = Loc.L("Demo: ukaz ") + service + Loc.L(" za ") + e.Name;
@@ -57,7 +57,7 @@ public partial class NasMonitor {
     }
 
     /// <summary>Osveži stanje NAS-a. Generation preveri, da odgovor ne gre v zastaran NAS ali profil.</summary>
-    public async Task RefreshSynology(int gen, bool includeSlow) {
+    async Task RefreshOther(bool includeSlow, int gen) {
         string active = await ReachableBase(2500);
         // Drops the result if the NAS or profile changed while probing; otherwise state from a
         // stale box would overwrite the new one.
@@ -70,7 +70,7 @@ public partial class NasMonitor {
         }
         INasBackend b = Backend;
         if (!Settings.HasCredentials) { State.Error = NasKinds.UsesApiKey(Settings.Kind) ? Loc.L("Vpiši API ključ v nastavitvah.") : Loc.L("Vpiši uporabnika in geslo v nastavitvah."); return; }
-        // After an auth error no further logins are tried until TestConnection clears the flag.
+        // After an auth error no further logins are tried until TestLogin clears the flag.
         if (State.AuthBlocked) return;
         b.Configure(active, Settings);
         try {
@@ -152,7 +152,7 @@ public partial class NasMonitor {
     }
 
     /// <summary>Preveri dostopnost aktivnega protokola.</summary>
-    public async Task<string> TestConnection() {
+    private async Task<string> TestOther() {
         // Clears the auth block so a test with new credentials can log in again.
         State.AuthBlocked = false;
         string active = await ReachableBase(2500);

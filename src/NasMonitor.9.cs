@@ -14,7 +14,7 @@ namespace NASBar
 {
     public partial class NasMonitor
     {
-        private async Task RefreshUpdateOnly()
+        public async Task RefreshUpdateOnly()
         {
             if (Product.IsPackaged)
             {

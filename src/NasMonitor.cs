@@ -213,12 +213,106 @@ namespace NASBar
             // Only the refresh that belongs to the current generation may publish state or run the
             // queued refresh.
             if (gen == generation) Fire();
-            if (pendingRefresh && gen == generation)
+            // While another refresh is still running, the queued one is left to that refresh.
+            if (pendingRefresh && !busy && gen == generation)
             {
                 pendingRefresh = false;
                 // A refresh requested while this one ran is replayed once, always with the slow
                 // checks included.
                 await Refresh(true);
+            }
+        }
+
+        // Jedro osvežitve: licenca, NAS, dodatki, obvestila, omrežje, Home Assistant, zgodovina.
+        private async Task RefreshInner(bool includeSlow, int gen)
+        {
+            // Osvežitev, ki pride med tekočo, se ne podvoji: Refresh jo ponovi enkrat na koncu.
+            if (busy) { pendingRefresh = true; return; }
+            busy = true;
+            try
+            {
+                var now = DateTime.UtcNow;
+                // Licenca: lokalno stanje vsako uro, ključ pri strežniku enkrat na dan.
+                if ((now - licChecked).TotalHours >= 1) RefreshLicense();
+                if (!string.IsNullOrWhiteSpace(Settings.LicenseKey) && (now - licRevalidated).TotalDays >= 1) { licRevalidated = now; _ = RevalidateLicense(); }
+                // Demo napolni stanje in zgodovino sam.
+                if (Settings.Demo) { DemoData.Apply(this); return; }
+                // Po izteku preizkusa NAS, prenosi in obvestila mirujejo.
+                if (LicenseBlocked) return;
+
+                await RefreshCore(includeSlow, gen);
+                if (gen != generation) return;
+                if (State.IsOnline && !State.AuthBlocked && !State.NeedsOtp)
+                {
+                    if (Settings.IsSynology)
+                    {
+                        await RefreshExtras(includeSlow);
+                        if (State.Downloads != null && Torrents == null) await DownloadExtras(includeSlow);
+                    }
+                    else await RefreshOtherExtras(includeSlow);
+                    if (gen != generation) return;
+                    LearnProfileName();
+                    CheckFinished();
+                    CheckStorage();
+                }
+                // Storitve se preverjajo samo doma.
+                if (State.Connection == AppState.Conn.Online) await CheckServices(includeSlow);
+                if (State.Connection != AppState.Conn.Remote) await RefreshNetwork(includeSlow);
+                await RefreshHaIfDue(includeSlow);
+                if (gen != generation) return;
+
+                if (State.Connection != AppState.Conn.NotConfigured)
+                {
+                    bool online = State.IsOnline;
+                    if (wasOnline.HasValue && wasOnline.Value != online && Settings.NotifyNAS)
+                    {
+                        if (online) Send(NasName + Loc.L(" je spet dosegljiv"), Loc.L("Povezava z NAS-om je vzpostavljena."), "nas");
+                        else Send(NasName + Loc.L(" ni dosegljiv"), Loc.L("NAS se ne odziva."), "nas");
+                    }
+                    wasOnline = online;
+                }
+                RecordHistory();
+                WeeklySummary();
+                // Posodobitev aplikacije: vsakih 6 ur, ko je samodejno preverjanje vklopljeno.
+                if (Settings.AutoUpdate && !Product.IsPackaged && (now - lastAppUpdate).TotalHours >= 6)
+                {
+                    lastAppUpdate = now;
+                    await AppUpdateCheck(manual: false);
+                }
+            }
+            finally { busy = false; }
+        }
+
+        /// <summary>Čas vzpostavitve povezave TCP v ms ali null, če gostitelj ne odgovori v timeoutMs; nikoli ne vrže.</summary>
+        public static async Task<double?> TcpProbe(string host, int port, int timeoutMs)
+        {
+            host = (host ?? "").Trim().Trim('[', ']');
+            if (host.Length == 0 || port <= 0 || port > 65535) return null;
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            System.Net.Sockets.TcpClient c = null;
+            var connect = Task.Run(async () =>
+            {
+                System.Net.IPAddress ip;
+                if (!System.Net.IPAddress.TryParse(host, out ip))
+                    ip = (await System.Net.Dns.GetHostAddressesAsync(host)).OrderBy(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? 0 : 1).First();
+                c = new System.Net.Sockets.TcpClient(ip.AddressFamily);
+                await c.ConnectAsync(ip, port);
+            });
+            try
+            {
+                if (await Task.WhenAny(connect, Task.Delay(timeoutMs)) == connect)
+                {
+                    await connect;
+                    return sw.Elapsed.TotalMilliseconds;
+                }
+                return null;
+            }
+            catch { return null; }
+            finally
+            {
+                // Povezava, ki še čaka, se zapre, ko se izteče; njena napaka se ne širi.
+                _ = connect.ContinueWith(t => { var ignored = t.Exception; if (c != null) c.Close(); });
+                if (c != null) c.Close();
             }
         }
 
