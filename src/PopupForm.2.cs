@@ -121,7 +121,7 @@ namespace NASBar
                 bool collapsed = IsCollapsed(pageId, def.Id);
                 // The header hot zone toggles folding on click. The handler skips it when a drag
                 // has just set suppressClick.
-                AddHot(new RectangleF(x, y, w, 34f * s), "cardhead:" + def.Id, () => { if (!suppressClick) ToggleCollapsed(pageId, id); }, null);
+                AddHot(new RectangleF(x, y, w, 34f * s), "cardhead:" + def.Id, () => { if (!suppressClick) ToggleCollapsed(pageId, id); }, def.Title + " – " + Loc.L("zloži ali razširi"));
                 if (collapsed)
                 {
                     ch = Card(g, x, y, w, (cg, cy) =>

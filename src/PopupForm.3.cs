@@ -28,6 +28,8 @@ namespace NASBar {
                     new Action(delegate { TogglePanel("limit"); }), true, 11f, dlPanel == "limit");
                 CircleButton(g, turtle ? bx - 2f * cs - 6f * s : bx, by, cs, "\uE710", "addBtn", Theme.Download, Loc.L("Dodaj torrent"),
                     new Action(delegate { TogglePanel("add"); }), true, 11f, dlPanel == "add");
+                CircleButton(g, bx - (turtle ? 2 : 1) * (2f * cs + 6f * s), by, cs, "\uE81C", "chartBtn", Theme.Download, Loc.L("Hitrost – zadnjih 24 ur"),
+                    new Action(delegate { TogglePanel("chart"); }), true, 11f, dlPanel == "chart");
             }
             y += 170f * s + 4f * s;
 
@@ -96,6 +98,7 @@ namespace NASBar {
                 y += Gfx.Wrap(g, st.DownloadsError, F(10.5f, false, false), Theme.WarnText, x + 4f * s, y, w - 8f * s, false) + TabsGap * s;
             if (dlPanel == "add") y += AddCard(g, x, y, w) + 12f * s;
             if (dlPanel == "limit" && turtle) y += LimitCard(g, x, y, w) + 12f * s;
+            if (dlPanel == "chart") y += TransferHistoryCard(g, x, y, w) + 12f * s;
             if (!String.IsNullOrEmpty(st.Notice))
                 y += Gfx.Wrap(g, st.Notice, F(10.5f, true, false), Theme.GoodText, x + 4f * s, y, w - 8f * s, false) + TabsGap * s;
             if (!String.IsNullOrEmpty(st.Error))
@@ -307,43 +310,10 @@ namespace NASBar {
                 }).ToList();
             }
             int completed = d.Tasks.Count(delegate(DlTask t) { return t.Status == "finished" || t.Status == "seeding"; });
-            return Card(g, x, y, w, new Func<Graphics, float, float>(delegate(Graphics cg, float cy) {
-                float cy0 = cy, ix = x + 12f * s, iw = w - 24f * s;
-                cy += CardTitle(cg, ix, cy, iw, "", Loc.L("Opravila") + "  " + tasks.Count + (String.IsNullOrEmpty(taskSearch) ? String.Empty : " / " + d.Tasks.Count), null);
-                cy += 12f * s;
-                string[] sortNames = { Loc.L("po stanju"), Loc.L("po imenu"), Loc.L("po napredku"), Loc.L("po hitrosti") };
-                string sortLabel = Loc.L("Sortiraj") + ": " + sortNames[sortIdx];
-                HcMenuButton sortBtn = new HcMenuButton { Rect = new RectangleF(ix, cy, 120f, 26f), Text = sortLabel, ItemsValues = TaskSort.Keys, Value = TaskSort.Keys[sortIdx] };
-                DownloadStationItems.DrawMenuButton(cg, sortBtn, delegate(Rectangle r) { AddHot(r, "taskSort", new Action(delegate { ShowMenu(new[] { sortNames[0], sortNames[1], sortNames[2], sortNames[3] }, sortIdx, delegate(int i) { us.TaskSort = TaskSort.Keys[i]; us.Save(); Invalidate(); }); })); }, s);
-                HcSearchRowState srs = new HcSearchRowState { Query = taskSearch, Active = searchActive };
-                float tsW = iw - sortBtn.Rect.Width - 8f * s;
-                TaskViews.DrawSearchRow(cg, srs, new RectangleF(ix + sortBtn.Rect.Width + 8f * s, cy, tsW, 26f), delegate(Rectangle r) { AddHot(r, "taskSearchFocus", delegate { searchActive = true; UpdateAnimation(); Invalidate(); }); }, s);
-                cy += 34f * s;
-                Hc.HcTaskItemConfig tcfg = new Hc.HcTaskItemConfig();
-                Hc.DownloadStationItems.ApplyColors(tcfg, Theme.Accent, DlSettings.ColText, Theme.Overlay, Theme.Secondary);
-                float tcy = cy - 8f * s, tcyStart = tcy;
-                for (int i = scrollY == 0 ? 0 : (int)Math.Round((double)scrollY / (34f * s)); i < tasks.Count; i++) {
-                    Rectangle r = new Rectangle((int)x + 6, (int)tcy, (int)(w - 12 - 6), (int)(28f * s));
-                    DlTask task = tasks[i];
-                    Hc.HcTaskItem it = new Hc.HcTaskItem();
-                    it.Id = task.Id; it.Title = task.Title; it.Status = task.Status; it.Percent = task.Status == "extracting" ? -1 : (int)(task.Progress * 100);
-                    it.Speed = task.Down > 0 ? Fmt.Speed(task.Down) : '↑' + Fmt.Speed(task.Up);
-                    it.Size = Fmt.Bytes(task.Size); it.SeedingSkipped = d.Tasks.Count - completed;
-                    DownloadStationItems.DrawTaskItem(cg, it, tcfg, r, s, Theme.Download, Theme.Secondary, Theme.Tertiary, Theme.Danger, Theme.Secondary, null);
-                    AddHot(r, "dl:" + task.Id, delegate { monitor.OpenTaskMenu(task, r); });
-                    tcy += 34f * s;
-                }
-                cy += 34f * s * Math.Min(tasks.Count, 5);
-                if (d.Tasks.Count > 5 && tasks.Count > 5) {
-                    float th = 5 * (34f * s), trackH = th;
-                    AddHot(new RectangleF(ix, tcyStart, w - 24f * s, th), "taskWheel", null);
-                    float thumbH = Math.Max(18f * s, trackH * (5f / tasks.Count));
-                    float scrollMax = 34f * s * (tasks.Count - 5);
-                    float thumbY = scrollMax <= 0 ? tcyStart : tcyStart + (trackH - thumbH) * (scrollY / scrollMax);
-                    Gfx.FillRound(cg, new RectangleF(x + w - 10f * s, thumbY, 3f * s, thumbH), 2f * s, Gfx.A(Theme.Overlay, 60));
-                }
-                return cy - cy0;
-            }));
+            return Card(g, x, y, w, delegate(Graphics cg, float cy) {
+                return TaskList(cg, cy, x, w, d, sortIdx, us, tasks, completed,
+                    async delegate { confirmClear = false; await monitor.RemoveCompleted(); Invalidate(); });
+            });
         }
 
         protected override void OnKeyPress(KeyPressEventArgs e) {

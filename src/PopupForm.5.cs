@@ -146,7 +146,9 @@ namespace NASBar
             if (online && cfg.Services.Count > 0) cards.Add(Def("services", Loc.L("Storitve"), "\uE8FD", cy => ServicesCard(g, x, cy, w)));
             if (online && st.ContainersLoaded && st.Containers.Count > 0) cards.Add(Def("docker", "Docker", "\uE7B8", cy => DockerCard(g, x, cy, w)));
             if (online && st.Sessions != null && st.Sessions.Count > 0) cards.Add(Def("sessions", Loc.L("Prijavljeni"), "\uE77B", cy => SessionsCard(g, x, cy, w)));
+            if (online && st.Security != null) cards.Add(Def("security", Loc.L("Varnost"), "\uE83D", cy => SecurityCard(g, x, cy, w)));
             if (online && st.Hardware != null && (st.Hardware.FanConfigurable || st.Hardware.LedConfigurable || st.Hardware.BeepOnFan.HasValue)) cards.Add(Def("hardware", Loc.L("Strojna oprema"), "\uE713", cy => HardwareCard(g, x, cy, w)));
+            if (online && st.Util != null) cards.Add(Def("history", Loc.L("Zadnjih 24 ur"), "\uE81C", cy => HistoryCard(g, x, cy, w)));
             y = Cards(g, "nas", x, y, w, cards);
             return y;
         }

@@ -16,15 +16,46 @@ namespace NASBar
         {
             // The wording for several files leaves out the names and shows only the count.
             string name = files.Length == 1 ? Path.GetFileName(files[0]) : files.Length + Loc.L(" datotek");
-            DialogResult choice = MessageBox.Show(this,
+            DialogResult choice = DialogResult.Cancel;
+            RunModal(() => choice = MessageBox.Show(this,
                 Loc.L("Naložim ") + name + Loc.L(" na NAS in ustvarim povezavo za deljenje?\n\nDa = naloži in skopiraj povezavo\nNe = samo naloži"),
-                Loc.L("NASBar – nalaganje na NAS"), MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+                Loc.L("NASBar – nalaganje na NAS"), MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question));
             if (choice == DialogResult.Cancel) return;
             // The view switches to the first page before starting, and the returned task is not
             // awaited, so the dialog closes at once.
             SelectPage(0);
             Task t = monitor.UploadFiles(files, choice == DialogResult.Yes);
         }
+
+        /// <summary>Povlečeno v okno: Item1 = poti .torrent, Item2 = magnet ali http povezave iz besedila ali URL-ja.</summary>
+        private static Tuple<string[], string[]> DroppedItems(IDataObject d)
+        {
+            string[] torrents = DroppedFiles(d).Where(f => f.EndsWith(".torrent", StringComparison.OrdinalIgnoreCase)).ToArray();
+            var links = new List<string>();
+            foreach (string fmt in new[] { "UniformResourceLocatorW", "UniformResourceLocator", DataFormats.UnicodeText, DataFormats.Text })
+            {
+                if (!d.GetDataPresent(fmt)) continue;
+                object o = d.GetData(fmt);
+                var ms = o as MemoryStream;
+                string text = ms != null ? (fmt.EndsWith("W") ? System.Text.Encoding.Unicode : System.Text.Encoding.Default).GetString(ms.ToArray()) : o as string;
+                foreach (string line in (text ?? "").Split(new[] { '\r', '\n', '\0' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string t = line.Trim();
+                    if (t.StartsWith("magnet:", StringComparison.OrdinalIgnoreCase) ||
+                        ((t.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || t.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) && !t.Contains(" ")))
+                        if (!links.Contains(t)) links.Add(t);
+                }
+                if (links.Count > 0) break;
+            }
+            return Tuple.Create(torrents, links.ToArray());
+        }
+
+        /// <summary>Povlečene datoteke, ki niso .torrent – te se ponudijo za nalaganje na NAS.</summary>
+        private static string[] OtherFiles(IDataObject d)
+            => DroppedFiles(d).Where(f => !f.EndsWith(".torrent", StringComparison.OrdinalIgnoreCase) && File.Exists(f)).ToArray();
+
+        private static string[] DroppedFiles(IDataObject d)
+            => (d.GetDataPresent(DataFormats.FileDrop) ? d.GetData(DataFormats.FileDrop) as string[] : null) ?? new string[0];
 
         private float DrawNetworkPage(Graphics g, float x, float w)
         {
@@ -449,6 +480,72 @@ namespace NASBar
         }
 
         // --- Router commons ------------------------------------------------------------
+
+        /// <summary>
+        /// Usmerjevalnik: stanje interneta, javni IP, linija, trenutni promet, vozlišča mesh,
+        /// dodatne vrstice proizvajalca in nov firmware.
+        /// </summary>
+        private float RouterCard(Graphics g, float x, float y, float w)
+        {
+            RouterSnapshot r = monitor.State.Router; string err = monitor.State.RouterError;
+            return Card(g, x, y, w, (cg, cy) =>
+            {
+                float cur = cy; float cx = x + 12 * s, cw = w - 24 * s;
+                cur += CardTitle(cg, cx, cur, cw, "\uE701", RouterTitle, r != null ? r.Model : null) + 6 * s;
+                if (r == null)
+                {
+                    cur += Gfx.Wrap(cg, err ?? Loc.L("Berem podatke z usmerjevalnika …"), F(11), err != null ? Theme.WarnText : Theme.Secondary, cx, cur, cw);
+                    return cur - cy;
+                }
+                if (r.WanUp.HasValue)
+                {
+                    var parts = new List<string> { r.WanUp.Value ? Loc.L("Internet povezan") : Loc.L("Internet ni povezan") };
+                    if (!string.IsNullOrEmpty(r.WanType)) parts.Add(r.WanType);
+                    if (r.WanUp.Value && r.Uptime.HasValue && r.Uptime.Value > 0) parts.Add(Fmt.UptimeShort((int)Math.Min(int.MaxValue, r.Uptime.Value)));
+                    Gfx.FillCircle(cg, cx + 5 * s, cur + 9 * s, 3.5f * s, r.WanUp.Value ? Theme.Good : Theme.Bad);
+                    Gfx.Text(cg, string.Join(" · ", parts), F(11.5f, false, true), r.WanUp.Value ? Theme.Text : Theme.BadText, cx + 16 * s, cur, cw - 16 * s);
+                    cur += 22 * s;
+                }
+                var info = new List<string>();
+                if (!string.IsNullOrEmpty(r.ExternalIP)) info.Add(Loc.L("javni IP ") + r.ExternalIP);
+                if (r.LinkDown.HasValue || r.LinkUp.HasValue)
+                    info.Add(Loc.L("linija ") + "↓ " + (r.LinkDown.HasValue ? LinkMbps(r.LinkDown.Value) : "–") + " ↑ " + (r.LinkUp.HasValue ? LinkMbps(r.LinkUp.Value) : "–") + " Mbit/s");
+                if (r.Clients.HasValue) info.Add(Loc.L("naprav: ") + r.Clients.Value);
+                if (info.Count > 0) cur += Gfx.Wrap(cg, string.Join(" · ", info), F(10.5f), Theme.Secondary, cx, cur, cw) + 6 * s;
+                if (r.RateDown.HasValue || r.RateUp.HasValue)
+                {
+                    float colW = (cw - 8 * s) / 2;
+                    RateBox(cg, cx, cur, colW, Loc.L("↓ Promet zdaj"), r.RateDown, Theme.Download);
+                    RateBox(cg, cx + colW + 8 * s, cur, colW, Loc.L("↑ Promet zdaj"), r.RateUp, Theme.Upload);
+                    cur += 50 * s;
+                }
+                foreach (RouterNode n in r.Nodes)
+                {
+                    Gfx.FillCircle(cg, cx + 5 * s, cur + 9 * s, 3.5f * s, n.Online ? Theme.Good : Theme.Bad);
+                    Gfx.Text(cg, n.Name ?? n.Ip, F(11.5f, false, true), Theme.Text, cx + 16 * s, cur, cw * 0.5f);
+                    string link = string.Join(" · ", new[] { n.Current, n.Backhaul, n.Model }.Where(z => !string.IsNullOrEmpty(z)));
+                    Gfx.Text(cg, link, F(10f), Theme.Secondary, cx, cur + 2 * s, cw, 2);
+                    cur += 22 * s;
+                }
+                foreach (var row in r.Rows)
+                {
+                    Gfx.Text(cg, row.Item1, F(10.5f), Theme.Secondary, cx, cur, cw * 0.55f);
+                    Gfx.Text(cg, row.Item2, F(10.5f, false, true), Theme.Text, cx, cur, cw, 2);
+                    cur += 18 * s;
+                }
+                if (!string.IsNullOrEmpty(r.FirmwareAvailable))
+                    cur += 2 * s + Gfx.Wrap(cg, Loc.L("Na voljo je firmware ") + r.FirmwareAvailable + (string.IsNullOrEmpty(r.Firmware) ? "" : " (" + r.Firmware + ")"), F(10.5f, true), Theme.AccentText, cx, cur + 2 * s, cw);
+                if (err != null) cur += 4 * s + Gfx.Wrap(cg, err, F(10.5f), Theme.WarnText, cx, cur + 4 * s, cw);
+                return cur - cy;
+            });
+        }
+
+        private void RateBox(Graphics g, float x, float y, float w, string title, double? bytesPerSec, Color c)
+        {
+            Gfx.FillRound(g, new RectangleF(x, y, w, 42 * s), 12 * s, Gfx.A(c, 26));
+            Gfx.Text(g, title.ToUpperInvariant(), F(9.5f, true), TextTint(c), x + 10 * s, y + 5 * s, w - 20 * s);
+            Gfx.Text(g, bytesPerSec.HasValue ? Fmt.Speed(bytesPerSec.Value) : "–", F(15, true), Theme.Text, x + 10 * s, y + 19 * s, w - 20 * s);
+        }
 
         private bool ShowRouterCard
         {

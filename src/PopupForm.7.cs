@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -134,6 +135,103 @@ namespace NASBar
             y += 30 * s;
             y += Gfx.Wrap(g, text, F(11.5f), Theme.Secondary, x + 20 * s, y, w - 40 * s, center: true) + 16 * s;
             return y;
+        }
+
+        /// <summary>Okrogel gumb z ikono; tip je dostopno ime in namig ob miški.</summary>
+        void CircleButton(Graphics g, float cx, float cy, float r, string glyph, string key, Color tint, string tip, Action a,
+                          bool filled = true, float glyphPt = 11f, bool active = false)
+        {
+            bool hot = hoverKey == key;
+            if (active) Gfx.FillCircle(g, cx, cy, r, tint);
+            else if (filled || hot) Gfx.FillCircle(g, cx, cy, r, Gfx.A(tint, hot ? 64 : 34));
+            var rect = new RectangleF(cx - r, cy - r, 2 * r, 2 * r);
+            Icons.Draw(g, glyph, rect, glyphPt * s, active ? Color.White : TextTint(tint));
+            AddHot(rect, key, a, tip);
+            if (hot && tip != null) pendingLabels.Add(Tuple.Create(tip, cx + r, cy + r + 4 * s, tint));
+        }
+
+        void CloseX(Graphics g, float cx, float cy, string key, Action a)
+        {
+            float r = 9 * s, d = 3.5f * s;
+            bool hot = hoverKey == key;
+            if (hot) Gfx.FillCircle(g, cx, cy, r, Gfx.A(Theme.Overlay, 20));
+            using (var pen = new Pen(hot ? Theme.Text : Theme.Secondary, 1.5f * s) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+            {
+                g.DrawLine(pen, cx - d, cy - d, cx + d, cy + d);
+                g.DrawLine(pen, cx - d, cy + d, cx + d, cy - d);
+            }
+            AddHot(new RectangleF(cx - r, cy - r, 2 * r, 2 * r), key, a, Loc.L("Zapri"));
+        }
+
+        void SoftButton(Graphics g, float x, float y, float w, string glyph, string text, string key, Action a)
+        {
+            var rect = new RectangleF(x, y, w, 30 * s);
+            Gfx.FillRound(g, rect, 8 * s, Gfx.A(Theme.Accent, hoverKey == key ? 48 : 26));
+            var font = F(11.5f, false, true);
+            float tw = Math.Min(Gfx.Measure(g, text, font).Width, w - 30 * s), ix = x + (w - tw - 20 * s) / 2;
+            Icons.Draw(g, glyph, new RectangleF(ix, y, 14 * s, rect.Height), 11 * s, Theme.AccentText);
+            Gfx.Text(g, text, font, Theme.AccentText, ix + 20 * s, y + (rect.Height - font.GetHeight(g)) / 2 - 1 * s, tw + 4 * s);
+            AddHot(rect, key, a, text);
+        }
+
+        void Switch(Graphics g, float x, float y, bool on, string key, Action toggle, string accName = null)
+        {
+            var track = new RectangleF(x, y, 36 * s, 20 * s);
+            bool hot = hoverKey == key;
+            Gfx.FillRound(g, track, 10 * s, on ? (hot ? ControlPaint.Light(Theme.Accent, 0.15f) : Theme.Accent) : Gfx.A(Theme.Overlay, hot ? 60 : 40));
+            Gfx.FillCircle(g, on ? track.Right - 10 * s : x + 10 * s, y + 10 * s, 7 * s, Color.White);
+            AddHot(track, key, toggle, accName);
+        }
+
+        /// <summary>Meni ob miški; selected je obkljukan (-1 = nič). Medtem ko je odprt, okno ostane.</summary>
+        void ShowMenu(string[] items, int selected, Action<int> pick)
+        {
+            var menu = new ContextMenuStrip();
+            for (int i = 0; i < items.Length; i++)
+            {
+                int k = i;
+                var item = new ToolStripMenuItem(items[i]) { Checked = i == selected };
+                item.Click += (o, e) => pick(k);
+                menu.Items.Add(item);
+            }
+            modalOpen = true;
+            menu.Closed += (o, e) => { modalOpen = false; BeginInvoke(new Action(menu.Dispose)); };
+            menu.Show(Cursor.Position);
+        }
+
+        void RunModal(Action a)
+        {
+            modalOpen = true;
+            try { a(); } finally { modalOpen = false; }
+        }
+
+        /// <summary>Berljiva barva besedila za dano barvo polnila.</summary>
+        Color TextTint(Color tint)
+        {
+            if (tint == Theme.Good) return Theme.GoodText;
+            if (tint == Theme.Bad) return Theme.BadText;
+            if (tint == Theme.Warn) return Theme.WarnText;
+            if (tint == Theme.Download) return Theme.DownloadText;
+            if (tint == Theme.Upload) return Theme.UploadText;
+            if (tint == Theme.Accent) return Theme.AccentText;
+            return Theme.IsDark ? Gfx.Lerp(tint, Color.White, 0.35f) : Gfx.Lerp(tint, Color.Black, 0.3f);
+        }
+
+        /// <summary>Znak NASBar: NAS z dvema ležiščema v zaobljenem polju barve poudarka.</summary>
+        public static void DrawAppMarkStatic(Graphics g, float x, float y, float size)
+        {
+            var box = new RectangleF(x, y, size, size);
+            using (var path = Gfx.Round(box, size * 0.26f))
+            using (var br = new LinearGradientBrush(box, Theme.Accent, Theme.Accent2, 45f))
+                g.FillPath(br, path);
+            var body = new RectangleF(x + size * 0.26f, y + size * 0.18f, size * 0.48f, size * 0.64f);
+            Gfx.FillRound(g, body, size * 0.08f, Color.White);
+            for (int i = 0; i < 2; i++)
+            {
+                var bay = new RectangleF(body.X + body.Width * (0.16f + i * 0.4f), body.Y + body.Height * 0.12f, body.Width * 0.28f, body.Height * 0.62f);
+                Gfx.FillRound(g, bay, size * 0.03f, Gfx.A(Theme.Accent2, 200));
+            }
+            Gfx.FillCircle(g, body.X + body.Width / 2, body.Bottom - body.Height * 0.12f, size * 0.035f, Theme.Good);
         }
 
         // MARK: - Task card body
@@ -336,6 +434,58 @@ namespace NASBar
         }
 
         // MARK: - Accessibility tree
+
+        protected override AccessibleObject CreateAccessibilityInstance() => new PopupAcc(this);
+
+        /// <summary>Gumbi, ki nekaj naredijo, po vrsti izrisa, vsak ključ enkrat.</summary>
+        List<Hot> AccItems()
+        {
+            var seen = new HashSet<string>();
+            return hots.Where(h => h.A != null && h.Key != null && seen.Add(h.Key)).ToList();
+        }
+
+        string AccName(Hot h)
+        {
+            if (!string.IsNullOrEmpty(h.Name)) return h.Name;
+            int i = h.Key.IndexOf(':');
+            return i >= 0 ? h.Key.Substring(i + 1) : h.Key;
+        }
+
+        string PageSummary()
+        {
+            if (IntroActive) return "NASBar";
+            if (monitor.LicenseBlocked) return Loc.L("Preizkusno obdobje je poteklo");
+            return PageTitles[page] + " – " + (Pages[page] == "network" ? monitor.NetworkVerdict.Item2 : monitor.State.HealthText);
+        }
+
+        void ScrollIntoView(Hot h)
+        {
+            if (h.InContent)
+            {
+                float top = ContentTop + 6 * s, bottom = ClientSize.Height - FooterH * s - 6 * s;
+                if (h.R.Top < top) scrollY -= top - h.R.Top;
+                else if (h.R.Bottom > bottom) scrollY += Math.Min(h.R.Bottom - bottom, h.R.Top - top);
+                scrollY = Math.Max(0, Math.Min(maxScroll, scrollY));
+            }
+            Invalidate();
+        }
+
+        static float? ParseEnvFloat(string envVar)
+        {
+            float v;
+            return float.TryParse(Environment.GetEnvironmentVariable(envVar), NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : (float?)null;
+        }
+
+        /// <summary>"ključ" ali "ključ@x": kaj je pod miško in kje (x v pikslih okna).</summary>
+        static Tuple<string, float> ParseHover(string value)
+        {
+            if (string.IsNullOrEmpty(value)) return null;
+            int at = value.LastIndexOf('@');
+            float x;
+            if (at > 0 && float.TryParse(value.Substring(at + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out x))
+                return Tuple.Create(value.Substring(0, at), x);
+            return Tuple.Create(value, 0f);
+        }
 
         /// <summary>A node in the network map.</summary>
         class MapNode
