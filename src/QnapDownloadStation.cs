@@ -209,6 +209,8 @@ namespace NASBar
                 if (err != 0) throw new NasError("Download Station: " + Describe(err), false);
                 return;
             }
+            // Tudi druga seja je potekla: torrent ni dodan, zato napaka namesto tihega uspeha.
+            throw new NasError(Loc.L("Seja Download Station je potekla."), false);
         }
 
         // ---------- upravljanje ----------

@@ -17,7 +17,7 @@ public static class Qnap
     {
         string user = args[0], pass = args[1], data = HostReadings.DataDir(args), update = HostReadings.Opt(args, "update") ?? "";
         var sids = new HashSet<string>();
-        DateTime boot = DateTime.UtcNow.AddSeconds(-HostReadings.UptimeSec());
+        DateTime boot = DateTime.UtcNow.AddSeconds(-TrueNas.ProcUptime());
         var app = HostReadings.App(port);
 
         XElement Reply(params object[] content) => new XElement("QDocRoot", new XAttribute("version", "1.0"), content);
@@ -46,15 +46,15 @@ public static class Qnap
         app.MapGet("/cgi-bin/management/manaRequest.cgi", (HttpContext c) => c.Request.Query["subfunc"] != "sysinfo" ? Results.NotFound() : Authed(c, () =>
         {
             var up = DateTime.UtcNow - boot;
-            HostReadings.Memory(out long totalKb, out long availKb);
-            int? temp = HostReadings.CpuTemp();
+            long[] mem = TrueNas.Memory();
+            double? temp = TrueNas.CpuTemp();
             return Reply(new XElement("authPassed", 1), new XElement("func", new XElement("name", "sysinfo"), new XElement("ownContent",
                 new XElement("model", new XElement("modelName", "TS-464"), new XElement("displayModelName", "TS-464"), new XElement("is_zfs", 0)),
                 new XElement("firmware", new XElement("version", FwVersion), new XElement("number", FwNumber), new XElement("build", FwBuild)),
                 new XElement("hostname", Environment.MachineName),
                 new XElement("uptime_day", up.Days), new XElement("uptime_hour", up.Hours), new XElement("uptime_min", up.Minutes), new XElement("uptime_sec", up.Seconds),
-                temp.HasValue ? new XElement("sys_tempc", temp) : null,
-                new XElement("total_memory", totalKb / 1024), new XElement("free_memory", availKb / 1024),
+                temp.HasValue ? new XElement("sys_tempc", (int)temp.Value) : null,
+                new XElement("total_memory", mem[0] >> 20), new XElement("free_memory", mem[1] >> 20),
                 new XElement("cpu_usage", HostReadings.CpuPercent().ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " %"))));
         }));
         app.MapGet("/cgi-bin/management/chartReq.cgi", (HttpContext c) => c.Request.Query["chart_func"] != "disk_usage" ? Results.NotFound() : Authed(c, () =>
@@ -88,11 +88,10 @@ public static class Qnap
     }
 }
 
-/// Readings of this machine and option parsing shared by the NAS stand-ins.
+/// Shared by the stand-ins: the app on 127.0.0.1, key=value options, a data folder, and this machine's CPU,
+/// memory and disks (the /proc readers are TrueNas.cs's).
 public static class HostReadings
 {
-    static long lastIdle, lastTotal;
-
     public static WebApplication App(int port)
     {
         var b = WebApplication.CreateSlimBuilder();
@@ -112,32 +111,19 @@ public static class HostReadings
         return d;
     }
 
-    /// Percent of CPU time busy since the previous call (or since boot on the first).
+    /// Percent of CPU time busy over a fifth of a second.
     public static double CpuPercent()
     {
-        var f = File.ReadLines("/proc/stat").First().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(long.Parse).ToArray();
-        long idle = f[3] + (f.Length > 4 ? f[4] : 0), total = f.Sum();
-        lock (typeof(HostReadings))
-        {
-            double busy = total > lastTotal ? 100.0 * (1 - (double)(idle - lastIdle) / (total - lastTotal)) : 0;
-            lastIdle = idle; lastTotal = total;
-            return Math.Round(Math.Clamp(busy, 0, 100), 1);
-        }
+        var a = TrueNas.CpuTimes();
+        Thread.Sleep(200);
+        return TrueNas.CpuPercent(a, TrueNas.CpuTimes());
     }
 
+    /// Memory in kB: total and available.
     public static void Memory(out long totalKb, out long availableKb)
     {
-        var m = File.ReadLines("/proc/meminfo").Select(l => l.Split(':')).ToDictionary(p => p[0], p => long.Parse(p[1].Trim().Split(' ')[0]));
-        totalKb = m["MemTotal"]; availableKb = m.TryGetValue("MemAvailable", out var a) ? a : m["MemFree"];
-    }
-
-    public static double UptimeSec() => double.Parse(File.ReadAllText("/proc/uptime").Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
-
-    /// CPU temperature in °C from the first thermal zone, null where the machine has none.
-    public static int? CpuTemp()
-    {
-        var z = "/sys/class/thermal/thermal_zone0/temp";
-        return File.Exists(z) && int.TryParse(File.ReadAllText(z).Trim(), out int mc) ? mc / 1000 : null;
+        long[] m = TrueNas.Memory();
+        totalKb = m[0] / 1024; availableKb = m[1] / 1024;
     }
 
     public static long DirSize(string dir) => new DirectoryInfo(dir).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);

@@ -17,7 +17,7 @@ public static class Ugreen
         var rsa = RSA.Create(2048);
         string key = Convert.ToBase64String(Encoding.ASCII.GetBytes(rsa.ExportSubjectPublicKeyInfoPem()));
         var tokens = new HashSet<string>();
-        DateTime boot = DateTime.UtcNow.AddSeconds(-HostReadings.UptimeSec());
+        DateTime boot = DateTime.UtcNow.AddSeconds(-TrueNas.ProcUptime());
         var app = HostReadings.App(port);
 
         IResult Reply(int code, string msg, object body) => Results.Json(new Dictionary<string, object> { ["code"] = code, ["msg"] = msg, ["data"] = body });
@@ -56,13 +56,13 @@ public static class Ugreen
         }));
         app.MapGet("/ugreen/v1/taskmgr/stat/get_all", (HttpContext c) => Authed(c, () =>
         {
-            HostReadings.Memory(out long totalKb, out long availKb);
-            long total = totalKb * 1024, used = (totalKb - availKb) * 1024;
+            long[] mem = TrueNas.Memory();
+            long total = mem[0], used = mem[0] - mem[1];
             return new Dictionary<string, object>
             {
                 ["overview"] = new Dictionary<string, object>
                 {
-                    ["cpu"] = new[] { new Dictionary<string, object> { ["used_percent"] = HostReadings.CpuPercent(), ["temp"] = HostReadings.CpuTemp() } },
+                    ["cpu"] = new[] { new Dictionary<string, object> { ["used_percent"] = HostReadings.CpuPercent(), ["temp"] = TrueNas.CpuTemp() } },
                     ["mem"] = new[] { new Dictionary<string, object> { ["used_percent"] = Math.Round(100.0 * used / total, 1) } }
                 },
                 ["mem"] = new Dictionary<string, object> { ["structure"] = new Dictionary<string, object> { ["total"] = total, ["used"] = used } }
