@@ -70,7 +70,7 @@ namespace NASBar {
 
         public static async Task<RouterSnapshot> Snapshot(string gateway) {
             var d = await Find(gateway, false);
-            if (d == null) throw new Exception(Loc.L("Usmerjevalnika na omrežju ni (UPnP)."));
+            if (d == null) throw new Exception(Loc.L("Usmerjevalnik ne odgovarja na UPnP – vklopi UPnP v njegovih nastavitvah ali izberi drugo vrsto."));
             var http = NewHttp();
             var snap = new RouterSnapshot { Kind = "upnp", Title = CleanTitle(d) };
             await Fill(http, d, snap, meter);

@@ -60,7 +60,7 @@ namespace NASBar
                         if (i >= 0) { int e = ck.IndexOf(';', i); token = e < 0 ? ck.Substring(i + 11) : ck.Substring(i + 11, e - i - 11); break; }
                     }
                 if (token == null)
-                    throw new Exception(Loc.L("Prijava v ASUS usmerjevalnik ni uspela (napačno uporabniško ime ali geslo)."));
+                    throw new Exception(Loc.L("ASUS je zavrnil prijavo – preveri uporabnika in geslo"));
 
                 async Task<string> Get(string path)
                 {
@@ -79,7 +79,7 @@ namespace NASBar
                 string allJs = await Get("/get_allclientlist.asp");
                 List<AsusNode> nodes = ParseClientList(clJs);
                 if (nodes.Count == 0)
-                    throw new Exception(Loc.L("Usmerjevalnik ni vrnil seznama naprav.") + (clJs.Length > 0 ? " (" + Loc.L("odgovor") + ": «" + clJs.Substring(0, Math.Min(120, clJs.Length)) + "»)" : ""));
+                    throw new Exception(Loc.L("ASUS ni vrnil podatkov") + (clJs.Length > 0 ? " (" + Loc.L("odgovor") + ": «" + clJs.Substring(0, Math.Min(120, clJs.Length)) + "»)" : ""));
                 var clients = ParseAllClientList(allJs);
                 return new AsusSnapshot { Nodes = nodes, Clients = clients };
             }

@@ -52,11 +52,11 @@ namespace NASBar
         public static readonly string LsApi = Environment.GetEnvironmentVariable("NASBAR_LS_API") ?? "https://api.lemonsqueezy.com/v1/licenses/";
 
         // Omrežni naslovi, ki jih okolje lahko preusmeri (testi na 127.0.0.1): cilj iskanja SSDP (host:vrata),
-        // prehod namesto prehoda OS, podomrežje iskanja NAS-a (npr. "127.0.0.") in strežnik testa hitrosti.
-        public static readonly string SsdpTarget = Environment.GetEnvironmentVariable("NASBAR_SSDP") ?? "239.255.255.250:1900";
-        public static readonly string GatewayOverride = Environment.GetEnvironmentVariable("NASBAR_GATEWAY");
-        public static readonly string ScanSubnet = Environment.GetEnvironmentVariable("NASBAR_SCAN_SUBNET");
-        public static readonly string SpeedTestUrl = Environment.GetEnvironmentVariable("NASBAR_SPEEDTEST_URL") ?? "https://speed.cloudflare.com";
+        // prehod namesto prehoda OS, podomrežje iskanja NAS-a (npr. "127.0.0.") in strežnik testa hitrosti. Berejo se ob vsaki rabi.
+        public static string SsdpTarget { get { return Environment.GetEnvironmentVariable("NASBAR_SSDP") ?? "239.255.255.250:1900"; } }
+        public static string GatewayOverride { get { return Environment.GetEnvironmentVariable("NASBAR_GATEWAY"); } }
+        public static string ScanSubnet { get { return Environment.GetEnvironmentVariable("NASBAR_SCAN_SUBNET"); } }
+        public static string SpeedTestUrl { get { return Environment.GetEnvironmentVariable("NASBAR_SPEEDTEST_URL") ?? "https://speed.cloudflare.com"; } }
 
         public const long LsStoreId = 0L; // placeholder: store id
 

@@ -181,11 +181,12 @@ namespace NASBar
                     // A TTL of 2 keeps the discovery multicast close to the local network.
                     s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 2);
                     // cilj iskanja: skupina SSDP ali naslov iz Product.SsdpTarget (NASBAR_SSDP)
-                    int colon = Product.SsdpTarget.LastIndexOf(':');
-                    var ep = new IPEndPoint(IPAddress.Parse(Product.SsdpTarget.Substring(0, colon)), int.Parse(Product.SsdpTarget.Substring(colon + 1)));
+                    string target = Product.SsdpTarget;
+                    int colon = target.LastIndexOf(':');
+                    var ep = new IPEndPoint(IPAddress.Parse(target.Substring(0, colon)), int.Parse(target.Substring(colon + 1)));
                     foreach (string st in targets)
                     {
-                        string req = "M-SEARCH * HTTP/1.1\r\nHOST: " + Product.SsdpTarget + "\r\nMAN: \"ssdp:discover\"\r\nMX: 1\r\nST: " + st + "\r\n\r\n";
+                        string req = "M-SEARCH * HTTP/1.1\r\nHOST: " + target + "\r\nMAN: \"ssdp:discover\"\r\nMX: 1\r\nST: " + st + "\r\n\r\n";
                         byte[] b = Encoding.ASCII.GetBytes(req);
                         // Each M-SEARCH is sent twice because UDP multicast can lose a datagram
                         // and SSDP gives no acknowledgement.
