@@ -661,6 +661,8 @@ namespace NASBar
             {"Spet doma – uporabljam lokalni naslov", "Back home – using the local address"},
             {"Spletni vmesnik programa mora biti vklopljen (qBittorrent: Orodja → Možnosti → Spletni vmesnik).", "The client's Web UI must be enabled (qBittorrent: Tools → Options → Web UI)."},
             {"Splošno", "General"},
+            {"Sprejmi samopodpisan certifikat NAS-a", "Accept the NAS's self-signed certificate"},
+            {"Jezik", "Language"},
             {"Srednje", "Medium"},
             {"Stanje", "Status"},
             {"Stanje, prostor, diski in temperatura – en klik stran.", "Status, space, disks and temperature – one click away."},
