@@ -8,25 +8,23 @@ using System.Threading.Tasks;
 using NASBar;
 using Xunit;
 
-// QNAP (with its Download Station), UGREEN and the generic kind, each through the object the program makes
-// from its settings, against the stand-ins of stubs/StandIns (Qnap.cs, QnapDownloadStation.cs, Ugreen.cs).
+// QNAP (with its Download Station), UGREEN and the generic kind through NasMonitor (the wizard's TestLogin, then
+// its Backend and Torrents) against the stand-ins of stubs/StandIns (Qnap.cs, QnapDownloadStation.cs, Ugreen.cs).
 public class QnapUgreenTests
 {
-    static Settings Nas(string kind, int port) =>
-        new Settings { Kind = kind, LocalHost = "127.0.0.1", Port = port, Https = false, User = "admin", DlKind = TorrentClients.Auto };
+    static NasMonitor Monitor(string kind, int port, string pass) =>
+        new NasMonitor(new Settings { Kind = kind, LocalHost = "127.0.0.1", Port = port, Https = false, User = "admin", Password = pass });
 
-    // As NasMonitor does: NasKinds.Create, then Configure with the reachable base.
-    static INasBackend Backend(Settings s) { var b = NasKinds.Create(s.Kind); b.Configure(s.LocalBase, s); return b; }
+    static string Data() { string d = StandIn.TempDir(); File.WriteAllBytes(Path.Combine(d, "film.mkv"), new byte[123456]); return d; }
 
-    // Wrong password: an auth error; right one: Test, the models filled from the stand-in, the update notice,
-    // and a reboot that starts the box's uptime again.
-    static async Task StatusAndReboot(Settings s, string vendor, string os, string data)
+    // A wrong password is refused, the right one signs in; then the models fill from the stand-in, the update is
+    // noticed, and a reboot starts the box's uptime again.
+    static async Task<NasMonitor> StatusAndReboot(int port, string kind, string os, string refused)
     {
-        s.Password = "narobe";
-        Assert.True((await Assert.ThrowsAsync<NasError>(() => Backend(s).Test())).IsAuth);
-        s.Password = "geslo";
-        var b = Backend(s);
-        Assert.Contains(vendor + " ", await b.Test());
+        Assert.Equal(refused, await Monitor(kind, port, "narobe").TestLogin(""));
+        var m = Monitor(kind, port, "geslo");
+        Assert.StartsWith(Loc.L("Prijava uspešna ✓ ") + NasKinds.Vendor(kind) + " ", await m.TestLogin(""));
+        var b = m.Backend;
         var u = await b.Utilization();
         Assert.InRange(u.Cpu, 0, 100); Assert.InRange(u.Memory, 1, 100);
         var info = await b.Info();
@@ -37,11 +35,11 @@ public class QnapUgreenTests
         Assert.NotEmpty(st.Disks);
         Assert.Equal(os + " 9.9.9", await b.UpdateAvailable());
         await b.Power("reboot");
-        Assert.True((await Backend(s).Info()).Uptime.GetValueOrDefault() < info.Uptime);
-        Directory.Delete(data, true);
+        var again = Monitor(kind, port, "geslo");
+        await again.TestLogin("");
+        Assert.True((await again.Backend.Info()).Uptime.GetValueOrDefault() < info.Uptime);
+        return m;
     }
-
-    static string Data() { string d = StandIn.TempDir(); File.WriteAllBytes(Path.Combine(d, "film.mkv"), new byte[123456]); return d; }
 
     [Fact]
     public async Task QnapStatusRebootAndDownloads()
@@ -49,10 +47,9 @@ public class QnapUgreenTests
         string data = Data();
         using (var qts = StandIn.Start("qnap", "admin", "geslo", "data=" + data, "update=9.9.9"))
         {
-            var s = Nas(NasKinds.Qnap, qts.Port);
-            s.Password = "geslo";
-            var dl = TorrentClients.Create(s);
-            Assert.Equal("Download Station ✓", await dl.Test());
+            var dl = (await StatusAndReboot(qts.Port, NasKinds.Qnap, "QTS",
+                Loc.L("Prijava v QTS ni uspela – preveri uporabnika in geslo (nov račun se mora enkrat prijaviti v spletni vmesnik).")))
+                .Torrents;
             await dl.AddUrl("magnet:?xt=urn:btih:" + new string('a', 40) + "&dn=Film", "");
             byte[] torrent = Encoding.ASCII.GetBytes("d4:infod6:lengthi5e4:name5:a.txt12:piece lengthi16384e6:pieces20:" + new string('x', 20) + "ee");
             TorrentClients.ParseTorrent(torrent, out string hash, out _, out _);
@@ -63,8 +60,8 @@ public class QnapUgreenTests
             Assert.Equal(new[] { "waiting", "paused" }, list.Select(t => t.Status));
             await dl.Delete(new[] { hash });
             Assert.Equal("Film", (await dl.GetDownloads()).Tasks.Single().Title);
-            await StatusAndReboot(s, "QNAP", "QTS", data);
         }
+        Directory.Delete(data, true);
     }
 
     [Fact]
@@ -72,7 +69,9 @@ public class QnapUgreenTests
     {
         string data = Data();
         using (var ug = StandIn.Start("ugreen", "admin", "geslo", "data=" + data, "update=9.9.9"))
-            await StatusAndReboot(Nas(NasKinds.Ugreen, ug.Port), "UGREEN", "UGOS", data);
+            await StatusAndReboot(ug.Port, NasKinds.Ugreen, "UGOS",
+                Loc.L("Prijava v UGOS ni uspela – preveri uporabnika in geslo (brez posebnih znakov, kot je §)."));
+        Directory.Delete(data, true);
     }
 
     [Fact]
@@ -80,9 +79,9 @@ public class QnapUgreenTests
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
-        var s = Nas(NasKinds.Generic, ((IPEndPoint)l.LocalEndpoint).Port);
-        try { Assert.Equal(Loc.L("NAS je dosegljiv ✓ (splošni način – brez prijave)"), await new NasMonitor(s).TestConnection()); }
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        try { Assert.Equal(Loc.L("NAS je dosegljiv ✓ (splošni način – brez prijave)"), await Monitor(NasKinds.Generic, port, "").TestLogin("")); }
         finally { l.Stop(); }
-        Assert.Equal(Loc.L("NAS ni dosegljiv – preveri naslov in vrata."), await new NasMonitor(s).TestConnection());
+        Assert.Equal(Loc.L("NAS ni dosegljiv – preveri naslov in vrata."), await Monitor(NasKinds.Generic, port, "").TestLogin(""));
     }
 }
