@@ -82,7 +82,7 @@ namespace NASBar {
             y += PrimaryButton(g, x, y, w, "\uE8A7", Loc.L("Odpri Home Assistant"), "haOpen", () => { OpenUrl(HAClient.Normalize(cfg.HaUrl)); Hide(); }) + 12 * s;
             if (st.HaError != null)
                 y += Gfx.Wrap(g, st.HaError, F(10.5f, false, false), Theme.WarnText, x + 4 * s, y, w - 8 * s, false) + TabsGap * s;
-            if (st.HaLoaded && cfg.HaEntities.Count == 0)
+            if (st.HaLoaded && cfg.HaEntities.Count == 0 && chosen.Count == 0)
                 y += Gfx.Wrap(g, Loc.L("Še ni izbranih entitet. V Nastavitve → Home Assistant klikni »Prikaži entitete« in jih dodaj."),
                     F(11, false, false), Theme.Secondary, x + 4 * s, y, w - 8 * s, false) + TabsGap * s;
             // The card is drawn even when no chosen entities resolve, as long as ids are
@@ -104,7 +104,8 @@ namespace NASBar {
             return Card(g, x, y, w, (cg, cy) => {
                 float ry = cy;
                 float rx = x + 12 * s, rw = w - 24 * s;
-                foreach (string id in cfg.HaEntities) {
+                // Brez izbire (demo) so vrstice kar vse entitete, ki jih pokaže HaChosen.
+                foreach (string id in cfg.HaEntities.Count > 0 ? cfg.HaEntities : monitor.HaChosen.Select(z => z.Id).ToList()) {
                     HAEntity ent = st.HaStates.FirstOrDefault(z => z.Id == id);
                     // An id that is configured but absent from the fetched states still gets a
                     // row, with a 40 px step instead of 42.
