@@ -385,14 +385,12 @@ namespace NASBar
             var key = Field(p, ref y, Loc.L("Licenčni ključ"), () => settings.LicenseKey, v => { }, "", "LicenseKey");
             var act = Btn(Loc.L("Aktiviraj"), Theme.Accent, Color.White); act.Name = "activate";
             act.SetBounds(S(20), y, S(140), S(32)); p.Controls.Add(act);
-            var status = Small(p, S(168), y, S(280)); status.Height = S(48); y += S(56);
+            var status = Small(p, S(168), y, S(280)); status.Height = S(48); status.Name = "licenseStatus"; y += S(56);
             act.Click += async (o, e) =>
             {
-                string k = key.Text.Trim();
-                if (k.Length == 0) { status.ForeColor = Theme.WarnText; status.Text = Loc.L("Najprej prilepi licenčni ključ."); return; }
                 act.Enabled = false; act.Text = Loc.L("Aktiviram …"); status.Text = "";
                 string old = settings.LicenseKey;
-                settings.LicenseKey = k;
+                settings.LicenseKey = key.Text.Trim();
                 try
                 {
                     var r = await License.Validate(settings, "activate");

@@ -79,4 +79,29 @@ public class SettingsFormTests
         Assert.Equal(new[] { "10.0.0.2", "10.0.0.3" }, s.Profiles.Select(p => p.LocalHost));
         Assert.Equal(s.Profiles[0].Id, s.ActiveProfile);
     }
+
+    // Aktiviraj sends the key to the licence server (its stand-in always refuses): the refusal is shown, no key is kept.
+    [Fact]
+    public void RefusedLicenceKeyIsNotKept()
+    {
+        var settings = Fresh();
+        using (var ls = StandIn.Start("licenseserver"))
+        using (var f = new SettingsForm(new NasMonitor(settings), "license"))
+        {
+            Environment.SetEnvironmentVariable("NASBAR_LS_API", ls.Url);
+            try
+            {
+                f.Show();
+                C<TextBox>(f, "LicenseKey").Text = "ABCD-1234-EFGH-5678";
+                C<Button>(f, "activate").PerformClick();
+                var end = DateTime.UtcNow.AddSeconds(20);
+                while (C<Label>(f, "licenseStatus").Text.Length == 0 && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(10); }
+                Assert.Equal(Loc.L("Ključ ni veljaven – preveri, ali si ga kopiral v celoti."), C<Label>(f, "licenseStatus").Text);
+                Assert.Equal("", settings.LicenseKey);
+                C<Button>(f, "save").PerformClick();
+            }
+            finally { Environment.SetEnvironmentVariable("NASBAR_LS_API", null); }
+        }
+        Assert.Equal("", Settings.Load().LicenseKey);
+    }
 }
