@@ -363,10 +363,10 @@ namespace NASBar
             var start = Check(p, ref y, Loc.L("Zaženi NASBar ob prijavi v Windows"), () => settings.StartWithWindows, v => settings.StartWithWindows = v, "StartWithWindows");
             if (Product.IsPackaged) { start.Enabled = false; y = Note(p, y, Loc.L("Zagon ob prijavi vklopiš ali izklopiš v Nastavitvah Windows → Aplikacije → Zagon.")); }
             // Settings.Load ne sprejme manj kot 10 s
-            var refresh = new NumericUpDown { Minimum = 10, Maximum = 3600, Name = "RefreshSeconds", BackColor = Theme.Card, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };
+            var refresh = new NumericUpDown { Minimum = 10, Maximum = int.MaxValue, Name = "RefreshSeconds", BackColor = Theme.Card, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };
             Caption(p, y, Loc.L("Osveževanje v ozadju") + " (s)");
             refresh.SetBounds(S(288), y, S(160), S(24)); p.Controls.Add(refresh); y += S(36);
-            fills.Add(() => refresh.Value = Math.Max(10, Math.Min(3600, settings.RefreshSeconds)));
+            fills.Add(() => refresh.Value = Math.Max(10, settings.RefreshSeconds));
             applies.Add(() => settings.RefreshSeconds = (int)refresh.Value);
             Check(p, ref y, Loc.L("Demo način – izmišljeni podatki (brez NAS-a)"), () => settings.Demo, v => settings.Demo = v, "Demo");
 
