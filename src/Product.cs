@@ -49,7 +49,7 @@ namespace NASBar
         /// </summary>
         public static readonly string UpdateUrl = Environment.GetEnvironmentVariable("NASBAR_UPDATE_URL") ?? "https://vendor.example/windows/latest.json";
 
-        public static readonly string LsApi = Environment.GetEnvironmentVariable("NASBAR_LS_API") ?? "https://api.lemonsqueezy.com/v1/licenses/";
+        public static string LsApi { get { return Environment.GetEnvironmentVariable("NASBAR_LS_API") ?? "https://api.lemonsqueezy.com/v1/licenses/"; } }   // ob vsaki rabi
 
         // Omrežni naslovi, ki jih okolje lahko preusmeri (testi na 127.0.0.1): cilj iskanja SSDP (host:vrata),
         // prehod namesto prehoda OS, podomrežje iskanja NAS-a (npr. "127.0.0.") in strežnik testa hitrosti. Berejo se ob vsaki rabi.
