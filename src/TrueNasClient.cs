@@ -568,7 +568,7 @@ namespace NASBar
             catch (NasError ex)
             {
                 // The connection may drop before the reply arrives; that is success.
-                if (ex.Message.IndexOf("prekinjena", StringComparison.Ordinal) < 0) throw;
+                if (ex.Message != Loc.L("Povezava s TrueNAS je bila prekinjena.")) throw;
             }
             // After a power action the session is discarded, so the next call reconnects and logs
             // in again.

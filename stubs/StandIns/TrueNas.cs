@@ -1,7 +1,7 @@
 // Stand-in for a TrueNAS SCALE / Community box, as TrueNasClient (src/TrueNasClient.cs) speaks to it:
 // GET /api/versions, and the WebSocket API in both dialects - DDP at /websocket and JSON-RPC 2.0 at /api/current.
 // Login by API key or user+password; system.info, pool.query, disk.query, disk.temperatures, app.query/start/stop,
-// system.reboot/shutdown, update.status / update.check_available, alert.list and the reporting.realtime feed
+// system.reboot/shutdown (the connections drop at once), update.status / update.check_available, alert.list and the reporting.realtime feed
 // (DDP "sub", or core.subscribe + collection_update). CPU, memory, temperature and uptime come from this machine
 // (/proc, /sys); pools, disks, apps, alerts and the offered update are the stand-in's own state, set by the args:
 //   key=APIKEY user=NAME pass=PASSWORD version=25.10.1 product=MODEL hostname=NAME update=NEWVERSION
@@ -117,14 +117,14 @@ public static class TrueNas
         {
             reply["error"] = new JsonObject { ["message"] = f.Message, ["data"] = new JsonObject { ["reason"] = f.Message, ["errname"] = f.Errname } };
         }
-        await Send(c, reply);
-        if (after == "core.subscribe") StartFeed(c);
         if (after == "system.reboot" || after == "system.shutdown")
         {
-            // The box goes down: every connection is closed; a shutdown also stops answering.
+            // The box goes down at once, before any reply: every connection is closed; a shutdown also stops answering.
             foreach (var o in conns.Keys) try { o.Ws.Abort(); } catch { }
             if (after == "system.shutdown") _ = Task.Delay(200).ContinueWith(_ => app.Lifetime.StopApplication());
         }
+        else await Send(c, reply);
+        if (after == "core.subscribe") StartFeed(c);
     }
 
     static JsonNode Call(Conn c, string method, JsonArray prm, out string after)

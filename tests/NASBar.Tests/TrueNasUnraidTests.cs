@@ -57,8 +57,8 @@ public class TrueNasUnraidTests
             Assert.InRange((await b.Utilization()).Memory, 1, 100);
             Assert.Equal("TrueNAS 25.04.3", await b.UpdateAvailable());
             await b.Power("reboot");
-            Assert.Contains("system.reboot [\"NASBar\",{}]", s.Output);
             Assert.InRange((await b.Info()).Uptime ?? -1, 0, 10);
+            Assert.Contains("system.reboot [\"NASBar\",{}]", s.Output);
         }
     }
 
