@@ -2,7 +2,8 @@
 // (src/QuickConnect.2.cs) speak to it: the Web API under /webapi/*.cgi (query.cgi discovery, SYNO.API.Auth with
 // 2FA and device tokens, and every SYNO.* api the client calls; see DsmApps.cs), FileStation downloads and share
 // links (/sharing/ID), the QuickConnect directory (POST /Serv.php, get_server_info and request_tunnel answering
-// this stand-in's own loopback address) and /webman/pingpong.cgi. It serves http on PORT and https on a second
+// this stand-in's own loopback address), /webman/pingpong.cgi and an RSS feed of its files (/feed.xml, the one
+// RSS site when no rss= is given). It serves http on PORT and https on a second
 // port with a self-signed certificate made anew at each start (so a restart changes the certificate).
 // CPU, memory, uptime, temperature and disks come from this machine (/proc, /sys); the volume is the file system
 // of the data folder, its used bytes what the folder holds; shares are the folder's subfolders. Sessions, device
@@ -13,7 +14,7 @@
 //   model=NAME hostname=NAME version="DSM 7.2.1-69057" update=NEWVERSION   runtime=SECONDS (backup run, default 3)
 //   without=API_PREFIX (that app is not installed)   share=NAME (default home,downloads)   snapshot=SHARE
 //   hyper=NAME   abb=HOST   container=NAME:IMAGE:running|stopped[:PORT]   package=ID:VERSION[:NEWVERSION]   rss=URL
-//   (the last eight repeatable). Listens on 127.0.0.1 only.
+//   disk=ID:MODEL:TEMP[:ssd] (instead of this machine's disks)   (the last nine repeatable). Listens on 127.0.0.1 only.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -93,11 +94,13 @@ public static partial class Dsm
 
         var b = WebApplication.CreateSlimBuilder();
         b.Logging.ClearProviders();
+        var cert = httpsPort > 0 ? MakeCertificate() : null;
         b.WebHost.ConfigureKestrel(k =>
         {
             k.Limits.MaxRequestBodySize = null;
+            // https first, so that it listens by the time PORT does.
+            if (cert != null) k.Listen(IPAddress.Loopback, httpsPort, l => l.UseHttps(cert));
             k.Listen(IPAddress.Loopback, port);
-            if (httpsPort > 0) k.Listen(IPAddress.Loopback, httpsPort, l => l.UseHttps(MakeCertificate()));
         });
         b.Services.Configure<FormOptions>(o => o.MultipartBodyLengthLimit = long.MaxValue);
         app = b.Build();
@@ -321,8 +324,8 @@ public static partial class Dsm
     static JsonObject Storage()
     {
         var drive = new DriveInfo(Path.GetFullPath(dataDir));
-        var disks = new JsonArray();
-        foreach (var d in Directory.Exists("/sys/block") ? Directory.GetDirectories("/sys/block").OrderBy(x => x) : Enumerable.Empty<string>())
+        var disks = new JsonArray(argDisks.Select(x => x.DeepClone()).ToArray());
+        foreach (var d in argDisks.Count == 0 && Directory.Exists("/sys/block") ? Directory.GetDirectories("/sys/block").OrderBy(x => x) : Enumerable.Empty<string>())
         {
             string id = Path.GetFileName(d);
             if (new[] { "loop", "ram", "zram", "dm-", "sr", "md", "nbd", "fd" }.Any(x => id.StartsWith(x))) continue;

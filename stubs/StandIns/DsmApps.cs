@@ -19,6 +19,7 @@ public static partial class Dsm
     static readonly List<DlTask> tasks = new List<DlTask>();
     static readonly Dictionary<string, TorrentList> lists = new Dictionary<string, TorrentList>();
     static readonly List<Job> jobs = new List<Job>();
+    static readonly List<JsonObject> argDisks = new List<JsonObject>();
     static readonly List<Container> containers = new List<Container>();
     static readonly List<Package> packages = new List<Package>();
     static readonly List<RssSite> rss = new List<RssSite>();
@@ -43,6 +44,10 @@ public static partial class Dsm
             case "package": packages.Add(new Package { Id = p[0], Name = p[0], Version = p[1], Next = p.Length > 2 ? p[2] : null }); break;
             case "rss": rss.Add(new RssSite { Id = rss.Count + 1, Url = v }); break;
             case "snapshot": snapshots[v] = new List<DateTime> { DateTime.UtcNow }; break;
+            case "disk":
+                argDisks.Add(new JsonObject { ["id"] = p[0], ["name"] = p[0], ["longName"] = "Disk " + (argDisks.Count + 1), ["model"] = p[1], ["temp"] = int.Parse(p[2]),
+                    ["status"] = "normal", ["smart_status"] = "normal", ["isSsd"] = p.Length > 3 && p[3] == "ssd" });
+                break;
         }
     }
 
@@ -190,7 +195,7 @@ public static partial class Dsm
                     var o = new JsonObject { ["task_id"] = j.Id, ["name"] = j.Name, ["status"] = Running(j) ? "backup" : "none", ["state"] = Running(j) ? "backuping" : "none",
                         ["last_bkp_result"] = j.Last.HasValue ? "done" : "none" };
                     if (Running(j)) o["progress"] = new JsonObject { ["progress"] = Math.Min(99, (int)((DateTime.Now - j.Started.Value).TotalSeconds * 100 / runtime)) };
-                    if (j.Last.HasValue) o["last_bkp_time"] = j.Last.Value.ToString("yyyy/MM/dd HH:mm");
+                    if (j.Last.HasValue) o["last_bkp_time"] = Text(j.Last.Value);
                     return o;
                 }
             case "SYNO.Backup.Task/backup": Start(Hyper(One(p, "task_id"))); return null;
