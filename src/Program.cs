@@ -46,6 +46,7 @@ namespace NASBar
             Log.Write("NASBar " + NasMonitor.AppVersion + (Loc.English ? " (en)" : " (sl)"));
             var settings = Settings.Load();
             Theme.Apply(settings.Appearance);
+            CertPins.InstallGlobal();
             var tray = new Tray(settings);
             tray.Start(args.Where(a => a != "--console").ToArray());
             Application.Run();
