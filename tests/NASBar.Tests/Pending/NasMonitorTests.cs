@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using NASBar;
+using Xunit;
+
+// NasMonitor, the program's engine, against the DSM stand-in (stubs/StandIns/Dsm.cs).
+public class NasMonitorTests
+{
+    static Settings Nas(StandIn dsm) => new Settings
+    {
+        LocalHost = "127.0.0.1", Port = dsm.Port, Https = false, User = "admin", Password = "geslo",
+        Network = new List<NetDevice>(), RouterKind = "none", Services = new List<ServiceItem>(), ActiveProfile = Guid.NewGuid().ToString("N").Substring(0, 8)
+    };
+
+    static StandIn Dsm(params string[] args) => StandIn.Start("dsm", new[] { "user=admin", "pass=geslo" }.Concat(args).ToArray());
+
+    // Refreshes until the condition holds (an action's own refresh may still be running).
+    static async Task Until(NasMonitor m, Func<bool> ok)
+    {
+        for (int i = 0; i < 50 && !ok(); i++) { await Task.Delay(100); await m.Refresh(false); }
+        Assert.True(ok());
+    }
+
+    [Fact]
+    public async Task OneRefreshFillsStateAndHistory()
+    {
+        using (var dsm = Dsm("model=DS920+"))
+        {
+            var m = new NasMonitor(Nas(dsm));
+            await m.Refresh(true);
+            Assert.Equal(AppState.Conn.Online, m.State.Connection);
+            Assert.Equal("DS920+", m.State.Info.Model);
+            Assert.InRange(m.State.Util.Cpu, 0, 100);
+            Assert.True(m.State.Storage.Volumes.Single().Total > 0);
+            Assert.NotNull(m.State.Downloads);
+            Assert.True(m.State.BackupsLoaded);
+            Assert.NotNull(m.State.Rss);
+            Assert.Equal(1, m.History.Points(History.M.Cpu));
+            Assert.Equal(1, m.History.Points(History.M.Ram));
+        }
+    }
+
+    // A filling volume, a full one and a hot disk each notify once; quiet hours hold back only the non-urgent one;
+    // a NAS that stops answering is announced.
+    [Fact]
+    public async Task StorageAndOfflineNotices()
+    {
+        string data = StandIn.TempDir();
+        using (var dsm = Dsm("data=" + data))
+        {
+            var s = Nas(dsm);
+            s.QuietHours = true; s.QuietFrom = DateTime.Now.Hour; s.QuietTo = (DateTime.Now.Hour + 1) % 24;
+            var m = new NasMonitor(s);
+            var notes = new List<string>();
+            m.Notify += (title, body, page) => notes.Add(title);
+            await m.Refresh(true);
+            double total = m.State.Storage.Volumes[0].Total;
+            using (var f = File.Create(Path.Combine(data, "home", "big.bin"))) f.SetLength((long)(total * 0.91));
+            await m.Refresh(true);
+            Assert.Empty(notes);   // "Prostor se polni" is held in quiet hours
+            using (var f = File.OpenWrite(Path.Combine(data, "home", "big.bin"))) f.SetLength((long)(total * 0.96));
+            await m.Refresh(true);
+            m.State.Storage.Disks[0].Temp = 60;   // this machine's disk does not run that hot
+            await m.Refresh(false);
+            await m.Refresh(false);
+            Assert.Equal(2, notes.Count);
+            Assert.StartsWith(Loc.L("Skoraj ni več prostora"), notes[0]);
+            Assert.Equal(Loc.L("Disk se pregreva"), notes[1]);
+            File.Delete(Path.Combine(data, "home", "big.bin"));
+
+            s.QuietHours = false;
+            dsm.Dispose();
+            await m.Refresh(false);
+            Assert.Equal(AppState.Conn.Offline, m.State.Connection);
+            Assert.Equal(new[] { m.NasName + Loc.L(" ni dosegljiv") }, notes.Skip(2));
+        }
+    }
+
+    [Fact]
+    public async Task SwitchingProfilesResetsState()
+    {
+        using (var dsm = Dsm())
+        {
+            var s = Nas(dsm);
+            s.StoreActive();
+            s.Profiles.Add(new NasProfile { Id = "drugi", LocalHost = "127.0.0.1", Port = StandIn.FreePort(), Https = false });
+            var m = new NasMonitor(s);
+            await m.Refresh(true);
+            Assert.NotNull(m.State.Info);
+            m.SwitchProfile("drugi");
+            Assert.Equal("drugi", s.ActiveProfile);
+            Assert.Null(m.State.Info);
+            Assert.Null(m.State.Downloads);
+            Assert.Equal(0, m.History.Points(History.M.Cpu));
+        }
+    }
+
+    // The actions of the downloads page and the power menu reach the NAS.
+    [Fact]
+    public async Task ActionsReachTheNas()
+    {
+        using (var dsm = Dsm())
+        {
+            var m = new NasMonitor(Nas(dsm));
+            await m.Refresh(true);
+            await m.AddLink("magnet:?xt=urn:btih:" + new string('a', 40) + "&dn=Film");
+            string torrent = Path.Combine(StandIn.TempDir(), "a.torrent");
+            File.WriteAllBytes(torrent, Encoding.ASCII.GetBytes("d4:infod6:lengthi5e4:name5:a.txt12:piece lengthi16384e6:pieces20:" + new string('x', 20) + "ee"));
+            await m.AddTorrentFiles(new[] { torrent });
+            Assert.Contains(Loc.L("Torrent dodan na NAS ✓ "), m.State.Notice);
+            await Until(m, () => m.State.Downloads.Tasks.Count == 2);
+            Assert.Equal(new[] { "Film", "a.txt" }, m.State.Downloads.Tasks.Select(t => t.Title).OrderBy(t => t, StringComparer.Ordinal));
+            await m.DeleteTask(m.State.Downloads.Tasks.First(t => t.Title == "Film"));
+            await Until(m, () => m.State.Downloads.Tasks.Count == 1);
+            await m.NasPower("reboot");
+            Assert.Null(m.State.Error);
+            Assert.Contains("reboot", dsm.Output);
+        }
+    }
+
+    [Fact]
+    public async Task DemoModeFillsStateWithoutANas()
+    {
+        var m = new NasMonitor(new Settings { Demo = true, Network = new List<NetDevice>(), ActiveProfile = Guid.NewGuid().ToString("N").Substring(0, 8) });
+        await m.Refresh(false);
+        Assert.Equal(AppState.Conn.Online, m.State.Connection);
+        Assert.Equal("DS923+", m.State.Info.Model);
+        Assert.Equal(4, m.State.Downloads.Tasks.Count);
+        Assert.True(m.History.Points(History.M.Cpu) > 10);
+    }
+}
