@@ -74,6 +74,23 @@ public class UpdateTests
             Assert.Contains(Loc.L(" ni veljaven namestitveni program"), m.State.UpdateStatus);
         }
     }
+
+    // The folder on the NAS (through the DSM stand-in's File Station) offers the update, and the file comes from there.
+    [Fact]
+    public async Task TheNasFolderOffersTheUpdate()
+    {
+        string data = StandIn.TempDir(), dir = Path.Combine(data, "home", "NASBar");
+        Directory.CreateDirectory(dir);
+        Publish(dir, Next(), Exe(3));
+        using (var dsm = StandIn.Start("dsm", "user=admin", "pass=geslo", "data=" + data))
+        {
+            var m = new NasMonitor(new Settings { LocalHost = "127.0.0.1", Port = dsm.Port, Https = false, User = "admin", Password = "geslo",
+                Network = new List<NetDevice>(), RouterKind = "none", ActiveProfile = Guid.NewGuid().ToString("N") });
+            await m.Refresh(false);
+            Assert.Equal("/home/NASBar", m.State.Update.Folder);
+            Assert.Equal(Exe(3), await m.FetchUpdate(m.State.Update));
+        }
+    }
 }
 
 // NASBAR_UPDATE_URL is read once, when Product is first used: set it before any test runs.
