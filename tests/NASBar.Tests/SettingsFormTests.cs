@@ -14,7 +14,6 @@ public class SettingsFormTests
     static Settings Fresh()
     {
         File.Delete(Path.Combine(Settings.Dir, "settings.json"));
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var s = Settings.Load(); s.Save();
         return Settings.Load();
     }
@@ -85,6 +84,7 @@ public class SettingsFormTests
     public void RefusedLicenceKeyIsNotKept()
     {
         var settings = Fresh();
+        using (new UiLoop())
         using (var ls = StandIn.Start("licenseserver"))
         using (var f = new SettingsForm(new NasMonitor(settings), "license"))
         {
@@ -94,8 +94,7 @@ public class SettingsFormTests
                 f.Show();
                 C<TextBox>(f, "LicenseKey").Text = "ABCD-1234-EFGH-5678";
                 C<Button>(f, "activate").PerformClick();
-                var end = DateTime.UtcNow.AddSeconds(20);
-                while (C<Label>(f, "licenseStatus").Text.Length == 0 && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(10); }
+                UiLoop.Pump(() => C<Label>(f, "licenseStatus").Text.Length > 0);
                 Assert.Equal(Loc.L("Ključ ni veljaven – preveri, ali si ga kopiral v celoti."), C<Label>(f, "licenseStatus").Text);
                 Assert.Equal("", settings.LicenseKey);
                 C<Button>(f, "save").PerformClick();

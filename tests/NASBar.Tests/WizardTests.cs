@@ -14,16 +14,11 @@ public class WizardTests
 {
     static T F<T>(SetupWizard w, string name) => (T)typeof(SetupWizard).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(w);
 
-    static void Pump(Func<bool> until = null)
-    {
-        var end = DateTime.UtcNow.AddSeconds(until == null ? 0.3 : 20);
-        while (DateTime.UtcNow < end && (until == null || !until())) { Application.DoEvents(); Thread.Sleep(10); }
-    }
+    static void Pump(Func<bool> until = null) => UiLoop.Pump(until);
 
     static Settings Fresh()
     {
         File.Delete(Path.Combine(Settings.Dir, "settings.json"));
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         Environment.SetEnvironmentVariable("NASBAR_SCAN_SUBNET", "127.0.0.");
         return Settings.Load();
     }
@@ -32,6 +27,7 @@ public class WizardTests
     public void FinishSavesWhatWasChosen()
     {
         var settings = Fresh();
+        using (new UiLoop())
         using (var dsm = StandIn.StartOn(5000, "dsm", "user=admin", "pass=geslo1"))
         using (var ha = StandIn.Start("homeassistant", "zeton"))
         using (var w = new SetupWizard(new NasMonitor(settings)))
@@ -101,17 +97,45 @@ public class WizardTests
         var settings = Fresh();
         settings.LocalHost = "nas.doma"; settings.Appearance = "light"; settings.Save();
         Theme.Apply("light");
-        var w = new SetupWizard(new NasMonitor(settings));
-        w.Show(); Pump();
-        F<RadioButton[]>(w, "looks")[1].Checked = true;
-        Assert.True(Theme.IsDark);
-        F<Button>(w, "next").PerformClick(); Pump();
-        F<TextBox>(w, "local").Text = "drug.nas";
-        F<Button>(w, "next").PerformClick(); Pump();
-        w.Close(); Pump();
+        using (new UiLoop())
+        {
+            var w = new SetupWizard(new NasMonitor(settings));
+            w.Show(); Pump();
+            F<RadioButton[]>(w, "looks")[1].Checked = true;
+            Assert.True(Theme.IsDark);
+            F<Button>(w, "next").PerformClick(); Pump();
+            F<TextBox>(w, "local").Text = "drug.nas";
+            F<Button>(w, "next").PerformClick(); Pump();
+            w.Close(); Pump();
+        }
         Assert.Equal("nas.doma", settings.LocalHost);
         Assert.Equal("light", settings.Appearance);
         Assert.False(Theme.IsDark);
         Assert.False(Settings.Load().WizardDone);
+    }
+}
+
+// The forms' await continuations run on the test's thread while Pump turns: Mono's WindowsFormsSynchronizationContext
+// posts to the thread that first created it, which may be another test's.
+sealed class UiLoop : SynchronizationContext, IDisposable
+{
+    static UiLoop loop;
+    readonly SynchronizationContext before = Current;
+    readonly System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>> queue = new System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
+
+    public UiLoop() { loop = this; WindowsFormsSynchronizationContext.AutoInstall = false; SetSynchronizationContext(this); }
+    public void Dispose() { SetSynchronizationContext(before); WindowsFormsSynchronizationContext.AutoInstall = true; loop = null; }
+    public override void Post(SendOrPostCallback d, object state) { queue.Enqueue(Tuple.Create(d, state)); }
+
+    // Turns the message loop and the continuations for 0.3 s, or until UNTIL holds (at most 20 s).
+    public static void Pump(Func<bool> until = null)
+    {
+        var end = DateTime.UtcNow.AddSeconds(until == null ? 0.3 : 20);
+        while (DateTime.UtcNow < end && (until == null || !until()))
+        {
+            Application.DoEvents();
+            while (loop.queue.TryDequeue(out var t)) t.Item1(t.Item2);
+            Thread.Sleep(10);
+        }
     }
 }
