@@ -1,13 +1,15 @@
 #!/bin/bash
 # Starts NASBar here: under Xvfb with a tray host (trayer), in a loopback-only network namespace, with HOME in a
 # scratch folder and settings pointing at the stand-ins of stubs/ (DSM on 127.0.0.1:5000/5001, licence server,
-# update server, speed test). Options: --demo (demo mode, no NAS), --wizard (first run: intro and setup wizard),
+# update server, speed test). Options: --demo (demo mode, no NAS), --wizard (first run: intro and setup wizard);
+# what follows goes to NASBar (.torrent paths, magnet or http links for the NAS);
 # VNC=1 to watch it through x11vnc on 127.0.0.1:5900. Stop it with the tray menu's Quit, or Ctrl+C.
 set -e
 cd "$(dirname "$0")"
 dotnet build src -v q -nologo >/dev/null
 dotnet build stubs/StandIns -v q -nologo >/dev/null
-export RUN_DIR=$(mktemp -d) MODE=${1:-}
+export RUN_DIR=$(mktemp -d) MODE=
+case "$1" in --demo|--wizard) MODE=$1; shift;; esac
 mkdir -p "$RUN_DIR/home/.config/NASBar" "$RUN_DIR/nas" "$RUN_DIR/updates"
 if [ "$MODE" != "--wizard" ]; then
   pw=$(printf nasbar | base64)
@@ -29,10 +31,10 @@ exec unshare -n bash -c '
   Xvfb :42 -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1
   trayer --edge top --align right --widthtype request --height 32 --SetDockType true >/dev/null 2>&1 &
   [ -n "$VNC" ] && x11vnc -display :42 -localhost -forever -quiet >/dev/null 2>&1 &
-  dotnet $stand dsm 5000 https=5001 user=admin pass=nasbar data=$RUN_DIR/nas container=web:nginx:running >$RUN_DIR/dsm.log 2>&1 &
+  dotnet $stand dsm 5000 https=5001 user=admin pass=nasbar data=$RUN_DIR/nas queue=30 container=web:nginx:running >$RUN_DIR/dsm.log 2>&1 &
   dotnet $stand licenseserver 5100 >/dev/null 2>&1 &
   dotnet $stand updateserver 5200 $RUN_DIR/updates >/dev/null 2>&1 &
   dotnet $stand speedtest 5300 >/dev/null 2>&1 &
   sleep 3
   echo "NASBar is running on display :42 (settings and log in $RUN_DIR/home/.config/NASBar)"
-  mono src/bin/Debug/net48/NASBar.exe --console'
+  mono src/bin/Debug/net48/NASBar.exe --console "$@"' run "$@"

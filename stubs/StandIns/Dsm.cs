@@ -12,6 +12,7 @@
 //   https=PORT2 user=NAME pass=PASSWORD   otp=CODE (2FA on)   qc=QUICKCONNECT_ID   data=DIR (default: a new temp folder)
 //   admin=no (the account is not an administrator: 105 for admin apis)   ttl=SECONDS (sessions expire when idle so long)
 //   model=NAME hostname=NAME version="DSM 7.2.1-69057" update=NEWVERSION   runtime=SECONDS (backup run, default 3)
+//   queue=SECONDS (an http(s) task waits so long before it downloads, default 0)
 //   without=API_PREFIX (that app is not installed)   share=NAME (default home,downloads)   snapshot=SHARE
 //   hyper=NAME   abb=HOST   container=NAME:IMAGE:running|stopped[:PORT]   package=ID:VERSION[:NEWVERSION]   rss=URL
 //   disk=ID:MODEL:TEMP[:ssd] (instead of this machine's disks)   (the last nine repeatable). Listens on 127.0.0.1 only.
@@ -31,7 +32,7 @@ public static partial class Dsm
     static string user = "", pass = "", otp, qc, dataDir, model = "DS-StandIn", hostname = Environment.MachineName,
         version = "DSM 7.2.1-69057", update;
     static bool admin = true;
-    static int ttl, httpPort, httpsPort, runtime = 3, sessionNo;
+    static int ttl, httpPort, httpsPort, runtime = 3, queue, sessionNo;
     static DateTime? bootAt;
     static readonly List<string> without = new List<string>();
     static readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
@@ -83,6 +84,7 @@ public static partial class Dsm
                 case "version": version = v; break;
                 case "update": update = v; break;
                 case "runtime": runtime = int.Parse(v); break;
+                case "queue": queue = int.Parse(v); break;
                 case "without": without.Add(v); break;
                 case "share": shares.Add(v); break;
                 default: Arg(k, v, v.Split(':')); break;

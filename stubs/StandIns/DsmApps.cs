@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 public static partial class Dsm
 {
-    class DlTask { public string Id, Title, Status, Before, Type, Destination, Uri; public long Size; public DateTime Created; }
+    class DlTask { public string Id, Title, Status, Before, Type, Destination, Uri; public long Size, Done; public DateTime Created; }
     class TorrentList { public string Title, Destination; public List<(string Name, long Size)> Files; }
     class Job { public int Id; public string Name; public bool Abb; public DateTime? Started, Last; }
     class Container { public string Name, Image; public bool Running; public int Port; }
@@ -121,6 +121,7 @@ public static partial class Dsm
                     {
                         var t = NewTask(UriTitle(uri), uri.StartsWith("magnet:") ? "bt" : uri.Split(':')[0], dest, 0);
                         t.Uri = uri; ids.Add(t.Id);
+                        if (t.Type.StartsWith("http")) _ = Fetch(t);
                     }
                     if (ids.Count == 0) throw new Fail(101);
                     return null;
@@ -318,6 +319,26 @@ public static partial class Dsm
         tasks.Add(t);
         Console.WriteLine("task " + t.Id + " " + title);
         return t;
+    }
+
+    // An http(s) task is really downloaded into its shared folder, from addresses on this machine only
+    // (the stand-in reaches nothing past it); anything else ends as an error, as an unreachable host does.
+    static async Task Fetch(DlTask t)
+    {
+        try
+        {
+            var u = new Uri(t.Uri);
+            if (!u.IsLoopback) throw new HttpRequestException("not on this machine");
+            await Task.Delay(queue * 1000);
+            if (t.Status != "waiting") return;
+            t.Status = "downloading";
+            using var http = new HttpClient();
+            var bytes = await http.GetByteArrayAsync(u);
+            await File.WriteAllBytesAsync(Path.Combine(Local("/" + t.Destination), t.Title), bytes);
+            t.Size = t.Done = bytes.Length;
+            t.Status = "finished";
+        }
+        catch { t.Status = "error"; }
     }
 
     static string UriTitle(string uri)
