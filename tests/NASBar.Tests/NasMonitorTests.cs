@@ -80,6 +80,25 @@ public class NasMonitorTests
         }
     }
 
+    // An http task on the stand-in waits in its queue, then really downloads: the finish is announced once.
+    [Fact]
+    public async Task AFinishedDownloadNotifiesOnce()
+    {
+        using (var dsm = Dsm("queue=2"))
+        {
+            var m = new NasMonitor(Nas(dsm));
+            var notes = new List<string>();
+            m.Notify += (title, body, page) => notes.Add(title + "|" + page);
+            await m.Refresh(true);
+            await m.AddLink(dsm.Url + "/webapi/query.cgi?api=SYNO.API.Info&version=1&method=query");
+            await Until(m, () => m.State.Downloads.Tasks.Count == 1);
+            Assert.Equal("waiting", m.State.Downloads.Tasks[0].Status);
+            await Until(m, () => m.State.Downloads.Tasks.Single().Status == "finished");
+            await m.Refresh(false);
+            Assert.Equal(new[] { Loc.L("Prenos končan ✓") + "|downloads" }, notes.Skip(1));
+        }
+    }
+
     [Fact]
     public async Task SwitchingProfilesResetsState()
     {
