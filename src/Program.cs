@@ -231,12 +231,12 @@ namespace NASBar
         public void OpenSettings(string page)
         {
             Popup.Hide();
-            if (settingsForm != null && !settingsForm.IsDisposed) { settingsForm.Activate(); return; }
+            if (settingsForm != null && !settingsForm.IsDisposed) { if (page != null) settingsForm.ShowPage(page); settingsForm.Activate(); return; }
             string before = Connection();
             settingsForm = new SettingsForm(Monitor, page);
             settingsForm.FormClosed += (o, e) =>
             {
-                if (settingsForm.DialogResult != DialogResult.OK) return;
+                if (!settingsForm.Saved) return;
                 Apply();
                 if (Connection() != before) Monitor.ResetForProfile();
                 else _ = Monitor.Refresh(true);
