@@ -26,7 +26,7 @@ exec unshare -n bash -c '
   export HOME=$RUN_DIR/home XDG_CONFIG_HOME=$RUN_DIR/home/.config MONO_IOMAP=all DISPLAY=:42
   export NASBAR_LS_API=http://127.0.0.1:5100/ NASBAR_UPDATE_URL=http://127.0.0.1:5200/latest.json
   export NASBAR_SPEEDTEST_URL=http://127.0.0.1:5300 NASBAR_QC_URL=http://127.0.0.1:5000/Serv.php
-  export NASBAR_SSDP=127.0.0.1:1900 NASBAR_GATEWAY=127.0.0.1 NASBAR_SCAN_SUBNET=127.0.0.
+  export NASBAR_SSDP=127.0.0.1:1900 NASBAR_GATEWAY=127.0.0.254 NASBAR_SCAN_SUBNET=127.0.0.
   stand=stubs/StandIns/bin/Debug/net10.0/StandIns.dll
   Xvfb :42 -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1
   trayer --edge top --align right --widthtype request --height 32 --SetDockType true >/dev/null 2>&1 &
