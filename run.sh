@@ -3,7 +3,7 @@
 # scratch folder and settings pointing at the stand-ins of stubs/ (DSM on 127.0.0.1:5000/5001, licence server,
 # update server, speed test). Options: --demo (demo mode, no NAS), --wizard (first run: intro and setup wizard);
 # what follows goes to NASBar (.torrent paths, magnet or http links for the NAS);
-# VNC=1 to watch it through x11vnc on 127.0.0.1:5900. Stop it with the tray menu's Quit, or Ctrl+C.
+# Stop it with the tray menu's Quit, or Ctrl+C.
 set -e
 cd "$(dirname "$0")"
 dotnet build src -v q -nologo >/dev/null
@@ -30,7 +30,6 @@ exec unshare -n bash -c '
   stand=stubs/StandIns/bin/Debug/net10.0/StandIns.dll
   Xvfb :42 -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1
   trayer --edge top --align right --widthtype request --height 32 --SetDockType true >/dev/null 2>&1 &
-  [ -n "$VNC" ] && x11vnc -display :42 -localhost -forever -quiet >/dev/null 2>&1 &
   dotnet $stand dsm 5000 https=5001 user=admin pass=nasbar data=$RUN_DIR/nas queue=30 container=web:nginx:running >$RUN_DIR/dsm.log 2>&1 &
   dotnet $stand licenseserver 5100 >/dev/null 2>&1 &
   dotnet $stand updateserver 5200 $RUN_DIR/updates >/dev/null 2>&1 &
