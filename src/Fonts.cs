@@ -10,7 +10,7 @@ namespace NASBar
     /// Pisave okna v pikslih × skaliranje, shranjene za ponovno rabo (nihče jih ne sprosti sproti).
     /// Kjer Segoe UI ni nameščen (Mono na Linuxu), vzame privzeto pisavo brez serifov.
     /// </summary>
-    public class Fonts : IDisposable
+    public class Fonts
     {
         static string[] installed;
         readonly float scale;
@@ -41,12 +41,6 @@ namespace NASBar
             var style = bold || fakeSemi ? FontStyle.Bold : FontStyle.Regular;
             if (!family.IsStyleAvailable(style)) style = FontStyle.Regular;
             return cache[key] = new Font(family, Math.Max(1f, size * scale), style, GraphicsUnit.Pixel);
-        }
-
-        public void Dispose()
-        {
-            foreach (var f in cache.Values) f.Dispose();
-            cache.Clear();
         }
     }
 }
