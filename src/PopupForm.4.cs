@@ -104,7 +104,7 @@ namespace NASBar {
             return Card(g, x, y, w, (cg, cy) => {
                 float ry = cy;
                 float rx = x + 12 * s, rw = w - 24 * s;
-                // Brez izbire (demo) so vrstice kar vse entitete, ki jih pokaže HaChosen.
+                // With nothing chosen (demo) the rows are all the entities HaChosen returns.
                 foreach (string id in cfg.HaEntities.Count > 0 ? cfg.HaEntities : monitor.HaChosen.Select(z => z.Id).ToList()) {
                     HAEntity ent = st.HaStates.FirstOrDefault(z => z.Id == id);
                     // An id that is configured but absent from the fetched states still gets a

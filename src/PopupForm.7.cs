@@ -137,7 +137,7 @@ namespace NASBar
             return y;
         }
 
-        /// <summary>Okrogel gumb z ikono; tip je dostopno ime in namig ob miški.</summary>
+        /// <summary>A round icon button; tip is its accessible name and its hover label.</summary>
         void CircleButton(Graphics g, float cx, float cy, float r, string glyph, string key, Color tint, string tip, Action a,
                           bool filled = true, float glyphPt = 11f, bool active = false)
         {
@@ -183,7 +183,7 @@ namespace NASBar
             AddHot(track, key, toggle, accName);
         }
 
-        /// <summary>Meni ob miški; selected je obkljukan (-1 = nič). Medtem ko je odprt, okno ostane.</summary>
+        /// <summary>A menu at the cursor with selected checked (-1 = none). The window stays open while it shows.</summary>
         void ShowMenu(string[] items, int selected, Action<int> pick)
         {
             var menu = new ContextMenuStrip();
@@ -205,7 +205,7 @@ namespace NASBar
             try { a(); } finally { modalOpen = false; }
         }
 
-        /// <summary>Berljiva barva besedila za dano barvo polnila.</summary>
+        /// <summary>A readable text colour for the given fill colour.</summary>
         Color TextTint(Color tint)
         {
             if (tint == Theme.Good) return Theme.GoodText;
@@ -217,7 +217,7 @@ namespace NASBar
             return Theme.IsDark ? Gfx.Lerp(tint, Color.White, 0.35f) : Gfx.Lerp(tint, Color.Black, 0.3f);
         }
 
-        /// <summary>Znak NASBar: NAS z dvema ležiščema v zaobljenem polju barve poudarka.</summary>
+        /// <summary>The NASBar mark: a NAS with two bays in a rounded box of the accent colour.</summary>
         public static void DrawAppMarkStatic(Graphics g, float x, float y, float size)
         {
             var box = new RectangleF(x, y, size, size);
@@ -437,7 +437,7 @@ namespace NASBar
 
         protected override AccessibleObject CreateAccessibilityInstance() => new PopupAcc(this);
 
-        /// <summary>Gumbi, ki nekaj naredijo, po vrsti izrisa, vsak ključ enkrat.</summary>
+        /// <summary>The hots that do something, in drawing order, each key once.</summary>
         List<Hot> AccItems()
         {
             var seen = new HashSet<string>();
@@ -476,7 +476,7 @@ namespace NASBar
             return float.TryParse(Environment.GetEnvironmentVariable(envVar), NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : (float?)null;
         }
 
-        /// <summary>"ključ" ali "ključ@x": kaj je pod miško in kje (x v pikslih okna).</summary>
+        /// <summary>"key" or "key@x": what is under the mouse and where (x in window pixels).</summary>
         static Tuple<string, float> ParseHover(string value)
         {
             if (string.IsNullOrEmpty(value)) return null;
