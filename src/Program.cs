@@ -88,6 +88,8 @@ namespace NASBar
             Timer.Tick += (o, e) => Tick();
             hot = new HotKeyWindow(() => OnUi(Toggle));
             SetHotkey();
+            // Ob izhodu (tudi iz okna, ko se zažene posodobitev) ikona izgine, nastavitve in zgodovina se shranijo.
+            Application.ApplicationExit += (o, e) => { Icon.Visible = false; hot.Set(0); Monitor.History.Save(); Settings.Save(); };
         }
 
         // Prvi zagon, osvežitev in datoteke .torrent / povezave magnet iz ukazne vrstice.
@@ -97,6 +99,7 @@ namespace NASBar
             if (!Settings.IntroSeen) ShowPopup();
             else if (!Settings.WizardDone) OpenWizard();
             await Monitor.Refresh(true);
+            if (Monitor.LicenseBlocked) return;
             var files = args.Where(a => a.EndsWith(".torrent", StringComparison.OrdinalIgnoreCase) && File.Exists(a)).ToArray();
             if (files.Length > 0) await Monitor.AddTorrentFiles(files);
             foreach (var link in args.Where(a => a.StartsWith("magnet:", StringComparison.OrdinalIgnoreCase) || a.StartsWith("http", StringComparison.OrdinalIgnoreCase)))
@@ -263,10 +266,7 @@ namespace NASBar
         {
             Timer.Stop();
             Icon.Visible = false;
-            hot.Set(0);
             try { await Monitor.Shutdown(); } catch (Exception e) { Log.Write(e.Message); }
-            Monitor.History.Save();
-            Settings.Save();
             Application.Exit();
         }
     }
