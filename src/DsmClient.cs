@@ -383,7 +383,7 @@ namespace NASBar
             }
             // This is reached only after two session failures in a row.
             sid = null;
-            throw new DsmError(119, Loc.L("Seja je istekla – poskusi znova"), false);
+            throw new DsmError(119, Loc.L("Seja je istekla – poskusi znova"));
         }
 
 

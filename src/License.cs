@@ -19,7 +19,6 @@ namespace NASBar
             public bool Usable;          // program sme delati: veljavna licenca ali preizkus, ki še teče
             public bool Licensed;        // podpisano dokazilo velja
             public string Tier = string.Empty;
-            public string Email = string.Empty;
             public int DaysLeft;         // preostali dnevi preizkusa
         }
 
@@ -68,7 +67,7 @@ namespace NASBar
                 string k = Json.GetStr(d, "key") ?? string.Empty, e = Json.GetStr(d, "email") ?? string.Empty;
                 if (key != null && k != key) return null;   // dokazilo velja le za svoj ključ
                 if (e.Length > 0 && !string.Equals(e, (email ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase)) return null;
-                return new Info { Usable = true, Licensed = true, Tier = Json.GetStr(d, "tier") ?? string.Empty, Email = e };
+                return new Info { Usable = true, Licensed = true, Tier = Json.GetStr(d, "tier") ?? string.Empty };
             }
             catch { return null; }
         }

@@ -312,7 +312,7 @@ namespace NASBar
             return http;
         }
 
-        // zavrnjen žeton ali druga napaka HTTP je napaka za klicatelja (RefreshHa, čarovnik), ne prazen seznam
+        // zavrnjen žeton ali druga napaka HTTP je napaka za klicatelja (RefreshHa, čarovnik)
         static void Check(HttpResponseMessage resp)
         {
             if ((int)resp.StatusCode == 401) throw new Exception(Loc.L("Home Assistant je zavrnil žeton (401) – ustvari nov dolgotrajni žeton v profilu HA"));

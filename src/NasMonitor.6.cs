@@ -122,8 +122,7 @@ namespace NASBar
                     if (seenSecurity != null && Settings.NotifySecurity)
                     {
                         // The first pass only records what it sees, so logins already on the NAS
-                        // at start do not raise a notification; uc is used as given and is not
-                        // described here.
+                        // at start do not raise a notification.
                         List<Tuple<string, string>> fresh = Enumerable.ToList(Enumerable.Where(security.FailedLogins, uc));
                         if (fresh.Count > 0)
                         {

@@ -209,7 +209,7 @@ namespace NASBar
                 if (err != 0) throw new NasError("Download Station: " + Describe(err), false);
                 return;
             }
-            // Tudi druga seja je potekla: torrent ni dodan, zato napaka namesto tihega uspeha.
+            // Tudi druga seja je potekla: torrent ni dodan.
             throw new NasError(Loc.L("Seja Download Station je potekla."), false);
         }
 

@@ -405,9 +405,6 @@ namespace NASBar
             try { return await Call(http, auth, svc, action); } catch { return null; }
         }
 
-        /// <summary>
-        /// An empty value counts as missing, so an empty string and an absent key both become null.
-        /// </summary>
         // IPv4 v IPv6 zapisu kot IPv4, brez obsega (%…) IPv6
         public static string Str(IPAddress a)
         {
@@ -416,6 +413,9 @@ namespace NASBar
             return a.ToString();
         }
 
+        /// <summary>
+        /// An empty value counts as missing, so an empty string and an absent key both become null.
+        /// </summary>
         public static string V(Dictionary<string, string> d, string k) { string v; return d != null && d.TryGetValue(k, out v) && v.Length > 0 ? v : null; }
         public static long? Lng(Dictionary<string, string> d, string k) { long v; return long.TryParse(V(d, k), out v) ? (long?)v : null; }
     }
