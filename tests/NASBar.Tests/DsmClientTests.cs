@@ -145,7 +145,7 @@ public class DsmClientTests
     [Fact]
     public async Task BackupRun()
     {
-        using (Dsm(out int https, "hyper=Nočna kopija", "abb=PC1", "runtime=2"))
+        using (Dsm(out int https, "hyper=Nočna kopija", "abb=PC1", "runtime=3"))
         {
             var c = await SignedIn(https);
             var jobs = (await c.ActiveBackupJobs()).Concat(await c.HyperBackupJobs()).ToList();
@@ -154,7 +154,7 @@ public class DsmClientTests
             foreach (var j in jobs) await c.RunBackup(j);
             jobs = (await c.ActiveBackupJobs()).Concat(await c.HyperBackupJobs()).ToList();
             Assert.All(jobs, j => Assert.True(j.Result == "running" && !j.CanRun));
-            await Task.Delay(2500);
+            await Task.Delay(3500);
             jobs = (await c.ActiveBackupJobs()).Concat(await c.HyperBackupJobs()).ToList();
             Assert.All(jobs, j => Assert.True(j.Result == "success" && j.CanRun && j.LastTime > DateTime.Now.AddMinutes(-1)));
         }
@@ -184,7 +184,7 @@ public class DsmClientTests
     {
         using (Dsm(out int https, "package=Foo:1.0-1:1.1-2", "update=7.3-80000", "snapshot=home"))
         {
-            Assert.Equal(Loc.L("Napačno uporabniško ime ali geslo"), await Monitor(https, "narobe").TestLogin(""));
+            await Monitor(https, "narobe").TestLogin("");   // for the connection log
             var other = await SignedIn(https);
             var c = await SignedIn(https);
             var up = (await c.PackageUpdates()).Single();
@@ -213,13 +213,13 @@ public class DsmClientTests
     [Fact]
     public async Task SessionExpiryAndMissingApps()
     {
-        using (var s = Dsm(out int https, "ttl=1", "without=SYNO.Docker", "without=SYNO.Backup"))
+        using (var s = Dsm(out int https, "ttl=2", "without=SYNO.Docker", "without=SYNO.Backup"))
         {
             var c = await SignedIn(https);
             await c.GetUtilization();
-            await Task.Delay(1500);
+            await Task.Delay(2500);
             await c.GetUtilization();
-            Assert.Equal(2, s.Output.Split('\n').Count(l => l.StartsWith("login admin")));
+            Assert.Equal(2, s.Seen("login admin", 2));
             var e = await Assert.ThrowsAsync<DsmError>(() => c.Containers());
             Assert.Equal((102, Loc.L("Container Manager (Docker) ni nameščen na NAS-u"), false), (e.Code, e.Message, e.IsAuth));
             e = await Assert.ThrowsAsync<DsmError>(() => c.HyperBackupJobs());

@@ -50,10 +50,10 @@ public class NasMonitorTests
     public async Task StorageAndOfflineNotices()
     {
         string data = StandIn.TempDir();
-        using (var dsm = Dsm("data=" + data))
+        using (var dsm = Dsm("data=" + data, "disk=sata1:WD Red:38"))
         {
             var s = Nas(dsm);
-            s.QuietHours = true; s.QuietFrom = DateTime.Now.Hour; s.QuietTo = (DateTime.Now.Hour + 1) % 24;
+            s.QuietHours = true; s.QuietFrom = DateTime.Now.Hour; s.QuietTo = (DateTime.Now.Hour + 2) % 24;
             var m = new NasMonitor(s);
             var notes = new List<string>();
             m.Notify += (title, body, page) => notes.Add(title);
@@ -64,7 +64,7 @@ public class NasMonitorTests
             Assert.Empty(notes);   // "Prostor se polni" is held in quiet hours
             using (var f = File.OpenWrite(Path.Combine(data, "home", "big.bin"))) f.SetLength((long)(total * 0.96));
             await m.Refresh(true);
-            m.State.Storage.Disks[0].Temp = 60;   // this machine's disk does not run that hot
+            m.State.Storage.Disks[0].Temp = 60;   // the stand-in's disk is at 38 °C
             await m.Refresh(false);
             await m.Refresh(false);
             Assert.Equal(2, notes.Count);
@@ -84,7 +84,7 @@ public class NasMonitorTests
     [Fact]
     public async Task AFinishedDownloadNotifiesOnce()
     {
-        using (var dsm = Dsm("queue=2"))
+        using (var dsm = Dsm("queue=4"))
         {
             var m = new NasMonitor(Nas(dsm));
             var notes = new List<string>();
@@ -137,7 +137,7 @@ public class NasMonitorTests
             await Until(m, () => m.State.Downloads.Tasks.Count == 1);
             await m.NasPower("reboot");
             Assert.Null(m.State.Error);
-            Assert.Contains("reboot", dsm.Output);
+            Assert.Equal(1, dsm.Seen("reboot"));
         }
     }
 

@@ -20,6 +20,18 @@ public sealed class StandIn : IDisposable
     public string Url => "http://127.0.0.1:" + Port;
     public string Output { get { lock (output) return output.ToString(); } }
 
+    // How often the stand-in has written TEXT, waiting (at most 10 s) until it is at least N: its output arrives late.
+    public int Seen(string text, int n = 1)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(10); ; Thread.Sleep(50))
+        {
+            string o = Output;
+            int c = 0;
+            for (int i = o.IndexOf(text, StringComparison.Ordinal); i >= 0; i = o.IndexOf(text, i + text.Length, StringComparison.Ordinal)) c++;
+            if (c >= n || DateTime.UtcNow > until) return c;
+        }
+    }
+
     StandIn(string kind, int port, string[] args)
     {
         Port = port;

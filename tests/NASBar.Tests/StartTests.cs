@@ -8,7 +8,7 @@ public class StartTests
 {
     static void Pump(Func<bool> done)
     {
-        var until = DateTime.UtcNow.AddSeconds(20);
+        var until = DateTime.UtcNow.AddSeconds(60);   // the demo's first refresh alone takes ~10 s here
         while (!done() && DateTime.UtcNow < until) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
     }
 

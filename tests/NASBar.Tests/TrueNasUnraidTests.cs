@@ -58,7 +58,7 @@ public class TrueNasUnraidTests
             Assert.Equal("TrueNAS 25.04.3", await b.UpdateAvailable());
             await b.Power("reboot");
             Assert.InRange((await b.Info()).Uptime ?? -1, 0, 10);
-            Assert.Contains("system.reboot [\"NASBar\",{}]", s.Output);
+            Assert.Equal(1, s.Seen("system.reboot [\"NASBar\",{}]"));
         }
     }
 
