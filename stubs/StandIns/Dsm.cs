@@ -14,7 +14,7 @@
 //   model=NAME hostname=NAME version="DSM 7.2.1-69057" update=NEWVERSION   runtime=SECONDS (backup run, default 3)
 //   queue=SECONDS (an http(s) task waits so long before it downloads, default 0)
 //   without=API_PREFIX (that app is not installed)   share=NAME (default home,downloads)   snapshot=SHARE
-//   hyper=NAME   abb=HOST   container=NAME:IMAGE:running|stopped[:PORT]   package=ID:VERSION[:NEWVERSION]   rss=URL
+//   hyper=NAME   abb=HOST   container=NAME:IMAGE:running|stopped[:PORT]   package=ID:VERSION[:NEWVERSION]   rss=URL (on this machine)
 //   disk=ID:MODEL:TEMP[:ssd] (instead of this machine's disks)   (the last nine repeatable). Listens on 127.0.0.1 only.
 using System.Net;
 using System.Security.Cryptography;
@@ -283,8 +283,7 @@ public static partial class Dsm
 
     static string Read(string path) { try { return File.ReadAllText(path).Trim(); } catch { return null; } }
 
-    static long Uptime() => bootAt.HasValue ? (long)(DateTime.Now - bootAt.Value).TotalSeconds
-        : (long)double.Parse(Read("/proc/uptime").Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
+    static long Uptime() => bootAt.HasValue ? (long)(DateTime.Now - bootAt.Value).TotalSeconds : (long)TrueNas.ProcUptime();
 
     static double? SysTemp()
     {
@@ -293,17 +292,12 @@ public static partial class Dsm
         return null;
     }
 
-    static Dictionary<string, long> MemInfo() => File.ReadAllLines("/proc/meminfo").Select(l => l.Split(':'))
-        .Where(a => a.Length == 2).ToDictionary(a => a[0], a => long.Parse(a[1].Trim().Split(' ')[0]));
-
-    static long[] CpuTicks() => File.ReadLines("/proc/stat").First().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(long.Parse).ToArray();
-
     static async Task<JsonObject> Utilization()
     {
-        var a = CpuTicks(); await Task.Delay(200); var b = CpuTicks();
+        var a = TrueNas.CpuTicks(); await Task.Delay(200); var b = TrueNas.CpuTicks();
         double all = b.Sum() - a.Sum();
         Func<int, int> load = i => all > 0 ? (int)Math.Round((b[i] - a[i]) * 100 / all) : 0;
-        var m = MemInfo();
+        var m = TrueNas.MemInfo();
         long total = m["MemTotal"], free = m["MemFree"], buf = m.GetValueOrDefault("Buffers"), cached = m.GetValueOrDefault("Cached");
         return new JsonObject
         {
@@ -320,8 +314,6 @@ public static partial class Dsm
         if (t.HasValue) o["sys_temp"] = t.Value;
         return o;
     }
-
-    static long FolderBytes(string dir) => Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
 
     static JsonObject Storage()
     {
@@ -341,7 +333,7 @@ public static partial class Dsm
         return new JsonObject
         {
             ["volumes"] = new JsonArray(new JsonObject { ["id"] = "volume_1", ["description"] = "", ["status"] = "normal",
-                ["space"] = new JsonObject { ["total_size"] = drive.TotalSize.ToString(), ["used_size"] = FolderBytes(dataDir).ToString() } }),
+                ["space"] = new JsonObject { ["total_size"] = drive.TotalSize.ToString(), ["used_size"] = HostReadings.DirSize(dataDir).ToString() } }),
             ["disks"] = disks,
         };
     }
@@ -417,6 +409,6 @@ public static partial class Dsm
     {
         string d = Local(One(p, "folder_path"));
         if (d == null || !Directory.Exists(d)) throw new Fail(408);
-        return new JsonObject { ["is_fini"] = true, ["total_size"] = FolderBytes(d), ["num_file"] = Directory.EnumerateFiles(d, "*", SearchOption.AllDirectories).Count() };
+        return new JsonObject { ["is_fini"] = true, ["total_size"] = HostReadings.DirSize(d), ["num_file"] = Directory.EnumerateFiles(d, "*", SearchOption.AllDirectories).Count() };
     }
 }

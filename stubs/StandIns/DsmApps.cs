@@ -224,7 +224,7 @@ public static partial class Dsm
                     // The containers' share of this machine is the stand-in's own process.
                     var me = Process.GetCurrentProcess();
                     double cpu = me.TotalProcessorTime.TotalSeconds * 100 / Math.Max(1, (DateTime.Now - me.StartTime).TotalSeconds) / Environment.ProcessorCount;
-                    double mem = me.WorkingSet64 / 1024.0 * 100 / MemInfo()["MemTotal"];
+                    double mem = me.WorkingSet64 / 1024.0 * 100 / TrueNas.MemInfo()["MemTotal"];
                     return new JsonObject { ["resources"] = Arr(containers.Where(k => k.Running).Select(k => new JsonObject { ["name"] = k.Name,
                         ["cpu"] = Math.Round(cpu / containers.Count(x => x.Running), 1), ["memoryPercent"] = Math.Round(mem / containers.Count(x => x.Running), 1) })) };
                 }
@@ -405,12 +405,14 @@ public static partial class Dsm
         }
     }
 
-    // Reads the site's feed anew (RSS 2.0 items: title, link or enclosure, length, pubDate).
+    // Reads the site's feed anew (RSS 2.0 items: title, link or enclosure, length, pubDate), from this machine only.
     static async Task Refresh(RssSite r)
     {
         try
         {
-            var x = XDocument.Parse(await web.GetStringAsync(r.Url));
+            // Like the tasks, only from this machine: the stand-in reaches nothing past it.
+            if (!Uri.TryCreate(r.Url, UriKind.Absolute, out var u) || !u.IsLoopback) throw new HttpRequestException("not on this machine");
+            var x = XDocument.Parse(await web.GetStringAsync(u));
             r.Title = x.Descendants("channel").Elements("title").FirstOrDefault()?.Value ?? r.Url;
             r.Items = x.Descendants("item").Select(i => new JsonObject {
                 ["title"] = i.Element("title")?.Value ?? "",
@@ -459,7 +461,7 @@ public static partial class Dsm
     static JsonObject Shares(Dictionary<string, string> p)
     {
         var add = Values(P(p, "additional"));
-        long total = new DriveInfo(Path.GetFullPath(dataDir)).TotalSize, used = FolderBytes(dataDir);
+        long total = new DriveInfo(Path.GetFullPath(dataDir)).TotalSize, used = HostReadings.DirSize(dataDir);
         return new JsonObject { ["shares"] = Arr(Directory.GetDirectories(dataDir).OrderBy(d => d).Select(d =>
         {
             string name = Path.GetFileName(d);

@@ -220,15 +220,18 @@ public static class TrueNas
 
     static double Uptime() => bootAt.HasValue ? Math.Round((DateTime.UtcNow - bootAt.Value).TotalSeconds) : ProcUptime();
 
-    // ---- this machine: also used by the Unraid stand-in ----
+    // ---- this machine: also used by the other stand-ins ----
 
     public static double ProcUptime() =>
         double.Parse(File.ReadAllText("/proc/uptime").Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
 
+    /// <summary>The aggregate line of /proc/stat: the jiffies of each kind (user, nice, system, idle, iowait, …).</summary>
+    public static long[] CpuTicks() => File.ReadLines("/proc/stat").First().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(long.Parse).ToArray();
+
     /// <summary>The aggregate line of /proc/stat: [busy, total] jiffies.</summary>
     public static long[] CpuTimes()
     {
-        long[] f = File.ReadLines("/proc/stat").First().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(long.Parse).ToArray();
+        long[] f = CpuTicks();
         long idle = f[3] + (f.Length > 4 ? f[4] : 0);
         return new[] { f.Sum() - idle, f.Sum() };
     }
@@ -236,10 +239,14 @@ public static class TrueNas
     public static double CpuPercent(long[] a, long[] b) =>
         b[1] > a[1] ? Math.Round(100.0 * (b[0] - a[0]) / (b[1] - a[1]), 1) : 0;
 
+    /// <summary>/proc/meminfo: each field in kB.</summary>
+    public static Dictionary<string, long> MemInfo() => File.ReadAllLines("/proc/meminfo").Select(l => l.Split(':'))
+        .Where(a => a.Length == 2).ToDictionary(a => a[0], a => long.Parse(a[1].Trim().Split(' ')[0]));
+
     /// <summary>[total, available] bytes from /proc/meminfo.</summary>
     public static long[] Memory()
     {
-        var kb = File.ReadLines("/proc/meminfo").Select(l => l.Split(':')).ToDictionary(p => p[0], p => long.Parse(p[1].Trim().Split(' ')[0]));
+        var kb = MemInfo();
         return new[] { kb["MemTotal"] * 1024, kb["MemAvailable"] * 1024 };
     }
 

@@ -155,11 +155,10 @@ public static class Unraid
                 };
             case "metrics":
             {
-                long[] a = TrueNas.CpuTimes(); Thread.Sleep(200); long[] b = TrueNas.CpuTimes();
                 long[] m = TrueNas.Memory();
                 return new Dictionary<string, object>
                 {
-                    ["cpu"] = new Dictionary<string, object> { ["percentTotal"] = TrueNas.CpuPercent(a, b) },
+                    ["cpu"] = new Dictionary<string, object> { ["percentTotal"] = HostReadings.CpuPercent() },
                     ["memory"] = new Dictionary<string, object> { ["total"] = m[0], ["used"] = m[0] - m[1], ["available"] = m[1], ["percentTotal"] = Math.Round(100.0 * (m[0] - m[1]) / m[0], 1) }
                 };
             }
