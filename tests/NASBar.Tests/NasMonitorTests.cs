@@ -95,7 +95,7 @@ public class NasMonitorTests
             Assert.Equal("waiting", m.State.Downloads.Tasks[0].Status);
             await Until(m, () => m.State.Downloads.Tasks.Single().Status == "finished");
             await m.Refresh(false);
-            Assert.Equal(new[] { Loc.L("Prenos končan ✓") + "|downloads" }, notes.Skip(1));
+            Assert.Equal(new[] { Loc.L("Torrent dodan na NAS"), Loc.L("Prenos končan ✓") }.Select(t => t + "|downloads"), notes);
         }
     }
 

@@ -61,10 +61,12 @@ public class PopupFormTests
             }
             Click(f, "tab1");
             Assert.Equal("downloads", monitor.Settings.Page);
+            var before = Log.Lines.ToArray();   // the log is shared with the tests before this one
+            Func<bool> paused = () => Log.Lines.ToArray().Except(before).Any(l => l.Contains(Loc.L("Pavza: ")));
             Click(f, "p:d1");
             var end = DateTime.UtcNow.AddSeconds(10);
-            while (!Log.Lines.ToArray().Any(l => l.Contains(Loc.L("Pavza: "))) && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
-            Assert.Contains(Log.Lines.ToArray(), l => l.Contains(Loc.L("Pavza: ")));
+            while (!paused() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
+            Assert.True(paused());
         }
     }
 
