@@ -93,7 +93,8 @@ public class NasMonitorTests
             await m.AddLink(dsm.Url + "/webapi/query.cgi?api=SYNO.API.Info&version=1&method=query");
             await Until(m, () => m.State.Downloads.Tasks.Count == 1);
             Assert.Equal("waiting", m.State.Downloads.Tasks[0].Status);
-            await Until(m, () => m.State.Downloads.Tasks.Single().Status == "finished");
+            // A refresh asked for while another runs returns at once: wait for the notice the running one sends.
+            await Until(m, () => m.State.Downloads.Tasks.Single().Status == "finished" && notes.Count > 1);
             await m.Refresh(false);
             Assert.Equal(new[] { Loc.L("Torrent dodan na NAS"), Loc.L("Prenos končan ✓") }.Select(t => t + "|downloads"), notes);
         }
