@@ -12,10 +12,11 @@
 //   https=PORT2 user=NAME pass=PASSWORD   otp=CODE (2FA on)   qc=QUICKCONNECT_ID   data=DIR (default: a new temp folder)
 //   admin=no (the account is not an administrator: 105 for admin apis)   ttl=SECONDS (sessions expire when idle so long)
 //   model=NAME hostname=NAME version="DSM 7.2.1-69057" update=NEWVERSION   runtime=SECONDS (backup run, default 3)
-//   queue=SECONDS (an http(s) task waits so long before it downloads, default 0)
+//   queue=SECONDS (an http(s) task waits so long before it downloads, default 0)   down=SECONDS (a reboot's downtime, default 30)
 //   without=API_PREFIX (that app is not installed)   share=NAME (default home,downloads)   snapshot=SHARE
 //   hyper=NAME   abb=HOST   container=NAME:IMAGE:running|stopped[:PORT]   package=ID:VERSION[:NEWVERSION]   rss=URL (on this machine)
-//   disk=ID:MODEL:TEMP[:ssd] (instead of this machine's disks)   (the last nine repeatable). Listens on 127.0.0.1 only.
+//   disk=ID:MODEL:TEMP[:ssd] (instead of this machine's disks)   fail=NAME (that hyper/abb job's runs end failed)
+//   (the last ten repeatable). Listens on 127.0.0.1 only.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -32,8 +33,9 @@ public static partial class Dsm
     static string user = "", pass = "", otp, qc, dataDir, model = "DS-StandIn", hostname = Environment.MachineName,
         version = "DSM 7.2.1-69057", update;
     static bool admin = true;
-    static int ttl, httpPort, httpsPort, runtime = 3, queue, sessionNo;
+    static int ttl, httpPort, httpsPort, runtime = 3, queue, sessionNo, down = 30;
     static DateTime? bootAt;
+    static bool rebooting;
     static readonly List<string> without = new List<string>();
     static readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
     static readonly HashSet<string> deviceTokens = new HashSet<string>();
@@ -62,7 +64,7 @@ public static partial class Dsm
     // What an account outside the administrators group may use.
     static readonly string[] UserApis = { "SYNO.API.", "SYNO.DownloadStation", "SYNO.FileStation.", "SYNO.Core.Share" };
 
-    public static Task Run(int port, string[] args)
+    public static async Task Run(int port, string[] args)
     {
         httpPort = port;
         var shares = new List<string>();
@@ -85,6 +87,7 @@ public static partial class Dsm
                 case "update": update = v; break;
                 case "runtime": runtime = int.Parse(v); break;
                 case "queue": queue = int.Parse(v); break;
+                case "down": down = int.Parse(v); break;
                 case "without": without.Add(v); break;
                 case "share": shares.Add(v); break;
                 default: Arg(k, v, v.Split(':')); break;
@@ -93,10 +96,18 @@ public static partial class Dsm
         dataDir ??= Path.Combine(Path.GetTempPath(), "dsm-standin-" + Guid.NewGuid().ToString("N"));
         foreach (var s in shares.Count > 0 ? shares : new List<string> { "home", "downloads" }) Directory.CreateDirectory(Path.Combine(dataDir, s));
         Init();
+        var cert = httpsPort > 0 ? MakeCertificate() : null;
+        Console.WriteLine("dsm stand-in: http " + port + (httpsPort > 0 ? ", https " + httpsPort : "") + ", data " + dataDir);
+        // A reboot stops the server; it answers again (same state and certificate) down= seconds later.
+        while (await Serve(port, cert)) await Task.Delay(down * 1000);
+    }
 
+    // Serves until the box shuts down (false) or reboots (true).
+    static async Task<bool> Serve(int port, X509Certificate2 cert)
+    {
+        rebooting = false;
         var b = WebApplication.CreateSlimBuilder();
         b.Logging.ClearProviders();
-        var cert = httpsPort > 0 ? MakeCertificate() : null;
         b.WebHost.ConfigureKestrel(k =>
         {
             k.Limits.MaxRequestBodySize = null;
@@ -113,8 +124,8 @@ public static partial class Dsm
         app.MapGet("/feed.xml", Feed);
         app.MapGet("/feed/{**path}", (string path) => Local("/" + path) is string f && File.Exists(f) ? Results.File(f, "application/octet-stream", Path.GetFileName(f)) : Results.NotFound());
         app.Lifetime.ApplicationStarted.Register(() => _ = FirstRefresh());
-        Console.WriteLine("dsm stand-in: http " + port + (httpsPort > 0 ? ", https " + httpsPort : "") + ", data " + dataDir);
-        return app.RunAsync();
+        await app.RunAsync();
+        return rebooting;
     }
 
     // A new self-signed certificate for 127.0.0.1/localhost at every start.

@@ -19,6 +19,7 @@ public static partial class Dsm
     static readonly List<DlTask> tasks = new List<DlTask>();
     static readonly Dictionary<string, TorrentList> lists = new Dictionary<string, TorrentList>();
     static readonly List<Job> jobs = new List<Job>();
+    static readonly HashSet<string> failing = new HashSet<string>();
     static readonly List<JsonObject> argDisks = new List<JsonObject>();
     static readonly List<Container> containers = new List<Container>();
     static readonly List<Package> packages = new List<Package>();
@@ -35,6 +36,7 @@ public static partial class Dsm
         {
             case "hyper": jobs.Add(new Job { Id = jobs.Count + 1, Name = v }); break;
             case "abb": jobs.Add(new Job { Id = jobs.Count + 1, Name = v, Abb = true }); break;
+            case "fail": failing.Add(v); break;
             case "container":
                 // NAME:IMAGE:running|stopped[:PORT]; the image may hold a ':' of its own (nginx:latest).
                 int port = p.Length > 3 && int.TryParse(p[^1], out int x) ? x : 0;
@@ -80,8 +82,10 @@ public static partial class Dsm
             case "SYNO.Core.System/info": return SystemInfo();
             case "SYNO.DSM.Info/getinfo": return new JsonObject { ["model"] = model, ["version_string"] = version, ["uptime"] = Uptime() };
             case "SYNO.Core.System/reboot":
-                // A reboot ends every session and starts the uptime anew.
-                sessions.Clear(); bootAt = DateTime.Now; Console.WriteLine("reboot"); return null;
+                // A reboot ends every session, stops answering for a while and starts the uptime anew.
+                sessions.Clear(); bootAt = DateTime.Now.AddSeconds(down); rebooting = true; Console.WriteLine("reboot");
+                _ = Task.Delay(300).ContinueWith(_ => app.Lifetime.StopApplication());
+                return null;
             case "SYNO.Core.System/shutdown":
                 Console.WriteLine("shutdown");
                 _ = Task.Delay(300).ContinueWith(_ => app.Lifetime.StopApplication());
@@ -194,7 +198,7 @@ public static partial class Dsm
                 {
                     var j = Hyper(One(p, "task_id"));
                     var o = new JsonObject { ["task_id"] = j.Id, ["name"] = j.Name, ["status"] = Running(j) ? "backup" : "none", ["state"] = Running(j) ? "backuping" : "none",
-                        ["last_bkp_result"] = j.Last.HasValue ? "done" : "none" };
+                        ["last_bkp_result"] = !j.Last.HasValue ? "none" : failing.Contains(j.Name) ? "failed" : "done" };
                     if (Running(j)) o["progress"] = new JsonObject { ["progress"] = Math.Min(99, (int)((DateTime.Now - j.Started.Value).TotalSeconds * 100 / runtime)) };
                     if (j.Last.HasValue) o["last_bkp_time"] = Text(j.Last.Value);
                     return o;
@@ -203,7 +207,7 @@ public static partial class Dsm
             case "SYNO.ActiveBackup.Task/list":
                 return new JsonObject { ["tasks"] = Arr(jobs.Where(j => j.Abb).Select(j =>
                 {
-                    var last = new JsonObject { ["status"] = Running(j) ? 1 : j.Last.HasValue ? 2 : 6 };
+                    var last = new JsonObject { ["status"] = Running(j) ? 1 : !j.Last.HasValue ? 6 : failing.Contains(j.Name) ? 4 : 2 };
                     if (j.Started.HasValue || j.Last.HasValue) last["time_start"] = Epoch((j.Started ?? j.Last).Value);
                     if (j.Last.HasValue && !Running(j)) last["time_end"] = Epoch(j.Last.Value);
                     return (JsonNode)new JsonObject { ["task_id"] = j.Id, ["task_name"] = "Backup " + j.Name, ["status"] = Running(j) ? "running" : "idle",
@@ -449,7 +453,7 @@ public static partial class Dsm
         Console.WriteLine("backup " + j.Name);
     }
 
-    // A run lasts `runtime` seconds and then ends well.
+    // A run lasts `runtime` seconds and then ends well (failed for a job named by fail=).
     static bool Running(Job j)
     {
         if (j.Started.HasValue && DateTime.Now >= j.Started.Value.AddSeconds(runtime)) { j.Last = j.Started.Value.AddSeconds(runtime); j.Started = null; }

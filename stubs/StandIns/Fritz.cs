@@ -2,8 +2,9 @@
 // behind HTTP Digest auth (MD5, qop=auth; the first request without credentials gets the 401 challenge), the WAN
 // actions of the IGD stand-in (Igd.Wan), DeviceInfo:1 GetInfo, and Hosts:1 X_AVM-DE_GetHostListPath with the host
 // list XML at that path (valid for the session it names).
-// Args: USER PASSWORD [ip=…] [down=…] [up=…] [type=…] (the WAN options of Igd). The host list is the box's own:
-// this machine (active) and a few known devices, some of them switched off; uptime counts from the start.
+// Args: USER PASSWORD [ip=…] [down=…] [up=…] [type=…] (the WAN options of Igd) [host=IP:NAME:active|inactive:MAC]
+// (repeatable, the host list; without it: this machine (active) and a few known devices, some of them switched off).
+// Uptime counts from the start.
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
@@ -19,13 +20,15 @@ public static class Fritz
         var nonces = new HashSet<string>();
         var sessions = new HashSet<string>();
         DateTime start = DateTime.UtcNow;
-        var hosts = new List<(string Ip, string Mac, string Name, bool Active)>
+        var hosts = args.Where(a => a.StartsWith("host=")).Select(a => a[5..].Split(':', 4))
+            .Select(f => (Ip: f[0], Mac: f[3], Name: f[1], Active: f[2] == "active")).ToList();
+        if (hosts.Count == 0) hosts.AddRange(new[]
         {
             ("192.168.178.20", "3C:7C:3F:11:22:33", Environment.MachineName, true),
             ("192.168.178.30", "00:11:32:AA:BB:CC", "nas", true),
             ("192.168.178.41", "A4:83:E7:01:02:03", "phone", false),
             ("192.168.178.52", "B8:27:EB:44:55:66", "printer", false),
-        };
+        });
         var app = HostReadings.App(port);
 
         app.MapGet("/tr64desc.xml", () => Results.Content(Igd.Description("AVM", "FRITZ!Box 7590", wan.Udn,

@@ -3,8 +3,8 @@
 // (turn_on, turn_off, toggle, lock/unlock, open_cover/close_cover, and the vacuum's start, pause, return_to_base),
 // which change the entity's state and answer with the changed states. Every call needs "Authorization: Bearer TOKEN"
 // (otherwise 401); an unknown service is 400.
-// Args: TOKEN. The entities are the stand-in's own: switches, a light, a lock, a cover, a vacuum, a router's WAN
-// sensors, and sensors with this machine's CPU use and free memory (/proc).
+// Args: TOKEN [entity=ID:STATE[:FRIENDLY NAME]] (repeatable; without it: switches, a light, a lock, a cover, a
+// vacuum and a router's WAN sensors), and always sensors with this machine's CPU use and free memory (/proc).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -31,6 +31,8 @@ public static class HomeAssistant
             ["binary_sensor.router_wan_connected"] = new() { State = "on", Attr = new() { ["friendly_name"] = "Router WAN", ["device_class"] = "connectivity" } },
             ["sensor.router_external_ip"] = new() { State = "203.0.113.7", Attr = new() { ["friendly_name"] = "Router external IP" } },
         };
+        var given = args.Where(a => a.StartsWith("entity=")).Select(a => a[7..].Split(':', 3)).ToList();
+        if (given.Count > 0) ents = given.ToDictionary(f => f[0], f => new Entity { State = f[1], Attr = new() { ["friendly_name"] = f.Length > 2 ? f[2] : f[0] } });
         var app = HostReadings.App(port);
 
         // Live readings of this machine, refreshed on every read.

@@ -41,6 +41,9 @@ public class NasMonitorTests
             Assert.NotNull(m.State.Rss);
             Assert.Equal(1, m.History.Points(History.M.Cpu));
             Assert.Equal(1, m.History.Points(History.M.Ram));
+            // No device token (""): the next refresh keeps the session.
+            await m.Refresh(true);
+            Assert.Equal(1, dsm.Seen("login admin", 2));
         }
     }
 
@@ -97,6 +100,24 @@ public class NasMonitorTests
             await Until(m, () => m.State.Downloads.Tasks.Single().Status == "finished" && notes.Count > 1);
             await m.Refresh(false);
             Assert.Equal(new[] { Loc.L("Torrent dodan na NAS"), Loc.L("Prenos končan ✓") }.Select(t => t + "|downloads"), notes);
+        }
+    }
+
+    // A backup run that ends failed (fail= on the stand-in) is announced once, while it stays failed.
+    [Fact]
+    public async Task AFailedBackupNotifiesOnce()
+    {
+        using (var dsm = Dsm("hyper=Nightly", "fail=Nightly", "runtime=1"))
+        {
+            var m = new NasMonitor(Nas(dsm));
+            var notes = new List<string>();
+            m.Notify += (title, body, page) => notes.Add(title + "|" + page);
+            await m.Refresh(true);
+            Assert.Equal("none", m.State.Backups.Single().Result);
+            await m.RunBackup(m.State.Backups.Single());   // refreshes 1.5 s later, when the run has ended
+            await m.Refresh(true);
+            Assert.Equal("failed", m.State.Backups.Single().Result);
+            Assert.Equal(new[] { Loc.L("Varnostna kopija ni uspela") + "|backups" }, notes);
         }
     }
 

@@ -18,6 +18,7 @@ public class NetworkTests
     [Fact]
     public async Task UpnpRouterGivesWanStateAndTraffic()
     {
+        string ssdp = Environment.GetEnvironmentVariable("NASBAR_SSDP");
         using (var igd = StandIn.Start("igd", "ip=198.51.100.9"))
         {
             Environment.SetEnvironmentVariable("NASBAR_SSDP", "127.0.0.1:" + igd.Port);
@@ -35,7 +36,7 @@ public class NetworkTests
                 // The wizard's detection finds it too, though nothing answers on the gateway's web page.
                 Assert.Equal("upnp", (await RouterTools.Detect("127.0.0.1")).Kind);
             }
-            finally { Environment.SetEnvironmentVariable("NASBAR_SSDP", null); }
+            finally { Environment.SetEnvironmentVariable("NASBAR_SSDP", ssdp); }
         }
     }
 
@@ -43,12 +44,13 @@ public class NetworkTests
     [Fact]
     public async Task FritzBoxReadsOverTr064WithDigestLogin()
     {
-        using (var box = StandIn.Start("fritz", "dslf-config", "geslo"))
+        using (var box = StandIn.Start("fritz", "dslf-config", "geslo", "ip=198.51.100.20", "host=192.168.178.20:pc:active:3C:7C:3F:11:22:33",
+            "host=192.168.178.30:nas:active:00:11:32:AA:BB:CC", "host=192.168.178.41:phone:inactive:A4:83:E7:01:02:03"))
         {
             string host = "127.0.0.1:" + box.Port;
             var r = await RouterTools.Read("fritz", host, "", "geslo", null, NoHa);
             Assert.Equal(true, r.WanUp);
-            Assert.Equal("203.0.113.7", r.ExternalIP);
+            Assert.Equal("198.51.100.20", r.ExternalIP);
             Assert.Equal(5e8, r.LinkUp);
             Assert.Equal("FRITZ!Box 7590", r.Model);
             Assert.Contains(Tuple.Create(Loc.L("Naprave"), "2"), r.Rows);
@@ -60,15 +62,18 @@ public class NetworkTests
     [Fact]
     public async Task AsusRouterGivesMeshNodesAndClients()
     {
-        using (var asus = StandIn.Start("asus", "admin", "geslo", "newfw=3004_388.9_0"))
+        using (var asus = StandIn.Start("asus", "admin", "geslo", "newfw=3004_388.9_0", "node=:ZenWiFi XT8:127.0.0.1:3004_388.8_4:0:0:04:D9:F5:10:00:01",
+            "node=Living room:ZenWiFi XT8:192.168.50.2:3004_388.8_4:4:-58:04:D9:F5:20:00:01", "node=Office:RT-AX58U:192.168.50.3:3004_388.8_2:1:0:04:D9:F5:30:00:01",
+            "client=192.168.50.20:192.168.50.2:5G:-61:3C:7C:3F:11:22:33", "client=192.168.50.30:127.0.0.1:wired_mac:0:00:11:32:AA:BB:CC"))
         {
             string host = "127.0.0.1:" + asus.Port;
             var r = await RouterTools.Read("asus", host, "", "geslo", null, NoHa);
             Assert.Equal("ASUS AiMesh", r.Title);
-            Assert.Equal(3, r.Clients);
+            Assert.Equal(2, r.Clients);
             Assert.Equal(new[] { null, "5 GHz", "wired" }, r.Nodes.Select(n => n.Backhaul));
             Assert.Equal(-58, r.Nodes[1].Rssi);
             Assert.Equal("3.0.0.4.388.9_0", r.Nodes[0].Available);
+            Assert.Equal(("3.0.0.4.388.9_0", "3004_388.8_4"), (r.FirmwareAvailable, r.Firmware));
             Assert.Equal("5G", r.Asus.Clients["3c:7c:3f:11:22:33"].Band);
             var e = await Assert.ThrowsAnyAsync<Exception>(() => RouterTools.Read("asus", host, "admin", "narobe", null, NoHa));
             Assert.Equal(Loc.L("ASUS je zavrnil prijavo – preveri uporabnika in geslo"), e.Message);
@@ -79,7 +84,8 @@ public class NetworkTests
     [Fact]
     public async Task HomeAssistantStatesToggleAndRouterSensors()
     {
-        using (var ha = StandIn.Start("homeassistant", "zeton"))
+        using (var ha = StandIn.Start("homeassistant", "zeton", "entity=switch.garden_pump:off:Garden pump",
+            "entity=binary_sensor.router_wan_connected:on:Router WAN", "entity=sensor.router_external_ip:198.51.100.30:Router external IP"))
         {
             string url = HAClient.Normalize(ha.Url);
             var all = await HAClient.States(url, "zeton");
@@ -89,7 +95,7 @@ public class NetworkTests
             Assert.True((await HAClient.States(url, "zeton")).Single(x => x.Id == "switch.garden_pump").IsOn);
             var r = await RouterTools.Read("ha", null, null, null, null, () => HAClient.States(url, "zeton"));
             Assert.Equal(true, r.WanUp);
-            Assert.Equal("203.0.113.7", r.ExternalIP);
+            Assert.Equal("198.51.100.30", r.ExternalIP);
             var e = await Assert.ThrowsAnyAsync<Exception>(() => HAClient.States(url, "narobe"));
             Assert.Contains("401", e.Message);
         }
@@ -98,6 +104,7 @@ public class NetworkTests
     [Fact]
     public async Task InternetSpeedMeasuresAgainstTheSetServer()
     {
+        string url = Environment.GetEnvironmentVariable("NASBAR_SPEEDTEST_URL");
         using (var srv = StandIn.Start("speedtest"))
         {
             Environment.SetEnvironmentVariable("NASBAR_SPEEDTEST_URL", srv.Url);
@@ -109,7 +116,7 @@ public class NetworkTests
                 Assert.True(r.DownMbps > 0 && r.UpMbps > 0);
                 Assert.Equal(new[] { Loc.L("Merim odzivnost …"), Loc.L("Merim prenos …"), Loc.L("Merim pošiljanje …") }, phases);
             }
-            finally { Environment.SetEnvironmentVariable("NASBAR_SPEEDTEST_URL", null); }
+            finally { Environment.SetEnvironmentVariable("NASBAR_SPEEDTEST_URL", url); }
         }
     }
 

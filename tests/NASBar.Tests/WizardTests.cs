@@ -29,7 +29,7 @@ public class WizardTests
         var settings = Fresh();
         using (new UiLoop())
         using (var dsm = StandIn.StartOn(5000, "dsm", "user=admin", "pass=geslo1"))
-        using (var ha = StandIn.Start("homeassistant", "zeton"))
+        using (var ha = StandIn.Start("homeassistant", "zeton", "entity=switch.garden_pump:off:Garden pump"))
         using (var w = new SetupWizard(new NasMonitor(settings)))
         {
             w.Show(); Pump();
