@@ -1,7 +1,8 @@
 #!/bin/bash
 # Starts NASBar here: under Xvfb with a tray host (trayer), in a loopback-only network namespace, with HOME in a
 # scratch folder and settings pointing at the stand-ins of stubs/ (DSM on 127.0.0.1:5000/5001, licence server,
-# update server, speed test). Options: --demo (demo mode, no NAS), --wizard (first run: intro and setup wizard);
+# update server, speed test). Options: --demo (demo mode, no NAS), --wizard (first run: intro and setup wizard, from
+# settings that hold only the network map's Internet line);
 # what follows goes to NASBar (.torrent paths, magnet or http links for the NAS);
 # Stop it with the tray menu's Quit, or Ctrl+C.
 set -e
@@ -19,6 +20,8 @@ if [ "$MODE" != "--wizard" ]; then
  "WizardDone":true,"IntroSeen":true,"Demo":$demo,"Notifications":true,
  "Network":["Internet, 127.0.0.1:5000, internet","NAS, 127.0.0.1:5000, nas, Internet"]}
 EOF
+else
+  echo '{"Network":["Internet, 127.0.0.1:5000, internet"]}' > "$RUN_DIR/home/.config/NASBar/settings.json"
 fi
 exec unshare -n bash -c '
   trap "kill 0" EXIT INT TERM

@@ -45,7 +45,7 @@ namespace NASBar
             // both belong to one box. Any change to URL, account, password or device token also
             // drops the session id, so the next authenticated Call logs in again.
             if (nb != baseUrl) { apis.Clear(); missing.Clear(); sid = null; }
-            if (nb != baseUrl || newAccount != account || newPassword != password || newToken != deviceToken) sid = null;
+            if (nb != baseUrl || newAccount != account || newPassword != password || (string.IsNullOrEmpty(newToken) ? null : newToken) != deviceToken) sid = null;
             baseUrl = nb;
             account = newAccount ?? "";
             password = newPassword ?? "";

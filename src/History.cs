@@ -27,6 +27,11 @@ namespace NASBar
         private long lastSaved = -1L;
         private string profile = string.Empty;
 
+        /// <summary>
+        /// The demo's invented samples: kept in memory only, never written to a profile's file.
+        /// </summary>
+        public bool Demo;
+
         private string FilePath => Path.Combine(Settings.Dir, this.profile.Length == 0 ? "history.csv" : "history-" + this.profile + ".csv");
 
         /// <summary>
@@ -119,6 +124,7 @@ namespace NASBar
         /// </summary>
         public void Save()
         {
+            if (this.Demo) return;
             try
             {
                 Directory.CreateDirectory(Settings.Dir);

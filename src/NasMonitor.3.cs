@@ -69,6 +69,7 @@ namespace NASBar
         {
             get
             {
+                if (Settings.Demo) return null;
                 var k = Settings.Kind + "|" + Settings.DlKind + "|" + Settings.DlUrl + "|" + Settings.DlUser + "|" + Settings.DlPasswordEnc
                       + "|" + Settings.LocalHost + "|" + Settings.Port + "|" + Settings.Https
                       + "|" + Settings.User + "|" + Settings.PasswordEnc;

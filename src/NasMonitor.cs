@@ -56,7 +56,7 @@ namespace NASBar
         {
             Settings = s;
             CertPins.Settings = s;
-            History = NASBar.History.Load(s.ActiveProfile);
+            History = s.Demo ? new History { Demo = true } : NASBar.History.Load(s.ActiveProfile);
             RefreshLicense();
         }
 
@@ -120,7 +120,7 @@ namespace NASBar
             // The previous profile's history is saved before the new profile's history replaces
             // it.
             try { History.Save(); } catch { }
-            History = NASBar.History.Load(Settings.ActiveProfile);
+            History = Settings.Demo ? new History { Demo = true } : NASBar.History.Load(Settings.ActiveProfile);
             try
             {
                 var old = Client;
@@ -269,6 +269,8 @@ namespace NASBar
                         if (online) Send(NasName + Loc.L(" je spet dosegljiv"), Loc.L("Povezava z NAS-om je vzpostavljena."), "nas");
                         else Send(NasName + Loc.L(" ni dosegljiv"), Loc.L("NAS se ne odziva."), "nas");
                     }
+                    // After a reboot or shutdown the notice stays until the NAS answers again.
+                    if (online && wasOnline == false) State.PowerMessage = null;
                     wasOnline = online;
                 }
                 RecordHistory();

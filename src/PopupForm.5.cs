@@ -48,7 +48,7 @@ namespace NASBar
             float cx = x + w / 2f;
             float y = 4 * s;
 
-            if (!cfg.IsConfigured) {
+            if (!cfg.IsConfigured && !cfg.Demo) {
                 DrawNasIllustration(g, cx, y, false, 3, false); y += 176 * s;
                 Gfx.Text(g, Loc.L("Dobrodošel v NASBar"), F(18f, true), Theme.Text, x, y, w, 1);
                 y += 30 * s;

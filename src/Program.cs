@@ -99,7 +99,7 @@ namespace NASBar
             if (!Settings.IntroSeen) ShowPopup();
             else if (!Settings.WizardDone) OpenWizard();
             await Monitor.Refresh(true);
-            if (Monitor.LicenseBlocked) return;
+            if (!Monitor.Lic.Usable) return;
             var files = args.Where(a => a.EndsWith(".torrent", StringComparison.OrdinalIgnoreCase) && File.Exists(a)).ToArray();
             if (files.Length > 0) await Monitor.AddTorrentFiles(files);
             foreach (var link in args.Where(a => a.StartsWith("magnet:", StringComparison.OrdinalIgnoreCase) || a.StartsWith("http", StringComparison.OrdinalIgnoreCase)))
@@ -203,7 +203,8 @@ namespace NASBar
         void ToggleDemo()
         {
             Settings.Demo = !Settings.Demo;
-            if (!Settings.Demo) { Settings.EndDemo(); Monitor.ResetForProfile(); }
+            if (!Settings.Demo) Settings.EndDemo();
+            Monitor.ResetForProfile();
             Settings.Save();
             _ = Monitor.Refresh(true);
         }
@@ -225,6 +226,7 @@ namespace NASBar
                     {
                         Apply();
                         Monitor.ResetForProfile();
+                        _ = Monitor.Refresh(true);
                         ShowPopup();
                     }
             }
@@ -235,14 +237,17 @@ namespace NASBar
         {
             Popup.Hide();
             if (settingsForm != null && !settingsForm.IsDisposed) { if (page != null) settingsForm.ShowPage(page); settingsForm.Activate(); return; }
-            string before = Connection();
+            string before = Connection(), language = Settings.Language;
             settingsForm = new SettingsForm(Monitor, page);
             settingsForm.FormClosed += (o, e) =>
             {
                 if (!settingsForm.Saved) return;
                 Apply();
+                // Loc reads the language once, at start: a new one needs a new start.
+                if (Settings.Language != language && MessageBox.Show(Loc.L("NASBar se mora znova zagnati, da uporabi nov jezik. Zaženem ga znova zdaj?"),
+                        "NASBar", MessageBoxButtons.YesNo) == DialogResult.Yes) { Restart(); return; }
                 if (Connection() != before) Monitor.ResetForProfile();
-                else _ = Monitor.Refresh(true);
+                _ = Monitor.Refresh(true);
             };
             settingsForm.Show();
         }
@@ -260,6 +265,12 @@ namespace NASBar
             if (!Product.IsPackaged) Settings.Startup.Set(Settings.StartWithWindows);
             Timer.Interval = Math.Max(10, Settings.RefreshSeconds) * 1000;
             Monitor.RefreshLicense();
+        }
+
+        void Restart()
+        {
+            Process.Start(new ProcessStartInfo(Application.ExecutablePath, Program.Console ? "--console" : "") { UseShellExecute = false });
+            Exit();
         }
 
         public async void Exit()

@@ -102,6 +102,7 @@ namespace NASBar {
                     : (current != null && !string.IsNullOrEmpty(current.Model)) ? "ASUS " + current.Model : "ASUS";
                 // Zero clients become null, so Summary leaves out the device count.
                 asusSnap.Clients = snap.Clients.Count > 0 ? (int?)snap.Clients.Count : null;
+                if (current != null) { asusSnap.Firmware = current.Current; asusSnap.FirmwareAvailable = current.Available; }
                 foreach (AsusNode n in snap.Nodes) {
                     asusSnap.Nodes.Add(new RouterNode {
                         Name = n.Name, Ip = n.Ip, Model = n.Model, Current = n.Current,

@@ -354,7 +354,6 @@ namespace NASBar
             var look = Combo(p, ref y, Loc.L("Videz"), new[] { Loc.L("Kot Windows"), Loc.L("Temni"), Loc.L("Svetli") },
                 () => Math.Max(0, Array.IndexOf(Looks, settings.Appearance ?? "system")), i => settings.Appearance = Looks[i], "Appearance");
             look.SelectedIndexChanged += (o, e) => { if (!filling) Theme.Switch(Looks[Math.Max(0, look.SelectedIndex)], this); };
-            // jezik velja ob naslednjem zagonu (Loc ga prebere pred vsem ostalim)
             Combo(p, ref y, Loc.L("Jezik"), new[] { Loc.L("Kot Windows"), "Slovenščina", "English" },
                 () => Math.Max(0, Array.IndexOf(Languages, settings.Language ?? "auto")), i => settings.Language = Languages[i], "Language");
             Combo(p, ref y, Loc.L("Zavihki v oknu"), new[] { Loc.L("Ikone"), Loc.L("Napisi") }, () => settings.TabStyle == "labels" ? 1 : 0,

@@ -53,6 +53,7 @@ public class LicenseTests
     [Fact]
     public async Task OnlineCheckRefusedOrUnreachable()
     {
+        string api = Environment.GetEnvironmentVariable("NASBAR_LS_API");
         try
         {
             using (var server = StandIn.Start("licenseserver"))
@@ -75,6 +76,6 @@ public class LicenseTests
             Assert.StartsWith(Loc.L("Aktivacija potrebuje internet: "), net.Message);
             Assert.Equal("NB-1234-5678|osebna|a.b|a@b.si", kept.LicenseKey + "|" + kept.LicenseTier + "|" + kept.LicenseBlob + "|" + kept.Email);
         }
-        finally { Environment.SetEnvironmentVariable("NASBAR_LS_API", null); }
+        finally { Environment.SetEnvironmentVariable("NASBAR_LS_API", api); }
     }
 }

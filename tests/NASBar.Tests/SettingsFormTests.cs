@@ -61,21 +61,21 @@ public class SettingsFormTests
     public void ProfilesAddAndSwitch()
     {
         var settings = Fresh();
-        settings.NasName = "Prvi"; settings.LocalHost = "10.0.0.2"; settings.Save();
+        settings.NasName = "Prvi"; settings.LocalHost = "127.0.0.2"; settings.Network.Clear(); settings.Save();
         using (var f = new SettingsForm(new NasMonitor(settings)))
         {
             f.Show();
             C<Button>(f, "addProfile").PerformClick();
             Assert.Equal(2, settings.Profiles.Count);
             Assert.Equal("", C<TextBox>(f, "LocalHost").Text);
-            C<TextBox>(f, "LocalHost").Text = "10.0.0.3";
+            C<TextBox>(f, "LocalHost").Text = "127.0.0.3";
             C<ComboBox>(f, "Profiles").SelectedIndex = 0;
-            Assert.Equal("10.0.0.2", C<TextBox>(f, "LocalHost").Text);
+            Assert.Equal("127.0.0.2", C<TextBox>(f, "LocalHost").Text);
             Assert.Equal("Prvi", C<TextBox>(f, "NasName").Text);
             C<Button>(f, "save").PerformClick();
         }
         var s = Settings.Load();
-        Assert.Equal(new[] { "10.0.0.2", "10.0.0.3" }, s.Profiles.Select(p => p.LocalHost));
+        Assert.Equal(new[] { "127.0.0.2", "127.0.0.3" }, s.Profiles.Select(p => p.LocalHost));
         Assert.Equal(s.Profiles[0].Id, s.ActiveProfile);
     }
 
@@ -84,6 +84,7 @@ public class SettingsFormTests
     public void RefusedLicenceKeyIsNotKept()
     {
         var settings = Fresh();
+        string api = Environment.GetEnvironmentVariable("NASBAR_LS_API");
         using (new UiLoop())
         using (var ls = StandIn.Start("licenseserver"))
         using (var f = new SettingsForm(new NasMonitor(settings), "license"))
@@ -99,7 +100,7 @@ public class SettingsFormTests
                 Assert.Equal("", settings.LicenseKey);
                 C<Button>(f, "save").PerformClick();
             }
-            finally { Environment.SetEnvironmentVariable("NASBAR_LS_API", null); }
+            finally { Environment.SetEnvironmentVariable("NASBAR_LS_API", api); }
         }
         Assert.Equal("", Settings.Load().LicenseKey);
     }
