@@ -39,4 +39,6 @@ exec unshare -n bash -c '
   dotnet $stand speedtest 5300 >/dev/null 2>&1 &
   sleep 3
   echo "NASBar is running on display :42 (settings and log in $RUN_DIR/home/.config/NASBar)"
-  mono src/bin/Debug/net48/NASBar.exe --console "$@"' run "$@"
+  mono src/bin/Debug/net48/NASBar.exe --console "$@"
+  # A new language restarts NASBar in a new process of this group: wait for that one too.
+  while pgrep -g 0 -f "^[^ ]*mono" >/dev/null; do sleep 1; done' run "$@"
