@@ -14,7 +14,7 @@ namespace NASBar {
             Settings set = monitor.Settings;
             float cx = x + w / 2f;
             float y = 4f * s;
-            bool configured = st.IsOnline && (set.HasCredentials || set.Demo), installed = monitor.HasDownloads;
+            bool signedIn = set.HasCredentials || set.Demo, configured = st.IsOnline && signedIn, installed = monitor.HasDownloads;
             bool turtle = set.IsSynology && monitor.Torrents == null; // klasičen Download Station
 
             Downloads d0 = st.Downloads;
@@ -37,7 +37,7 @@ namespace NASBar {
             y += 26f * s;
 
             string stateText; Color stateColor;
-            if (!set.HasCredentials && !set.Demo || !installed) { stateText = Loc.L("Ni nastavljeno"); stateColor = Theme.Tertiary; }
+            if (!signedIn || !installed) { stateText = Loc.L("Ni nastavljeno"); stateColor = Theme.Tertiary; }
             else if (!st.IsOnline) { stateText = Loc.L("NAS ni dosegljiv"); stateColor = Theme.Bad; }
             else if (d0 == null) {
                 stateText = (st.DownloadsError != null || st.Error != null) ? monitor.DownloadsName + Loc.L(" ni na voljo") : Loc.L("Preverjam …");
@@ -81,7 +81,7 @@ namespace NASBar {
                 y += 4f * s;
             } else y += 6f * s;
 
-            if (!set.HasCredentials && !set.Demo) {
+            if (!signedIn) {
                 y += PrimaryButton(g, x, y, w, "\uE713", Loc.L("Vpiši prijavo v nastavitvah"), "dsSetup",
                     new Action(delegate { if (OpenSettingsRequested != null) OpenSettingsRequested(); })) + 12f * s; return y;
             }
