@@ -121,7 +121,7 @@ namespace NASBar
             return null; // nothing open or it is not a recognized NAS (router, camera, printer)
         }
 
-        // A basic HTTP GET with a 3 s timeout; returns the body as text.
+        // A basic HTTP GET with a 3 s timeout; returns the body as text, or empty when the port does not answer, so Identify goes on to the next port.
         private static async Task<string> Get(string host, int port, bool https, string path)
         {
             using (var handler = new HttpClientHandler())
@@ -129,8 +129,12 @@ namespace NASBar
                 handler.ServerCertificateCustomValidationCallback = (m, c, ch, e) => true;
                 using (var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(3) })
                 {
-                    var r = await http.GetAsync((https ? "https://" : "http://") + host + ":" + port + path);
-                    return await r.Content.ReadAsStringAsync();
+                    try
+                    {
+                        var r = await http.GetAsync((https ? "https://" : "http://") + host + ":" + port + path);
+                        return await r.Content.ReadAsStringAsync();
+                    }
+                    catch { return string.Empty; }
                 }
             }
         }

@@ -120,6 +120,20 @@ public class NetworkTests
         }
     }
 
+    // The LAN search: a port that takes the connection but never answers does not hide the NAS on its next port.
+    [Fact]
+    public async Task LanSearchGoesPastAPortThatDoesNotAnswer()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 5001);
+        silent.Start();
+        try
+        {
+            using (StandIn.StartOn(5000, "dsm", "user=admin", "pass=geslo"))
+                Assert.Contains(await NetTools.FindNas(), f => f.Ip == "127.0.0.1" && f.Port == 5000 && f.Kind == "synology");
+        }
+        finally { silent.Stop(); }
+    }
+
     // Ping (port 0) and TCP probes fill NetStatus; the highest device down in each branch is the root cause.
     [Fact]
     public async Task NetworkProbesAndVerdict()
