@@ -64,11 +64,16 @@ namespace NASBar
                 if (uri == null || s == null)
                     return false;
                 string host = uri.Host.ToLowerInvariant();
+                // The remote address is read as ResolveRemote reads it (https:// when no scheme is given),
+                // so only its exact host counts, not any host that is part of its text.
+                string remote = (s.Remote ?? string.Empty).Trim();
+                Uri remoteUri;
                 // Pin velja samo za gostitelje NAS-a; drugi strežniki z neveljavnim certifikatom so zavrnjeni.
                 bool nasHost = s.Profiles.Any(p =>
                     string.Equals((p.LocalHost ?? string.Empty).Trim(), host, StringComparison.OrdinalIgnoreCase)) ||
                     string.Equals((s.LocalHost ?? string.Empty).Trim(), host, StringComparison.OrdinalIgnoreCase) ||
-                    (s.Remote ?? string.Empty).IndexOf(host, StringComparison.OrdinalIgnoreCase) >= 0;
+                    Uri.TryCreate(remote.Contains("://") ? remote : "https://" + remote, UriKind.Absolute, out remoteUri) &&
+                    string.Equals(remoteUri.Host, host, StringComparison.OrdinalIgnoreCase);
                 if (!nasHost)
                     return false;
                 // Hashing needs RawData from an X509Certificate2, so a plain X509Certificate is

@@ -134,6 +134,19 @@ public class NetworkTests
         finally { silent.Stop(); }
     }
 
+    // A device whose address is only part of the remote NAS address is not the NAS: its self-signed certificate is refused.
+    [Fact]
+    public void SelfSignedCertificateOfAnotherHostIsRefused()
+    {
+        int https = StandIn.FreePort();
+        using (StandIn.Start("dsm", "https=" + https, "user=admin", "pass=geslo"))
+        {
+            CertPins.Settings = new Settings { Remote = "127.0.0.10" };
+            CertPins.InstallGlobal();
+            Assert.Throws<WebException>(() => WebRequest.Create("https://127.0.0.1:" + https + "/webman/pingpong.cgi").GetResponse().Dispose());
+        }
+    }
+
     // Ping (port 0) and TCP probes fill NetStatus; the highest device down in each branch is the root cause.
     [Fact]
     public async Task NetworkProbesAndVerdict()
