@@ -30,7 +30,7 @@ namespace NASBar {
                 "urn:schemas-upnp-org:device:InternetGatewayDevice:1",
                 "urn:schemas-upnp-org:device:InternetGatewayDevice:2" }, 1800));
             // The gateway's own answer first, other responders after it.
-            var http = NewHttp(5);
+            using (var http = NewHttp(5))
             foreach (var l in found.OrderBy(l => {
                 try { return new Uri(l).Host == gateway ? 0 : 1; } catch { return 2; }
             }).ToArray()) {
@@ -71,9 +71,9 @@ namespace NASBar {
         public static async Task<RouterSnapshot> Snapshot(string gateway) {
             var d = await Find(gateway, false);
             if (d == null) throw new Exception(Loc.L("Usmerjevalnik ne odgovarja na UPnP – vklopi UPnP v njegovih nastavitvah ali izberi drugo vrsto."));
-            var http = NewHttp();
             var snap = new RouterSnapshot { Kind = "upnp", Title = CleanTitle(d) };
-            await Fill(http, d, snap, meter);
+            using (var http = NewHttp())
+                await Fill(http, d, snap, meter);
             if (snap.Rows.Count == 0 && snap.WanUp == null && snap.ExternalIP == null)
                 throw new Exception(Loc.L("Usmerjevalnik ne da odgovora o stanju."));
             return snap;
