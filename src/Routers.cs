@@ -357,8 +357,9 @@ namespace NASBar
             {
                 Func<string, string> grab = k =>
                 {
-                    var m = System.Text.RegularExpressions.Regex.Match(header ?? string.Empty, k + "=\"?([^\",]*)\"?", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                    return m.Success ? m.Groups[1].Value : null;
+                    // A quoted value runs to its closing quote, so a quoted list such as qop="auth-int,auth" stays whole.
+                    var m = System.Text.RegularExpressions.Regex.Match(header ?? string.Empty, k + "=(\"[^\"]*\"|[^,]*)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    return m.Success ? m.Groups[1].Value.Trim('"') : null;
                 };
                 realm = grab("realm"); nonce = grab("nonce"); opaque = grab("opaque"); algorithm = grab("algorithm");
                 string q = grab("qop");
