@@ -360,8 +360,8 @@ namespace NASBar
         {
             {
                 using (var http = Make(token))
-                using (var content = new System.Net.Http.StringContent(Json.Serialize(data ?? new Dictionary<string, object>())
-                    .Replace(@"\u000d", "\r").Replace(@"\u000a", "\n"), System.Text.Encoding.UTF8, "application/json"))
+                using (var content = new System.Net.Http.StringContent(Json.Serialize(data ?? new Dictionary<string, object>()),
+                    System.Text.Encoding.UTF8, "application/json"))
                 using (var resp = await http.PostAsync(baseUrl + "/api/services/" + domain + "/" + service, content)) Check(resp);
             }
         }

@@ -80,7 +80,7 @@ public class NetworkTests
         }
     }
 
-    // States with units, a toggle that the server keeps, the router kind "ha" from its sensors, a refused token.
+    // States with units, a toggle that the server keeps, a call whose text holds a line break and "\u000a", the router kind "ha" from its sensors, a refused token.
     [Fact]
     public async Task HomeAssistantStatesToggleAndRouterSensors()
     {
@@ -93,6 +93,7 @@ public class NetworkTests
             Assert.False(all.Single(x => x.Id == "switch.garden_pump").IsOn);
             await HAClient.Call(url, "zeton", "switch", "toggle", new Dictionary<string, object> { { "entity_id", "switch.garden_pump" } });
             Assert.True((await HAClient.States(url, "zeton")).Single(x => x.Id == "switch.garden_pump").IsOn);
+            await HAClient.Call(url, "zeton", "switch", "turn_on", new Dictionary<string, object> { { "entity_id", "switch.garden_pump" }, { "message", "a\nb \\u000a" } });
             var r = await RouterTools.Read("ha", null, null, null, null, () => HAClient.States(url, "zeton"));
             Assert.Equal(true, r.WanUp);
             Assert.Equal("198.51.100.30", r.ExternalIP);
