@@ -31,9 +31,9 @@ namespace NASBar
                     yy += Gfx.Wrap(cg, ln, F(11f), Theme.Secondary, x + 12 * s, yy, w - 24 * s) + 2 * s;
                 yy += 8 * s;
                 // A wake button appears only when the stored MAC has exactly 12 hex digits once
-                // colons, dashes and spaces are removed; "00:11:22:33:44:55" counts, a partial or
-                // empty value does not. A null MAC counts as empty.
-                bool canWake = (set.NasMac ?? "").Replace(":", "").Replace("-", "").Trim().Length == 12;
+                // colons, dashes and spaces are removed; "00:11:22:33:44:55" counts, a partial,
+                // non-hex or empty value does not. A null MAC counts as empty.
+                bool canWake = System.Text.RegularExpressions.Regex.IsMatch((set.NasMac ?? "").Replace(":", "").Replace("-", "").Replace(" ", "").Trim(), "^[0-9A-Fa-f]{12}$");
                 if (canWake)
                 {
                     yy += PrimaryButton(cg, x + 12 * s, yy, w - 24 * s, "\uE7E8", Loc.L("Prebudi NAS (Wake-on-LAN)"), "wake", delegate

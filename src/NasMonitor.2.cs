@@ -64,9 +64,9 @@ namespace NASBar
         /// packet.</summary>
         public string Wake()
         {
-            // Accepts "AA:BB:CC:DD:EE:FF", "AA-BB-…" or bare hex. Anything that isn't 12
+            // Accepts "AA:BB:CC:DD:EE:FF", "AA-BB-…", "AA BB …" or bare hex. Anything that isn't 12
             // characters after stripping is rejected before parsing.
-            string hex = (Settings.NasMac ?? "").Replace(":", "").Replace("-", "").Trim();
+            string hex = (Settings.NasMac ?? "").Replace(":", "").Replace("-", "").Replace(" ", "").Trim();
             if (hex.Length != 12)
                 return Loc.L("MAC naslov NAS-a še ni znan – aplikacija ga zazna doma, ko je NAS prižgan (ali ga vpiši v Nastavitvah).");
             try
