@@ -117,7 +117,7 @@ namespace NASBar
                 {
                     var oldClip = g.Clip; g.SetClip(path, CombineMode.Intersect);
                     g.DrawImage(img, r);
-                    g.Clip = oldClip;
+                    g.Clip = oldClip; oldClip.Dispose();
                 }
                 g.InterpolationMode = prevI; g.PixelOffsetMode = prevP;
             }
@@ -178,7 +178,8 @@ namespace NASBar
                     br.InterpolationColors = cb;
                     g.FillPath(br, p);
                 }
-                using (var pen = new Pen(new LinearGradientBrush(body, Gfx.A(Color.White, 80), Gfx.A(Color.White, 8), 90f), 1f))
+                using (var pb = new LinearGradientBrush(body, Gfx.A(Color.White, 80), Gfx.A(Color.White, 8), 90f))
+                using (var pen = new Pen(pb, 1f))
                     g.DrawPath(pen, p);
             }
 
