@@ -191,7 +191,7 @@ namespace NASBar
         }
 
         private static async Task<Image> Fetch(Uri baseUrl) {
-            var http = NewHttp();
+            using var http = NewHttp();
             // what the page itself says its icon is
             Image fromHtml = await FromHtml(http, baseUrl);
             if (fromHtml != null) return fromHtml;
