@@ -174,7 +174,7 @@ namespace NASBar
                     State.Util = await Client.GetUtilization();
                     State.Limited = false;
                 }
-                catch (DsmError e) when (e.Code == 105)
+                catch (DsmError e) when (e.Code == 105 && gen == generation)
                 {
                     // Račun brez skrbniških pravic: prikažemo le prenose in prostor.
                     if (!State.Limited) Log.Write(Loc.L("Prijava brez skrbniških pravic – prikazujem samo prenose in prostor"));
@@ -183,11 +183,13 @@ namespace NASBar
                     State.Limited = true;
                     State.Util = null;
                 }
+                if (gen != generation) return;
                 if (includeSlow || State.Info == null)
                 {
                     try { State.Info = await Client.Info(); }
                     catch (DsmError e) when (e.Code == 105) { }
                 }
+                if (gen != generation) return;
                 if (includeSlow || State.Storage == null)
                 {
                     if (State.Limited)
@@ -197,6 +199,7 @@ namespace NASBar
                     }
                     else State.Storage = await Client.GetStorage();
                 }
+                if (gen != generation) return;
                 // Downloads come from Torrents when it is set; otherwise they come from the DSM
                 // client. Code 102 from the DSM client leaves Downloads null without failing the
                 // whole refresh.
@@ -209,6 +212,7 @@ namespace NASBar
                         State.Downloads = null;
                     }
                 }
+                if (gen != generation) return;
                 // Reached only if every call above succeeded or its error was caught locally. Only
                 // then are the error cleared, LastOk stamped and the token stored.
                 State.Error = null;
@@ -217,6 +221,7 @@ namespace NASBar
             }
             catch (DsmError e)
             {
+                if (gen != generation) return;
                 if (e.NeedsOtp) State.NeedsOtp = true;
                 else if (e.IsAuth) State.AuthBlocked = true;
                 State.Error = e.Message;
@@ -227,6 +232,7 @@ namespace NASBar
             }
             catch (Exception ex)
             {
+                if (gen != generation) return;
                 // When a certificate pin mismatch is recorded, that message replaces the generic
                 // connection error.
                 State.Error = CertPins.MismatchKey != null

@@ -80,14 +80,18 @@ public partial class NasMonitor {
             // Info and storage are loaded only on a slow pass or when still missing; utilization
             // is read every time.
             if (includeSlow || State.Info == null) State.Info = await b.Info();
+            if (gen != generation) return;
             if (includeSlow || State.Storage == null) State.Storage = await b.Storage();
+            if (gen != generation) return;
             State.Error = null;
             State.LastOk = DateTime.Now;
         } catch (NasError e) {
+            if (gen != generation) return;
             if (e.IsAuth) State.AuthBlocked = true;
             State.Error = e.Message;
             Log.Write(SystemName + ": " + e.Message);
         } catch (Exception e) {
+            if (gen != generation) return;
             // A changed pinned certificate gets its own message, so the user is asked to confirm
             // it rather than shown a bare connection error.
             State.Error = CertPins.MismatchKey != null

@@ -6,6 +6,7 @@
 // (/proc, /sys); pools, disks, apps, alerts and the offered update are the stand-in's own state, set by the args:
 //   key=APIKEY user=NAME pass=PASSWORD version=25.10.1 product=MODEL hostname=NAME update=NEWVERSION
 //   pool=NAME:SIZE_GB:USED_GB   disk=NAME:HDD|SSD:MODEL[:TEMP]   app=NAME:RUNNING|STOPPED   alert=LEVEL:TEXT   (repeatable)
+//   slow=METHOD (that method answers one second late)
 // Without pool= there is one pool "tank" the size of this machine's root file system. Reboot restarts the uptime;
 // shutdown stops the stand-in. Listens on 127.0.0.1 only.
 using System.Collections.Concurrent;
@@ -20,7 +21,7 @@ public static class TrueNas
 
     static readonly object gate = new object();
     static readonly ConcurrentDictionary<Conn, bool> conns = new ConcurrentDictionary<Conn, bool>();
-    static string key = "", user = "", pass = "", version = "25.10.1", product = "", hostname = Environment.MachineName, update;
+    static string key = "", user = "", pass = "", version = "25.10.1", product = "", hostname = Environment.MachineName, update, slow;
     static DateTime? bootAt;                 // set by a reboot; until then the uptime is this machine's
     static readonly List<JsonObject> pools = new List<JsonObject>(), disks = new List<JsonObject>(), apps = new List<JsonObject>(), alerts = new List<JsonObject>();
     static int jobs;
@@ -38,6 +39,7 @@ public static class TrueNas
                 case "product": product = v; break;
                 case "hostname": hostname = v; break;
                 case "update": update = v; break;
+                case "slow": slow = v; break;
                 case "pool": pools.Add(Pool(p[0], double.Parse(p[1]) * 1e9, double.Parse(p[2]) * 1e9)); break;
                 case "disk": disks.Add(new JsonObject { ["name"] = p[0], ["devname"] = p[0], ["type"] = p[1], ["model"] = p[2], ["temp"] = p.Length > 3 ? double.Parse(p[3]) : null }); break;
                 case "app": apps.Add(new JsonObject { ["name"] = p[0], ["id"] = p[0], ["state"] = p[1].ToUpperInvariant() }); break;
@@ -109,6 +111,7 @@ public static class TrueNas
         var prm = msg["params"] as JsonArray ?? new JsonArray();
         JsonObject reply = c.Ddp ? new JsonObject { ["msg"] = "result", ["id"] = id } : new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id };
         string after = null;
+        if (method == slow) await Task.Delay(1000);
         try
         {
             lock (gate) reply["result"] = Call(c, method, prm, out after);

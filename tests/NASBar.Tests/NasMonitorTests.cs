@@ -121,22 +121,31 @@ public class NasMonitorTests
         }
     }
 
+    // The switch comes while a refresh still waits for the old NAS (DSM measures the CPU for 200 ms, this TrueNAS
+    // answers system.info a second late): nothing of that refresh reaches the new profile's state.
     [Fact]
     public async Task SwitchingProfilesResetsState()
     {
         using (var dsm = Dsm())
+        using (var tn = StandIn.Start("truenas", "key=k1", "slow=system.info"))
         {
-            var s = Nas(dsm);
-            s.StoreActive();
-            s.Profiles.Add(new NasProfile { Id = "drugi", LocalHost = "127.0.0.1", Port = StandIn.FreePort(), Https = false });
-            var m = new NasMonitor(s);
-            await m.Refresh(true);
-            Assert.NotNull(m.State.Info);
-            m.SwitchProfile("drugi");
-            Assert.Equal("drugi", s.ActiveProfile);
-            Assert.Null(m.State.Info);
-            Assert.Null(m.State.Downloads);
-            Assert.Equal(0, m.History.Points(History.M.Cpu));
+            var truenas = Nas(tn);
+            truenas.Kind = NasKinds.TrueNas; truenas.ApiKey = "k1";
+            foreach (var s in new[] { Nas(dsm), truenas })
+            {
+                s.StoreActive();
+                s.Profiles.Add(new NasProfile { Id = "drugi", LocalHost = "127.0.0.1", Port = StandIn.FreePort(), Https = false });
+                var m = new NasMonitor(s);
+                await m.Refresh(true);
+                Assert.NotNull(m.State.Info);
+                var old = m.Refresh(true);
+                await Task.Delay(100);
+                m.SwitchProfile("drugi");
+                await old;
+                Assert.Equal("drugi", s.ActiveProfile);
+                Assert.Equal((null, null, null, null), (m.State.Info, m.State.Storage, m.State.Downloads, m.State.Error));
+                Assert.Equal(0, m.History.Points(History.M.Cpu));
+            }
         }
     }
 
