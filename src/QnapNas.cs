@@ -106,9 +106,9 @@ namespace NASBar
 
         public async Task<string> Test()
         {
-            // Clearing the SID forces a real login with the current credentials instead of reusing
-            // an old session.
-            sid = null;
+            // Clearing the SID and the cached sysinfo forces a real login with the current
+            // credentials instead of reusing an old session or reply.
+            sid = null; lastSys = null;
             var info = await Info();
             return Loc.L("Prijava uspešna ✓ ") + "QNAP " + info.Model + " · " + info.Version;
         }

@@ -38,6 +38,9 @@ public class QnapUgreenTests
         var again = Monitor(kind, port, "geslo");
         await again.TestLogin("");
         Assert.True((await again.Backend.Info()).Uptime.GetValueOrDefault() < info.Uptime);
+        // A test right after that reply still signs in with what was typed.
+        again.Settings.Password = "narobe";
+        Assert.Equal(refused, await again.TestLogin(""));
         return m;
     }
 
