@@ -71,7 +71,7 @@ namespace NASBar
             if (State.IsOnline && Settings.HasCredentials) return true;
             // A forced refresh re-evaluates the online state before the final check.
             await Refresh(true);
-            return State.IsOnline && Settings.HasCredentials;
+            return State.IsOnline && (Torrents != null || Settings.HasCredentials);
         }
 
         // Ročno osveževanje enega RSS vira.

@@ -172,6 +172,23 @@ public class NasMonitorTests
         }
     }
 
+    // With a download client of its own, a NAS that answers is enough for a link, NAS credentials or not (nothing
+    // listens for Transmission here, so the client's own failure is announced).
+    [Fact]
+    public async Task ALinkGoesToTheDownloadClientWithoutNasCredentials()
+    {
+        using (var dsm = Dsm())
+        {
+            var s = Nas(dsm);
+            s.User = ""; s.DlKind = TorrentClients.Transmission; s.DlUrl = "127.0.0.1:" + StandIn.FreePort();
+            var m = new NasMonitor(s);
+            var notes = new List<string>();
+            m.Notify += (title, body, page) => notes.Add(title);
+            await m.AddLink("magnet:?xt=urn:btih:" + new string('a', 40));
+            Assert.Equal(new[] { Loc.L("Torrenta ni bilo mogoče dodati") }, notes);
+        }
+    }
+
     [Fact]
     public async Task DemoModeFillsStateWithoutANas()
     {
