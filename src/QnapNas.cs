@@ -25,8 +25,9 @@ namespace NASBar
             b = NasHttp.Base(b);
             // A new address, user or password drops the session, so the next request logs in with
             // the new values.
-            if (b != baseUrl || s.User != user || s.Password != pass) sid = null;
-            baseUrl = b; user = (s.User ?? "").Trim(); pass = s.Password ?? "";
+            string u = (s.User ?? "").Trim(), p = s.Password ?? "";
+            if (b != baseUrl || u != user || p != pass) sid = null;
+            baseUrl = b; user = u; pass = p;
         }
         public string Sid => sid;
 

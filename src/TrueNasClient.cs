@@ -53,14 +53,15 @@ namespace NASBar
         {
             b = NasHttp.Base(b);
             // The API key is ignored unless the server kind uses one.
-            string key = NasKinds.UsesApiKey(s.Kind) ? s.ApiKey : string.Empty;
+            string key = NasKinds.UsesApiKey(s.Kind) ? s.ApiKey ?? string.Empty : string.Empty;
+            string u = (s.User ?? string.Empty).Trim(), p = s.Password ?? string.Empty;
             // Never reconnect when nothing relevant changed; polling calls this constantly.
-            if (b != baseUrl || s.User != user || s.Password != pass || key != apiKey)
+            if (b != baseUrl || u != user || p != pass || key != apiKey)
                 Drop();
             baseUrl = b;
-            user = (s.User ?? string.Empty).Trim();
-            pass = s.Password ?? string.Empty;
-            apiKey = key ?? string.Empty;
+            user = u;
+            pass = p;
+            apiKey = key;
         }
 
         void Drop()

@@ -30,8 +30,9 @@ namespace NASBar
             b = NasHttp.Base(b);
             // Any change of address or credentials drops the token so the next request logs in
             // again.
-            if (b != baseUrl || s.User != user || s.Password != pass) token = null;
-            baseUrl = b; user = (s.User ?? string.Empty).Trim(); pass = s.Password ?? string.Empty;
+            string u = (s.User ?? string.Empty).Trim(), p = s.Password ?? string.Empty;
+            if (b != baseUrl || u != user || p != pass) token = null;
+            baseUrl = b; user = u; pass = p;
         }
 
         private async Task Login()

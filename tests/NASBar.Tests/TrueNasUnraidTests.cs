@@ -24,6 +24,15 @@ public class TrueNasUnraidTests
         {
             Assert.True((await Assert.ThrowsAsync<NasError>(() => Backend(NasKinds.TrueNas, s, "wrong").Test())).IsAuth);
             Assert.Contains("Mini R", await Backend(NasKinds.TrueNas, s, "", "admin", "pw").Test());
+            // Each poll configures the backend anew: a user name with spaces around it keeps the session, and a call
+            // under way goes on.
+            var poll = new Settings { Kind = NasKinds.TrueNas, LocalHost = "127.0.0.1", Port = s.Port, Https = false, User = " admin ", Password = "pw" };
+            var tn = NasKinds.Create(poll.Kind);
+            tn.Configure(poll.LocalBase, poll);
+            await tn.Info();
+            var running = tn.Info();
+            tn.Configure(poll.LocalBase, poll);
+            Assert.Equal("Mini R", (await running).Model);
             var b = Backend(NasKinds.TrueNas, s, "k1");
             Assert.Contains("Mini R", await b.Test());
 
