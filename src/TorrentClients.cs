@@ -109,16 +109,17 @@ public static class TorrentClients {
         byte b = d[p];
         if (b == 'i') {
             int e = Array.IndexOf(d, (byte)'e', p);
+            if (e < 0) throw new FormatException("bencode");
             // The text between 'i' and the next 'e' is parsed as a long, so "i42e" yields 42.
             long v = long.Parse(Encoding.ASCII.GetString(d, p + 1, e - p - 1));
             p = e + 1; return v;
         } else if (b == 'l') {
             p++; var list = new List<object>();
-            while (d[p] != 'e') list.Add(Bdecode(d, ref p, depth + 1, ref infoStart, ref infoEnd));
+            while (p >= d.Length || d[p] != 'e') list.Add(Bdecode(d, ref p, depth + 1, ref infoStart, ref infoEnd));
             p++; return list;
         } else if (b == 'd') {
             p++; var dict = new Dictionary<string, object>();
-            while (d[p] != 'e') {
+            while (p >= d.Length || d[p] != 'e') {
                 string key = Encoding.UTF8.GetString((byte[])Bdecode(d, ref p, depth + 1, ref infoStart, ref infoEnd));
                 // Only depth 0 is marked, so an "info" key inside a nested dictionary never moves
                 // the hash range.
@@ -130,9 +131,11 @@ public static class TorrentClients {
             p++; return dict;
         } else {
             int sep = Array.IndexOf(d, (byte)':', p);
+            if (sep < 0) throw new FormatException("bencode");
             // A byte string is "<length>:<bytes>", e.g. "4:spam" gives len 4 and leaves p just
             // after "m".
             int len = int.Parse(Encoding.ASCII.GetString(d, p, sep - p));
+            if (len > d.Length - sep - 1) throw new FormatException("bencode");
             var s = new byte[len]; Buffer.BlockCopy(d, sep + 1, s, 0, len);
             p = sep + 1 + len; return s;
         }

@@ -141,6 +141,15 @@ public class TorrentClientTests
         await Until(c, magnet, x => x != null);
     }
 
+    // A .torrent cut short anywhere (a partly downloaded file) is a FormatException.
+    [Fact]
+    public void ATruncatedTorrentIsAFormatError()
+    {
+        byte[] t = MakeTorrent(StandIn.TempDir());
+        for (int n = 0; n < t.Length; n++)
+            Assert.Throws<FormatException>(() => TorrentClients.ParseTorrent(t.Take(n).ToArray(), out _, out _, out _));
+    }
+
     [Fact]
     public async Task QBittorrent_AddChoosePauseResumeDelete()
     {
