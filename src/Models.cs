@@ -339,7 +339,7 @@ namespace NASBar
                             {
                                 // An unhealthy disk wins over a hot one; the text shows SMART when
                                 // present, otherwise the status.
-                                if (!d.IsHealthy) return d.Name + ": " + (d.Smart ?? d.Status);
+                                if (!d.IsHealthy) return d.Name + ": " + (string.IsNullOrEmpty(d.Smart) ? d.Status : d.Smart);
                                 if (d.IsHot) return d.Name + Loc.L(" se pregreva (") + d.Temp + " °C)";
                             }
                         }
