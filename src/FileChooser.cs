@@ -81,6 +81,9 @@ namespace NASBar
                     TextAlign = ContentAlignment.MiddleLeft
                 };
                 info.SetBounds(scale(146f), scale(9f), scale(170f), scale(32f));
+                // The three fonts made here go with the form.
+                Font[] fonts = { form.Font, header.Font, info.Font };
+                form.Disposed += (o, e) => { foreach (Font f in fonts) f.Dispose(); };
 
                 Button ok = SettingsForm.Btn(Loc.L("Prenesi"), Theme.Accent, Color.White);
                 ok.SetBounds(scale(320f), scale(9f), scale(110f), scale(32f));
