@@ -335,10 +335,9 @@ namespace NASBar
                 else await Client.DeleteTask(string.Join(",", jaz));
                 State.Notice = Loc.L("Odstranjenih opravil: ") + jaz.Count + Loc.L(" ✓ (datoteke ostanejo)");
             }
-            catch (Exception ex) { State.Error = DownloadsName + ": " + Root(ex).Message; }
+            // A failed delete returns 0 and skips the refresh, which would clear State.Error.
+            catch (Exception ex) { State.Error = DownloadsName + ": " + Root(ex).Message; return 0; }
             await Refresh(false);
-            // The count is returned even if the delete failed. In that case State.Error carries
-            // the failure.
             return jaz.Count;
         }
 
