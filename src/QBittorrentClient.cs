@@ -178,9 +178,10 @@ namespace NASBar {
           if (r.IsSuccessStatusCode) break;
           await System.Threading.Tasks.Task.Delay(400);
         }
-        if (skipped.Count > 0)
-          await Post("/api/v2/torrents/filePrio", new System.Collections.Generic.Dictionary<string, string> {
+        // A refused priority leaves the torrent paused with an error, not started with every file.
+        var prio = skipped.Count == 0 ? null : await Post("/api/v2/torrents/filePrio", new System.Collections.Generic.Dictionary<string, string> {
             { "hash", hash }, { "id", string.Join("|", skipped) }, { "priority", "0" } });
+        if (prio != null && !prio.IsSuccessStatusCode) throw new NasError("qBittorrent HTTP " + (int)prio.StatusCode, false);
         await PostAlt("/api/v2/torrents/start", "/api/v2/torrents/resume",
           new System.Collections.Generic.Dictionary<string, string> { { "hashes", hash } });
       }
