@@ -185,7 +185,7 @@ namespace NASBar
                         for (int tries = 0; !fin && tries < 2; tries++)
                         {
                             var p2 = new Dictionary<string, string> { { "api", "SYNO.FileStation.List" }, { "method", "get_folder_size" },
-                                { "version", "2" }, { "_sid", sid ?? "" } };
+                                { "version", "2" }, { "folder_path", where }, { "_sid", sid ?? "" } };
                             using (var req = MakeRequest(HttpMethod.Get, baseUrl + "/webapi/entry.cgi?" + Form(p2)))
                             using (var resp = await http.SendAsync(req))
                             {
