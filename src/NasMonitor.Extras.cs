@@ -123,7 +123,7 @@ namespace NASBar
                     {
                         // The first pass only records what it sees, so logins already on the NAS
                         // at start do not raise a notification.
-                        List<Tuple<string, string>> fresh = Enumerable.ToList(Enumerable.Where(security.FailedLogins, uc));
+                        List<Tuple<string, string>> fresh = Enumerable.ToList(Enumerable.Where(security.FailedLogins, IsUnseenLogin));
                         if (fresh.Count > 0)
                         {
                             Send((fresh.Count == 1) ? Loc.L("Neuspela prijava v DSM") : (fresh.Count + Loc.L(" neuspelih prijav v DSM")), PopupForm.ShortLogText(fresh[0].Item2), "nas");
@@ -170,7 +170,7 @@ namespace NASBar
         }
 
         // Neuspela prijava, ki je prejšnje branje še ni videlo.
-        Func<Tuple<string, string>, bool> uc { get { return x => !seenSecurity.Contains(x.Item1 + "|" + x.Item2); } }
+        Func<Tuple<string, string>, bool> IsUnseenLogin { get { return x => !seenSecurity.Contains(x.Item1 + "|" + x.Item2); } }
 
         private async Task NasHardwareExtras()
         {
