@@ -323,22 +323,22 @@ namespace NASBar
         // Odstrani končana opravila; datoteke ostanejo na NAS-u.
         public async Task<int> RemoveCompleted()
         {
-            var zbis = State.Downloads;
-            if (zbis == null) return 0;
+            var downloads = State.Downloads;
+            if (downloads == null) return 0;
             // Only "finished" and "seeding" tasks are removed. An empty selection returns 0
             // without calling the NAS or refreshing.
-            var jaz = zbis.Tasks.Where(t => t.Status == "finished" || t.Status == "seeding").Select(t => t.Id).ToList();
-            if (jaz.Count == 0) return 0;
+            var finished = downloads.Tasks.Where(t => t.Status == "finished" || t.Status == "seeding").Select(t => t.Id).ToList();
+            if (finished.Count == 0) return 0;
             try
             {
-                if (Torrents != null) await Torrents.Delete(jaz);
-                else await Client.DeleteTask(string.Join(",", jaz));
-                State.Notice = Loc.L("Odstranjenih opravil: ") + jaz.Count + Loc.L(" ✓ (datoteke ostanejo)");
+                if (Torrents != null) await Torrents.Delete(finished);
+                else await Client.DeleteTask(string.Join(",", finished));
+                State.Notice = Loc.L("Odstranjenih opravil: ") + finished.Count + Loc.L(" ✓ (datoteke ostanejo)");
             }
             // A failed delete returns 0 and skips the refresh, which would clear State.Error.
             catch (Exception ex) { State.Error = DownloadsName + ": " + Root(ex).Message; return 0; }
             await Refresh(false);
-            return jaz.Count;
+            return finished.Count;
         }
 
         public async Task DeleteTask(DlTask t)
