@@ -51,8 +51,8 @@ public partial class NasMonitor {
         if (!Uri.TryCreate(url, UriKind.Absolute, out u)) return null;
         // The remote probe gets 1500 ms more than the local one, e.g. 2500 becomes 4000 ms. A URL
         // without a scheme is treated as HTTPS, so its port defaults to 443.
-        double? ms2 = await TcpProbe(u.Host, u.Port, timeoutMs + 1500);
-        if (ms2 != null) { State.Connection = AppState.Conn.Remote; State.Ms = ms2.Value; State.RouteLabel = u.Host; return url.TrimEnd('/'); }
+        double? remoteMs = await TcpProbe(u.Host, u.Port, timeoutMs + 1500);
+        if (remoteMs != null) { State.Connection = AppState.Conn.Remote; State.Ms = remoteMs.Value; State.RouteLabel = u.Host; return url.TrimEnd('/'); }
         return null;
     }
 
