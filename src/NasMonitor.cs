@@ -445,8 +445,8 @@ namespace NASBar
                     if (p[0] == "hot") Send(Loc.L("Disk se pregreva"), p[1] + Loc.L(" je segret nad 55 °C."), "nas");
                     else if (p[0] == "full90" || p[0] == "full95")
                     {
-                        var vv = st.Volumes.FirstOrDefault(x => x.Name == p[1]);
-                        if (vv != null) Send((p[0] == "full95" ? Loc.L("Skoraj ni več prostora") : Loc.L("Prostor se polni")) + " – " + vv.Name, vv.Name + Loc.L(" je poln ") + (int)(vv.Used / vv.Total * 100) + Loc.L(" %, prosto še ") + Fmt.Bytes(Math.Max(0, vv.Total - vv.Used)) + ".", "nas");
+                        var vol = st.Volumes.FirstOrDefault(x => x.Name == p[1]);
+                        if (vol != null) Send((p[0] == "full95" ? Loc.L("Skoraj ni več prostora") : Loc.L("Prostor se polni")) + " – " + vol.Name, vol.Name + Loc.L(" je poln ") + (int)(vol.Used / vol.Total * 100) + Loc.L(" %, prosto še ") + Fmt.Bytes(Math.Max(0, vol.Total - vol.Used)) + ".", "nas");
                     }
                     else Send(Loc.L("Opozorilo za diske na ") + NasName, p[1] + ": " + p[2], "nas");
                 }
