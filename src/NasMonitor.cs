@@ -186,7 +186,7 @@ namespace NASBar
         {
             // Offline polls add no samples, so the history has gaps rather than zeros.
             if (!State.IsOnline) return;
-            if (State.Info != null && State.Info.Temperature.HasValue) History.Add(NASBar.History.M.Temp, (double)State.Info.Temperature.Value);
+            if (State.Info != null && State.Info.Temperature.HasValue) History.Add(NASBar.History.M.Temp, State.Info.Temperature.Value);
             if (State.Util != null) { History.Add(NASBar.History.M.Cpu, State.Util.Cpu); History.Add(NASBar.History.M.Ram, State.Util.Memory); }
             if (State.Downloads != null) { History.Add(NASBar.History.M.Down, State.Downloads.Down); History.Add(NASBar.History.M.Up, State.Downloads.Up); }
         }
