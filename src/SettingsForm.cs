@@ -303,17 +303,17 @@ namespace NASBar
 
             var test = Btn(Loc.L("Preveri"), Theme.Card, Theme.Text);
             test.SetBounds(S(20), y, S(120), S(30)); p.Controls.Add(test);
-            var rs = Small(p, S(148), y + S(2), S(300)); rs.Height = S(48);
+            var status = Small(p, S(148), y + S(2), S(300)); status.Height = S(48);
             test.Click += async (o, e) =>
             {
-                test.Enabled = false; rs.ForeColor = Theme.Secondary; rs.Text = Loc.L("Preverjam …");
+                test.Enabled = false; status.ForeColor = Theme.Secondary; status.Text = Loc.L("Preverjam …");
                 try
                 {
                     NetTools.Gateway(out string gw, out _);
                     var snap = await RouterTools.Read(RouterKinds.Ids[Math.Max(0, kind.SelectedIndex)], host.Text, user.Text, pass.Text, gw, HaStates, chosen);
-                    rs.ForeColor = Theme.GoodText; rs.Text = RouterTools.Summary(snap);
+                    status.ForeColor = Theme.GoodText; status.Text = RouterTools.Summary(snap);
                 }
-                catch (Exception ex) { rs.ForeColor = Theme.WarnText; rs.Text = ex.Message; }
+                catch (Exception ex) { status.ForeColor = Theme.WarnText; status.Text = ex.Message; }
                 test.Enabled = true;
             };
         }
@@ -566,7 +566,7 @@ namespace NASBar
                     list.BeginUpdate(); list.Items.Clear();
                     foreach (var e in items.Where(e => q.Length == 0 || e.Id.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0 ||
                                                       (e.Name ?? "").IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0))
-                        list.Items.Add(new Row { E = e }, picked.Contains(e.Id));
+                        list.Items.Add(new Row { Entity = e }, picked.Contains(e.Id));
                     if (list.Items.Count == 0) list.Items.Add(Loc.L("(prazno)"));
                     list.EndUpdate();
                     filling = false;
@@ -575,7 +575,7 @@ namespace NASBar
                 {
                     if (filling) return;
                     if (!(list.Items[e.Index] is Row r)) { e.NewValue = CheckState.Unchecked; return; }
-                    if (e.NewValue == CheckState.Checked) picked.Add(r.E.Id); else picked.Remove(r.E.Id);
+                    if (e.NewValue == CheckState.Checked) picked.Add(r.Entity.Id); else picked.Remove(r.Entity.Id);
                 };
                 search.TextChanged += (o, e) => fill();
                 ok.Click += (o, e) => { form.DialogResult = DialogResult.OK; form.Close(); };
@@ -593,8 +593,8 @@ namespace NASBar
 
         class Row
         {
-            public HAEntity E;
-            public override string ToString() => (string.IsNullOrEmpty(E.Name) || E.Name == E.Id ? E.Id : E.Name + "   ·   " + E.Id);
+            public HAEntity Entity;
+            public override string ToString() => (string.IsNullOrEmpty(Entity.Name) || Entity.Name == Entity.Id ? Entity.Id : Entity.Name + "   ·   " + Entity.Id);
         }
     }
 }
