@@ -102,7 +102,7 @@ namespace NASBar
 
                 foreach (TorrentFile file in files)
                 {
-                    listBox.Items.Add(new Row { F = file }, true);
+                    listBox.Items.Add(new Row { File = file }, true);
                 }
 
                 Action update = () =>
@@ -110,7 +110,7 @@ namespace NASBar
                     // Shows checked count, total and summed size, e.g. "3 / 10  ·  1.50 GB". With
                     // nothing checked the size is left off and OK is disabled.
                     List<Row> chosen = listBox.CheckedItems.Cast<Row>().ToList();
-                    info.Text = chosen.Count + " / " + files.Count + (chosen.Count > 0 ? "  ·  " + Fmt.Bytes(chosen.Sum(r => r.F.Size)) : string.Empty);
+                    info.Text = chosen.Count + " / " + files.Count + (chosen.Count > 0 ? "  ·  " + Fmt.Bytes(chosen.Sum(r => r.File.Size)) : string.Empty);
                     ok.Enabled = chosen.Count > 0;
                 };
 
@@ -161,18 +161,18 @@ namespace NASBar
                 if (result != DialogResult.OK) return null;
 
                 // Checked rows are read here, before the using block disposes the form.
-                return listBox.CheckedItems.Cast<Row>().Select(r => r.F.Index).ToList();
+                return listBox.CheckedItems.Cast<Row>().Select(r => r.File.Index).ToList();
             }
         }
 
         private class Row
         {
-            public TorrentFile F;
+            public TorrentFile File;
 
             /// <summary>
             /// The size is appended only when positive, so zero-size entries show just the name.
             /// </summary>
-            public override string ToString() => this.F.Name + (this.F.Size > 0.0 ? "   ·   " + Fmt.Bytes(this.F.Size) : string.Empty);
+            public override string ToString() => this.File.Name + (this.File.Size > 0.0 ? "   ·   " + Fmt.Bytes(this.File.Size) : string.Empty);
         }
     }
 }
