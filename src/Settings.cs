@@ -336,8 +336,8 @@ namespace NASBar
                         }
                         s.HaUrl = Json.GetStr(d, "HaUrl") ?? string.Empty;
                         s.HaTokenEnc = Json.GetStr(d, "HaTokenEnc") ?? string.Empty;
-                        var hae2 = Json.GetArr(d, "HaEntities");
-                        if (hae2 != null) s.HaEntities = hae2.Select(x => Json.Str(x)).Where(x => !string.IsNullOrWhiteSpace(x)).ToList();
+                        var haEntities = Json.GetArr(d, "HaEntities");
+                        if (haEntities != null) s.HaEntities = haEntities.Select(x => Json.Str(x)).Where(x => !string.IsNullOrWhiteSpace(x)).ToList();
                         s.Hotkey = (int)Json.GetNum(d, "Hotkey", 1);
                         s.IntroSeen = Json.GetBool(d, "IntroSeen");
                         s.Appearance = Json.GetStr(d, "Appearance") ?? "system";
