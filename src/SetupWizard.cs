@@ -280,12 +280,12 @@ namespace NASBar
               restBox.Height = k; }
             dlUi = () =>
             {
-                string ck = TorrentClients.Kinds[Math.Max(0, dlKind.SelectedIndex)];
-                bool manual = ck == "qbittorrent" || ck == "transmission";
+                string client = TorrentClients.Kinds[Math.Max(0, dlKind.SelectedIndex)];
+                bool manual = client == "qbittorrent" || client == "transmission";
                 int yy = dlTop; dlBox.Visible = manual; if (manual) { dlBox.Top = yy; yy += dlBox.Height; }
                 string kind = Kind;
                 dlNote.Text = manual ? Loc.L("Spletni vmesnik programa mora biti vklopljen (qBittorrent: Orodja → Možnosti → Spletni vmesnik).") :
-                    ck == "none" ? Loc.L("Brez prenosov – zavihek Prenosi ostane prazen.") :
+                    client == "none" ? Loc.L("Brez prenosov – zavihek Prenosi ostane prazen.") :
                     (kind == "synology" || kind == "qnap") ? Loc.L("Uporabi se Download Station na NAS-u.") :
                     Loc.L("Za ta NAS izberi qBittorrent ali Transmission (npr. v Dockerju) – sicer zavihek Prenosi ostane prazen.");
                 int nh;
@@ -329,8 +329,8 @@ namespace NASBar
               loginBox.SetBounds(0, 0, S(446), k); }
             routerBtn = SettingsForm.Btn(Loc.L("Preveri"), Theme.Card, Theme.Text);
             routerBox.Controls.Add(routerBtn);
-            var rs = Small(routerBox, 0, 0, S(294), "");
-            rs.Height = S(36);
+            var routerTestStatus = Small(routerBox, 0, 0, S(294), "");
+            routerTestStatus.Height = S(36);
             routerNote = new Label { AutoSize = false, ForeColor = Theme.Tertiary, BackColor = Theme.Bg, Font = new Font("Segoe UI", 8.5f) };
             routerBox.Controls.Add(routerNote);
 
@@ -344,9 +344,9 @@ namespace NASBar
                 loginBox.Visible = needLogin; if (needLogin) { loginBox.Top = yy; yy += loginBox.Height; }
                 SettingsForm.SetPlaceholder(routerHost, RouterKinds.HostHint(k));
                 SettingsForm.SetPlaceholder(routerUser, k == "asus" ? "admin" : k == "fritz" ? Loc.L("prazno = samodejno") : "");
-                routerBtn.Visible = rs.Visible = needTest;
-                if (needTest) { routerBtn.SetBounds(S(24), yy, S(120), S(30)); rs.SetBounds(S(152), yy + S(2), S(270), S(36)); yy += S(40); }
-                rs.Text = "";
+                routerBtn.Visible = routerTestStatus.Visible = needTest;
+                if (needTest) { routerBtn.SetBounds(S(24), yy, S(120), S(30)); routerTestStatus.SetBounds(S(152), yy + S(2), S(270), S(36)); yy += S(40); }
+                routerTestStatus.Text = "";
                 routerNote.Text = RouterKinds.Note(k) + (k == "ha" ? Loc.L(" Home Assistant povežeš v naslednjem koraku.") : "");
                 int nh;
                 using (var gg = CreateGraphics()) nh = (int)Math.Ceiling(gg.MeasureString(routerNote.Text, routerNote.Font, S(422 - 24)).Height) + S(4);
@@ -358,15 +358,15 @@ namespace NASBar
 
             routerBtn.Click += async (o, e) =>
             {
-                routerBtn.Enabled = false; rs.ForeColor = Theme.Secondary; rs.Text = Loc.L("Preverjam …");
+                routerBtn.Enabled = false; routerTestStatus.ForeColor = Theme.Secondary; routerTestStatus.Text = Loc.L("Preverjam …");
                 try
                 {
                     NetTools.Gateway(out string gw, out _);
                     string kind = RouterKinds.Ids[Math.Max(0, routerKind.SelectedIndex)];
                     var snap = await RouterTools.Read(kind, routerHost.Text, routerUser.Text, routerPass.Text, gw, () => Task.FromResult(new List<HAEntity>()));
-                    rs.ForeColor = Theme.GoodText; rs.Text = RouterTools.Summary(snap);
+                    routerTestStatus.ForeColor = Theme.GoodText; routerTestStatus.Text = RouterTools.Summary(snap);
                 }
-                catch (Exception ex) { rs.ForeColor = Theme.WarnText; rs.Text = ex.Message; }
+                catch (Exception ex) { routerTestStatus.ForeColor = Theme.WarnText; routerTestStatus.Text = ex.Message; }
                 routerBtn.Enabled = true;
             };
             // ob vstopu v korak pokaži naslove in prepoznaj usmerjevalnik
