@@ -310,7 +310,7 @@ namespace NASBar
             routerKind.SelectedIndex = RouterKinds.Index(settings.RouterKind);
             routerKind.SetBounds(S(24), y - S(3), S(422), S(28)); p5.Controls.Add(routerKind); y += S(30);
             routerStatus = Small(p5, S(24), y, S(422), "");
-            routerStatus.Height = S(20); ; y += S(22);
+            routerStatus.Height = S(20); y += S(22);
 
             routerBox = new Panel { BackColor = Theme.Bg };
             routerBox.SetBounds(0, y, S(446), S(300));
@@ -389,7 +389,7 @@ namespace NASBar
             haBtn.SetBounds(S(24), y, S(150), S(32));
             pHa.Controls.Add(haBtn);
             haStatus = Small(pHa, S(182), y, S(264), haChosen.Count > 0 ? Loc.L("Izbranih: ") + haChosen.Count : "");
-            haStatus.Height = S(40); ; y += S(46);
+            haStatus.Height = S(40); y += S(46);
             y = Note(pHa, y, Loc.L("Žeton ustvariš v Home Assistantu: klikni svoje ime spodaj levo → zavihek Varnost → Dolgotrajni žetoni → Ustvari žeton. Nato izberi naprave (toplotna črpalka, luči, sesalnik …)."));
             haBtn.Click += async (o, e) => await PickHa();
             Add("\uE80F", "Home Assistant", Loc.L("Pametni dom na zavihku Dom – stikala in temperatura z enim klikom."), pHa, optional: true);
