@@ -44,7 +44,7 @@ namespace NASBar
 
         public static string Serialize(object o) => S.Serialize(o);
 
-        public static string Q(string s) => Serialize(s);
+        public static string Quote(string s) => Serialize(s);
 
         public static string Encode(object o) => Serialize(o);
 

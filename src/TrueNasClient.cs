@@ -204,9 +204,9 @@ namespace NASBar
             pending[id] = tcs;
 
             if (legacy)
-                payload = "{\"msg\":\"method\",\"method\":" + Json.Q(method) + ",\"id\":\"" + id + "\",\"params\":" + Json.Encode(args) + "}";
+                payload = "{\"msg\":\"method\",\"method\":" + Json.Quote(method) + ",\"id\":\"" + id + "\",\"params\":" + Json.Encode(args) + "}";
             else
-                payload = "{\"jsonrpc\":\"2.0\",\"id\":\"" + id + "\",\"method\":" + Json.Q(method) + ",\"params\":" + Json.Encode(args) + "}";
+                payload = "{\"jsonrpc\":\"2.0\",\"id\":\"" + id + "\",\"method\":" + Json.Quote(method) + ",\"params\":" + Json.Encode(args) + "}";
 
             await SendRaw(payload);
             return await WithTimeout(tcs.Task, 25);
