@@ -17,7 +17,7 @@ namespace NASBar
                try { Directory.CreateDirectory(Settings.Dir); string p = Path.Combine(Settings.Dir, "log.txt");
                      if (File.Exists(p) && new FileInfo(p).Length > 3000000) File.Delete(p);
                      File.AppendAllText(p, line + Environment.NewLine, Encoding.UTF8); } catch { } }
-            if (Program.Console) Console.WriteLine(line);
+            if (Program.LogToConsole) Console.WriteLine(line);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace NASBar
     static class Program
     {
         // --console: vrstice dnevnika gredo tudi na standardni izhod
-        public static bool Console;
+        public static bool LogToConsole;
 
         static Icon appIcon;
         // Ikona programa: znak aplikacije, narisan v kodi (datoteke z ikono ni).
@@ -37,7 +37,7 @@ namespace NASBar
         [STAThread]
         static void Main(string[] args)
         {
-            Console = args.Contains("--console");
+            LogToConsole = args.Contains("--console");
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.ThreadException += (o, e) => Log.Write(Loc.L("Napaka vmesnika: ") + e.Exception.Message);
@@ -269,7 +269,7 @@ namespace NASBar
 
         void Restart()
         {
-            Process.Start(new ProcessStartInfo(Application.ExecutablePath, Program.Console ? "--console" : "") { UseShellExecute = false });
+            Process.Start(new ProcessStartInfo(Application.ExecutablePath, Program.LogToConsole ? "--console" : "") { UseShellExecute = false });
             Exit();
         }
 
