@@ -61,9 +61,8 @@ namespace NASBar {
     }
 
     async Task<HttpResponseMessage> Post(string path, Dictionary<string, string> form) {
-      var resp = await Send(() => new HttpRequestMessage(HttpMethod.Post, baseUrl + path) {
+      return await Send(() => new HttpRequestMessage(HttpMethod.Post, baseUrl + path) {
         Content = new FormUrlEncodedContent(form) });
-      return resp;
     }
 
     // newer qBittorrent uses /start and /stop; fall back to the older route on 404

@@ -210,7 +210,7 @@ namespace NASBar
         public async Task Power(string action)
         {
             // Any action other than "reboot" shuts down. count is random, from 1 to 99998.
-            var x = await Get("sys/sysRequest.cgi?subfunc=power_mgmt&count=" + new Random().Next(1, 99999)
+            await Get("sys/sysRequest.cgi?subfunc=power_mgmt&count=" + new Random().Next(1, 99999)
                               + "&apply=" + (action == "reboot" ? "restart" : "shutdown"));
             // The device goes down, so the session is discarded.
             sid = null;

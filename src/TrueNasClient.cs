@@ -380,11 +380,10 @@ namespace NASBar
                 if (t.HasValue) temp = (int)Math.Round(t.Value);
             }
 
-            Dictionary<string, object> ver = i;
             return new NasInfo
             {
                 Model = generic ? "TrueNAS" : raw.Trim(),
-                Version = "TrueNAS " + (versionShort ?? (Json.GetStr(ver, "version") ?? string.Empty).Replace("TrueNAS-", string.Empty).Replace("SCALE-", string.Empty)),
+                Version = "TrueNAS " + (versionShort ?? (Json.GetStr(i, "version") ?? string.Empty).Replace("TrueNAS-", string.Empty).Replace("SCALE-", string.Empty)),
                 Hostname = Json.GetStr(i, "hostname"),
                 Uptime = Json.Num(Json.Get(i, "uptime_seconds")) is double up ? (int?)up : null,
                 Temperature = temp
