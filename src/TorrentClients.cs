@@ -34,7 +34,7 @@ public static class TorrentClients {
         if (k == QBittorrent) return new QBittorrentClient(DlBase(s, 8080), s.DlUser, s.DlPassword);
         if (k == Transmission) return new TransmissionClient(DlBase(s, 9091), s.DlUser, s.DlPassword);
         // auto
-        if (s.Kind == "qnap") {
+        if (s.Kind == NasKinds.Qnap) {
             return new QnapDownloadStation(s.LocalBase, s.User, s.Password);
         }
         // Brez QNAP-a ne poskušamo naključnih vrat (8080/9091). Explicitni izbirnik
