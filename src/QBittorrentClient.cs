@@ -36,7 +36,7 @@ namespace NASBar {
         throw new NasError(Loc.L("qBittorrent je začasno zaklenil prijavo (preveč poskusov)."), true);
       // A 200 reply can still carry "Fails." in its body, so the text is checked as well as the
       // status.
-      if (!resp.IsSuccessStatusCode || body.StartsWith("Fails", StringComparison.OrdinalIgnoreCase) == true)
+      if (!resp.IsSuccessStatusCode || body.StartsWith("Fails", StringComparison.OrdinalIgnoreCase))
         throw new NasError(Loc.L("Prijava v qBittorrent ni uspela – preveri uporabnika in geslo spletnega vmesnika."), true);
       loggedIn = true;
     }
