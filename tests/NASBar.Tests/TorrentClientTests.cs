@@ -69,16 +69,16 @@ public class TorrentClientTests
         TorrentClients.Create(new Settings { DlKind = kind, DlUrl = "127.0.0.1:" + d.Port, DlUser = "admin", DlPassword = password });
 
     // Bencode: strings, byte strings, numbers, lists and (sorted) dictionaries.
-    static void Ben(Stream o, object v)
+    static void Bencode(Stream o, object v)
     {
         void W(string s) { var b = Encoding.UTF8.GetBytes(s); o.Write(b, 0, b.Length); }
         switch (v)
         {
-            case string s: Ben(o, Encoding.UTF8.GetBytes(s)); break;
+            case string s: Bencode(o, Encoding.UTF8.GetBytes(s)); break;
             case byte[] b: W(b.Length + ":"); o.Write(b, 0, b.Length); break;
             case long n: W("i" + n + "e"); break;
-            case SortedDictionary<string, object> m: W("d"); foreach (var kv in m) { Ben(o, kv.Key); Ben(o, kv.Value); } W("e"); break;
-            case IEnumerable l: W("l"); foreach (var x in l) Ben(o, x); W("e"); break;
+            case SortedDictionary<string, object> m: W("d"); foreach (var kv in m) { Bencode(o, kv.Key); Bencode(o, kv.Value); } W("e"); break;
+            case IEnumerable l: W("l"); foreach (var x in l) Bencode(o, x); W("e"); break;
         }
     }
 
@@ -101,7 +101,7 @@ public class TorrentClientTests
         var info = new SortedDictionary<string, object>(StringComparer.Ordinal)
             { { "files", files }, { "name", "paket" }, { "piece length", 16384L }, { "pieces", pieces } };
         var o = new MemoryStream();
-        Ben(o, new SortedDictionary<string, object>(StringComparer.Ordinal) { { "created by", "NASBar test" }, { "info", info } });
+        Bencode(o, new SortedDictionary<string, object>(StringComparer.Ordinal) { { "created by", "NASBar test" }, { "info", info } });
         return o.ToArray();
     }
 
