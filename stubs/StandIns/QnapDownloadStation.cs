@@ -102,11 +102,11 @@ public static class QnapDownloadStation
         {
             int p = 0; string name = null; long size = 0; int infoStart = -1, infoEnd = -1;
             // Walks the bencode; keys are read where a dictionary expects them.
-            void Skip(int depth, string key)
+            void Walk(int depth, string key)
             {
                 char c = (char)d[p];
                 if (c == 'i') { int e = Array.IndexOf(d, (byte)'e', p); if (key == "length") size += long.Parse(Encoding.ASCII.GetString(d, p + 1, e - p - 1)); p = e + 1; }
-                else if (c == 'l') { p++; while (d[p] != 'e') Skip(depth + 1, null); p++; }
+                else if (c == 'l') { p++; while (d[p] != 'e') Walk(depth + 1, null); p++; }
                 else if (c == 'd')
                 {
                     p++;
@@ -115,7 +115,7 @@ public static class QnapDownloadStation
                         string k = Str();
                         int start = p;
                         if (depth == 1 && k == "name") { name = Str(); continue; }
-                        Skip(depth + 1, k);
+                        Walk(depth + 1, k);
                         if (depth == 0 && k == "info") { infoStart = start; infoEnd = p; }
                     }
                     p++;
@@ -128,7 +128,7 @@ public static class QnapDownloadStation
                 p = colon + 1 + n;
                 return Encoding.UTF8.GetString(d, colon + 1, n);
             }
-            Skip(0, null);
+            Walk(0, null);
             if (infoStart < 0) return null;
             return (Convert.ToHexString(SHA1.HashData(d.AsSpan(infoStart, infoEnd - infoStart))).ToLowerInvariant(), name, size);
         }
