@@ -23,20 +23,20 @@ public static class QnapDownloadStation
         var sids = new HashSet<string>();
         var tasks = new Dictionary<string, DsTask>();
         const string B = "/downloadstation/V4";
-        IResult Err(int e) => Results.Json(new Dictionary<string, object> { ["error"] = e });
+        IResult Reply(int error) => Results.Json(new Dictionary<string, object> { ["error"] = error });
 
         // Every task call needs a known sid; the body gets the form and the task table under one lock.
         void On(string path, Func<IFormCollection, IResult> body) => app.MapPost(B + path, async (HttpContext c) =>
         {
             var f = await c.Request.ReadFormAsync();
-            lock (tasks) return sids.Contains(f["sid"].ToString()) ? body(f) : Err(5);
+            lock (tasks) return sids.Contains(f["sid"].ToString()) ? body(f) : Reply(5);
         });
         IResult Add(string hash, string name, string source, long size, IFormCollection f)
         {
-            if (tasks.ContainsKey(hash)) return Err(8196);
+            if (tasks.ContainsKey(hash)) return Reply(8196);
             tasks[hash] = new DsTask { Hash = hash, Name = name, Source = source, Size = size, Temp = f["temp"], Move = f["move"],
                 Created = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
-            return Err(0);
+            return Reply(0);
         }
 
         app.MapPost(B + "/Misc/Login", async (HttpContext c) =>
@@ -44,7 +44,7 @@ public static class QnapDownloadStation
             var f = await c.Request.ReadFormAsync();
             string pwd;
             try { pwd = Encoding.UTF8.GetString(Convert.FromBase64String(f["pass"].ToString())); } catch { pwd = null; }
-            if (f["user"] != user || pwd != pass) return Err(4);
+            if (f["user"] != user || pwd != pass) return Reply(4);
             string sid = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
             lock (tasks) sids.Add(sid);
             return Results.Json(new Dictionary<string, object> { ["error"] = 0, ["sid"] = sid, ["user"] = user });
@@ -67,31 +67,31 @@ public static class QnapDownloadStation
             {
                 var q = System.Web.HttpUtility.ParseQueryString(url.Substring(url.IndexOf('?') + 1));
                 string xt = q["xt"] ?? "";
-                if (!xt.StartsWith("urn:btih:") || xt.Length != 49) return Err(16384);
+                if (!xt.StartsWith("urn:btih:") || xt.Length != 49) return Reply(16384);
                 return Add(xt.Substring(9).ToLowerInvariant(), q["dn"] ?? xt.Substring(9), url, 0, f);
             }
-            if (!Uri.TryCreate(url, UriKind.Absolute, out var u)) return Err(16384);
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var u)) return Reply(16384);
             return Add(Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(url))).ToLowerInvariant(),
                 Path.GetFileName(u.AbsolutePath) is { Length: > 0 } n ? n : u.Host, url, 0, f);
         });
         On("/Task/AddTorrent", f =>
         {
             var file = f.Files["bts"];
-            if (file == null) return Err(16386);
+            if (file == null) return Reply(16386);
             using var ms = new MemoryStream(); file.CopyTo(ms);
             var t = Torrent(ms.ToArray());
-            return t == null ? Err(16386) : Add(t.Value.Hash, t.Value.Name, file.FileName, t.Value.Size, f);
+            return t == null ? Reply(16386) : Add(t.Value.Hash, t.Value.Name, file.FileName, t.Value.Size, f);
         });
         foreach (var (path, state) in new[] { ("/Task/Pause", 1), ("/Task/Start", 0) })
             On(path, f =>
             {
                 foreach (var h in f["hash"].ToString().Split(',')) if (tasks.TryGetValue(h, out var t)) t.State = state;
-                return Err(0);
+                return Reply(0);
             });
         On("/Task/Delete", f =>
         {
             foreach (var h in f["hash"].ToString().Split(',')) tasks.Remove(h);
-            return Err(0);
+            return Reply(0);
         });
     }
 
