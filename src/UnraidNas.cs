@@ -186,8 +186,7 @@ namespace NASBar
             // Any action other than stop or restart becomes start, so only these three operation
             // names ever reach the mutation text.
             string op = action == "stop" ? "stop" : (action == "restart" ? "restart" : "start");
-            var vr = new Dictionary<string, object> { { "id", c.Health } };
-            await Query("mutation($id: PrefixedID!) { docker { " + op + "(id: $id) { id state } } }", vr);
+            await Query("mutation($id: PrefixedID!) { docker { " + op + "(id: $id) { id state } } }", new Dictionary<string, object> { { "id", c.Health } });
         }
 
         // Unraid API nima power/update endpointov
