@@ -362,10 +362,10 @@ namespace NASBar
 
         public async Task<NasInfo> Info()
         {
-            Dictionary<string, object> i = Json.Obj(await Call("system.info"));
+            Dictionary<string, object> info = Json.Obj(await Call("system.info"));
 
             // Names like "PowerEdge T410 O.E.M." or "To Be Filled By O.E.M.".
-            string raw = Json.GetStr(i, "system_product");
+            string raw = Json.GetStr(info, "system_product");
             // Placeholder product names make the model fall back to "TrueNAS".
             bool generic = string.IsNullOrWhiteSpace(raw)
                 || raw.IndexOf("O.E.M", StringComparison.OrdinalIgnoreCase) >= 0
@@ -383,9 +383,9 @@ namespace NASBar
             return new NasInfo
             {
                 Model = generic ? "TrueNAS" : raw.Trim(),
-                Version = "TrueNAS " + (versionShort ?? (Json.GetStr(i, "version") ?? string.Empty).Replace("TrueNAS-", string.Empty).Replace("SCALE-", string.Empty)),
-                Hostname = Json.GetStr(i, "hostname"),
-                Uptime = Json.Num(Json.Get(i, "uptime_seconds")) is double up ? (int?)up : null,
+                Version = "TrueNAS " + (versionShort ?? (Json.GetStr(info, "version") ?? string.Empty).Replace("TrueNAS-", string.Empty).Replace("SCALE-", string.Empty)),
+                Hostname = Json.GetStr(info, "hostname"),
+                Uptime = Json.Num(Json.Get(info, "uptime_seconds")) is double up ? (int?)up : null,
                 Temperature = temp
             };
         }
