@@ -36,7 +36,7 @@ namespace NASBar {
         throw new NasError(Loc.L("qBittorrent je začasno zaklenil prijavo (preveč poskusov)."), true);
       // A 200 reply can still carry "Fails." in its body, so the text is checked as well as the
       // status.
-      if (!resp.IsSuccessStatusCode || body.StartsWith("Fails", StringComparison.OrdinalIgnoreCase) == true)
+      if (!resp.IsSuccessStatusCode || body.StartsWith("Fails", StringComparison.OrdinalIgnoreCase))
         throw new NasError(Loc.L("Prijava v qBittorrent ni uspela – preveri uporabnika in geslo spletnega vmesnika."), true);
       loggedIn = true;
     }
@@ -61,9 +61,8 @@ namespace NASBar {
     }
 
     async Task<HttpResponseMessage> Post(string path, Dictionary<string, string> form) {
-      var resp = await Send(() => new HttpRequestMessage(HttpMethod.Post, baseUrl + path) {
+      return await Send(() => new HttpRequestMessage(HttpMethod.Post, baseUrl + path) {
         Content = new FormUrlEncodedContent(form) });
-      return resp;
     }
 
     // newer qBittorrent uses /start and /stop; fall back to the older route on 404
