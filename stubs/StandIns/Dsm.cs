@@ -1,5 +1,5 @@
-// Stand-in for a Synology DSM box, as DsmClient (src/DsmClient*.cs, src/dsm_client_next.cs) and QuickConnect
-// (src/QuickConnect.2.cs) speak to it: the Web API under /webapi/*.cgi (query.cgi discovery, SYNO.API.Auth with
+// Stand-in for a Synology DSM box, as DsmClient (src/DsmClient*.cs) and QuickConnect
+// (src/QuickConnect.cs) speak to it: the Web API under /webapi/*.cgi (query.cgi discovery, SYNO.API.Auth with
 // 2FA and device tokens, and every SYNO.* api the client calls; see DsmApps.cs), FileStation downloads and share
 // links (/sharing/ID), the QuickConnect directory (POST /Serv.php, get_server_info and request_tunnel answering
 // this stand-in's own loopback address), /webman/pingpong.cgi and an RSS feed of its files (/feed.xml, the one
