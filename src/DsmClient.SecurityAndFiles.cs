@@ -10,7 +10,7 @@ namespace NASBar
 {
     public partial class DsmClient
     {
-        private async Task ActJob(string action, string name)
+        private async Task DockerAction(string action, string name)
         {
             await Call("SYNO.Docker.Container", action, 99, new Dictionary<string, string> { { "name", name } }, true, true);
         }
@@ -171,7 +171,7 @@ namespace NASBar
             return got;
         }
 
-        public async Task RestartContainer(string name) => await ActJob("restart", name);
+        public async Task RestartContainer(string name) => await DockerAction("restart", name);
 
         // DSM-wide system action (e.g. reboot) — drops all connections. Use sparingly.
         public async Task Power(string action)
