@@ -18,7 +18,7 @@ namespace NASBar
         public async Task<SecurityInfo> Security()
         {
             var info = new SecurityInfo();
-            bool logBlock = false, blkBlock = false;
+            bool logRead = false, rulesRead = false;
 
             // 1) connection log – failed logins (try newest first; tolerate missing access)
             try
@@ -30,7 +30,7 @@ namespace NASBar
                 }, true, true);
                 // Set only after the call succeeds, so a parse failure below still counts as
                 // available.
-                logBlock = true;
+                logRead = true;
                 var items = Json.GetArr(log, "items") ?? Json.GetArr(log, "logs") ?? new object[0];
                 foreach (var o in items)
                 {
@@ -57,7 +57,7 @@ namespace NASBar
                 {
                     { "type", "deny" }, { "offset", "0" }, { "limit", "100" }
                 }, true, true);
-                blkBlock = true;
+                rulesRead = true;
                 var rules = Json.GetArr(blk, "rules") ?? Json.GetArr(blk, "items") ?? Json.GetArr(blk, "list") ?? new object[0];
                 foreach (var o in rules)
                 {
@@ -73,7 +73,7 @@ namespace NASBar
 
             // The method fails only when both sources failed; if either succeeded, partial results
             // are returned with the other left empty.
-            if (!logBlock && !blkBlock)
+            if (!logRead && !rulesRead)
                 throw new DsmError(105, Loc.L("Varnostni dnevnik ni na voljo (potreben je skrbnik)"), false);
             return info;
         }
