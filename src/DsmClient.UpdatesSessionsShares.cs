@@ -90,12 +90,12 @@ namespace NASBar
         // --- Aktive Sitzungen, zuletzt verbundene zuerst ---
         public async System.Threading.Tasks.Task<List<SessionInfo>> Sessions()
         {
-            var dkm = await Call("SYNO.Core.CurrentConnection", "list", 1,
+            var reply = await Call("SYNO.Core.CurrentConnection", "list", 1,
                 new Dictionary<string, string> { { "sort_by", "\"time\"" }, { "sort_direction", "\"DESC\"" } }, true);
             var result = new List<SessionInfo>();
             // Either key name is accepted for the list. Entries that are not objects are skipped,
             // and missing fields default to empty or "?".
-            var listNode = Json.GetArr(dkm, "items") ?? Json.GetArr(dkm, "connections") ?? new object[0];
+            var listNode = Json.GetArr(reply, "items") ?? Json.GetArr(reply, "connections") ?? new object[0];
             foreach (var n in listNode)
             {
                 var s = Json.Obj(n); if (s == null) continue;
@@ -186,12 +186,12 @@ namespace NASBar
             var extra = new List<KeyValuePair<string, string>> {
                 Kv("path", path), Kv("create_parents", "true"), Kv("overwrite", "true") };
             // Odjemalec bulk ima dolgo mejo, da gredo skozi tudi velike datoteke.
-            var dkm = await PostMultipart(url, extra, "file", fileName, data, "application/octet-stream", true);
-            if (!Json.GetBool(dkm, "success"))
+            var reply = await PostMultipart(url, extra, "file", fileName, data, "application/octet-stream", true);
+            if (!Json.GetBool(reply, "success"))
             {
                 // If the reply has no error code, -3 is used. Codes 408, 1800 and 1805 get the
                 // folder-specific message.
-                int c = (int)Json.GetNum(Json.GetObj(dkm, "error"), "code", -3);
+                int c = (int)Json.GetNum(Json.GetObj(reply, "error"), "code", -3);
                 throw new DsmError(c, (c == 408 || c == 1800 || c == 1805) ? Loc.L("Mapa ") + path + Loc.L(" ne obstaja ali vanjo ni mogoče pisati") : Loc.L("Nalaganje ni uspelo (napaka ") + c + ")", false);
             }
             progress?.Invoke(100);
@@ -207,8 +207,8 @@ namespace NASBar
             // The expiry is local today plus validDays, as a date only. A value of zero or less
             // creates a link with no expiry.
             if (validDays > 0) extra["date_expired"] = "\"" + DateTime.Now.AddDays(validDays).ToString("yyyy-MM-dd") + "\"";
-            var dkm = await Call("SYNO.FileStation.Sharing", "create", 3, extra, true);
-            foreach (var o in Json.GetArr(dkm, "links") ?? new object[0])
+            var reply = await Call("SYNO.FileStation.Sharing", "create", 3, extra, true);
+            foreach (var o in Json.GetArr(reply, "links") ?? new object[0])
             {
                 var li = Json.Obj(o);
                 var u = Json.GetStr(li, "url");
