@@ -26,7 +26,7 @@ namespace NASBar
                     new Dictionary<string, string> { { "update", "true" } }, true);
             }
             // aufgelöste Versionen (dname + installierte Version je Paket)
-            var dname = new Dictionary<string, Tuple<string, string>>();
+            var installed = new Dictionary<string, Tuple<string, string>>();
             // The installed list is optional. Any failure leaves the dictionary empty, so names
             // fall back to the server's dname or the id, and Current stays empty.
             try
@@ -39,7 +39,7 @@ namespace NASBar
                     if (id == null) continue;
                     // A later entry with the same id overwrites an earlier one. A missing name
                     // falls back to the id, and a missing version becomes an empty string.
-                    dname[id] = Tuple.Create(Json.GetStr(p, "name") ?? id, Json.GetStr(p, "version") ?? "");
+                    installed[id] = Tuple.Create(Json.GetStr(p, "name") ?? id, Json.GetStr(p, "version") ?? "");
                 }
             }
             catch { }
@@ -56,7 +56,7 @@ namespace NASBar
                 string ver = Json.GetStr(p, "update_version") ?? Json.GetStr(p, "version");
                 // neuere Version als die installierte gilt ebenfalls als Update
                 Tuple<string, string> dk;
-                dname.TryGetValue(id, out dk);
+                installed.TryGetValue(id, out dk);
                 // A version that differs from the installed one and compares newer counts as an
                 // update even without a server flag. An empty installed version skips this check.
                 if (!avail && dk != null && ver != null && dk.Item2.Length > 0 && ver != dk.Item2
