@@ -76,8 +76,7 @@ namespace NASBar
             if (deviceToken != null) p["device_id"] = deviceToken;
             if (!string.IsNullOrEmpty(otp)) p["otp_code"] = otp;
             // Login passes auth false, so it never calls itself to get a session.
-            var d = await Call("SYNO.API.Auth", "login", 6, p, false, true);
-            var data = d;
+            var data = await Call("SYNO.API.Auth", "login", 6, p, false, true);
             sid = Json.Str(Json.Get(data, "sid"));
             string t = Json.Str(Json.Get(data, "device_token"));
             // A null here means the box issued no new token.
