@@ -52,16 +52,16 @@ namespace NASBar
                 new DlTask { Id="d4", Title="LibreOffice_26.2_Win_x86-64.msi", Status="finished", Size=0.35e9, Downloaded=0.35e9, Created=DateTime.Now.AddDays(-3), Destination="downloads" },
             };
             // Only the first task ever moves forward; the rest keep their starting values.
-            var aktivni = tasks[0];
-            aktivni.SpeedDown = Math.Max(0, 2.4e6 + Wave(12, 900000) + rnd.NextDouble() * 200000);
+            var active = tasks[0];
+            active.SpeedDown = Math.Max(0, 2.4e6 + Wave(12, 900000) + rnd.NextDouble() * 200000);
             // Clamped at Size, so at roughly 2.4 MB/s the 3.8 GB left take about 80 calls before
             // the switch to seeding.
-            aktivni.Downloaded = Math.Min(aktivni.Size, aktivni.Downloaded + aktivni.SpeedDown * 20);
+            active.Downloaded = Math.Min(active.Size, active.Downloaded + active.SpeedDown * 20);
             // Ko je prenos končan, preide v sejanje.
-            if (aktivni.Downloaded >= aktivni.Size)
+            if (active.Downloaded >= active.Size)
             {
-                aktivni.Status = "seeding";
-                aktivni.SpeedDown = 0;
+                active.Status = "seeding";
+                active.SpeedDown = 0;
             }
             tasks[1].SpeedUp = Math.Max(0, 160000 + Wave(15, 70000));
             // ToList hands out a copy of the list, but the DlTask objects inside are shared with
