@@ -135,8 +135,8 @@ namespace NASBar
             return new SpeedResult
             {
                 Date = DateTime.Now,
-                UpMbps = (double)data.Length * 8.0 / Math.Max(upSec, 0.001) / 1000000.0,
-                DownMbps = (double)got.Length * 8.0 / Math.Max(downSec, 0.001) / 1000000.0
+                UpMbps = data.Length * 8.0 / Math.Max(upSec, 0.001) / 1000000.0,
+                DownMbps = got.Length * 8.0 / Math.Max(downSec, 0.001) / 1000000.0
             };
         }
 
