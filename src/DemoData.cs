@@ -147,7 +147,7 @@ namespace NASBar
             {
                 for (int k = 287; k >= 1; k--)
                 {
-                    var time = DateTime.UtcNow.AddMinutes(-k * 5);
+                    var time = DateTime.UtcNow.AddMinutes(-k * History.SlotMinutes);
                     // Local fractional hour, for example 02:30 gives 2.5; this places the CPU
                     // spike between 2:00 and 3:30 and the evening traffic peaks.
                     double h = time.ToLocalTime().Hour + time.Minute / 60.0;
