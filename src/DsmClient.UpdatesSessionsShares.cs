@@ -55,22 +55,22 @@ namespace NASBar
                           || (!Json.GetBool(p, "beta_update_available") && Json.Get(p, "update_version") != null);
                 string ver = Json.GetStr(p, "update_version") ?? Json.GetStr(p, "version");
                 // neuere Version als die installierte gilt ebenfalls als Update
-                Tuple<string, string> dk;
-                installed.TryGetValue(id, out dk);
+                Tuple<string, string> installedPkg;
+                installed.TryGetValue(id, out installedPkg);
                 // A version that differs from the installed one and compares newer counts as an
                 // update even without a server flag. An empty installed version skips this check.
-                if (!avail && dk != null && ver != null && dk.Item2.Length > 0 && ver != dk.Item2
-                    && IsNewer(ver, dk.Item2)) avail = true;
+                if (!avail && installedPkg != null && ver != null && installedPkg.Item2.Length > 0 && ver != installedPkg.Item2
+                    && IsNewer(ver, installedPkg.Item2)) avail = true;
                 if (!avail) continue;
                 // Entries that were only judged newer by version comparison, for a package not
                 // found in the installed list, are dropped. An explicit update_available field
                 // from the server keeps them.
-                if (dk == null && Json.Get(p, "update_available") == null) continue;
+                if (installedPkg == null && Json.Get(p, "update_available") == null) continue;
                 list.Add(new PackageUpdate
                 {
                     Id = id,
-                    Name = dk != null ? dk.Item1 : (Json.GetStr(p, "dname") ?? id),
-                    Current = dk != null ? dk.Item2 : "",
+                    Name = installedPkg != null ? installedPkg.Item1 : (Json.GetStr(p, "dname") ?? id),
+                    Current = installedPkg != null ? installedPkg.Item2 : "",
                     Available = ver ?? ""
                 });
             }
