@@ -225,10 +225,10 @@ namespace NASBar
                 string name = Json.GetStr(c, "name") ?? Json.GetStr(c, "Name");
                 if (name == null) continue;
                 var state = Json.GetObj(c, "State") ?? Json.GetObj(c, "state") ?? new Dictionary<string, object?>();
-                string gs = (Json.GetStr(c, "status") ?? Json.GetStr(state, "Status") ?? string.Empty).ToLowerInvariant();
+                string status = (Json.GetStr(c, "status") ?? Json.GetStr(state, "Status") ?? string.Empty).ToLowerInvariant();
                 // An explicit Running flag wins over the status text; without it only the exact
                 // status "running" counts.
-                bool running = Json.Get(state, "Running") != null ? Json.GetBool(state, "Running") : gs == "running";
+                bool running = Json.Get(state, "Running") != null ? Json.GetBool(state, "Running") : status == "running";
                 metrics.TryGetValue(name, out var m);
 
                 var info = new ContainerInfo
@@ -236,7 +236,7 @@ namespace NASBar
                     Name = name.TrimStart('/'),
                     Image = Json.GetStr(c, "image") ?? Json.GetStr(c, "Image") ?? string.Empty,
                     Running = running,
-                    Status = gs,
+                    Status = status,
                     Health = Json.GetStr(Json.GetObj(state, "Health"), "Status"),
                     Cpu = m != null && Json.Get(m, "cpu") != null ? (double?)Json.GetNum(m, "cpu") : null,
                     MemoryPercent = m != null && Json.Get(m, "memoryPercent") != null ? (double?)Json.GetNum(m, "memoryPercent") : null,
