@@ -131,9 +131,9 @@ namespace NASBar
         public async System.Threading.Tasks.Task<List<SnapshotInfo>> Snapshots()
         {
             var result = new List<SnapshotInfo>();
-            var sdata = await Call("SYNO.Core.Share", "list", 1,
+            var shareReply = await Call("SYNO.Core.Share", "list", 1,
                 new Dictionary<string, string> { { "additional", "[\"enable_snapshot\"]" }, { "shareType", "\"all\"" } }, true);
-            object[] shareNode = Json.GetArr(sdata, "shares") ?? new object[0];
+            object[] shareNode = Json.GetArr(shareReply, "shares") ?? new object[0];
             foreach (var so in shareNode)
             {
                 var sh = Json.Obj(so);
@@ -146,12 +146,12 @@ namespace NASBar
                     Json.Get(aadd, "enable_snapshot") != null && !Json.GetBool(aadd, "enable_snapshot")) continue;
                 try
                 {
-                    var sdata2 = await Call("SYNO.Core.Share.Snapshot", "list", 1,
+                    var snapReply = await Call("SYNO.Core.Share.Snapshot", "list", 1,
                         new Dictionary<string, string> { { "name", "\"" + name + "\"" }, { "additional", "[\"desc\",\"lock\",\"attr\"]" } }, true);
-                    object[] snapNode = Json.GetArr(sdata2, "snapshots") ?? Json.GetArr(sdata2, "items") ?? new object[0];
+                    object[] snapNode = Json.GetArr(snapReply, "snapshots") ?? Json.GetArr(snapReply, "items") ?? new object[0];
                     // A share is left out only when it has no snapshot entries and the reply has
                     // no total field.
-                    if (snapNode.Length == 0 && Json.Get(sdata2, "total") == null) continue;
+                    if (snapNode.Length == 0 && Json.Get(snapReply, "total") == null) continue;
                     DateTime? last = null;
                     foreach (var so2 in snapNode)
                     {
@@ -164,7 +164,7 @@ namespace NASBar
                     }
                     // The array length is used when it is non-empty, otherwise the server's total.
                     // For example, an empty array with total 7 gives Count 7.
-                    result.Add(new SnapshotInfo { Share = name, Last = last, Count = snapNode.Length > 0 ? snapNode.Length : (int)Json.GetNum(sdata2, "total", 0) });
+                    result.Add(new SnapshotInfo { Share = name, Last = last, Count = snapNode.Length > 0 ? snapNode.Length : (int)Json.GetNum(snapReply, "total", 0) });
                 }
                 catch (DsmError e) { if (e.Code == 102) { return result; } }
             }
