@@ -139,11 +139,11 @@ namespace NASBar
                 var sh = Json.Obj(so);
                 string name = Json.GetStr(sh, "name");
                 if (name == null) continue;
-                var aadd = Json.GetObj(sh, "additional");
+                var add = Json.GetObj(sh, "additional");
                 // A share is skipped only when enable_snapshot is present and false. A missing
                 // flag or a missing additional block still queries the share.
-                if (aadd != null &&
-                    Json.Get(aadd, "enable_snapshot") != null && !Json.GetBool(aadd, "enable_snapshot")) continue;
+                if (add != null &&
+                    Json.Get(add, "enable_snapshot") != null && !Json.GetBool(add, "enable_snapshot")) continue;
                 try
                 {
                     var snapReply = await Call("SYNO.Core.Share.Snapshot", "list", 1,
