@@ -124,7 +124,7 @@ namespace NASBar
         /// Asks the server for the files of a torrent list, lets the caller pick some of them, then
         /// starts the download with create_subfolder always set to true.
         /// </summary>
-        public async Task PollTorrentAsync(string listId, string fileName, string destination, Func<string, List<TorrentFile>, Task<List<int>>> choose)
+        public async Task ConfirmTorrentFiles(string listId, string fileName, string destination, Func<string, List<TorrentFile>, Task<List<int>>> choose)
         {
             Dictionary<string, object> q = await Call("SYNO.DownloadStation2.Task.List", "get",
                 99, new Dictionary<string, string> { { "list_id", listId } }, true);

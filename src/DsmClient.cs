@@ -305,7 +305,7 @@ namespace NASBar
             var dataEnv = Json.GetObj(d, "data");
             string listId = NonEmpty(Json.GetStr(dataEnv, "list_id"));
             // A list_id means the box wants the file selection confirmed before any task exists.
-            if (listId != null) { await PollTorrentAsync(listId, fileName, destination, choose); return; }
+            if (listId != null) { await ConfirmTorrentFiles(listId, fileName, destination, choose); return; }
             // Brez seznama vrnjeni id-ji pomenijo, da prenos že obstaja.
             if ((Json.GetArr(dataEnv, "task_id") ?? new object[0]).Length > 0) return;
             throw new DsmError(503, Loc.L("Download Station ni ustvaril novega prenosa (prazen .torrent ali že obstaja prenos iz iste datoteke)"));
