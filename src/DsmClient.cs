@@ -76,8 +76,7 @@ namespace NASBar
             if (deviceToken != null) p["device_id"] = deviceToken;
             if (!string.IsNullOrEmpty(otp)) p["otp_code"] = otp;
             // Login passes auth false, so it never calls itself to get a session.
-            var d = await Call("SYNO.API.Auth", "login", 6, p, false, true);
-            var data = d;
+            var data = await Call("SYNO.API.Auth", "login", 6, p, false, true);
             sid = Json.Str(Json.Get(data, "sid"));
             string t = Json.Str(Json.Get(data, "device_token"));
             // A null here means the box issued no new token.
@@ -306,7 +305,7 @@ namespace NASBar
             var dataEnv = Json.GetObj(d, "data");
             string listId = NonEmpty(Json.GetStr(dataEnv, "list_id"));
             // A list_id means the box wants the file selection confirmed before any task exists.
-            if (listId != null) { await PollTorrentAsync(listId, fileName, destination, choose); return; }
+            if (listId != null) { await ConfirmTorrentFiles(listId, fileName, destination, choose); return; }
             // Brez seznama vrnjeni id-ji pomenijo, da prenos že obstaja.
             if ((Json.GetArr(dataEnv, "task_id") ?? new object[0]).Length > 0) return;
             throw new DsmError(503, Loc.L("Download Station ni ustvaril novega prenosa (prazen .torrent ali že obstaja prenos iz iste datoteke)"));

@@ -26,7 +26,7 @@ namespace NASBar
                     new Dictionary<string, string> { { "update", "true" } }, true);
             }
             // aufgelöste Versionen (dname + installierte Version je Paket)
-            var dname = new Dictionary<string, Tuple<string, string>>();
+            var installed = new Dictionary<string, Tuple<string, string>>();
             // The installed list is optional. Any failure leaves the dictionary empty, so names
             // fall back to the server's dname or the id, and Current stays empty.
             try
@@ -39,7 +39,7 @@ namespace NASBar
                     if (id == null) continue;
                     // A later entry with the same id overwrites an earlier one. A missing name
                     // falls back to the id, and a missing version becomes an empty string.
-                    dname[id] = Tuple.Create(Json.GetStr(p, "name") ?? id, Json.GetStr(p, "version") ?? "");
+                    installed[id] = Tuple.Create(Json.GetStr(p, "name") ?? id, Json.GetStr(p, "version") ?? "");
                 }
             }
             catch { }
@@ -55,22 +55,22 @@ namespace NASBar
                           || (!Json.GetBool(p, "beta_update_available") && Json.Get(p, "update_version") != null);
                 string ver = Json.GetStr(p, "update_version") ?? Json.GetStr(p, "version");
                 // neuere Version als die installierte gilt ebenfalls als Update
-                Tuple<string, string> dk;
-                dname.TryGetValue(id, out dk);
+                Tuple<string, string> installedPkg;
+                installed.TryGetValue(id, out installedPkg);
                 // A version that differs from the installed one and compares newer counts as an
                 // update even without a server flag. An empty installed version skips this check.
-                if (!avail && dk != null && ver != null && dk.Item2.Length > 0 && ver != dk.Item2
-                    && IsNewer(ver, dk.Item2)) avail = true;
+                if (!avail && installedPkg != null && ver != null && installedPkg.Item2.Length > 0 && ver != installedPkg.Item2
+                    && IsNewer(ver, installedPkg.Item2)) avail = true;
                 if (!avail) continue;
                 // Entries that were only judged newer by version comparison, for a package not
                 // found in the installed list, are dropped. An explicit update_available field
                 // from the server keeps them.
-                if (dk == null && Json.Get(p, "update_available") == null) continue;
+                if (installedPkg == null && Json.Get(p, "update_available") == null) continue;
                 list.Add(new PackageUpdate
                 {
                     Id = id,
-                    Name = dk != null ? dk.Item1 : (Json.GetStr(p, "dname") ?? id),
-                    Current = dk != null ? dk.Item2 : "",
+                    Name = installedPkg != null ? installedPkg.Item1 : (Json.GetStr(p, "dname") ?? id),
+                    Current = installedPkg != null ? installedPkg.Item2 : "",
                     Available = ver ?? ""
                 });
             }
@@ -90,12 +90,12 @@ namespace NASBar
         // --- Aktive Sitzungen, zuletzt verbundene zuerst ---
         public async System.Threading.Tasks.Task<List<SessionInfo>> Sessions()
         {
-            var dkm = await Call("SYNO.Core.CurrentConnection", "list", 1,
+            var reply = await Call("SYNO.Core.CurrentConnection", "list", 1,
                 new Dictionary<string, string> { { "sort_by", "\"time\"" }, { "sort_direction", "\"DESC\"" } }, true);
             var result = new List<SessionInfo>();
             // Either key name is accepted for the list. Entries that are not objects are skipped,
             // and missing fields default to empty or "?".
-            var listNode = Json.GetArr(dkm, "items") ?? Json.GetArr(dkm, "connections") ?? new object[0];
+            var listNode = Json.GetArr(reply, "items") ?? Json.GetArr(reply, "connections") ?? new object[0];
             foreach (var n in listNode)
             {
                 var s = Json.Obj(n); if (s == null) continue;
@@ -131,27 +131,27 @@ namespace NASBar
         public async System.Threading.Tasks.Task<List<SnapshotInfo>> Snapshots()
         {
             var result = new List<SnapshotInfo>();
-            var sdata = await Call("SYNO.Core.Share", "list", 1,
+            var shareReply = await Call("SYNO.Core.Share", "list", 1,
                 new Dictionary<string, string> { { "additional", "[\"enable_snapshot\"]" }, { "shareType", "\"all\"" } }, true);
-            object[] shareNode = Json.GetArr(sdata, "shares") ?? new object[0];
+            object[] shareNode = Json.GetArr(shareReply, "shares") ?? new object[0];
             foreach (var so in shareNode)
             {
                 var sh = Json.Obj(so);
                 string name = Json.GetStr(sh, "name");
                 if (name == null) continue;
-                var aadd = Json.GetObj(sh, "additional");
+                var add = Json.GetObj(sh, "additional");
                 // A share is skipped only when enable_snapshot is present and false. A missing
                 // flag or a missing additional block still queries the share.
-                if (aadd != null &&
-                    Json.Get(aadd, "enable_snapshot") != null && !Json.GetBool(aadd, "enable_snapshot")) continue;
+                if (add != null &&
+                    Json.Get(add, "enable_snapshot") != null && !Json.GetBool(add, "enable_snapshot")) continue;
                 try
                 {
-                    var sdata2 = await Call("SYNO.Core.Share.Snapshot", "list", 1,
+                    var snapReply = await Call("SYNO.Core.Share.Snapshot", "list", 1,
                         new Dictionary<string, string> { { "name", "\"" + name + "\"" }, { "additional", "[\"desc\",\"lock\",\"attr\"]" } }, true);
-                    object[] snapNode = Json.GetArr(sdata2, "snapshots") ?? Json.GetArr(sdata2, "items") ?? new object[0];
+                    object[] snapNode = Json.GetArr(snapReply, "snapshots") ?? Json.GetArr(snapReply, "items") ?? new object[0];
                     // A share is left out only when it has no snapshot entries and the reply has
                     // no total field.
-                    if (snapNode.Length == 0 && Json.Get(sdata2, "total") == null) continue;
+                    if (snapNode.Length == 0 && Json.Get(snapReply, "total") == null) continue;
                     DateTime? last = null;
                     foreach (var so2 in snapNode)
                     {
@@ -164,7 +164,7 @@ namespace NASBar
                     }
                     // The array length is used when it is non-empty, otherwise the server's total.
                     // For example, an empty array with total 7 gives Count 7.
-                    result.Add(new SnapshotInfo { Share = name, Last = last, Count = snapNode.Length > 0 ? snapNode.Length : (int)Json.GetNum(sdata2, "total", 0) });
+                    result.Add(new SnapshotInfo { Share = name, Last = last, Count = snapNode.Length > 0 ? snapNode.Length : (int)Json.GetNum(snapReply, "total", 0) });
                 }
                 catch (DsmError e) { if (e.Code == 102) { return result; } }
             }
@@ -186,12 +186,12 @@ namespace NASBar
             var extra = new List<KeyValuePair<string, string>> {
                 Kv("path", path), Kv("create_parents", "true"), Kv("overwrite", "true") };
             // Odjemalec bulk ima dolgo mejo, da gredo skozi tudi velike datoteke.
-            var dkm = await PostMultipart(url, extra, "file", fileName, data, "application/octet-stream", true);
-            if (!Json.GetBool(dkm, "success"))
+            var reply = await PostMultipart(url, extra, "file", fileName, data, "application/octet-stream", true);
+            if (!Json.GetBool(reply, "success"))
             {
                 // If the reply has no error code, -3 is used. Codes 408, 1800 and 1805 get the
                 // folder-specific message.
-                int c = (int)Json.GetNum(Json.GetObj(dkm, "error"), "code", -3);
+                int c = (int)Json.GetNum(Json.GetObj(reply, "error"), "code", -3);
                 throw new DsmError(c, (c == 408 || c == 1800 || c == 1805) ? Loc.L("Mapa ") + path + Loc.L(" ne obstaja ali vanjo ni mogoče pisati") : Loc.L("Nalaganje ni uspelo (napaka ") + c + ")", false);
             }
             progress?.Invoke(100);
@@ -207,8 +207,8 @@ namespace NASBar
             // The expiry is local today plus validDays, as a date only. A value of zero or less
             // creates a link with no expiry.
             if (validDays > 0) extra["date_expired"] = "\"" + DateTime.Now.AddDays(validDays).ToString("yyyy-MM-dd") + "\"";
-            var dkm = await Call("SYNO.FileStation.Sharing", "create", 3, extra, true);
-            foreach (var o in Json.GetArr(dkm, "links") ?? new object[0])
+            var reply = await Call("SYNO.FileStation.Sharing", "create", 3, extra, true);
+            foreach (var o in Json.GetArr(reply, "links") ?? new object[0])
             {
                 var li = Json.Obj(o);
                 var u = Json.GetStr(li, "url");
