@@ -378,19 +378,19 @@ namespace NASBar
 
             public string Header(string method, Uri uri)
             {
-                string uri2 = uri.PathAndQuery;
+                string digestUri = uri.PathAndQuery;
                 string cnonce = Guid.NewGuid().ToString("N").Substring(0, 16);
                 string ha1 = Md5(User + ":" + realm + ":" + Password);
                 // With MD5-sess, HA1 also includes the nonce and a new client nonce, so it changes
                 // on every request.
                 if ((algorithm ?? "").Equals("MD5-sess", StringComparison.OrdinalIgnoreCase)) ha1 = Md5(ha1 + ":" + nonce + ":" + cnonce);
-                string ha2 = Md5(method + ":" + uri2);
+                string ha2 = Md5(method + ":" + digestUri);
                 // nc rises on every header made with the same nonce. It is sent as 8 hex digits,
                 // so the third request sends 00000003.
                 nc++;
                 string nc8 = nc.ToString("x8");
                 string resp = qop != null ? Md5(ha1 + ":" + nonce + ":" + nc8 + ":" + cnonce + ":" + qop + ":" + ha2) : Md5(ha1 + ":" + nonce + ":" + ha2);
-                var h = "Digest username=\"" + User + "\", realm=\"" + realm + "\", nonce=\"" + nonce + "\", uri=\"" + uri2 + "\", response=\"" + resp + "\"";
+                var h = "Digest username=\"" + User + "\", realm=\"" + realm + "\", nonce=\"" + nonce + "\", uri=\"" + digestUri + "\", response=\"" + resp + "\"";
                 if (algorithm != null) h += ", algorithm=" + algorithm;
                 if (qop != null) h += ", qop=" + qop + ", nc=" + nc8 + ", cnonce=\"" + cnonce + "\"";
                 if (opaque != null) h += ", opaque=\"" + opaque + "\"";
