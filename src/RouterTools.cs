@@ -39,9 +39,8 @@ namespace NASBar {
                 res.Kind = "fritz"; res.Vendor = "AVM"; res.Model = xd.Model;
                 return res;
             }
-            string page = html;
-            bool asusPage = page.IndexOf("ASUSWRT", StringComparison.OrdinalIgnoreCase) >= 0
-                || Regex.IsMatch(page, "<title>[^<]*ASUS", RegexOptions.IgnoreCase);
+            bool asusPage = html.IndexOf("ASUSWRT", StringComparison.OrdinalIgnoreCase) >= 0
+                || Regex.IsMatch(html, "<title>[^<]*ASUS", RegexOptions.IgnoreCase);
             if (d != null) {
                 res.Vendor = IgdClient.Vendor(d.Manufacturer);
                 res.Model = d.Model;
