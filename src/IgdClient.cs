@@ -136,13 +136,13 @@ namespace NASBar {
             if (itfRes == null) { via = s.SameService("WANCommonInterfaceConfig:1"); itfRes = await Upnp.TryCall(http, via, "GetCommonLinkProperties", auth); }
             if (itfRes != null) {
                 if (itfRes.TryGetValue("NewLayer1DownstreamMaxBitRate", out var down) && itfRes.TryGetValue("NewLayer1UpstreamMaxBitRate", out var upb)) {
-                    var dn = WanType(itfRes.ContainsKey("NewWANAccessType") ? itfRes["NewWANAccessType"] : null) ?? Loc.L("neznana vrsta");
+                    var accessType = WanType(itfRes.ContainsKey("NewWANAccessType") ? itfRes["NewWANAccessType"] : null) ?? Loc.L("neznana vrsta");
                     long dv, uv;
-                    snap.WanType = dn;
+                    snap.WanType = accessType;
                     if (long.TryParse(down, out dv) && long.TryParse(upb, out uv)) {
                         snap.LinkDown = dv; snap.LinkUp = uv;
                         snap.Rows.Add(Tuple.Create(Loc.L("Povezava"),
-                            dn + ": ↓" + RouterSnapshot.RateText(dv) + " / ↑" + RouterSnapshot.RateText(uv)));
+                            accessType + ": ↓" + RouterSnapshot.RateText(dv) + " / ↑" + RouterSnapshot.RateText(uv)));
                     }
                 }
                 if (itfRes.TryGetValue("NewPhysicalLinkStatus", out var phys) &&
