@@ -59,7 +59,7 @@ namespace NASBar {
             if (root == null) return list;
             var nodes = (Json.GetArr(root, "nodes") ?? new object[0]).Select(Json.Obj).Where(n => n != null).ToList();
             var meshed = nodes.Where(n => Json.GetBool(n, "is_meshed") && (Json.GetStr(n, "mesh_role") == "master" || Json.GetStr(n, "mesh_role") == "slave")).ToList();
-            var byUid = new HashSet<string>(meshed.Select(n => Json.GetStr(n, "uid") ?? string.Empty));
+            var meshedUids = new HashSet<string>(meshed.Select(n => Json.GetStr(n, "uid") ?? string.Empty));
             foreach (var n in meshed.OrderBy(n => Json.GetStr(n, "mesh_role") == "master" ? 0 : 1)) {
                 var fw = Json.GetStr(n, "device_firmware_version");
                 var node = new RouterNode { Name = Json.GetStr(n, "device_name"), Model = Json.GetStr(n, "device_model"),
@@ -71,7 +71,7 @@ namespace NASBar {
                         foreach (var l in (Json.GetArr(i, "node_links") ?? new object[0]).Select(Json.Obj).Where(x => x != null)) {
                             if (Json.GetStr(l, "state") != "CONNECTED") continue;
                             var other = Json.GetStr(l, "node_1_uid") == uid ? Json.GetStr(l, "node_2_uid") : Json.GetStr(l, "node_1_uid");
-                            if (other == null || !byUid.Contains(other) || node.Backhaul != null) continue;
+                            if (other == null || !meshedUids.Contains(other) || node.Backhaul != null) continue;
                             var ty = Json.GetStr(i, "type") ?? string.Empty;
                             if (ty == "LAN") node.Backhaul = "wired";
                             else if (ty == "WLAN") {
