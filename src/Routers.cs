@@ -305,7 +305,7 @@ namespace NASBar
             };
 
             var resp = await http.SendAsync(make());
-            string x = await resp.Content.ReadAsStringAsync();
+            string reply = await resp.Content.ReadAsStringAsync();
 
             // Digest needs a server nonce first, so the first call goes out without credentials. A
             // 401 with a Digest challenge is then answered exactly once. A second 401 falls
@@ -317,13 +317,13 @@ namespace NASBar
                 {
                     auth.Challenge(ch);
                     resp = await http.SendAsync(make());
-                    x = await resp.Content.ReadAsStringAsync();
+                    reply = await resp.Content.ReadAsStringAsync();
                 }
             }
 
             // zavrnjena prijava: status 401 ostane v napaki, da jo klicatelj loči od drugih
             if ((int)resp.StatusCode == 401) throw new SoapError("UPnP " + action + ": HTTP 401", 401);
-            var doc = XDocument.Parse(x);
+            var doc = XDocument.Parse(reply);
             var fault = Named(doc, "Fault").FirstOrDefault();
             if (fault != null)
             {
