@@ -29,21 +29,21 @@ namespace NASBar {
                     } catch { return string.Empty; }
                 });
             }
-            Upnp.Device d = await findTask;
-            Upnp.Device xd = await xmlTask;
+            Upnp.Device found = await findTask;
+            Upnp.Device gatewayDevice = await xmlTask;
             // Empty on null, so the page checks below never see null.
             string html = await htmlTask ?? string.Empty;
             // A FRITZ!Box found in the device description wins over every other result, including
             // the search result and the ASUS page check.
-            if (xd != null && ((xd.Manufacturer ?? "").Contains("AVM") || (xd.Model ?? "").Contains("FRITZ"))) {
-                res.Kind = "fritz"; res.Vendor = "AVM"; res.Model = xd.Model;
+            if (gatewayDevice != null && ((gatewayDevice.Manufacturer ?? "").Contains("AVM") || (gatewayDevice.Model ?? "").Contains("FRITZ"))) {
+                res.Kind = "fritz"; res.Vendor = "AVM"; res.Model = gatewayDevice.Model;
                 return res;
             }
             bool asusPage = html.IndexOf("ASUSWRT", StringComparison.OrdinalIgnoreCase) >= 0
                 || Regex.IsMatch(html, "<title>[^<]*ASUS", RegexOptions.IgnoreCase);
-            if (d != null) {
-                res.Vendor = IgdClient.Vendor(d.Manufacturer);
-                res.Model = d.Model;
+            if (found != null) {
+                res.Vendor = IgdClient.Vendor(found.Manufacturer);
+                res.Model = found.Model;
                 // An ASUS web page overrides whatever vendor UPnP reported, and the vendor is
                 // forced to "ASUS".
                 if ((res.Vendor ?? "") == "ASUS" || asusPage) {
