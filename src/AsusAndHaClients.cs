@@ -226,8 +226,8 @@ namespace NASBar
         public string Domain { get { int i = Id.IndexOf('.'); return i > 0 ? Id.Substring(0, i) : Id; } }
         public bool Toggleable { get { return new[] { "switch", "light", "input_boolean", "fan", "automation", "humidifier" }.Contains(Domain); } }
         public bool IsOn { get { return State == "on" || State == "heating" || State == "cooling"; } }
-        public string A(string k) { string v; return Attr.TryGetValue(k, out v) ? v : null; }
-        public bool Active { get { return IsOn || State == "cleaning" || State == "playing" || A("hvac_action") == "heating" || A("hvac_action") == "cooling"; } }
+        public string Attribute(string k) { string v; return Attr.TryGetValue(k, out v) ? v : null; }
+        public bool Active { get { return IsOn || State == "cleaning" || State == "playing" || Attribute("hvac_action") == "heating" || Attribute("hvac_action") == "cooling"; } }
         public string DisplayState
         {
             get
@@ -236,9 +236,9 @@ namespace NASBar
                 {
                     case "climate":
                         var parts = new List<string>();
-                        if (A("current_temperature") != null) parts.Add(A("current_temperature") + " °C");
-                        if (A("temperature") != null) parts.Add(Loc.L("cilj ") + A("temperature") + " °C");
-                        string act = A("hvac_action");
+                        if (Attribute("current_temperature") != null) parts.Add(Attribute("current_temperature") + " °C");
+                        if (Attribute("temperature") != null) parts.Add(Loc.L("cilj ") + Attribute("temperature") + " °C");
+                        string act = Attribute("hvac_action");
                         if (act != null)
                             parts.Add(act == "heating" ? Loc.L("greje") : act == "cooling" ? Loc.L("hladi") : act == "idle" ? Loc.L("miruje") : act == "off" ? Loc.L("izklopljeno") : act);
                         else
@@ -287,7 +287,7 @@ namespace NASBar
                     case "vacuum": return "\uE80F";
                     case "lock": return "\uE72E";
                     case "person": case "device_tracker": return "\uE77B";
-                    case "sensor": return A("unit_of_measurement") == "°C" ? "\uE9CA" : "\uE946";
+                    case "sensor": return Attribute("unit_of_measurement") == "°C" ? "\uE9CA" : "\uE946";
                     case "switch": case "input_boolean": case "automation": return "\uE7E8";
                     default: return "\uE80F";
                 }
@@ -348,7 +348,7 @@ namespace NASBar
                         e.Name = Json.GetStr(o, "name");
                         if (e.Name == null) { string fn; e.Attr.TryGetValue("friendly_name", out fn); e.Name = fn; }
                         if (e.Name == null) e.Name = e.Id;
-                        e.Unit = Json.GetStr(o, "unit") ?? e.A("unit_of_measurement");
+                        e.Unit = Json.GetStr(o, "unit") ?? e.Attribute("unit_of_measurement");
                         result.Add(e);
                     }
                 }

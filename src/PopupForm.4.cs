@@ -46,9 +46,9 @@ namespace NASBar {
                     // At most three stats are shown. The check runs before adding, so the first
                     // three qualifying entities in chosen order win.
                     if (stats.Count >= 3) break;
-                    if (ent.Domain == "climate" && ent.A("current_temperature") != null) {
-                        string action = ent.A("hvac_action");
-                        stats.Add(Tuple.Create((string)null, ent.A("current_temperature") + " °C", Short(ent.Name),
+                    if (ent.Domain == "climate" && ent.Attribute("current_temperature") != null) {
+                        string action = ent.Attribute("hvac_action");
+                        stats.Add(Tuple.Create((string)null, ent.Attribute("current_temperature") + " °C", Short(ent.Name),
                             action == "heating" ? Color.FromArgb(242, 115, 51) : action == "cooling" ? Theme.DownloadText : Theme.Secondary));
                     } else if (ent.Domain == "sensor" || ent.Domain == "number" || ent.Domain == "input_number") {
                         double v;
@@ -136,7 +136,7 @@ namespace NASBar {
         private static Color IconColor(HAEntity e) {
             switch (e.Domain) {
                 case "climate":
-                    string action = e.A("hvac_action");
+                    string action = e.Attribute("hvac_action");
                     if (action == "heating") return Color.FromArgb(242, 115, 51);
                     if (action == "cooling") return Theme.Download;
                     return e.State == "off" ? Theme.Muted : Theme.Accent;
@@ -201,7 +201,7 @@ namespace NASBar {
             double cur;
             // Without a parseable "temperature" attribute no service call is made. A comma decimal
             // separator is accepted as well as a dot.
-            if (!double.TryParse((e.A("temperature") ?? "").Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out cur)) return;
+            if (!double.TryParse((e.Attribute("temperature") ?? "").Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out cur)) return;
             // Snaps the new setpoint to the half-degree grid. For example, 21.3 + 0.5 = 21.8,
             // doubled is 43.6, which rounds to 44 and gives 22.0. Math.Round defaults to banker's
             // rounding, so an exact tie such as 21.25 (doubled to 42.5) goes to the even 42 and
