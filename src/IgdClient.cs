@@ -133,7 +133,7 @@ namespace NASBar {
             // Link properties and the traffic counters for the throughput meter.
             var via = s;
             var itfRes = await Upnp.TryCall(http, s, "GetCommonLinkProperties", auth);
-            if (itfRes == null) { via = s.SameService("WANCommonInterfaceConfig:1"); itfRes = await Upnp.TryCall(http, via, "GetCommonLinkProperties", auth); }
+            if (itfRes == null) { via = s.Sibling("WANCommonInterfaceConfig:1"); itfRes = await Upnp.TryCall(http, via, "GetCommonLinkProperties", auth); }
             if (itfRes != null) {
                 if (itfRes.TryGetValue("NewLayer1DownstreamMaxBitRate", out var down) && itfRes.TryGetValue("NewLayer1UpstreamMaxBitRate", out var upb)) {
                     var accessType = WanType(itfRes.ContainsKey("NewWANAccessType") ? itfRes["NewWANAccessType"] : null) ?? Loc.L("neznana vrsta");

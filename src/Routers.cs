@@ -145,7 +145,7 @@ namespace NASBar
         // prebere števca bajtov WAN (WANCommonInterfaceConfig) in nastavi trenutni promet
         public async Task Feed(RouterSnapshot snap, Upnp.Service svc, HttpClient http, Upnp.Digest auth, DateTimeOffset now, string v6Hint)
         {
-            var wc = svc == null ? null : svc.SameService("WANCommonInterfaceConfig") ?? svc;
+            var wc = svc == null ? null : svc.Sibling("WANCommonInterfaceConfig") ?? svc;
             long? newRx = Upnp.Lng(await Upnp.TryCall(http, wc, "GetTotalBytesReceived", auth), "NewTotalBytesReceived");
             long? newTx = Upnp.Lng(await Upnp.TryCall(http, wc, "GetTotalBytesSent", auth), "NewTotalBytesSent");
             if (newRx == null && newTx == null) return;
@@ -226,7 +226,7 @@ namespace NASBar
         {
             public string Type, Control;
             public Device Owner;        // naprava, iz katere opisa je storitev
-            public Service SameService(string typePart) { return Owner == null ? null : Owner.Find(typePart); }
+            public Service Sibling(string typePart) { return Owner == null ? null : Owner.Find(typePart); }
         }
         public class Device
         {
