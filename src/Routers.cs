@@ -145,7 +145,7 @@ namespace NASBar
         // prebere števca bajtov WAN (WANCommonInterfaceConfig) in nastavi trenutni promet
         public async Task Feed(RouterSnapshot snap, Upnp.Service svc, HttpClient http, Upnp.Digest auth, DateTimeOffset now, string v6Hint)
         {
-            var wc = svc == null ? null : svc.SameService("WANCommonInterfaceConfig") ?? svc;
+            var wc = svc == null ? null : svc.Sibling("WANCommonInterfaceConfig") ?? svc;
             long? newRx = Upnp.Lng(await Upnp.TryCall(http, wc, "GetTotalBytesReceived", auth), "NewTotalBytesReceived");
             long? newTx = Upnp.Lng(await Upnp.TryCall(http, wc, "GetTotalBytesSent", auth), "NewTotalBytesSent");
             if (newRx == null && newTx == null) return;
@@ -226,7 +226,7 @@ namespace NASBar
         {
             public string Type, Control;
             public Device Owner;        // naprava, iz katere opisa je storitev
-            public Service SameService(string typePart) { return Owner == null ? null : Owner.Find(typePart); }
+            public Service Sibling(string typePart) { return Owner == null ? null : Owner.Find(typePart); }
         }
         public class Device
         {
@@ -305,7 +305,7 @@ namespace NASBar
             };
 
             var resp = await http.SendAsync(make());
-            string x = await resp.Content.ReadAsStringAsync();
+            string reply = await resp.Content.ReadAsStringAsync();
 
             // Digest needs a server nonce first, so the first call goes out without credentials. A
             // 401 with a Digest challenge is then answered exactly once. A second 401 falls
@@ -317,13 +317,13 @@ namespace NASBar
                 {
                     auth.Challenge(ch);
                     resp = await http.SendAsync(make());
-                    x = await resp.Content.ReadAsStringAsync();
+                    reply = await resp.Content.ReadAsStringAsync();
                 }
             }
 
             // zavrnjena prijava: status 401 ostane v napaki, da jo klicatelj loči od drugih
             if ((int)resp.StatusCode == 401) throw new SoapError("UPnP " + action + ": HTTP 401", 401);
-            var doc = XDocument.Parse(x);
+            var doc = XDocument.Parse(reply);
             var fault = Named(doc, "Fault").FirstOrDefault();
             if (fault != null)
             {
@@ -378,19 +378,19 @@ namespace NASBar
 
             public string Header(string method, Uri uri)
             {
-                string uri2 = uri.PathAndQuery;
+                string digestUri = uri.PathAndQuery;
                 string cnonce = Guid.NewGuid().ToString("N").Substring(0, 16);
                 string ha1 = Md5(User + ":" + realm + ":" + Password);
                 // With MD5-sess, HA1 also includes the nonce and a new client nonce, so it changes
                 // on every request.
                 if ((algorithm ?? "").Equals("MD5-sess", StringComparison.OrdinalIgnoreCase)) ha1 = Md5(ha1 + ":" + nonce + ":" + cnonce);
-                string ha2 = Md5(method + ":" + uri2);
+                string ha2 = Md5(method + ":" + digestUri);
                 // nc rises on every header made with the same nonce. It is sent as 8 hex digits,
                 // so the third request sends 00000003.
                 nc++;
                 string nc8 = nc.ToString("x8");
                 string resp = qop != null ? Md5(ha1 + ":" + nonce + ":" + nc8 + ":" + cnonce + ":" + qop + ":" + ha2) : Md5(ha1 + ":" + nonce + ":" + ha2);
-                var h = "Digest username=\"" + User + "\", realm=\"" + realm + "\", nonce=\"" + nonce + "\", uri=\"" + uri2 + "\", response=\"" + resp + "\"";
+                var h = "Digest username=\"" + User + "\", realm=\"" + realm + "\", nonce=\"" + nonce + "\", uri=\"" + digestUri + "\", response=\"" + resp + "\"";
                 if (algorithm != null) h += ", algorithm=" + algorithm;
                 if (qop != null) h += ", qop=" + qop + ", nc=" + nc8 + ", cnonce=\"" + cnonce + "\"";
                 if (opaque != null) h += ", opaque=\"" + opaque + "\"";
