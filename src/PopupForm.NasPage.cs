@@ -65,18 +65,18 @@ namespace NASBar
             bool canPower = online && cfg.HasCredentials && !st.AuthBlocked && !st.Limited && NasKinds.CanPower(cfg.Kind);
 
             bool heroHidden = cfg.CardHidden.Contains("nas:hero");
-            float he = heroHidden ? 0.55f : 1f; System.Drawing.Drawing2D.GraphicsState sv = g.Save();
-            if (he < 1f) { g.TranslateTransform(cx, y); g.ScaleTransform(he, he); g.TranslateTransform(-cx, -y); }
+            float heroScale = heroHidden ? 0.55f : 1f; System.Drawing.Drawing2D.GraphicsState sv = g.Save();
+            if (heroScale < 1f) { g.TranslateTransform(cx, y); g.ScaleTransform(heroScale, heroScale); g.TranslateTransform(-cx, -y); }
             DrawNasIllustration(g, cx, y, online, level, transferring);
             DrawStatusBadge(g, cx + 76 * s, y + 137 * s, 19 * s, level);
             g.Restore(sv);
-            float baseCx = cx + 76 * s * he, baseCy = y + 137 * s * he; // težišče manjše znački
+            float baseCx = cx + 76 * s * heroScale, baseCy = y + 137 * s * heroScale; // težišče manjše znački
             // Urin čas pod značko, povsem tiho (brez ikon in okvirčkov).
             if (online && st.Info != null && st.Info.Uptime.HasValue && st.Info.Uptime.Value > 0)
                 Gfx.Text(g, Fmt.UptimeShort(st.Info.Uptime.Value), F(10.5f, true), Theme.Secondary,
-                    baseCx + 25 * s * he + (he < 1 ? 4 * s : 0), baseCy - 8 * s, 80 * s);
+                    baseCx + 25 * s * heroScale + (heroScale < 1 ? 4 * s : 0), baseCy - 8 * s, 80 * s);
             // Klik na NAS odpre njegovo omrežno mapo.
-            var heroRect = new RectangleF(cx - 85 * s * he, y, 170 * s * he, 170 * s * he);
+            var heroRect = new RectangleF(cx - 85 * s * heroScale, y, 170 * s * heroScale, 170 * s * heroScale);
             if (cfg.LocalBase != null) AddHot(heroRect, "hero", () => { OpenFolder("\\\\" + cfg.LocalHost.Trim()); });
             // Gumba za izklop in ponovni zagon v vogalu ilustracije.
             if (canPower && confirmPower == null) {
@@ -84,15 +84,15 @@ namespace NASBar
                 CircleButton(g, px, py, ps, "\uE7E8", "power", Theme.Bad, Loc.L("Izklopi NAS"), () => { confirmPower = "shutdown"; Invalidate(); }, true, 11, false);
                 CircleButton(g, px - 2 * ps - 6 * s, py, ps, "\uE72C", "reboot", Theme.Bad, Loc.L("Ponovni zagon NAS-a"), () => { confirmPower = "reboot"; Invalidate(); }, true, 11, false);
             }
-            y += 170 * s * he + 4 * s;
+            y += 170 * s * heroScale + 4 * s;
 
             Gfx.Text(g, NasName(), F(17f, true), Theme.Text, x, y, w, 1); y += 26 * s;
-            string rtt = st.HealthText;
+            string health = st.HealthText;
             var sub = F(12f, false, true);
-            float plate = Gfx.Measure(g, rtt, sub).Width + Pad * s;
+            float plate = Gfx.Measure(g, health, sub).Width + Pad * s;
             float dotX = cx - Math.Min(plate, w) / 2;
             Gfx.FillCircle(g, dotX + 4 * s, y + 9 * s, 3.5f * s, Theme.Level(level));
-            Gfx.Text(g, rtt, sub, level == 2 ? Theme.BadText : Theme.Secondary, dotX + 13 * s, y, w - (dotX - x) - 13 * s);
+            Gfx.Text(g, health, sub, level == 2 ? Theme.BadText : Theme.Secondary, dotX + 13 * s, y, w - (dotX - x) - 13 * s);
             y += 21 * s;
 
             if (st.Info != null && (!string.IsNullOrEmpty(st.Info.Model) || !string.IsNullOrEmpty(st.Info.Version) || !string.IsNullOrEmpty(st.Info.Hostname))) {
@@ -185,10 +185,10 @@ namespace NASBar
                     float bs = 11 * s, bx0 = px + pw - bs, by = cy0 + 14 * s;
                     if (confirmStop == c.Name)
                     {
-                        float pw2 = PillWidth(cg, Loc.L("Ustavi"));
-                        Pill(cg, Loc.L("Ustavi"), px + pw - pw2, cy0 + 3 * s, Theme.Bad, true, "dkStopOk" + c.Name, () => { confirmStop = null; _ = monitor.ContainerAction("stop", cc); Invalidate(); });
-                        float pw3 = PillWidth(cg, Loc.L("Prekliči"));
-                        Pill(cg, Loc.L("Prekliči"), px + pw - pw2 - 6 * s - pw3, cy0 + 3 * s, Theme.Secondary, false, "dkStopNo" + c.Name, () => { confirmStop = null; Invalidate(); }, true);
+                        float stopW = PillWidth(cg, Loc.L("Ustavi"));
+                        Pill(cg, Loc.L("Ustavi"), px + pw - stopW, cy0 + 3 * s, Theme.Bad, true, "dkStopOk" + c.Name, () => { confirmStop = null; _ = monitor.ContainerAction("stop", cc); Invalidate(); });
+                        float cancelW = PillWidth(cg, Loc.L("Prekliči"));
+                        Pill(cg, Loc.L("Prekliči"), px + pw - stopW - 6 * s - cancelW, cy0 + 3 * s, Theme.Secondary, false, "dkStopNo" + c.Name, () => { confirmStop = null; Invalidate(); }, true);
                     }
                     else if (c.Running) {
                         CircleButton(cg, bx0, by, bs, "\uE71A", "dkStop" + c.Name, Theme.Bad, Loc.L("Ustavi"), () => { confirmStop = cc.Name; Invalidate(); }, true, 9, false);
@@ -215,9 +215,9 @@ namespace NASBar
                 foreach (var f in sec.FailedLogins.Take(3)) { Gfx.Text(cg, ShortLogTime(f.Item1), F(10f), Theme.Tertiary, px, cy0 + 1 * s, 84 * s);
                     cy0 += Gfx.Wrap(cg, ShortLogText(f.Item2), F(10.5f), Theme.Secondary, px + 88 * s, cy0, pw - 88 * s) + 4 * s; }
                 if (sec.BlockedIPs.Count > 0) { cy0 += 2 * s; cy0 += Gfx.Wrap(cg, Loc.L("Blokirani: ") + string.Join(", ", sec.BlockedIPs.Take(4)) + (sec.BlockedIPs.Count > 4 ? " …" : ""), F(10.5f), Theme.Secondary, px, cy0, pw) + 2 * s; }
-                string so = Loc.L("Odpri Varnostni svetovalec"); bool hsO = hoverKey == "secOpen";
-                Gfx.Text(cg, so + "  ›", F(10.5f, true), hsO ? Theme.Text : Theme.DownloadText, px, cy0 + 4 * s, pw);
-                AddHot(new RectangleF(px - 4 * s, cy0, Gfx.Measure(cg, so + "  ›", F(10.5f, true)).Width + 8 * s, 22 * s), "secOpen", () => { OpenUrl(monitor.OpenUrl.TrimEnd('/') + "/?launchApp=SYNO.SDS.SecurityScan.Instance"); Hide(); });
+                string openLabel = Loc.L("Odpri Varnostni svetovalec"); bool openHot = hoverKey == "secOpen";
+                Gfx.Text(cg, openLabel + "  ›", F(10.5f, true), openHot ? Theme.Text : Theme.DownloadText, px, cy0 + 4 * s, pw);
+                AddHot(new RectangleF(px - 4 * s, cy0, Gfx.Measure(cg, openLabel + "  ›", F(10.5f, true)).Width + 8 * s, 22 * s), "secOpen", () => { OpenUrl(monitor.OpenUrl.TrimEnd('/') + "/?launchApp=SYNO.SDS.SecurityScan.Instance"); Hide(); });
                 cy0 += 24 * s; return cy0 - cy;
             });
         }
