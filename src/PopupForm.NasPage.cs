@@ -248,7 +248,6 @@ namespace NASBar
 
         private string NasName()
         {
-            var st = monitor.State;
             if (!string.IsNullOrWhiteSpace(monitor.Settings.NasName)) return monitor.Settings.NasName.Trim();
             return monitor.ModelName;
         }
