@@ -15,7 +15,7 @@ namespace NASBar {
             float cx = x + w / 2f;
             float y = 4f * s;
             bool signedIn = set.HasCredentials || set.Demo, configured = st.IsOnline && signedIn, installed = monitor.HasDownloads;
-            bool turtle = set.IsSynology && monitor.Torrents == null; // klasičen Download Station
+            bool classicDs = set.IsSynology && monitor.Torrents == null; // klasičen Download Station
 
             Downloads d0 = st.Downloads;
             bool moving = configured && d0 != null && (d0.Down > 0 || d0.Up > 0);
@@ -24,11 +24,11 @@ namespace NASBar {
             AddHot(new RectangleF(cx - 70f * s, y, 140f * s, 170f * s), "dsHero", new Action(delegate { OpenDownloadStation(); }));
             if (configured && d0 != null) {
                 float cs = 13f * s, bx = x + w - cs, by = y + 4f * s + cs;
-                if (turtle) CircleButton(g, bx, by, cs, "\uEC4A", "limitBtn", Theme.Download, Loc.L("Omejitev hitrosti"),
+                if (classicDs) CircleButton(g, bx, by, cs, "\uEC4A", "limitBtn", Theme.Download, Loc.L("Omejitev hitrosti"),
                     new Action(delegate { TogglePanel("limit"); }), true, 11f, dlPanel == "limit");
-                CircleButton(g, turtle ? bx - 2f * cs - 6f * s : bx, by, cs, "\uE710", "addBtn", Theme.Download, Loc.L("Dodaj torrent"),
+                CircleButton(g, classicDs ? bx - 2f * cs - 6f * s : bx, by, cs, "\uE710", "addBtn", Theme.Download, Loc.L("Dodaj torrent"),
                     new Action(delegate { TogglePanel("add"); }), true, 11f, dlPanel == "add");
-                CircleButton(g, bx - (turtle ? 2 : 1) * (2f * cs + 6f * s), by, cs, "\uE81C", "chartBtn", Theme.Download, Loc.L("Hitrost – zadnjih 24 ur"),
+                CircleButton(g, bx - (classicDs ? 2 : 1) * (2f * cs + 6f * s), by, cs, "\uE81C", "chartBtn", Theme.Download, Loc.L("Hitrost – zadnjih 24 ur"),
                     new Action(delegate { TogglePanel("chart"); }), true, 11f, dlPanel == "chart");
             }
             y += 170f * s + 4f * s;
@@ -97,7 +97,7 @@ namespace NASBar {
             if (!String.IsNullOrEmpty(st.DownloadsError))
                 y += Gfx.Wrap(g, st.DownloadsError, F(10.5f, false, false), Theme.WarnText, x + 4f * s, y, w - 8f * s, false) + TabsGap * s;
             if (dlPanel == "add") y += AddCard(g, x, y, w) + 12f * s;
-            if (dlPanel == "limit" && turtle) y += LimitCard(g, x, y, w) + 12f * s;
+            if (dlPanel == "limit" && classicDs) y += LimitCard(g, x, y, w) + 12f * s;
             if (dlPanel == "chart") y += TransferHistoryCard(g, x, y, w) + 12f * s;
             if (!String.IsNullOrEmpty(st.Notice))
                 y += Gfx.Wrap(g, st.Notice, F(10.5f, true, false), Theme.GoodText, x + 4f * s, y, w - 8f * s, false) + TabsGap * s;
@@ -105,7 +105,7 @@ namespace NASBar {
                 y += Gfx.Wrap(g, st.Error, F(10.5f, false, false), Theme.WarnText, x + 4f * s, y, w - 8f * s, false) + TabsGap * s;
             List<CardDef> defs = new List<CardDef>();
             if (d0 != null && d0.Tasks.Count > 0) { CardDef t = Def("tasks", Loc.L("Opravila"), "\uE8FD", delegate(float cy) { return TasksCard(g, x, cy, w, d0); }); t.NoHint = true; defs.Add(t); }
-            if (turtle && st.Rss != null && st.Rss.Count > 0) defs.Add(Def("rss", "RSS", "\uE774", delegate(float cy) { return RssCard(g, x, cy, w, st.Rss); }));
+            if (classicDs && st.Rss != null && st.Rss.Count > 0) defs.Add(Def("rss", "RSS", "\uE774", delegate(float cy) { return RssCard(g, x, cy, w, st.Rss); }));
             return Cards(g, "downloads", x, y, w, defs);
         }
 
@@ -147,8 +147,8 @@ namespace NASBar {
                             cy += 36f * s;
                         }
                         if (site.Items.Count > 5) {
-                            string more_label = more ? Loc.L("Manj") : Loc.L("Pokaži več") + " (" + site.Items.Count + ")";
-                            Pill(cg, more_label, ix + 18f * s, cy, Theme.Accent, false, "rssm:" + sid,
+                            string moreLabel = more ? Loc.L("Manj") : Loc.L("Pokaži več") + " (" + site.Items.Count + ")";
+                            Pill(cg, moreLabel, ix + 18f * s, cy, Theme.Accent, false, "rssm:" + sid,
                                 delegate { if (rssMore.Contains(sid)) rssMore.Remove(sid); else rssMore.Add(sid); Invalidate(); }, true);
                             cy += 28f * s;
                         }
@@ -286,7 +286,7 @@ namespace NASBar {
             });
             return 26f * s + 30f * s;
         }
-        void LimitPicker(Graphics g, float x, float y, float w, bool down, int value, string key, Action<int> set) {
+        void LimitPicker(Graphics g, float x, float y, float w, bool down, int value, string key, Action<int> pick) {
             Color tint = down ? Theme.Download : Theme.Upload;
             RectangleF r = new RectangleF(x, y, w, 28f * s);
             Gfx.FillRound(g, r, 8f * s, Gfx.A(tint, hoverKey == key ? 50 : 28));
@@ -295,12 +295,12 @@ namespace NASBar {
             Gfx.Text(g, "▾", F(11f, false, false), Theme.Secondary, r.Right - 18f * s, r.Y + 6f * s, 12f * s, 0);
             int[] values = SpeedPreset.List.Contains(value) ? SpeedPreset.List : ((IEnumerable<int>)SpeedPreset.List.Concat(new[] { value })).OrderBy(delegate(int v) { return v; }).ToArray();
             AddHot(r, key, new Action(delegate {
-                ShowMenu(values.Select(SpeedPreset.Label).ToArray(), Array.IndexOf(values, value), delegate(int i) { set(values[i]); });
+                ShowMenu(values.Select(SpeedPreset.Label).ToArray(), Array.IndexOf(values, value), delegate(int i) { pick(values[i]); });
             }));
         }
         float TasksCard(Graphics g, float x, float y, float w, Downloads d) {
-            Settings us = monitor.Settings;
-            int sortIdx = Math.Max(0, Array.IndexOf(TaskSort.Keys, us.TaskSort ?? "status"));
+            Settings settings = monitor.Settings;
+            int sortIdx = Math.Max(0, Array.IndexOf(TaskSort.Keys, settings.TaskSort ?? "status"));
             List<DlTask> tasks = TaskSort.Apply(d.Tasks, TaskSort.Keys[sortIdx]);
             if (!String.IsNullOrEmpty(taskSearch)) {
                 string q = taskSearch.ToLowerInvariant();
@@ -311,7 +311,7 @@ namespace NASBar {
             }
             int completed = d.Tasks.Count(delegate(DlTask t) { return t.Status == "finished" || t.Status == "seeding"; });
             return Card(g, x, y, w, delegate(Graphics cg, float cy) {
-                return TaskList(cg, cy, x, w, d, sortIdx, us, tasks, completed,
+                return TaskList(cg, cy, x, w, d, sortIdx, settings, tasks, completed,
                     async delegate { confirmClear = false; await monitor.RemoveCompleted(); Invalidate(); });
             });
         }
