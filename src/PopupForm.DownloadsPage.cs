@@ -293,7 +293,7 @@ namespace NASBar {
             Gfx.Text(g, down ? "↓" : "↑", F(12f, true, false), TextTint(tint), r.X + TabsGap * s, r.Y + 5f * s, 14f * s, 0);
             Gfx.Text(g, SpeedPreset.Label(value), F(11.5f, true, false), Theme.Text, r.X + 26f * s, r.Y + 6f * s, w - 44f * s, 0);
             Gfx.Text(g, "▾", F(11f, false, false), Theme.Secondary, r.Right - 18f * s, r.Y + 6f * s, 12f * s, 0);
-            int[] values = SpeedPreset.List.Contains(value) ? SpeedPreset.List : ((IEnumerable<int>)SpeedPreset.List.Concat(new[] { value })).OrderBy(delegate(int v) { return v; }).ToArray();
+            int[] values = SpeedPreset.List.Contains(value) ? SpeedPreset.List : SpeedPreset.List.Concat(new[] { value }).OrderBy(delegate(int v) { return v; }).ToArray();
             AddHot(r, key, new Action(delegate {
                 ShowMenu(values.Select(SpeedPreset.Label).ToArray(), Array.IndexOf(values, value), delegate(int i) { pick(values[i]); });
             }));
