@@ -329,7 +329,6 @@ namespace NASBar
                     Gfx.Text(cg, Loc.L("Pisk ob napaki"), F(11f), Theme.Secondary, cx, yy + 6 * s, 90 * s);
                     yy += Segments(cg, cx + 90 * s, yy, ww - 90 * s, new[] { Loc.L("Izklopljen"), Loc.L("Vklopljen") }, new[] { "0", "1" }, beepOn ? "1" : "0", "beep", delegate(string v) { _ = monitor.SetBeep(v == "1"); }) + 8 * s;
                     string muteLabel = Loc.L("Utišaj pisk zdaj");
-                    float muteW = PillWidth(cg, muteLabel);
                     // Mute is available whenever the beep row shows, whether the beep is on or
                     // off.
                     Pill(cg, muteLabel, cx, yy, Theme.Secondary, false, "mute", delegate { _ = monitor.MuteBeep(); }, true);
@@ -378,7 +377,6 @@ namespace NASBar
 
                 foreach (var pkg in list)
                 {
-                    var pk = pkg;
                     // A package with an update in progress shows a spinner and has no button,
                     // which blocks a second update request.
                     bool busy = st.PackageBusy.Contains(pkg.Id);
@@ -390,7 +388,7 @@ namespace NASBar
                     if (busy) Spinner(cg, cx + ww - 11 * s, yy + 9 * s, 6 * s, Theme.Download);
                     else
                     {
-                        CircleButton(cg, cx + ww - 11 * s, yy + 9 * s, 11f * s, "\uE896", "pkg:" + pkg.Id, Theme.Download, null, delegate { _ = monitor.UpdatePackage(pk); }, false, 9f);
+                        CircleButton(cg, cx + ww - 11 * s, yy + 9 * s, 11f * s, "\uE896", "pkg:" + pkg.Id, Theme.Download, null, delegate { _ = monitor.UpdatePackage(pkg); }, false, 9f);
                     }
                     yy += 26 * s;
                 }
@@ -417,7 +415,6 @@ namespace NASBar
                 // rows and "… in še 3".
                 foreach (var sess in System.Linq.Enumerable.Take(list, 8))
                 {
-                    var sid = sess;
                     // Disconnecting takes two clicks. The first click only stores the session id
                     // in confirmKill. The row then shows the confirm and cancel controls instead
                     // of its details, and either one clears the id.
@@ -427,7 +424,7 @@ namespace NASBar
                     if (confirming)
                     {
                         float yw = PillWidth(cg, Loc.L("Odklopi"));
-                        Pill(cg, Loc.L("Odklopi"), cx + ww - yw, yy - 4 * s, Theme.Bad, true, "killYes:" + sess.Id, delegate { confirmKill = null; _ = monitor.KillSession(sid); }, false);
+                        Pill(cg, Loc.L("Odklopi"), cx + ww - yw, yy - 4 * s, Theme.Bad, true, "killYes:" + sess.Id, delegate { confirmKill = null; _ = monitor.KillSession(sess); }, false);
                         CloseX(cg, cx + ww - yw - Pad * s, yy + 5 * s, "killNo:" + sess.Id, delegate { confirmKill = null; Invalidate(); });
                     }
                     else
@@ -436,7 +433,7 @@ namespace NASBar
                         // The session of this computer has no disconnect button.
                         if (!sess.IsMe)
                         {
-                            CircleButton(cg, cx + ww - 11 * s, yy + 9 * s, 11f * s, "\uE711", "kill:" + sess.Id, Theme.Bad, null, delegate { confirmKill = sid.Id; Invalidate(); }, false, 8f);
+                            CircleButton(cg, cx + ww - 11 * s, yy + 9 * s, 11f * s, "\uE711", "kill:" + sess.Id, Theme.Bad, null, delegate { confirmKill = sess.Id; Invalidate(); }, false, 8f);
                         }
                     }
                     yy += 26 * s;
