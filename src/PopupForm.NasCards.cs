@@ -264,18 +264,18 @@ namespace NASBar
             return Card(g, x, y, w, delegate(Graphics cg, float cy)
             {
                 float yy = cy;
-                float cx2 = x + 12 * s, ww = w - 24 * s;
-                yy += CardTitle(cg, cx2, yy, ww, "\uE7E8", "UPS", u.OnBattery ? Loc.L("NA BATERIJI") : Loc.L("omrežje")) + 6 * s;
+                float cx = x + 12 * s, ww = w - 24 * s;
+                yy += CardTitle(cg, cx, yy, ww, "\uE7E8", "UPS", u.OnBattery ? Loc.L("NA BATERIJI") : Loc.L("omrežje")) + 6 * s;
 
                 Color dot = u.OnBattery ? Theme.Bad : Theme.Good;
-                Gfx.FillCircle(cg, cx2 + 5 * s, yy + 9 * s, 3.5f * s, dot);
+                Gfx.FillCircle(cg, cx + 5 * s, yy + 9 * s, 3.5f * s, dot);
                 string line1 = u.OnBattery ? Loc.L("Izpad elektrike – NAS teče na bateriji") : Loc.L("Elektrika je v redu, baterija pripravljena");
-                Gfx.Text(cg, line1, F(11.5f, false, true), u.OnBattery ? Theme.BadText : Theme.Text, cx2 + 16 * s, yy, ww - 16 * s);
+                Gfx.Text(cg, line1, F(11.5f, false, true), u.OnBattery ? Theme.BadText : Theme.Text, cx + 16 * s, yy, ww - 16 * s);
                 yy += 22 * s;
 
                 if (u.Charge.HasValue)
                 {
-                    var bar = new RectangleF(cx2, yy + 4 * s, ww - 60 * s, 8 * s);
+                    var bar = new RectangleF(cx, yy + 4 * s, ww - 60 * s, 8 * s);
                     Gfx.FillRound(cg, bar, 4 * s, Gfx.A(Theme.Overlay, 24));
                     // Charge is read as 0–100, and the fill width scales with it. Below 25 the
                     // fill uses the bad colour, below 50 the warning colour. Charge is not clamped
@@ -291,7 +291,7 @@ namespace NASBar
                 if (!string.IsNullOrEmpty(u.Model)) extras.Add(u.Model);
                 if (extras.Count > 0)
                 {
-                    Gfx.Text(cg, string.Join(" · ", extras), F(10.5f), Theme.Secondary, cx2, yy, ww);
+                    Gfx.Text(cg, string.Join(" · ", extras), F(10.5f), Theme.Secondary, cx, yy, ww);
                     yy += 16 * s;
                 }
                 return yy - cy;
