@@ -411,7 +411,7 @@ namespace NASBar
                 float yy = cy;
                 float cx = x + 12 * s, ww = w - 24 * s;
                 yy += CardTitle(cg, cx, yy, ww, "\uE77B", Loc.L("Prijavljeni"), list.Count.ToString()) + 6 * s;
-                // At most 8 sessions are listed. Line 367 counts the rest, so 11 sessions show 8
+                // At most 8 sessions are listed. The line after the loop counts the rest, so 11 sessions show 8
                 // rows and "… in še 3".
                 foreach (var sess in System.Linq.Enumerable.Take(list, 8))
                 {
