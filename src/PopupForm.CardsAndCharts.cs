@@ -531,10 +531,10 @@ namespace NASBar
                     // The tooltip is centred on the crosshair, but clamped to stay inside the
                     // chart's horizontal bounds.
                     float bx = Math.Max(r.X, Math.Min(r.Right - tw, x - tw / 2f));
-                    var tip2 = new RectangleF(bx, r.Y - 4 * s, tw, 20 * s);
-                    Gfx.FillRound(g, tip2, 6 * s, Theme.IsDark ? Color.FromArgb(245, 52, 56, 68) : Color.FromArgb(245, 255, 255, 255));
-                    Gfx.StrokeRound(g, tip2, 6 * s, Gfx.A(Theme.Overlay, 40), 1f);
-                    Gfx.Text(g, t, f, Theme.Text, tip2.X, tip2.Y + (tip2.Height - f.GetHeight(g)) / 2f - 0.5f * s, tip2.Width, 1);
+                    var tipRect = new RectangleF(bx, r.Y - 4 * s, tw, 20 * s);
+                    Gfx.FillRound(g, tipRect, 6 * s, Theme.IsDark ? Color.FromArgb(245, 52, 56, 68) : Color.FromArgb(245, 255, 255, 255));
+                    Gfx.StrokeRound(g, tipRect, 6 * s, Gfx.A(Theme.Overlay, 40), 1f);
+                    Gfx.Text(g, t, f, Theme.Text, tipRect.X, tipRect.Y + (tipRect.Height - f.GetHeight(g)) / 2f - 0.5f * s, tipRect.Width, 1);
                 }
             }
             g.Restore(gs);
