@@ -264,18 +264,18 @@ namespace NASBar
             return Card(g, x, y, w, delegate(Graphics cg, float cy)
             {
                 float yy = cy;
-                float cx2 = x + 12 * s, ww = w - 24 * s;
-                yy += CardTitle(cg, cx2, yy, ww, "\uE7E8", "UPS", u.OnBattery ? Loc.L("NA BATERIJI") : Loc.L("omrežje")) + 6 * s;
+                float cx = x + 12 * s, ww = w - 24 * s;
+                yy += CardTitle(cg, cx, yy, ww, "\uE7E8", "UPS", u.OnBattery ? Loc.L("NA BATERIJI") : Loc.L("omrežje")) + 6 * s;
 
                 Color dot = u.OnBattery ? Theme.Bad : Theme.Good;
-                Gfx.FillCircle(cg, cx2 + 5 * s, yy + 9 * s, 3.5f * s, dot);
+                Gfx.FillCircle(cg, cx + 5 * s, yy + 9 * s, 3.5f * s, dot);
                 string line1 = u.OnBattery ? Loc.L("Izpad elektrike – NAS teče na bateriji") : Loc.L("Elektrika je v redu, baterija pripravljena");
-                Gfx.Text(cg, line1, F(11.5f, false, true), u.OnBattery ? Theme.BadText : Theme.Text, cx2 + 16 * s, yy, ww - 16 * s);
+                Gfx.Text(cg, line1, F(11.5f, false, true), u.OnBattery ? Theme.BadText : Theme.Text, cx + 16 * s, yy, ww - 16 * s);
                 yy += 22 * s;
 
                 if (u.Charge.HasValue)
                 {
-                    var bar = new RectangleF(cx2, yy + 4 * s, ww - 60 * s, 8 * s);
+                    var bar = new RectangleF(cx, yy + 4 * s, ww - 60 * s, 8 * s);
                     Gfx.FillRound(cg, bar, 4 * s, Gfx.A(Theme.Overlay, 24));
                     // Charge is read as 0–100, and the fill width scales with it. Below 25 the
                     // fill uses the bad colour, below 50 the warning colour. Charge is not clamped
@@ -291,7 +291,7 @@ namespace NASBar
                 if (!string.IsNullOrEmpty(u.Model)) extras.Add(u.Model);
                 if (extras.Count > 0)
                 {
-                    Gfx.Text(cg, string.Join(" · ", extras), F(10.5f), Theme.Secondary, cx2, yy, ww);
+                    Gfx.Text(cg, string.Join(" · ", extras), F(10.5f), Theme.Secondary, cx, yy, ww);
                     yy += 16 * s;
                 }
                 return yy - cy;
@@ -329,7 +329,6 @@ namespace NASBar
                     Gfx.Text(cg, Loc.L("Pisk ob napaki"), F(11f), Theme.Secondary, cx, yy + 6 * s, 90 * s);
                     yy += Segments(cg, cx + 90 * s, yy, ww - 90 * s, new[] { Loc.L("Izklopljen"), Loc.L("Vklopljen") }, new[] { "0", "1" }, beepOn ? "1" : "0", "beep", delegate(string v) { _ = monitor.SetBeep(v == "1"); }) + 8 * s;
                     string muteLabel = Loc.L("Utišaj pisk zdaj");
-                    float muteW = PillWidth(cg, muteLabel);
                     // Mute is available whenever the beep row shows, whether the beep is on or
                     // off.
                     Pill(cg, muteLabel, cx, yy, Theme.Secondary, false, "mute", delegate { _ = monitor.MuteBeep(); }, true);
@@ -378,7 +377,6 @@ namespace NASBar
 
                 foreach (var pkg in list)
                 {
-                    var pk = pkg;
                     // A package with an update in progress shows a spinner and has no button,
                     // which blocks a second update request.
                     bool busy = st.PackageBusy.Contains(pkg.Id);
@@ -390,7 +388,7 @@ namespace NASBar
                     if (busy) Spinner(cg, cx + ww - 11 * s, yy + 9 * s, 6 * s, Theme.Download);
                     else
                     {
-                        CircleButton(cg, cx + ww - 11 * s, yy + 9 * s, 11f * s, "\uE896", "pkg:" + pkg.Id, Theme.Download, null, delegate { _ = monitor.UpdatePackage(pk); }, false, 9f);
+                        CircleButton(cg, cx + ww - 11 * s, yy + 9 * s, 11f * s, "\uE896", "pkg:" + pkg.Id, Theme.Download, null, delegate { _ = monitor.UpdatePackage(pkg); }, false, 9f);
                     }
                     yy += 26 * s;
                 }
@@ -413,11 +411,10 @@ namespace NASBar
                 float yy = cy;
                 float cx = x + 12 * s, ww = w - 24 * s;
                 yy += CardTitle(cg, cx, yy, ww, "\uE77B", Loc.L("Prijavljeni"), list.Count.ToString()) + 6 * s;
-                // At most 8 sessions are listed. Line 367 counts the rest, so 11 sessions show 8
+                // At most 8 sessions are listed. The line after the loop counts the rest, so 11 sessions show 8
                 // rows and "… in še 3".
                 foreach (var sess in System.Linq.Enumerable.Take(list, 8))
                 {
-                    var sid = sess;
                     // Disconnecting takes two clicks. The first click only stores the session id
                     // in confirmKill. The row then shows the confirm and cancel controls instead
                     // of its details, and either one clears the id.
@@ -427,7 +424,7 @@ namespace NASBar
                     if (confirming)
                     {
                         float yw = PillWidth(cg, Loc.L("Odklopi"));
-                        Pill(cg, Loc.L("Odklopi"), cx + ww - yw, yy - 4 * s, Theme.Bad, true, "killYes:" + sess.Id, delegate { confirmKill = null; _ = monitor.KillSession(sid); }, false);
+                        Pill(cg, Loc.L("Odklopi"), cx + ww - yw, yy - 4 * s, Theme.Bad, true, "killYes:" + sess.Id, delegate { confirmKill = null; _ = monitor.KillSession(sess); }, false);
                         CloseX(cg, cx + ww - yw - Pad * s, yy + 5 * s, "killNo:" + sess.Id, delegate { confirmKill = null; Invalidate(); });
                     }
                     else
@@ -436,7 +433,7 @@ namespace NASBar
                         // The session of this computer has no disconnect button.
                         if (!sess.IsMe)
                         {
-                            CircleButton(cg, cx + ww - 11 * s, yy + 9 * s, 11f * s, "\uE711", "kill:" + sess.Id, Theme.Bad, null, delegate { confirmKill = sid.Id; Invalidate(); }, false, 8f);
+                            CircleButton(cg, cx + ww - 11 * s, yy + 9 * s, 11f * s, "\uE711", "kill:" + sess.Id, Theme.Bad, null, delegate { confirmKill = sess.Id; Invalidate(); }, false, 8f);
                         }
                     }
                     yy += 26 * s;
