@@ -17,11 +17,9 @@ public partial class NasMonitor {
         State.HaBusy.Add(e.Id); Fire();
         var data = extra != null ? extra : new Dictionary<string, object>();
         data["entity_id"] = e.Id;
-        string dom = e.Domain;
-        if (service == "toggle" && dom == "climate") dom = "climate";
         try {
             await HAClient.Call(HAClient.Normalize(Settings.HaUrl), Settings.HaToken,
-                dom == "automation" && service == "toggle" ? "automation" : dom, service, data);
+                e.Domain, service, data);
         } catch (Exception ex) { State.HaError = Root(ex).Message; }
         // Gives the server time to apply the change before the state is read back, so the refresh
         // shows the result and not the old value. The entity stays marked busy for this whole
